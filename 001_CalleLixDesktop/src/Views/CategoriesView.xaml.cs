@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace CalleLix.Desktop.Views;
+
+public partial class CategoriesView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; no event handling is added here.
+    /// </summary>
+    public CategoriesView() => InitializeComponent();
+}

@@ -1,0 +1,4 @@
+namespace CalleLix.Application;
+
+/// <summary>Etiket yazdırma sonucu.</summary>
+public sealed record LabelPrintResult(bool Sent, int Labels, string Message);

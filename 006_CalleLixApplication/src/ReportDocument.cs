@@ -1,0 +1,8 @@
+namespace CalleLix.Application;
+
+public sealed record ReportDocument(
+    string Title,
+    string SubTitle,
+    IReadOnlyList<string> HeaderLines,
+    IReadOnlyList<ReportTable> Sections,
+    string Footer);

@@ -1,0 +1,16 @@
+using System;
+using CalleLix.Domain;
+
+namespace CalleLix.Application;
+
+/// <summary>Filter der Belegliste (alle optional).</summary>
+public sealed record TradeDocFilter(
+    TradeDocKind? Kind = null,
+    Guid? AccountId = null,
+    DateTime? FromUtc = null,
+    DateTime? ToUtc = null,
+    string? Text = null,
+    TradeDocStatus? Status = null,
+    bool OnlyOpen = false,
+    int Skip = 0,
+    int Take = 200);

@@ -1,0 +1,21 @@
+using System;
+using CalleLix.Domain;
+
+namespace CalleLix.Application;
+
+/// <summary>Zeile der Belegliste: Faktura + Bestellung + WE vereinheitlicht.</summary>
+public sealed record TradeDocRow(
+    Guid Id,
+    TradeDocKind Kind,
+    string No,
+    DateTime DocDate,
+    DateTime? DueDate,
+    Guid AccountId,
+    string Account,
+    TradeDocStatus Status,
+    decimal Total,
+    decimal Paid,
+    decimal Open,
+    int LineCount,
+    string? ExternalNo,
+    bool Overdue);

@@ -1,0 +1,13 @@
+using System.Text.Json;
+using CalleLix.Domain;
+
+namespace CalleLix.Application;
+
+/// <summary>Harga khusus per pelanggan untuk satu barang, dengan masa berlaku opsional.</summary>
+public sealed record CustomerPriceEntry(Guid AccountId, Guid ProductId, decimal? UnitPrice,
+    decimal? DiscountPercent, DateTime? ValidFrom = null, DateTime? ValidTo = null, string? Note = null);
+
+/// <summary>
+/// Final price chosen for a sale, with Source as free text saying where it came from.
+/// </summary>
+public sealed record ResolvedPrice(decimal Price, string Source);

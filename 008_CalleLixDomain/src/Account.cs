@@ -1,0 +1,29 @@
+namespace CalleLix.Domain;
+
+/// <summary>
+/// Cari hesap türü (Müşteri / Tedarikçi). Aynı hesap hem müşteri hem
+/// tedarikçi olabilir (Both).
+/// </summary>
+public enum AccountType { Customer = 1, Supplier = 2, Both = 3 }
+
+/// <summary>
+/// Cari hesap hareketi türü. Değerler DB'ye tamsayı olarak yazılır;
+/// mevcut numaralar değişmemeli.
+/// </summary>
+public enum AccountTxType
+{
+    /// <summary>
+    /// New kinds take the next free number, 12, so stored integers keep their meaning.
+    /// </summary>
+    Opening = 1,
+    Sale = 2,
+    Collection = 3,
+    Refund = 4,
+    Adjustment = 5,
+    Reversal = 6,
+    Purchase = 7,
+    SupplierPayment = 8,
+    PurchaseReturn = 9,
+    SaleDocument = 10,
+    SaleDocumentReturn = 11,
+}
