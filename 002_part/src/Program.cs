@@ -210,7 +210,7 @@ internal class Program
         {
             ok,
             code,
-            msg,
+            message = msg,
             log = setupLog,
             at = DateTime.UtcNow
         };

@@ -21,19 +21,6 @@ public sealed record ActivationRequest
     public string Proof { get; init; } = "";
 }
 
-/// <summary>How the current machine compares to the registered fingerprints.</summary>
-public enum HwVerdict
-{
-    /// Matches a registered device.
-    Eslesme,
-    /// A small change.
-    KucukDegisiklik,
-    /// The same device, to be paired again.
-    AyniCihazYenidenEslestir,
-    /// Another device.
-    FarkliCihaz,
-}
-
 public enum HwChange { Same, Changed, Unknown }
 
 public static class LicenseFormat

@@ -1,8 +1,5 @@
 namespace CalleLix.Licensing;
 
-/// <summary>Sonucun geçerlilik durumu.</summary>
-public enum VerifyStatus { Ok, NotFound, Invalid, WrongDevice, UnknownKey, WrongEnvironment, Expired }
-
 /// <summary>Doğrulama sonucu. Başarıda <see cref="Document"/> dolu gelir.</summary>
 public sealed record VerifyResult(VerifyStatus Status, LicenseDocument? Document, string Message)
 {
