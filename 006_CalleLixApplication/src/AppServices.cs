@@ -18,7 +18,7 @@ public sealed record WeighResult(
     bool Simulator)
 {
     public LineWeighing ToLine() =>
-        new LineWeighing(Simulator ? WeighSource.Simulator : WeighSource.Scale, Kg, AtUtc, Device);
+        new LineWeighing(Simulator ? WeighSource.Simulator : WeighSource.LiveScale, Kg, AtUtc, Device);
 }
 
 /// <summary>
@@ -70,14 +70,14 @@ public sealed record ScanResult(
             // so 500 grams becomes 0.5 kg, and any other unit gives zero.
             var kg = Label.Weight
                 ?? (Product.Unit == UnitType.Gram ? Quantity / 1000m
-                    : Product.Unit == UnitType.Kg ? Quantity
+                    : Product.Unit == UnitType.Kilogram ? Quantity
                     : 0m);
 
             // A zero or negative weight produces no weighing record.
             if (!(kg > 0m))
                 return null;
 
-            return new LineWeighing(WeighSource.Label, kg, DateTime.UtcNow, "Etiket " + Code);
+            return new LineWeighing(WeighSource.ScaleLabel, kg, DateTime.UtcNow, "Etiket " + Code);
         }
     }
 }

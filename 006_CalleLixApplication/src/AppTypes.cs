@@ -39,9 +39,6 @@ public static class BuildMode
 #endif
 }
 
-/// <summary>Paket ürünün bir bileşeni: birim başına miktar ve toplam tüketim.</summary>
-public sealed record BundleComponentInfo(Guid ComponentProductId, decimal PerUnitQty, decimal TotalConsumed);
-
 public enum DeviceKind
 {
     ReceiptPrinter,
@@ -57,4 +54,3 @@ public enum DeviceState { Disabled, NotConfigured, Configured, TestPassed, TestF
 
 public enum DriverState { DocumentedDriver, LabelOnly, NotSupported, Simulator }
 
-public enum ExitBlock { None, OpenSale, OpenFiscal, PaymentDialog }

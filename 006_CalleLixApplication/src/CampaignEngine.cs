@@ -62,9 +62,9 @@ public static class CampaignEngine
         if (l.Gross <= 0 || l.Quantity <= 0) return 0;
         var raw = r.Kind switch
         {
-            Domain.CampaignKind.Percent when r.Value is > 0 and <= 100 =>
+            Domain.CampaignKind.PercentOff when r.Value is > 0 and <= 100 =>
                 Domain.Money.Round(l.Gross * r.Value / 100m),
-            Domain.CampaignKind.FixedAmount when r.Value > 0 =>
+            Domain.CampaignKind.AmountOffPerUnit when r.Value > 0 =>
                 Domain.Money.Round(r.Value * l.Quantity),
             Domain.CampaignKind.BuyXPayY when !l.Weighed && r.BuyQty > r.PayQty && r.PayQty >= 1
                 && l.Quantity == Math.Floor(l.Quantity) =>
@@ -79,8 +79,8 @@ public static class CampaignEngine
     /// <summary>Fiş satırında görünen etiket ("Yaz İndirimi (%20)").</summary>
     public static string Label(CampaignRule r) => r.Kind switch
     {
-        Domain.CampaignKind.Percent => $"{r.Name} (%{r.Value.ToString("0.##", Tr)})",
-        Domain.CampaignKind.FixedAmount => $"{r.Name} (adet başı {r.Value.ToString("N2", Tr)} ₺)",
+        Domain.CampaignKind.PercentOff => $"{r.Name} (%{r.Value.ToString("0.##", Tr)})",
+        Domain.CampaignKind.AmountOffPerUnit => $"{r.Name} (adet başı {r.Value.ToString("N2", Tr)} ₺)",
         _ => $"{r.Name} ({r.BuyQty} al {r.PayQty} öde)",
     };
 
@@ -95,8 +95,8 @@ public static class CampaignEngine
         if (c.EndsOn.Date < c.StartsOn.Date) return "Bitiş tarihi başlangıçtan önce olamaz.";
         return c.Kind switch
         {
-            Domain.CampaignKind.Percent when c.Value <= 0 || c.Value > 100 => "Yüzde 0 ile 100 arasında olmalı.",
-            Domain.CampaignKind.FixedAmount when c.Value <= 0 => "İndirim tutarı sıfırdan büyük olmalı.",
+            Domain.CampaignKind.PercentOff when c.Value <= 0 || c.Value > 100 => "Yüzde 0 ile 100 arasında olmalı.",
+            Domain.CampaignKind.AmountOffPerUnit when c.Value <= 0 => "İndirim tutarı sıfırdan büyük olmalı.",
             Domain.CampaignKind.BuyXPayY when c.BuyQty < 2 || c.PayQty < 1 || c.PayQty >= c.BuyQty =>
                 "X al Y öde: X en az 2, Y en az 1 ve X'ten küçük olmalı (ör. 3 al 2 öde).",
             _ => null,

@@ -28,7 +28,7 @@ public static class CustomFieldRules
         if (label.Length is < 1 or > 60) return "Alan adı 1–60 karakter olmalı.";
         if (HasControl(label)) return "Alan adı geçersiz karakter içeriyor.";
         if (i.Unit is not null && (i.Unit.Length > 12 || HasControl(i.Unit))) return "Birim en çok 12 karakter olabilir.";
-        if (i.Type == CustomFieldType.Select)
+        if (i.Type == CustomFieldType.Choice)
         {
             // Counts and lengths are checked after cleaning, so blank entries and case-insensitive
             // duplicates do not count toward MaxOptions.
@@ -109,7 +109,7 @@ public static class CustomFieldRules
                 };
             // Matching uses the current culture, not tr-TR. The stored value is the option's own
             // spelling, not the user's.
-            case CustomFieldType.Select:
+            case CustomFieldType.Choice:
             {
                 // Büyük-küçük harfe duyarsız eşleşme; tanımlı yazım döndürülür.
                 var m = (options ?? System.Array.Empty<string>()).FirstOrDefault(o =>

@@ -146,19 +146,19 @@ public static class DayEndFormatter
         // RightCols holds the zero-based indices of right-aligned columns.
         var sections = new List<ReportTable>
         {
-            new("Genel satış özeti", new[] { "Kalem", "Değer" }, SalesRows(r), RightCols: new[] { 1 }),
+            new("Genel satış özeti", new[] { "Kalem", "Değer" }, SalesRows(r), NumericColumns: new[] { 1 }),
 
             new("KDV dağılımı (iadeler düşülmüş)",
                 new[] { "KDV oranı %", "Matrah", "KDV", "Toplam" },
                 r.Vat.Select(v => new[] { v.Rate.ToString("0.##", Tr), M(v.Base), M(v.Vat), M(v.Total) }).ToList(),
-                Footnote: $"Toplam matrah {M(r.Vat.Sum(v => v.Base))} · KDV {M(r.Vat.Sum(v => v.Vat))}",
-                RightCols: new[] { 0, 1, 2, 3 }),
+                Footer: $"Toplam matrah {M(r.Vat.Sum(v => v.Base))} · KDV {M(r.Vat.Sum(v => v.Vat))}",
+                NumericColumns: new[] { 0, 1, 2, 3 }),
 
             new("Ödeme yöntemleri", new[] { "Kalem", "Tutar" }, PaymentRows(r),
-                Footnote: "Cari tahsilat ciroya eklenmez: veresiye satış, satıldığı gün bir kez ciroya yazılmıştır.",
-                RightCols: new[] { 1 }),
+                Footer: "Cari tahsilat ciroya eklenmez: veresiye satış, satıldığı gün bir kez ciroya yazılmıştır.",
+                NumericColumns: new[] { 1 }),
 
-            new("Kasa mutabakatı", new[] { "Kalem", "Tutar" }, CashRows(r), RightCols: new[] { 1 }),
+            new("Kasa mutabakatı", new[] { "Kalem", "Tutar" }, CashRows(r), NumericColumns: new[] { 1 }),
 
             new("Vardiyalar",
                 new[] { "Personel", "Açılış", "Kapanış", "Kapatan", "Açılış nakdi", "Beklenen", "Sayılan", "Fark", "Açıklama" },
@@ -167,7 +167,7 @@ public static class DayEndFormatter
                     s.Cashier, T(s.OpenedAt), s.ClosedAt is null ? "AÇIK" : T(s.ClosedAt), s.ClosedBy ?? "",
                     M(s.OpeningCash), M(s.Expected), M(s.Counted), M(s.Difference), s.Note ?? "",
                 }).ToList(),
-                RightCols: new[] { 4, 5, 6, 7 }),
+                NumericColumns: new[] { 4, 5, 6, 7 }),
 
             new("Personel",
                 new[] { "Personel", "Satış", "Ciro", "Tahsilat", "İndirim", "İade adedi", "İade tutarı", "İptal", "Kasa farkı" },
@@ -176,14 +176,14 @@ public static class DayEndFormatter
                     s.Name, s.SaleCount.ToString(), M(s.SalesTotal), M(s.Collections), M(s.Discount),
                     s.RefundCount.ToString(), M(s.RefundTotal), s.CancelCount.ToString(), M(s.CashDifference),
                 }).ToList(),
-                RightCols: new[] { 1, 2, 3, 4, 5, 6, 7, 8 }),
+                NumericColumns: new[] { 1, 2, 3, 4, 5, 6, 7, 8 }),
 
-            new("Kâr ve maliyet", new[] { "Kalem", "Tutar" }, ProfitRows(r), RightCols: new[] { 1 }),
+            new("Kâr ve maliyet", new[] { "Kalem", "Tutar" }, ProfitRows(r), NumericColumns: new[] { 1 }),
 
             new("Kategori bazlı satış",
                 new[] { "Kategori", "Miktar", "Ciro" },
                 r.Categories.Select(c => new[] { c.Category, Q(c.Quantity), M(c.Revenue) }).ToList(),
-                RightCols: new[] { 1, 2 }),
+                NumericColumns: new[] { 1, 2 }),
 
             new("Ürün bazlı satış",
                 new[] { "Ürün", "Kategori", "Miktar", "Ciro", "İndirim", "İade miktarı", "İade tutarı", "Maliyet", "Brüt kâr" },
@@ -193,7 +193,7 @@ public static class DayEndFormatter
                     p.RefundedQty == 0 ? "" : Q(p.RefundedQty), p.RefundedAmount == 0 ? "" : M(p.RefundedAmount),
                     M(p.Cost), M(p.Profit),
                 }).ToList(),
-                Footnote: $"{r.Products.Count} ürün", RightCols: new[] { 2, 3, 4, 5, 6, 7, 8 }),
+                Footer: $"{r.Products.Count} ürün", NumericColumns: new[] { 2, 3, 4, 5, 6, 7, 8 }),
         };
 
         // GeneratedAt is formatted as stored, without the UTC-to-local conversion T applies. The

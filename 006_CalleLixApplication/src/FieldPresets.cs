@@ -13,7 +13,7 @@ public static class FieldPresets
     private static System.Collections.Generic.IReadOnlyDictionary<string, CustomFieldInput>? _byKey;
     private static CustomFieldInput T(string k, string l) => new(k, l, CustomFieldType.Text);
     private static CustomFieldInput N(string k, string l, string? unit) => new(k, l, CustomFieldType.Number, null, unit);
-    private static CustomFieldInput C(string k, string l, params string[] o) => new(k, l, CustomFieldType.Select, o);
+    private static CustomFieldInput C(string k, string l, params string[] o) => new(k, l, CustomFieldType.Choice, o);
     private static CustomFieldInput D(string k, string l) => new(k, l, CustomFieldType.Date);
     private static CustomFieldInput Y(string k, string l) => new(k, l, CustomFieldType.YesNo);
     /// <summary>

@@ -33,4 +33,3 @@ public interface IReceiptPrinter
     Task PrintAsync(string text, PosSettings settings, CancellationToken ct);
 }
 
-public enum PrinterConnection { None, WindowsQueue, Tcp, Serial, File }

@@ -44,7 +44,7 @@ public sealed class LabelData
         d[LabelField.Company] = company;
 
         // Any unit other than kilogram, gram or litre prints as "adet".
-        d[LabelField.Unit] = p.Unit switch { UnitType.Kilogram => "kg", UnitType.Gram => "g", UnitType.Liter => "L", _ => "adet" };
+        d[LabelField.Unit] = p.Unit switch { UnitType.Kilogram => "kg", UnitType.Gram => "g", UnitType.Litre => "L", _ => "adet" };
         // A VAT rate of 20 prints as "%20", and 8.5 prints as "%8,5".
         d[LabelField.VatRate] = "%" + p.VatRate.ToString("0.##", Tr);
         // If no print date is given, the current local time at build time is used.

@@ -53,10 +53,10 @@ public sealed record LicenseInfo
     public string HardwareSummary { get; init; } = "";
 
     /// <summary>
-    /// Only Active and TrialActive count as usable; any other status locks every module, "staff"
-    /// included.
+    /// Only Valid (trial licences included) counts as usable; any other status locks every module,
+    /// "staff" included.
     /// </summary>
-    public bool HasUsableLicense => Status is LicenseStatus.Active or LicenseStatus.TrialActive;
+    public bool HasUsableLicense => Status is LicenseStatus.Valid;
 
     /// <summary>Modül kullanılamıyorsa nedenini söyler; kullanılabiliyorsa null.</summary>
     public string? WhyNot(string module) => Has(module) ? null

@@ -42,8 +42,8 @@ public static class Permissions
     /// <summary>Bir rolün sabit yetkileri.</summary>
     public static IReadOnlySet<Permission> Defaults(Role role) => role switch
     {
-        Role.Boss => All.ToHashSet(),
-        Role.Sales => new HashSet<Permission>
+        Role.Owner => All.ToHashSet(),
+        Role.Manager => new HashSet<Permission>
         {
             Permission.Sell, Permission.Discount, Permission.ChangePrice, Permission.CancelSale, Permission.Refund, Permission.StockChange,
             Permission.ViewReports, Permission.AccountManage, Permission.AccountSale, Permission.AccountCollect, Permission.AccountAdjust,
@@ -59,7 +59,7 @@ public static class Permissions
         // A Boss always gets the full set, whatever the list says. For any other role, a null,
         // empty or whitespace-only list falls back to that role's defaults; any other list is used
         // in their place.
-        if (role is Role.Boss || string.IsNullOrWhiteSpace(csv)) return Defaults(role);
+        if (role is Role.Owner || string.IsNullOrWhiteSpace(csv)) return Defaults(role);
         // The list replaces the defaults rather than adding to them, so it can both grant and
         // withhold permissions. Entries are trimmed, blank ones are dropped, unknown names are
         // skipped silently and duplicates collapse. A non-blank list with no valid names, such as

@@ -68,8 +68,8 @@ public static class ReceiptFormatter
             string name = p.Method switch
             {
                 PaymentMethod.Cash => "Nakit",
-                PaymentMethod.Card => "Kart (harici, kasiyer beyanı)",
-                PaymentMethod.Credit => "Veresiye (cari hesaba)",
+                PaymentMethod.CardExternalManual => "Kart (harici, kasiyer beyanı)",
+                PaymentMethod.Account => "Veresiye (cari hesaba)",
                 _ => "Kart"
             };
             Row(name, Money(p.Amount));

@@ -2,9 +2,6 @@ namespace CalleLix.Application;
 
 using CalleLix.Domain;
 
-/// <summary>One refund line: a sold SKU (by SKU if present, else display name) and the quantity to refund.</summary>
-public sealed record RefundLineRequest(string? Sku, string Name, decimal Quantity);
-
 /// <summary>Input to RecordRefund. `SaleId` identifies the sale; lines/reason/method describe the refund. Price per unit is NOT an input.</summary>
 public sealed record RefundRequest(Guid ClientRequestId, Guid SaleId, IReadOnlyList<RefundLineRequest> Lines, PaymentMethod Method, string Reason);
 

@@ -1,6 +1,3 @@
-using CalleLix.Domain.Entities;
-using CalleLix.Domain.Enums;
-using CalleLix.Domain.Interfaces;
 
 namespace CalleLix.Application;
 

@@ -71,7 +71,7 @@ public sealed record ScaleSetup
 
     public string Placement { get; init; } = "standalone";
 
-    public ScaleReadMode ReadMode { get; init; } = ScaleReadMode.OnRequest;
+    public ScaleReadMode ReadMode { get; init; } = ScaleReadMode.Request;
     public int Decimals { get; init; } = 3;
     public int TimeoutMs { get; init; } = 1200;
     public decimal CapacityKg { get; init; } = 30;

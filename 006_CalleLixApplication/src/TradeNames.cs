@@ -8,18 +8,18 @@ public static class TradeNames
     /// the last name, here "Satış iadesi".
     /// </summary>
     public static string Kind(TradeDocKind k) => k switch
-    { TradeDocKind.Purchase => "Alış", TradeDocKind.Sales => "Satış", TradeDocKind.PurchaseReturn => "Alış iadesi", _ => "Satış iadesi" };
+    { TradeDocKind.Purchase => "Alış", TradeDocKind.Sale => "Satış", TradeDocKind.PurchaseReturn => "Alış iadesi", _ => "Satış iadesi" };
     public static string Prefix(TradeDocKind k) => k switch
-    { TradeDocKind.Purchase => "AL", TradeDocKind.Sales => "ST", TradeDocKind.PurchaseReturn => "AI", _ => "SI" };
+    { TradeDocKind.Purchase => "AL", TradeDocKind.Sale => "ST", TradeDocKind.PurchaseReturn => "AI", _ => "SI" };
     public static string Status(TradeDocStatus s) => s switch
     { TradeDocStatus.Draft => "Taslak", TradeDocStatus.Approved => "Onaylandı",
       TradeDocStatus.PartiallyDelivered => "Kısmen teslim", TradeDocStatus.Completed => "Tamamlandı", _ => "İptal" };
     public static string Service(ServiceStatus s) => s switch
-    { ServiceStatus.Received => "Teslim alındı", ServiceStatus.Triage => "İnceleniyor",
-      ServiceStatus.SentToSupplier => "Tedarikçiye gönderildi", ServiceStatus.AtSupplier => "Serviste",
-      ServiceStatus.WaitingPart => "Parça bekliyor", ServiceStatus.Repaired => "Onarıldı",
-      ServiceStatus.Replaced => "Değişim onaylandı", ServiceStatus.OutOfWarranty => "Garanti dışı",
-      ServiceStatus.Returned => "Müşteriye teslim edildi", _ => "Kapandı" };
+    { ServiceStatus.Received => "Teslim alındı", ServiceStatus.Inspecting => "İnceleniyor",
+      ServiceStatus.SentToSupplier => "Tedarikçiye gönderildi", ServiceStatus.AtService => "Serviste",
+      ServiceStatus.WaitingParts => "Parça bekliyor", ServiceStatus.Repaired => "Onarıldı",
+      ServiceStatus.ReplacementApproved => "Değişim onaylandı", ServiceStatus.OutOfWarranty => "Garanti dışı",
+      ServiceStatus.DeliveredToCustomer => "Müşteriye teslim edildi", _ => "Kapandı" };
     /// <summary>
     /// Any channel other than cash or card shows as bank.
     /// </summary>
@@ -31,5 +31,5 @@ public static class TradeNames
     /// </summary>
     public static bool IsPurchaseSide(TradeDocKind k) => k is TradeDocKind.Purchase or TradeDocKind.PurchaseReturn;
     /// <summary>Bu tip stoğa giriyor mu (alış/satış iadesi)?</summary>
-    public static bool StockIn(TradeDocKind k) => k is TradeDocKind.Purchase or TradeDocKind.SalesReturn;
+    public static bool StockIn(TradeDocKind k) => k is TradeDocKind.Purchase or TradeDocKind.SaleReturn;
 }

@@ -66,7 +66,7 @@ public static partial class WarrantyCertificate
                 ["Teslim tarihi", i.DeliveredAt is null ? $"{D(i.SoldAt)} (satış tarihi)" : D(i.DeliveredAt)],
             ]),
             new("Garanti", ["Bilgi", "Değer"],
-                i.Warranty == WarrantyState.None || i.WarrantyStart is null
+                i.Warranty == WarrantyState.NotTracked || i.WarrantyStart is null
                     ? [["Garanti takibi", "Bu ürün için işletmede garanti süresi tanımlı değil."]]
                     :
                     [

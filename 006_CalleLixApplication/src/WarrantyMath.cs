@@ -16,10 +16,10 @@ public static class WarrantyMath
     public static (WarrantyState State, int DaysLeft) State(
         SerialStatus status, DateTime? start, DateTime? end, DateTime nowUtc)
     {
-        // Status rules take precedence over dates, so voided serials never count as Active.
-        if (status == SerialStatus.Void) return (start is null ? WarrantyState.Pending : WarrantyState.Void, 0);
-        if (status is SerialStatus.Defective or SerialStatus.Claim)
-            return (start is null ? WarrantyState.NotTracked : WarrantyState.Void, 0);
+        // Status rules take precedence over dates, so returned serials never count as Active.
+        if (status == SerialStatus.Returned) return (start is null ? WarrantyState.NotSold : WarrantyState.Ended, 0);
+        if (status is SerialStatus.Scrapped or SerialStatus.ReturnedToSupplier)
+            return (start is null ? WarrantyState.NotTracked : WarrantyState.Ended, 0);
         if (start is null || end is null) return (WarrantyState.NotTracked, 0);
         // The end instant itself already counts as expired.
         if (nowUtc >= end) return (WarrantyState.Expired, 0);

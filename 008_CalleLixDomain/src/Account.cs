@@ -27,3 +27,26 @@ public enum AccountTxType
     SaleDocument = 10,
     SaleDocumentReturn = 11,
 }
+
+/// <summary>
+/// Cari hesap (müşteri / tedarikçi). Bakiye, <see cref="AccountTransaction"/> satırlarından hesaplanır.
+/// </summary>
+public class Account
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Code { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string? Phone { get; set; }
+    public bool IsActive { get; set; } = true;
+    public string SearchKey { get; set; } = "";
+    public bool HasCreditLimit { get; set; }
+    public decimal CreditLimit { get; set; }
+    /// <summary>Vade (gün); 0 = vade yok.</summary>
+    public int DueDays { get; set; }
+    public AccountType Type { get; set; } = AccountType.Customer;
+    public string? TaxOffice { get; set; }
+    public string? TaxNo { get; set; }
+    public string? Notes { get; set; }
+    public string? Email { get; set; }
+    public string? Address { get; set; }
+}

@@ -1,22 +1,5 @@
 namespace CalleLix.Application.Fiscal
 {
-    /// <summary>
-    /// Timeout, ConnectionLost and Unknown leave the outcome open, so settle them with QueryAsync
-    /// rather than by resubmitting.
-    /// </summary>
-    public enum DeviceResultKind
-    {
-        Ok,
-        Declined,
-        Cancelled,
-        Timeout,
-        ConnectionLost,
-        Unknown,
-        Unsupported,
-        Error,
-        Pending
-    }
-
     /// <summary>Yerel ödeme cihazının nitelikleri. Cihaz, desteklemediği işlemi
     /// <see cref="DeviceResultKind.Unsupported"/> ile döndürür.</summary>
     [System.Flags]

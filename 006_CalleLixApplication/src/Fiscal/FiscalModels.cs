@@ -6,7 +6,7 @@ namespace CalleLix.Application.Fiscal;
 /// tutarı/KDV oranı ayrı ayrı).</summary>
 public sealed record FiscalLine(
     string Name, decimal Quantity, decimal UnitPrice, decimal VatRate, decimal Total,
-    UnitType Unit = UnitType.Adet);
+    UnitType Unit = UnitType.Piece);
 
 /// <summary>Ödeme dökümü.</summary>
 public sealed record FiscalPayment(PaymentMethod Method, decimal Amount);
