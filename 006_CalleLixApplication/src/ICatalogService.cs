@@ -23,7 +23,7 @@ namespace CalleLix.Application
         Task<Product?> FindByPluAsync(int plu);
 
         /// <summary>Etiket barkodu ile BAŞKA bir ürünün dâhili/PLU barkodu çakışan kayıtları.</summary>
-        Task<List<(string ScaleLabel, string OtherProduct, string OtherBarcode)>> ScaleLabelConflictsAsync();
+        Task<List<(string Name, string ProductBarcode, string ScaleBarcode)>> ScaleLabelConflictsAsync();
         Task<List<Product>> GetPluProductsAsync();
         Task<Product> SaveProductAsync(Product p, Guid? userId);
 

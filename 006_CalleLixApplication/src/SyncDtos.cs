@@ -3,14 +3,17 @@ using CalleLix.Domain;
 namespace CalleLix.Application;
 
 public sealed record SyncSaleLine(
+    Guid Id,
     Guid ProductId,
     string ProductName,
     decimal Quantity,
     decimal UnitPrice,
-    decimal Discount,
     decimal VatRate,
-    decimal Vat,
-    decimal LineTotal);
+    decimal Discount,
+    decimal Total,
+    decimal? UnitCost,
+    Guid? CampaignId,
+    decimal CampaignDiscount);
 
 public sealed record SyncPayment(PaymentMethod Method, decimal Amount);
 

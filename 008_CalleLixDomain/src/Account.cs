@@ -49,4 +49,6 @@ public class Account
     public string? Notes { get; set; }
     public string? Email { get; set; }
     public string? Address { get; set; }
+    /// <summary>Yetkili kişi (ön muhasebe).</summary>
+    public string? ContactPerson { get; set; }
 }

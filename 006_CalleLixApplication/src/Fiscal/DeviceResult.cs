@@ -14,9 +14,10 @@ public sealed record DeviceResult(DeviceResultKind Kind, string? Message = null,
     public bool IsConfirmed => Kind == DeviceResultKind.Confirmed && Receipt is not null;
 
     /// <summary>Cihazın işlemi kesinlikle gerçekleştirmediği sonuçlar (sürücü yok, açılamadı,
-    /// kimlik uyuşmazlığı, sürücü hata kodu).</summary>
+    /// kimlik uyuşmazlığı, sürücü hata kodu, ret, iptal).</summary>
     public bool IsDefinitelyNotCharged => Kind is DeviceResultKind.DriverNotConfigured
-        or DeviceResultKind.OpenFailed or DeviceResultKind.MacIdentityMismatch or DeviceResultKind.ErrorCode;
+        or DeviceResultKind.OpenFailed or DeviceResultKind.MacIdentityMismatch or DeviceResultKind.ErrorCode
+        or DeviceResultKind.Declined or DeviceResultKind.Cancelled;
 }
 
 /// <summary>
@@ -43,4 +44,8 @@ public enum DeviceResultKind
     ErrorCode,
     /// <summary>Cihaz yanıt zinciri yorumlanamadı.</summary>
     SignalChainFailed,
+    /// <summary>Ödeme kart/banka/cihaz tarafından reddedildi.</summary>
+    Declined = 9,
+    /// <summary>İşlem iptal edildi veya cihazda böyle bir belge yok: tahsilat yapılmadı.</summary>
+    Cancelled = 10,
 }

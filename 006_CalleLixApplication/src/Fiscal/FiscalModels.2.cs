@@ -15,6 +15,8 @@ namespace CalleLix.Application.Fiscal
         StatusQuery = 1 << 6,
         Cancel = 1 << 7,
         Refund = 1 << 8,
-        LineDiscount = 1 << 9
+        LineDiscount = 1 << 9,
+        All = ConnectionTest | DeviceInfo | Pairing | CashPayment | CardPayment | SplitPayment | StatusQuery
+              | Cancel | Refund | LineDiscount
     }
 }

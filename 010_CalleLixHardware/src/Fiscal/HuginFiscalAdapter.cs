@@ -79,8 +79,8 @@ public sealed class HuginFiscalAdapter : IFiscalDevice, IDisposable
     }
 
     /// <summary>
-    /// Dönüş kodu kuralı: HttpRequestException = bağlantı kurulamadı (Unreachable),
-    /// zaman aşımı = bağlantı yarıda kaldı (LostConnection). Sadece HTTP gövdesi gelirse
+    /// Dönüş kodu kuralı: HttpRequestException = bağlantı kurulamadı (OpenFailed),
+    /// zaman aşımı = bağlantı yarıda kaldı (Timeout). Sadece HTTP gövdesi gelirse
     /// "cihaz kesin tepki verdi" kabul edilir.
     /// </summary>
     private async Task<Reply> SendAsync(HttpMethod method, string path, JsonNode? body, TimeSpan timeout, CancellationToken ct)
@@ -109,11 +109,11 @@ public sealed class HuginFiscalAdapter : IFiscalDevice, IDisposable
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new Reply(0, null, DeviceResultKind.LostConnection, "Cihaz zamanında yanıt vermedi");
+            return new Reply(0, null, DeviceResultKind.Timeout, "Cihaz zamanında yanıt vermedi");
         }
         catch (HttpRequestException ex)
         {
-            return new Reply(0, null, DeviceResultKind.Unreachable, "Cihaza bağlanılamadı: " + ex.Message);
+            return new Reply(0, null, DeviceResultKind.OpenFailed, "Cihaza bağlanılamadı: " + ex.Message);
         }
     }
 
@@ -142,7 +142,7 @@ public sealed class HuginFiscalAdapter : IFiscalDevice, IDisposable
         // çalışıyor demektir.
         var r = await SendAsync(HttpMethod.Get, "/v1/settings", null, _o.ShortTimeout, ct);
         if (r.TransportFailure is not null)
-            return new DeviceResult(DeviceResultKind.Failed, r.Detail, null);
+            return new DeviceResult(DeviceResultKind.ErrorCode, r.Detail, null);
         if (r.Status == 200)
         {
             // serialNo üst seviyede ya da data zarfının içinde olabilir — ikisine de bak.
@@ -150,9 +150,9 @@ public sealed class HuginFiscalAdapter : IFiscalDevice, IDisposable
             var extra = _o.SerialNo is { Length: > 0 } cfg && sn != null && !string.Equals(cfg, sn, StringComparison.OrdinalIgnoreCase)
                 ? $" Ayarlardaki sicil no ({cfg}) cihazınkiyle uyuşmuyor."
                 : "";
-            return new DeviceResult(DeviceResultKind.Succeeded, $"Hugin cihazı yanıt verdi. Sicil no: {sn ?? "?"}.{extra}", null, sn);
+            return new DeviceResult(DeviceResultKind.Confirmed, $"Hugin cihazı yanıt verdi. Sicil no: {sn ?? "?"}.{extra}", null, sn);
         }
-        return new DeviceResult(DeviceResultKind.Failed,
+        return new DeviceResult(DeviceResultKind.ErrorCode,
             r.Status == 401 || r.ErrorCode == "ERR_MATCH_ERROR"
                 ? "Eşleştirme gerekli: cihazda Uygulama Merkezi > Entegrasyon > PC Link ekranından yazılım VKN'sini girin. (" + r.ErrorText + ")"
                 : r.ErrorText, null);
@@ -179,7 +179,7 @@ public sealed class HuginFiscalAdapter : IFiscalDevice, IDisposable
             }
             else
             {
-                var unit = l.Unit switch { UnitType.Kilogram => "kg", UnitType.Gram => "g", UnitType.Liter => "lt", _ => "ad" };
+                var unit = l.Unit switch { UnitType.Kilogram => "kg", UnitType.Gram => "g", UnitType.Litre => "lt", _ => "ad" };
                 it["name"] = Trim($"{l.Name} {l.Quantity.ToString("0.###", CultureInfo.GetCultureInfo("tr-TR"))} {unit}");
             }
             items.Add(it);
@@ -196,26 +196,26 @@ public sealed class HuginFiscalAdapter : IFiscalDevice, IDisposable
     public async Task<DeviceResult> SubmitSaleAsync(FiscalSaleRequest request, Func<string, Task>? onDeviceRef, CancellationToken ct)
     {
         if (request.Payments.Count(p => p.Method != PaymentMethod.Cash) > 1)
-            return new DeviceResult(DeviceResultKind.Refused, "Birden fazla kartla ödeme bu sürümde desteklenmiyor.");
-        if (request.Payments.Any(p => p.Method is not (PaymentMethod.Cash or PaymentMethod.Card)))
-            return new DeviceResult(DeviceResultKind.Refused, "Bu ödeme türü cihaza gönderilemez.");
+            return new DeviceResult(DeviceResultKind.Declined, "Birden fazla kartla ödeme bu sürümde desteklenmiyor.");
+        if (request.Payments.Any(p => p.Method is not (PaymentMethod.Cash or PaymentMethod.CardIntegrated)))
+            return new DeviceResult(DeviceResultKind.Declined, "Bu ödeme türü cihaza gönderilemez.");
 
         // 1) Cihaz boş mu: açık belge varsa bu işlem için ödeme alınmaz.
         var st = await SendAsync(HttpMethod.Get, "/v1/status", null, _o.ShortTimeout, ct);
         if (st.TransportFailure is not null || st.Status != 200)
-            return new DeviceResult(DeviceResultKind.Failed, "Cihaz durumu alınamadı; işlem başlatılmadı. " + st.ErrorText);
+            return new DeviceResult(DeviceResultKind.ErrorCode, "Cihaz durumu alınamadı; işlem başlatılmadı. " + st.ErrorText);
         if (Str(st.Data?["state"]) == "DOC")
-            return new DeviceResult(DeviceResultKind.Failed, $"Cihazda açık bir belge var ({Str(st.Data?["activeDocument"]?["documentId"])}). Önce cihazdaki belgeyi tamamlayın veya iptal edin.");
+            return new DeviceResult(DeviceResultKind.ErrorCode, $"Cihazda açık bir belge var ({Str(st.Data?["activeDocument"]?["documentId"])}). Önce cihazdaki belgeyi tamamlayın veya iptal edin.");
 
         // 2) Belge başlat. Sadece HTTP 200 + documentId temiz başlangıçtır.
         var open = await SendAsync(HttpMethod.Post, "/v1/documents", new JsonObject { ["docCategory"] = "SALE" }, _o.ShortTimeout, ct);
         if (open.TransportFailure is not null)
-            return new DeviceResult(DeviceResultKind.Failed, "Belge başlatılamadı; ödeme alınmadı. Cihazda açık belge kalmış olabilir, kontrol edin. " + open.Detail);
+            return new DeviceResult(DeviceResultKind.ErrorCode, "Belge başlatılamadı; ödeme alınmadı. Cihazda açık belge kalmış olabilir, kontrol edin. " + open.Detail);
         if (open.Status != 200)
-            return new DeviceResult(DeviceResultKind.Failed, "Belge başlatılamadı: " + open.ErrorText);
+            return new DeviceResult(DeviceResultKind.ErrorCode, "Belge başlatılamadı: " + open.ErrorText);
         var docId = Str(open.Data?["documentId"]) ?? Str(open.Json?["documentId"]) ?? "";
         if (string.IsNullOrEmpty(docId))
-            return new DeviceResult(DeviceResultKind.Failed, "Cihaz belge kimliği döndürmedi.");
+            return new DeviceResult(DeviceResultKind.ErrorCode, "Cihaz belge kimliği döndürmedi.");
         // Ödemeye geçmeden ÖNCE kimliği sakla: ödeme sırasında timeout olursa satış
         // sorgulanabilir.
         if (onDeviceRef != null) await onDeviceRef(docId);
@@ -223,8 +223,10 @@ public sealed class HuginFiscalAdapter : IFiscalDevice, IDisposable
         // 3) Belgeyi kapat: PUT /v1/documents/{id}. Kart ödemesi (EFT_POS) bu çağrının içinde
         //    cihaz tarafından alınır.
         var close = await SendAsync(HttpMethod.Put, "/v1/documents/" + Uri.EscapeDataString(docId), BuildCloseBody(request), _o.PaymentTimeout, ct);
-        if (close.TransportFailure is { } tf)
-            return new DeviceResult(tf, close.Detail + " Ödeme alınmış olabilir; yeniden tahsilat yapmadan cihazdan sorgulayın.", null, docId);
+        // Timeout even when the failure was OpenFailed: the PUT may have reached the device, so the
+        // outcome stays undecided rather than "definitely not charged".
+        if (close.TransportFailure is not null)
+            return new DeviceResult(DeviceResultKind.Timeout, close.Detail + " Ödeme alınmış olabilir; yeniden tahsilat yapmadan cihazdan sorgulayın.", null, docId);
 
         switch (close.Status)
         {
@@ -240,28 +242,28 @@ public sealed class HuginFiscalAdapter : IFiscalDevice, IDisposable
                 var totals = close.Data?["totals"] ?? close.Json?["totals"];
                 var eft = close.Data?["eftPayment"];
                 DateTimeOffset? ts = DateTimeOffset.TryParse(Str(close.Json?["metadata"]?["timestamp"]), Inv, DateTimeStyles.AssumeUniversal, out var t) ? t : null;
-                return new DeviceResult(DeviceResultKind.Succeeded, null, new FiscalReceiptInfo(
+                return new DeviceResult(DeviceResultKind.Confirmed, null, new FiscalReceiptInfo(
                     "Hugin", _o.Model, _o.SerialNo, docId, recNo, zNo, null, ts,
                     ParseAmount(Str(totals?["documentTotal"])), Str(eft?["authorizationCode"])), docId);
             case 206:
                 // Kart ödemesi alındı ama belge kapanmadı: ödeme TEKRARLANMAZ, işlem sorgulanır.
-                return new DeviceResult(DeviceResultKind.InProgress,
+                return new DeviceResult(DeviceResultKind.Unknown,
                     "Kart ödemesi alındı ama mali belge kapanmadı (kâğıt, kapak vb.). Cihazdaki sorunu giderip işlemi Mali İşlemler'den sorgulayın.", null, docId);
             case 417: // ödeme alınmadı
                 var failed = await CancelAsync(request.TransactionId, docId, ct);
-                return new DeviceResult(DeviceResultKind.Unsold, "Ödeme başarısız: " + close.ErrorText +
-                    (failed.Kind == DeviceResultKind.NotFound ? "" : " Cihazdaki açık belgeyi iptal edin."), null, docId);
+                return new DeviceResult(DeviceResultKind.Declined, "Ödeme başarısız: " + close.ErrorText +
+                    (failed.Kind == DeviceResultKind.Cancelled ? "" : " Cihazdaki açık belgeyi iptal edin."), null, docId);
             default:
                 var cancelled = await CancelAsync(request.TransactionId, docId, ct);
-                return new DeviceResult(DeviceResultKind.Failed, close.ErrorText +
-                    (cancelled.Kind == DeviceResultKind.NotFound ? "" : " Cihazdaki açık belgeyi iptal edin."), null, docId);
+                return new DeviceResult(DeviceResultKind.ErrorCode, close.ErrorText +
+                    (cancelled.Kind == DeviceResultKind.Cancelled ? "" : " Cihazdaki açık belgeyi iptal edin."), null, docId);
         }
     }
 
     public async Task<DeviceResult> QueryAsync(Guid transactionId, string? deviceRef, decimal expectedTotal, CancellationToken ct)
     {
         if (string.IsNullOrEmpty(deviceRef))
-            return new DeviceResult(DeviceResultKind.NotFound, "Cihazda bu işlem için belge açılmamış; ödeme başlatılmadı.");
+            return new DeviceResult(DeviceResultKind.Cancelled, "Cihazda bu işlem için belge açılmamış; ödeme başlatılmadı.");
         var st = await SendAsync(HttpMethod.Get, "/v1/status", null, _o.ShortTimeout, ct);
         if (st.TransportFailure is { } tf) return new DeviceResult(tf, st.Detail, null, deviceRef);
         if (st.Status != 200)
@@ -271,7 +273,7 @@ public sealed class HuginFiscalAdapter : IFiscalDevice, IDisposable
         if (Str(d?["documentId"]) == deviceRef)
         {
             var paid = d?["eftPayments"] is JsonArray ea && ea.Count > 0;
-            return new DeviceResult(DeviceResultKind.InProgress,
+            return new DeviceResult(DeviceResultKind.Unknown,
                 paid ? "Belge cihazda açık ve kart ödemesi alınmış. Cihazda belgeyi tamamlayın, sonra yeniden sorgulayın."
                      : "Belge cihazda açık; ödeme alınmamış görünüyor. Cihazda tamamlayın veya iptal edin.", null, deviceRef);
         }
@@ -284,12 +286,12 @@ public sealed class HuginFiscalAdapter : IFiscalDevice, IDisposable
                 if (docStatus == "COMPLETED")
                 {
                     DateTimeOffset? ts = DateTimeOffset.TryParse(Str(doc?["documentTime"]), Inv, DateTimeStyles.AssumeUniversal, out var x) ? x : null;
-                    return new DeviceResult(DeviceResultKind.Succeeded, "Belge cihazda tamamlanmış.",
+                    return new DeviceResult(DeviceResultKind.Confirmed, "Belge cihazda tamamlanmış.",
                         new FiscalReceiptInfo("Hugin", _o.Model, _o.SerialNo, deviceRef, null, null, null, ts,
                             ParseAmount(Str(doc?["amount"])), null), deviceRef);
                 }
                 return docStatus == "CANCELLED"
-                    ? new DeviceResult(DeviceResultKind.NotFound, "Belge cihazda iptal edilmiş.", null, deviceRef)
+                    ? new DeviceResult(DeviceResultKind.Cancelled, "Belge cihazda iptal edilmiş.", null, deviceRef)
                     : new DeviceResult(DeviceResultKind.Unknown, $"Belge durumu: {docStatus}", null, deviceRef);
             }
         }
@@ -298,12 +300,12 @@ public sealed class HuginFiscalAdapter : IFiscalDevice, IDisposable
 
     public async Task<DeviceResult> CancelAsync(Guid transactionId, string? deviceRef, CancellationToken ct)
     {
-        if (string.IsNullOrEmpty(deviceRef)) return new DeviceResult(DeviceResultKind.NotFound);
+        if (string.IsNullOrEmpty(deviceRef)) return new DeviceResult(DeviceResultKind.Cancelled);
         var r = await SendAsync(HttpMethod.Post, "/v1/documents/" + Uri.EscapeDataString(deviceRef) + "/cancel", null, _o.ShortTimeout, ct);
         if (r.TransportFailure is { } tf) return new DeviceResult(tf, r.Detail, null, deviceRef);
         return r.Status == 200
-            ? new DeviceResult(DeviceResultKind.NotFound, null, null, deviceRef)
-            : new DeviceResult(DeviceResultKind.Failed, r.ErrorText, null, deviceRef);
+            ? new DeviceResult(DeviceResultKind.Cancelled, null, null, deviceRef)
+            : new DeviceResult(DeviceResultKind.ErrorCode, r.ErrorText, null, deviceRef);
     }
 
     public void Dispose() => _http.Dispose();

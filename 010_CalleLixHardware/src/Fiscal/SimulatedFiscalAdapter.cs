@@ -30,7 +30,7 @@ public sealed class SimulatedFiscalAdapter : IFiscalDevice
     public FiscalCapabilities Capabilities => FiscalCapabilities.All;
 
     public Task<DeviceResult> TestConnectionAsync(CancellationToken ct)
-        => Task.FromResult(new DeviceResult(DeviceResultKind.Success, "Simülatör bağlı (gerçek cihaz değil)"));
+        => Task.FromResult(new DeviceResult(DeviceResultKind.Confirmed, "Simülatör bağlı (gerçek cihaz değil)"));
 
     /// <summary>
     /// The reference depends only on the id, so CompletePending can rebuild the same one.
@@ -46,7 +46,7 @@ public sealed class SimulatedFiscalAdapter : IFiscalDevice
         // Returns before onDeviceRef, so the caller never gets a device reference and nothing is
         // recorded.
         if (Scenario == SimScenario.ConnectionLostBeforePayment)
-            return new DeviceResult(DeviceResultKind.Unreachable, "Cihaza ulaşılamadı; işlem başlatılmadı");
+            return new DeviceResult(DeviceResultKind.OpenFailed, "Cihaza ulaşılamadı; işlem başlatılmadı");
 
         var docRef = Ref(r.TransactionId);
         // The reference is handed over before the outcome, so the caller keeps it even if the
@@ -64,15 +64,13 @@ public sealed class SimulatedFiscalAdapter : IFiscalDevice
             case SimScenario.FiscalError:
                 ChargeCount++;
                 _pending[r.TransactionId] = r;
-                return new DeviceResult(DeviceResultKind.FiscalFailed,
+                return new DeviceResult(DeviceResultKind.Unknown,
                     "Ödeme alındı, mali belge kapanmadı (kâğıt bitti)", DeviceRef: docRef);
             // Paid and recorded while the caller hears a failure, so a later QueryAsync returns
-            // the stored Success.
+            // the stored Confirmed result.
             case SimScenario.TimeoutThenPaid or SimScenario.ConnectionLostAfterPaid:
                 Record(r, docRef);
-                return new DeviceResult(
-                    Scenario == SimScenario.TimeoutThenPaid ? DeviceResultKind.Timeout : DeviceResultKind.ConnectionLost,
-                    "Yanıt alınamadı", DeviceRef: docRef);
+                return new DeviceResult(DeviceResultKind.Timeout, "Yanıt alınamadı", DeviceRef: docRef);
             default:
                 return Record(r, docRef);
         }
@@ -94,7 +92,7 @@ public sealed class SimulatedFiscalAdapter : IFiscalDevice
         // The document number is zero-padded, so 7 becomes "0007".
         var info = new FiscalReceiptInfo("Simülatör", "SIM-1", "SIM0000001",
             docRef, no.ToString("D4"), "0001", null, DateTimeOffset.Now, total, "Onaylandı");
-        var result = new DeviceResult(DeviceResultKind.Success, null, info, docRef);
+        var result = new DeviceResult(DeviceResultKind.Confirmed, null, info, docRef);
         _processed[r.TransactionId] = result;
         return result;
     }
@@ -106,13 +104,13 @@ public sealed class SimulatedFiscalAdapter : IFiscalDevice
 
         // Hiç dokunmadıysa simülatörde "ödeme yok", kapatılmadıysa "cihazda açık belge var" der.
         if (_pending.ContainsKey(id))
-            return Task.FromResult(new DeviceResult(DeviceResultKind.FiscalFailed, "Belge cihazda açık", DeviceRef: deviceRef));
+            return Task.FromResult(new DeviceResult(DeviceResultKind.Unknown, "Belge cihazda açık", DeviceRef: deviceRef));
 
-        return Task.FromResult(new DeviceResult(DeviceResultKind.NotFound, "Cihazda bu işlem için ödeme yok", DeviceRef: deviceRef));
+        return Task.FromResult(new DeviceResult(DeviceResultKind.Cancelled, "Cihazda bu işlem için ödeme yok", DeviceRef: deviceRef));
     }
 
     public Task<DeviceResult> CancelAsync(Guid id, string deviceRef, CancellationToken ct)
         => Task.FromResult(_processed.ContainsKey(id)
-            ? new DeviceResult(DeviceResultKind.Rejected, "Tamamlanmış belge iade prosedürü gerektirir")
-            : new DeviceResult(DeviceResultKind.NotFound));
+            ? new DeviceResult(DeviceResultKind.Declined, "Tamamlanmış belge iade prosedürü gerektirir")
+            : new DeviceResult(DeviceResultKind.Cancelled));
 }

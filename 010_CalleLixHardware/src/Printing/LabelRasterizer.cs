@@ -115,7 +115,7 @@ public static class LabelRasterizer
         switch (e.Kind)
         {
             case LabelElementKind.Text:
-            case LabelElementKind.Variable:
+            case LabelElementKind.Field:
                 var txt = data.Resolve(e);
                 Rotated(g, e, dpi, (bw, bh) =>
                 {
@@ -155,7 +155,7 @@ public static class LabelRasterizer
                 });
                 break;
 
-            case LabelElementKind.Box:
+            case LabelElementKind.Rectangle:
                 Rotated(g, e, dpi, (bw, bh) =>
                 {
                     if (e.Filled) { g.FillRectangle(Brushes.Black, 0, 0, bw, bh); return; }
@@ -172,7 +172,7 @@ public static class LabelRasterizer
                 Rotated(g, e, dpi, (bw, bh) => g.FillRectangle(Brushes.Black, 0, (float)Math.Floor((bh - stroke) / 2.0), bw, stroke));
                 break;
 
-            case LabelElementKind.Circle:
+            case LabelElementKind.Ellipse:
                 Rotated(g, e, dpi, (bw, bh) =>
                 {
                     if (e.Filled) { g.FillEllipse(Brushes.Black, 0, 0, bw, bh); return; }

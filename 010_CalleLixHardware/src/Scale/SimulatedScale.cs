@@ -32,7 +32,7 @@ public sealed class SimulatedScale : IWeighingScale
         // Reads go through the loopback link to the emulator's Respond, so the same CasSw2Scale
         // parsing, timeout and watchdog path as a real scale is exercised.
         _link = new LoopbackTransport(_emu.Respond);
-        _scale = new CasSw2Scale(_link, "Tartım simülatörü", ScaleReadMode.SinceLast, WatchdogSeconds: 3,
+        _scale = new CasSw2Scale(_link, "Tartım simülatörü", ScaleReadMode.Request, WatchdogSeconds: 3,
             ResponseTimeoutMs: 400, StreamTransport: null, DedupeOnRead: true);
     }
 
