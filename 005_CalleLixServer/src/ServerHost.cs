@@ -61,7 +61,7 @@ public static class ServerHost
 
         services.AddSingleton<ISettingsService>(p => new SettingsService(
             p.GetRequiredService<IDbContextFactory<PosDbContext>>(),
-            p.GetService<ILicenseGate>(), isMerkez: true));
+            p.GetService<ILicenseGate>(), perTerminalDevices: true));
         services.AddSingleton<IAuthService, AuthService>();
         // ILicenseGate DI'da değilse (lisansız geliştirme) null → plan sınırı uygulanmaz.
         services.AddSingleton<ICatalogService>(p => new CatalogService(

@@ -7,5 +7,5 @@ public interface IAuthService
     /// Takes no SessionUser, so it can run before anyone has logged in.
     /// </summary>
     Task<SessionUser> CreateOwnerAsync(string username, string displayName, string password);
-    Task<SessionUser> LoginAsync(string username, string password);
+    Task<SessionUser?> LoginAsync(string username, string password);
 }

@@ -6,7 +6,7 @@ public interface ISalesService
 {
     Task<List<SaleRow>> GetHistoryAsync(DateTime fromUtc, DateTime toUtc, int take = 500);
     Task<SalesPage> SearchAsync(SalesQuery q);
-    Task<Sale> GetAsync(Guid id);
+    Task<Sale?> GetAsync(Guid id);
     /// <summary>
     /// A reason is required, and the call is attributed to the acting user.
     /// </summary>

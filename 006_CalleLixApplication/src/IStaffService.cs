@@ -16,7 +16,7 @@ public interface IStaffService
     /// <summary>
     /// PIN login is separate from the password set by ResetPasswordAsync.
     /// </summary>
-    Task<SessionUser> LoginWithPinAsync(string username, string pin);
+    Task<SessionUser?> LoginWithPinAsync(string username, string pin);
     Task<List<LoginTile>> LoginTilesAsync();
     Task LogoutAsync(SessionUser user);
 

@@ -90,7 +90,7 @@ internal static class MerkezYonetimi
         // The services are built directly on the central database file, not taken from
         // App.Services.
         var factory = new PosDbContextFactory(PosDbContextFactory.Options(db));
-        var settings = new SettingsService(factory, licenseGate: null, protectSecrets: false);
+        var settings = new SettingsService(factory, license: null);
         var backup = new BackupService(factory, settings, db, Path.Combine(dir, "backups"));
         var center = new BackupCenterService(factory, settings, backup, db, dir, Path.Combine(dir, "images"))
         { PreserveDeviceRecords = true };   // geri yükleme mevcut merkezin cihaz kayıtlarını sıfırlamasın

@@ -15,7 +15,7 @@ public sealed class AuditService : IAuditService
 
     public async Task<List<AuditRow>> QueryAsync(AuditQuery q, SessionUser by)
     {
-        if (!by.Can(Permission.ViewLogs)) throw new PosException("İşlem kayıtlarını görme yetkiniz yok.");
+        if (!by.Can(Permission.ViewAudit)) throw new PosException("İşlem kayıtlarını görme yetkiniz yok.");
         // Equal bounds pass this check but match nothing, because the upper bound below is
         // exclusive.
         if (q.ToUtc < q.FromUtc) throw new PosException("Bitiş tarihi başlangıçtan önce olamaz.");
@@ -58,7 +58,7 @@ public sealed class AuditService : IAuditService
             new[] { "Tarih", "Personel", "İşlem", "Ayrıntı" },
             rows.Select(r => new[] { r.At.ToString("dd.MM.yyyy HH:mm:ss"), r.User, r.Action, r.Detail ?? "" }).ToList(),
             $"{rows.Count} kayıt" + (rows.Count >= q.Take ? $" (ilk {q.Take} kayıt gösteriliyor; aralığı daraltın)" : ""),
-            Subtitle: $"{Time.Local(q.FromUtc):dd.MM.yyyy HH:mm} – {Time.Local(q.ToUtc):dd.MM.yyyy HH:mm}"
+            SubTitle: $"{Time.Local(q.FromUtc):dd.MM.yyyy HH:mm} – {Time.Local(q.ToUtc):dd.MM.yyyy HH:mm}"
                       + (string.IsNullOrWhiteSpace(q.Text) ? "" : " · arama: “" + q.Text.Trim() + "”"));
     }
 }

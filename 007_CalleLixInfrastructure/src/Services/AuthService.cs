@@ -1,9 +1,5 @@
 using CalleLix.Infrastructure.Persistence;
 using CalleLix.Application;
-using CalleLix.Application.Financials;
-using CalleLix.Application.Inventory;
-using CalleLix.Application.Sales;
-using CalleLix.Infrastructure.Repositories;
 using CalleLix.Domain;
 using Microsoft.EntityFrameworkCore;
 
@@ -29,7 +25,7 @@ public sealed class AuthService(IDbContextFactory<PosDbContext> factory) : IAuth
             Username = username.Trim().ToLowerInvariant(),
             DisplayName = displayName.Trim(),
             PasswordHash = PasswordHasher.Hash(password),
-            Role = Role.Admin
+            Role = Role.Owner
         };
         db.Users.Add(u);
         db.AuditLogs.Add(new AuditLog { UserId = u.Id, Action = "İlk kurulum", Detail = "Yönetici oluşturuldu" });

@@ -106,7 +106,7 @@ public sealed class CatalogService : ICatalogService
         IQueryable<Product> query = q.State switch
         {
             ProductStateFilter.Active => products.Where(p => p.IsActive),
-            ProductStateFilter.Inactive => products.Where(p => !p.IsActive),
+            ProductStateFilter.Passive => products.Where(p => !p.IsActive),
             _ => products
         };
         if (q.CategoryId is { } cid) query = query.Where(p => p.CategoryId == cid);
@@ -116,7 +116,7 @@ public sealed class CatalogService : ICatalogService
                 // Stoksuz ürünler ve kritik stoku 0 olanlar düşük stok sayılmaz.
                 query = query.Where(p => !p.NoStockTracking && p.CriticalStock > 0 && p.Stock <= p.CriticalStock);
                 break;
-            case ProductStockFilter.Zero:
+            case ProductStockFilter.Out:
                 // Stok takipli ürünlerde stoku 0 veya altında olanlar.
                 query = query.Where(p => !p.NoStockTracking && p.Stock <= 0);
                 break;
@@ -135,10 +135,10 @@ public sealed class CatalogService : ICatalogService
         var total = await query.CountAsync();
         query = q.Sort switch
         {
-            ProductSort.PriceHighToLow => q.Descending
+            ProductSort.Price => q.Descending
                 ? query.OrderByDescending(p => p.SalePrice).ThenBy(p => p.SearchKey)
                 : query.OrderBy(p => p.SalePrice).ThenBy(p => p.SearchKey),
-            ProductSort.StockHighToLow => q.Descending
+            ProductSort.Stock => q.Descending
                 ? query.OrderByDescending(p => p.Stock).ThenBy(p => p.SearchKey)
                 : query.OrderBy(p => p.Stock).ThenBy(p => p.SearchKey),
             _ => q.Descending
@@ -321,7 +321,7 @@ public sealed class CatalogService : ICatalogService
             throw new PosException("Garanti takibi için garanti süresini (ay) seçin.");
         }
         // Seri takibi yalnızca adetle satılan ürünlerde açılabilir.
-        if (p.TrackSerial && p.Unit != UnitType.Adet)
+        if (p.TrackSerial && p.Unit != UnitType.Piece)
             throw new PosException("Seri takibi yalnızca adetle satılan ürünlerde açılabilir.");
 
         // Stoksuz satış (NoStockTracking) ile seri takibi birbirini dışlar: seri takipli üründe her satılan adet
@@ -351,7 +351,7 @@ public sealed class CatalogService : ICatalogService
 
         await using var db = _factory.CreateDbContext();
         // Validation and license errors are raised before this permission check.
-        await Guard.RequireAsync(db, userId, Permission.UrunYonet, "Ürün ekleme / fiyat değiştirme yetkiniz yok.");
+        await Guard.RequireAsync(db, userId, Permission.ChangePrice, "Ürün ekleme / fiyat değiştirme yetkiniz yok.");
         if (p.Plu is { } newPlu)
         {
             // PLU must be unique only among active products. Barcode uniqueness below checks
@@ -424,7 +424,7 @@ public sealed class CatalogService : ICatalogService
             // "Stoksuz satış" geçişi stok değiştirme yetkisi ister ve denetim kaydına yazılır.
             if (p.NoStockTracking != def.NoStockTracking)
             {
-                await Guard.RequireAsync(db, userId, Permission.StokDuzelt, "Stoksuz satış ayarını değiştirmek için stok değiştirme yetkisi gerekir (müdür / işletme sahibi).");
+                await Guard.RequireAsync(db, userId, Permission.StockChange, "Stoksuz satış ayarını değiştirmek için stok değiştirme yetkisi gerekir (müdür / işletme sahibi).");
 
                 // Only a product at zero stock may switch here. A product with stock must go
                 // through ConvertToUntrackedAsync, which records the reason and confirmation.
@@ -482,7 +482,7 @@ public sealed class CatalogService : ICatalogService
     public async Task SetActiveAsync(Guid productId, bool active, Guid? userId)
     {
         await using var db = _factory.CreateDbContext();
-        await Guard.RequireAsync(db, userId, Permission.UrunYonet, "Ürün ekleme / fiyat değiştirme yetkiniz yok.");
+        await Guard.RequireAsync(db, userId, Permission.ChangePrice, "Ürün ekleme / fiyat değiştirme yetkiniz yok.");
         var p = await db.Products.FindAsync(productId) ?? throw new PosException("Ürün bulunamadı.");
         p.IsActive = active;
         db.AuditLogs.Add(new AuditLog { UserId = userId, Action = active ? "Ürün aktif" : "Ürün pasif", Detail = p.Name });
@@ -499,7 +499,7 @@ public sealed class CatalogService : ICatalogService
         // Only Draft, Ordered and PartiallyDelivered documents count, and only for lines not yet
         // fully delivered.
         if (await db.TradeDocuments.AsNoTracking().AnyAsync(d =>
-                (d.Status == TradeStatus.Draft || d.Status == TradeStatus.Ordered || d.Status == TradeStatus.PartiallyDelivered)
+                (d.Status == TradeDocStatus.Draft || d.Status == TradeDocStatus.Approved || d.Status == TradeDocStatus.PartiallyDelivered)
                 && d.Lines.Any(l => l.ProductId == productId && l.DeliveredQuantity < l.Quantity)))
             r.Add("teslimi tamamlanmamış alış/satış belgesi var");
         if (await db.StockTransfers.AsNoTracking().AnyAsync(t =>
@@ -512,7 +512,7 @@ public sealed class CatalogService : ICatalogService
     public async Task ConvertToUntrackedAsync(Guid productId, string reason, bool confirmed, Guid? userId)
     {
         await using var db = _factory.CreateDbContext();
-        await Guard.RequireAsync(db, userId, Permission.StokDuzelt, "Stoğu sıfırlayıp stoksuz satışa geçmek için stok değiştirme yetkisi gerekir (müdür / işletme sahibi).");
+        await Guard.RequireAsync(db, userId, Permission.StockChange, "Stoğu sıfırlayıp stoksuz satışa geçmek için stok değiştirme yetkisi gerekir (müdür / işletme sahibi).");
         // Confirmation and reason are checked before the product is read, so a refusal leaves
         // stock unchanged.
         if (!confirmed)          throw new PosException("Açık onay verilmedi; stok değiştirilmedi.");
@@ -534,7 +534,7 @@ public sealed class CatalogService : ICatalogService
         if (before != 0)
             db.StockMovements.Add(new StockMovement
             {
-                ProductId = p.Id, Quantity = -before, Type = StockMovementType.StockAdjust,
+                ProductId = p.Id, Quantity = -before, Type = StockMovementType.Adjustment,
                 UnitCost = p.PurchasePrice > 0 ? p.PurchasePrice : null, UserId = userId,
                 Reason = $"Stoksuz satışa geçiş: stok {before:0.###} → 0. Gerekçe: {reason}"
             });
@@ -556,7 +556,7 @@ public sealed class CatalogService : ICatalogService
         // difference, never the counted total.
         if (delta == 0 && type != StockMovementType.Count) throw new PosException("Miktar sıfır olamaz.");
         await using var db = _factory.CreateDbContext();
-        await Guard.RequireAsync(db, userId, Permission.StokDuzelt, "Stok değiştirme yetkiniz yok.");
+        await Guard.RequireAsync(db, userId, Permission.StockChange, "Stok değiştirme yetkiniz yok.");
         var p = await db.Products.FindAsync(productId) ?? throw new PosException("Ürün bulunamadı.");
         // Seri takipli ürüne ve stoksuz satış ürününe elle stok girilmez: seri takipli stok Seri ekranından,
         // seri numarasıyla girilir; stoksuz üründe stok tutulmaz.

@@ -28,7 +28,7 @@ public sealed class CategoryService : ICategoryService
 
     public async Task<Guid> SaveAsync(Guid? id, string name, SessionUser by)
     {
-        if (!by.Can(Permission.ManageStock)) throw new PosException(Denied);
+        if (!by.Can(Permission.StockChange)) throw new PosException(Denied);
         var clean = (name ?? "").Trim();
         if (clean.Length == 0) throw new PosException("Kategori adı gerekli.");
         if (clean.Length > 40) throw new PosException("Kategori adı en çok 40 karakter olabilir.");
@@ -64,7 +64,7 @@ public sealed class CategoryService : ICategoryService
 
     public async Task SetActiveAsync(Guid id, bool active, SessionUser by)
     {
-        if (!by.Can(Permission.ManageStock)) throw new PosException(Denied);
+        if (!by.Can(Permission.StockChange)) throw new PosException(Denied);
         await using var db = _db.CreateDbContext();
         var c = await db.Categories.FindAsync(id) ?? throw new PosException("Kategori bulunamadı.");
         // A no-op call returns before an audit entry is written.
@@ -77,7 +77,7 @@ public sealed class CategoryService : ICategoryService
 
     public async Task MoveAsync(Guid id, int delta, SessionUser by)
     {
-        if (!by.Can(Permission.ManageStock)) throw new PosException(Denied);
+        if (!by.Can(Permission.StockChange)) throw new PosException(Denied);
         await using var db = _db.CreateDbContext();
         // This uses the same ordering as ListAsync, so the index matches the order the user sees.
         var all = await db.Categories.OrderBy(c => c.SortOrder).ThenBy(c => c.Name).ToListAsync();

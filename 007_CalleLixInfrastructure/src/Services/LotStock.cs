@@ -15,10 +15,10 @@ public static class LotStock
     {
         // Expiry is checked in memory after loading, not in the query; the remaining lots are then
         // ordered by expiry date, then by received time.
-        var lots = (await db.StockLots
+        var lots = LotRules.Fefo((await db.StockLots
             .Where(l => l.ProductId == p.Id && l.Remaining > 0)
-            .ToListAsync()).Where(l => !LotRules.IsExpired(l.ExpiryDate, today))
-            .Fefo(l => l.ExpiryDate, l => l.ReceivedAt);
+            .ToListAsync()).Where(l => !LotRules.IsExpired(l.ExpiryDate, today)),
+            l => l.ExpiryDate, l => l.ReceivedAt);
 
         var need = qty;
         foreach (var l in lots)

@@ -54,9 +54,9 @@ public sealed class SalesService : ISalesService
         qry = q.Payment switch
         {
             PaymentFilter.Cash => qry.Where(s => s.Payments.Any(p => p.Method == PaymentMethod.Cash)),
-            PaymentFilter.Card => qry.Where(s => s.Payments.Any(p => p.Method == PaymentMethod.Card
-                || p.Method == PaymentMethod.CustomerCardExternal)),
-            PaymentFilter.Account => qry.Where(s => s.Payments.Any(p => p.Method == PaymentMethod.OpenAccount)),
+            PaymentFilter.Card => qry.Where(s => s.Payments.Any(p => p.Method == PaymentMethod.CardIntegrated
+                || p.Method == PaymentMethod.CardExternalManual)),
+            PaymentFilter.Account => qry.Where(s => s.Payments.Any(p => p.Method == PaymentMethod.Account)),
             _ => qry
         };
 
@@ -111,8 +111,8 @@ public sealed class SalesService : ISalesService
         var completed = byStatus.Where(t => t.Status == SaleStatus.Completed).ToList();
         var sorted = (q.Sort, q.Descending) switch
         {
-            (SaleSort.ReceiptNo, true) => qry.OrderByDescending(s => s.ReceiptSeq),
-            (SaleSort.ReceiptNo, false) => qry.OrderBy(s => s.ReceiptSeq),
+            (SaleSort.Receipt, true) => qry.OrderByDescending(s => s.ReceiptSeq),
+            (SaleSort.Receipt, false) => qry.OrderBy(s => s.ReceiptSeq),
             (SaleSort.Total, true) => qry.OrderByDescending(s => s.Total).ThenByDescending(s => s.CreatedAt),
             (SaleSort.Total, false) => qry.OrderBy(s => s.Total).ThenByDescending(s => s.CreatedAt),
             (_, false) => qry.OrderBy(s => s.CreatedAt),
@@ -153,8 +153,8 @@ public sealed class SalesService : ISalesService
         payments.Select(p => p.Method switch
         {
             PaymentMethod.Cash => "Nakit",
-            PaymentMethod.Card => "Kart (yazarkasa)",
-            PaymentMethod.OpenAccount => "Cari (veresiye)",
+            PaymentMethod.CardIntegrated => "Kart (yazarkasa)",
+            PaymentMethod.Account => "Cari (veresiye)",
             _ => "Kart (harici)"
         }).Distinct());
 
@@ -167,7 +167,7 @@ public sealed class SalesService : ISalesService
 
     public async Task CancelAsync(Guid saleId, string reason, SessionUser by)
     {
-        if (!by.Can(Permission.Void)) throw new PosException("Satış iptali için yetkiniz yok.");
+        if (!by.Can(Permission.CancelSale)) throw new PosException("Satış iptali için yetkiniz yok.");
         if (string.IsNullOrWhiteSpace(reason)) throw new PosException("İptal nedeni gerekli.");
 
         await using var db = _f.CreateDbContext();
@@ -187,7 +187,7 @@ public sealed class SalesService : ISalesService
             throw new PosException("İadesi yapılmış satış iptal edilemez; kalan ürünler için iade kullanın.");
         // Once a fiscal document is closed for the sale, it can only be reversed by a refund.
         if (await db.FiscalTransactions.AnyAsync(t => t.SaleId == saleId &&
-            t.State == FiscalState.Closed))
+            t.State == FiscalState.Completed))
             throw new PosException("Mali belgesi düzenlenmiş satış iptal edilemez; iade prosedürü gerekir.");
         sale.Status = SaleStatus.Cancelled;
         sale.CancelledAt = DateTime.UtcNow;
@@ -203,7 +203,7 @@ public sealed class SalesService : ISalesService
             // products that no longer exist, are left unchanged.
             if (p is { IsBundle: true })
                 await BundleStock.ApplyAsync(db, p, grp.Sum(l => l.Quantity), +1,
-                    StockMovementType.Void, sale.Id, by.Id, $"İptal #{sale.ReceiptSeq:D6}: {reason}",
+                    StockMovementType.SaleCancel, sale.Id, by.Id, $"İptal #{sale.ReceiptSeq:D6}: {reason}",
                     DateTime.Today);
             else if (p is { NoStockTracking: false })
             {
@@ -211,7 +211,7 @@ public sealed class SalesService : ISalesService
                 p.Stock += qty;
                 db.StockMovements.Add(new StockMovement
                 {
-                    ProductId = p.Id, Quantity = qty, Type = StockMovementType.Void,
+                    ProductId = p.Id, Quantity = qty, Type = StockMovementType.SaleCancel,
                     SaleId = sale.Id, UserId = by.Id,
                     Reason = $"İptal #{sale.ReceiptSeq:D6}: {reason}"
                 });
@@ -233,7 +233,7 @@ public sealed class SalesService : ISalesService
             {
                 ShiftId = shiftId,
                 SaleId = sale.Id,
-                Type = CashMovementType.Void,
+                Type = CashMovementType.SaleCancelCash,
                 Amount = -cash,
                 UserId = by.Id,
                 Description = $"İptal #{sale.ReceiptSeq:D6}"
@@ -245,13 +245,13 @@ public sealed class SalesService : ISalesService
         // amount and points back to it through ReversalOfId.
         var debit = await db.AccountTransactions
             .FirstOrDefaultAsync(t => t.SaleId == sale.Id &&
-                t.Type == AccountTxType.OpenAccountSale);
+                t.Type == AccountTxType.Sale);
         if (debit != null)
         {
             db.AccountTransactions.Add(new AccountTransaction
             {
                 AccountId = debit.AccountId,
-                Type = AccountTxType.SaleReversal,
+                Type = AccountTxType.Reversal,
                 Credit = debit.Debit,
                 SaleId = sale.Id,
                 ReversalOfId = debit.Id,

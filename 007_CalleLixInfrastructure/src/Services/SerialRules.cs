@@ -19,9 +19,9 @@ internal static class SerialRules
     {
         SerialStatus.InStock => "Stokta",
         SerialStatus.Sold => "Satıldı",
-        SerialStatus.Refunded => "İade edildi (stoka alınmadı)",
-        SerialStatus.InRepair => "Serviste",
-        SerialStatus.InScrap => "Hurda",
+        SerialStatus.Returned => "İade edildi (stoka alınmadı)",
+        SerialStatus.InService => "Serviste",
+        SerialStatus.Scrapped => "Hurda",
         SerialStatus.ReturnedToSupplier => "Tedarikçiye iade edildi",
         SerialStatus.AtSupplier => "Tedarikçide (servis/garanti)",
         _ => "Hurda"
@@ -166,7 +166,7 @@ internal static class SerialRules
         // are excluded, so they cannot be refunded twice.
         var units = await db.SerialUnits
             .Where(u => u.SaleLineId == saleLineId && u.SaleId == sale.Id
-                     && (u.Status == SerialStatus.Sold || u.Status == SerialStatus.InRepair))
+                     && (u.Status == SerialStatus.Sold || u.Status == SerialStatus.InService))
             .ToListAsync();
         serialIds ??= [];
         // A line with no serial history and no serials picked is not serial-tracked. Null tells
@@ -180,7 +180,7 @@ internal static class SerialRules
         {
             var u = units.FirstOrDefault(x => x.Id == id)
                     ?? throw new PosException("“" + productName + "” için seçilen seri bu satışa ait değil veya zaten iade edilmiş.");
-            u.Status = restock ? SerialStatus.InStock : SerialStatus.Refunded;
+            u.Status = restock ? SerialStatus.InStock : SerialStatus.Returned;
             names.Add(u.Serial);
             db.SerialEvents.Add(new SerialEvent
             {
@@ -208,7 +208,7 @@ internal static class SerialRules
         // stays as it was.
         var units = await db.SerialUnits
             .Where(u => u.SaleId == sale.Id
-                     && (u.Status == SerialStatus.Sold || u.Status == SerialStatus.InRepair))
+                     && (u.Status == SerialStatus.Sold || u.Status == SerialStatus.InService))
             .ToListAsync();
         foreach (var u in units)
         {

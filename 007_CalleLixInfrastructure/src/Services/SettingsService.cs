@@ -2,11 +2,8 @@ using System.Globalization;
 using System.Reflection;
 using CalleLix.Infrastructure.Persistence;
 using CalleLix.Application;
-using CalleLix.Application.Financials;
-using CalleLix.Application.Inventory;
-using CalleLix.Application.Sales;
-using CalleLix.Infrastructure.Repositories;
 using CalleLix.Domain;
+using Fiscal = CalleLix.Application.Fiscal;
 using Microsoft.EntityFrameworkCore;
 
 namespace CalleLix.Infrastructure.Services;

@@ -20,7 +20,7 @@ public sealed class StaffService : IStaffService
     /// </summary>
     private static StaffRow Row(AppUser u) => new(u.Id, u.Username, u.DisplayName, u.Role, u.IsActive,
         u.PinHash != null, u.CreatedAt, u.LastLoginAt, Permissions.Effective(u.Role, u.PermissionsCsv),
-        u.Role != CalleLix.Domain.Role.Admin && !string.IsNullOrWhiteSpace(u.PermissionsCsv));
+        u.Role != CalleLix.Domain.Role.Owner && !string.IsNullOrWhiteSpace(u.PermissionsCsv));
 
     public async Task<List<StaffRow>> ListAsync()
     {
@@ -34,7 +34,7 @@ public sealed class StaffService : IStaffService
     /// <summary>Personel işlemleri personel yönetimi yetkisi ister.</summary>
     private static void Require(SessionUser by)
     {
-        if (!by.Can(Permission.Staff_Manage)) throw new PosException("Personel yönetimi yetkiniz yok.");
+        if (!by.Can(Permission.UserManagement)) throw new PosException("Personel yönetimi yetkiniz yok.");
     }
 
     private static string CleanUsername(string s)
@@ -74,12 +74,12 @@ public sealed class StaffService : IStaffService
     /// custom.
     /// </summary>
     private static string? Csv(StaffInput i) =>
-        i.Role != CalleLix.Domain.Role.Admin && i.CustomPermissions != null ? Permissions.ToCsv(i.CustomPermissions) : null;
+        i.Role != CalleLix.Domain.Role.Owner && i.CustomPermissions != null ? Permissions.ToCsv(i.CustomPermissions) : null;
 
     public async Task<Guid> CreateAsync(StaffInput input, string password, string? pin, SessionUser by)
     {
         Require(by);
-        if (input.Role == CalleLix.Domain.Role.Admin && by.Role != CalleLix.Domain.Role.Admin)
+        if (input.Role == CalleLix.Domain.Role.Owner && by.Role != CalleLix.Domain.Role.Owner)
             throw new PosException("Yönetici hesabını yalnızca yönetici oluşturabilir.");
         var name = CleanUsername(input.Username);
         if (string.IsNullOrWhiteSpace(input.DisplayName)) throw new PosException("Ad soyad gerekli.");
@@ -102,7 +102,7 @@ public sealed class StaffService : IStaffService
         return u.Id;
     }
 
-    public static string RoleName(Role r) => r switch { Role.Manager => "Müdür", Role.Admin => "Yönetici", _ => "Kasiyer" };
+    public static string RoleName(Role r) => r switch { Role.Manager => "Müdür", Role.Owner => "Yönetici", _ => "Kasiyer" };
 
     public async Task UpdateAsync(Guid id, StaffInput input, SessionUser by)
     {
@@ -110,12 +110,12 @@ public sealed class StaffService : IStaffService
         await using var db = _df.CreateDbContext();
         var u = await db.Users.FindAsync(id) ?? throw new PosException("Personel bulunamadı.");
         // Yönetici (Admin) hesabı yalnızca yönetici tarafından yönetilir
-        if ((u.Role == Role.Admin || input.Role == Role.Admin) && by.Role != Role.Admin)
+        if ((u.Role == Role.Owner || input.Role == Role.Owner) && by.Role != Role.Owner)
             throw new PosException("Yönetici hesabını yalnızca yönetici değiştirebilir.");
         if (string.IsNullOrWhiteSpace(input.DisplayName)) throw new PosException("Ad soyad gerekli.");
         // Son aktif yönetici pasife alınamaz / daha düşük role indirilemez
-        if (u.Role == Role.Admin && u.IsActive && (input.Role != Role.Admin || !input.IsActive)
-            && await db.Users.CountAsync(x => x.Role == Role.Admin && x.IsActive) <= 1)
+        if (u.Role == Role.Owner && u.IsActive && (input.Role != Role.Owner || !input.IsActive)
+            && await db.Users.CountAsync(x => x.Role == Role.Owner && x.IsActive) <= 1)
             throw new PosException("Son etkin yönetici hesabı pasife alınamaz veya rolü değiştirilemez.");
         // Kendi hesabını pasif yapmak/düşürmek girişi kilitler
         if (u.Id == by.Id && (!input.IsActive || input.Role != u.Role))
@@ -147,7 +147,7 @@ public sealed class StaffService : IStaffService
         CheckPassword(newPassword);
         await using var db = _df.CreateDbContext();
         var u = await db.Users.FindAsync(id) ?? throw new PosException("Personel bulunamadı.");
-        if (u.Role == Role.Admin && by.Role != Role.Admin)
+        if (u.Role == Role.Owner && by.Role != Role.Owner)
             throw new PosException("Yönetici şifresini yalnızca yönetici değiştirebilir.");
         u.PasswordHash = PasswordHasher.Hash(newPassword);
         // Setting a password also lifts any PIN lockout.
@@ -165,7 +165,7 @@ public sealed class StaffService : IStaffService
         var clean = CleanPin(pin);
         await using var db = _df.CreateDbContext();
         var u = await db.Users.FindAsync(id) ?? throw new PosException("Personel bulunamadı.");
-        if (u.Role == Role.Admin && by.Role != Role.Admin)
+        if (u.Role == Role.Owner && by.Role != Role.Owner)
             throw new PosException("Yönetici PIN'ini yalnızca yönetici değiştirebilir.");
         u.PinHash = clean is null ? null : PasswordHasher.Hash(clean);
         db.AuditLogs.Add(new AuditLog { UserId = by.Id,
