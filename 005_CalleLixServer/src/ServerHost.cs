@@ -121,7 +121,7 @@ public static class ServerHost
             p.GetRequiredService<ISettingsService>(),
             p.GetRequiredService<IBackupService>(), db,
             dataDir: o.DataDir,
-            images: Path.Combine(o.DataDir, "images")));
+            imagesDir: Path.Combine(o.DataDir, "images")));
         services.AddSingleton<ICategoryService, CategoryService>();
         services.AddSingleton<IAuditService, AuditService>();
         services.AddSingleton<IOverviewService, Infrastructure.Reporting.OverviewService>();

@@ -7,7 +7,7 @@ public interface IAccountService
 {
     Task<List<AccountRow>> ListAsync(string? search = null, bool includeInactive = false,
         bool onlyDebtors = false, bool onlyCreditors = false);
-    Task<Account> GetAsync(Guid id);
+    Task<Account?> GetAsync(Guid id);
     /// <summary>
     /// openingBalance is separate from AccountInput and is taken only at creation; UpdateAsync
     /// accepts no balance.

@@ -7,7 +7,7 @@ public interface IBranchService
 {
     Task<BranchIdentity> GetAsync();
     Task<BranchIdentity> SetNameAsync(string code, string name, SessionUser by);
-    Task<BranchIdentity> EnrollAsync(string? hqUrl, string code, SessionUser by);
+    Task<BranchIdentity> EnrollAsync(string hqUrl, string code, SessionUser by);
     /// <summary>
     /// SyncNowAsync takes no user, unlike SetNameAsync and EnrollAsync.
     /// </summary>

@@ -14,7 +14,7 @@ public interface ICustomFieldService
     /// </summary>
     Task<CustomFieldView> UpdateAsync(Guid id, string label, string? unit, IReadOnlyList<string>? options, bool active, Guid? userId);
     /// <summary>Bir profilin gösterge alanlarını tanım kataloğuna ekler (eksik olanlar).</summary>
-    Task<int> ApplyPresetAsync(string profileCode, Guid? userId);
+    Task<int> ApplyPresetAsync(string? profileCode, Guid? userId);
     /// <summary>
     /// Values are keyed by field definition id, and a null value is allowed for any entry.
     /// </summary>

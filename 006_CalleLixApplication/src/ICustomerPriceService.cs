@@ -15,5 +15,5 @@ public interface ICustomerPriceService
     Task<IReadOnlyList<CustomerPriceRow>> ListAsync(Guid accountId);
 
     /// <summary>Bir ürün için müşteriye o gün etkili özel fiyatı getirir. Sadece okuma.</summary>
-    Task<ResolvedPrice?> PriceAsync(Guid accountId, Guid productId, DateTime? today = null);
+    Task<ResolvedPrice> PriceAsync(Guid accountId, Guid productId, DateTime? today = null);
 }

@@ -24,7 +24,7 @@ public interface IFinanceService
 
     /// <summary>Manuel banka işlemi.</summary>
     Task BankManualAsync(Guid bankAccountId, BankTxType type, decimal amount,
-        string description, SessionUser by);
+        string? description, SessionUser by);
 
     /// <summary>
     /// Date bounds are optional UTC values. typeFilter is a free string, not the FinanceKind used

@@ -6,7 +6,7 @@ namespace CalleLix.Application;
 public interface ILabelService
 {
     Task<List<LabelTemplate>> TemplatesAsync(bool includeArchived = false);
-    Task<LabelTemplate> GetAsync(Guid id);
+    Task<LabelTemplate?> GetAsync(Guid id);
     Task<LabelTemplate> SaveAsync(LabelTemplate t, LabelDesign d, Guid? userId);
     Task<LabelTemplate> DuplicateAsync(Guid id, string newName, Guid? userId);
     Task RenameAsync(Guid id, string name, Guid? userId);

@@ -9,11 +9,10 @@ public interface ILicenseService : ILicenseGate
     /// <summary>
     /// Synchronous and offline: it only produces request text, and ImportAsync takes the answer.
     /// </summary>
-    string CreateActivationRequest(string licenseNo, string appVersion);
+    string CreateActivationRequest(string? licenseNo, string appVersion);
     Task<LicenseInfo> ActivateOnlineAsync(string licenseNo, string appVersion, CancellationToken ct = default);
     /// <summary>
-    /// The tuple elements are unnamed, so their order (LicenseInfo, bool, string) is part of the
-    /// contract.
+    /// The tuple order (Info, Updated, Note) is part of the contract.
     /// </summary>
-    Task<(LicenseInfo, bool, string)> SyncOnlineAsync(CancellationToken ct = default);
+    Task<(LicenseInfo Info, bool Updated, string? Note)> SyncOnlineAsync(CancellationToken ct = default);
 }

@@ -14,5 +14,5 @@ public interface ILotService
     /// <summary>
     /// Returns a decimal, the quantity written off the lot.
     /// </summary>
-    Task<decimal> WriteOffExpiredAsync(Guid lotId, string reason, Guid? userId, DateTime? today = null);
+    Task<decimal> WriteOffExpiredAsync(Guid lotId, string? reason, Guid? userId, DateTime? today = null);
 }

@@ -19,15 +19,14 @@ public interface ISerialService
     /// <summary>
     /// Takes a list of serials and returns an int, the number stocked in.
     /// </summary>
-    Task<int> StockInAsync(Guid productId, IReadOnlyList<string> serials, string note, SessionUser by);
+    Task<int> StockInAsync(Guid productId, IReadOnlyList<string> serials, string? note, SessionUser by);
     Task<List<SerialPick>> AvailableAsync(Guid productId);
     /// <summary>
-    /// Resolves one scanned code into the product, the unit picked and a string. The tuple is
-    /// unnamed, so this order matters.
+    /// Resolves one scanned code into the product, the unit picked and a message.
     /// </summary>
-    Task<(Product, SerialPick, string)> ResolveScanAsync(string code);
+    Task<(Product Product, SerialPick Pick, string? Message)> ResolveScanAsync(string code);
     Task<List<SerialInfo>> FindAsync(string text);
-    Task<SerialInfo> GetAsync(Guid id);
+    Task<SerialInfo?> GetAsync(Guid id);
     Task<List<SerialListRow>> ListAsync(Guid? productId, SerialStatus? status, int take = 500);
     Task ServiceAsync(Guid id, ServiceAction action, string note, SessionUser by);
     /// <summary>
@@ -56,18 +55,18 @@ public interface ISerialTraceService
 public interface IServiceCaseService
 {
     Task<ServiceCase> OpenAsync(ServiceIntake intake, SessionUser by);
-    Task ChangeStatusAsync(Guid caseId, ServiceStatus status, string note, SessionUser by);
+    Task ChangeStatusAsync(Guid caseId, ServiceStatus status, string? note, SessionUser by);
     /// <summary>
     /// One shipment carries several cases to a single supplier.
     /// </summary>
-    Task<SupplierShipment> ShipAsync(Guid supplierId, IReadOnlyList<Guid> caseIds, string carrier,
-        string trackingNo, SessionUser by);
+    Task<SupplierShipment> ShipAsync(Guid supplierId, IReadOnlyList<Guid> caseIds, string? carrier,
+        string? trackingNo, SessionUser by);
     Task ShipmentReturnAsync(Guid shipmentId, Guid caseId, string result, SessionUser by);
     /// <summary>
     /// Returns a string, like ExchangeAsync.
     /// </summary>
-    Task<string> ReplaceAsync(Guid caseId, Guid newUnitId, string note, SessionUser by);
+    Task<string> ReplaceAsync(Guid caseId, Guid newUnitId, string? note, SessionUser by);
     Task<List<ServiceCaseRow>> ListAsync(bool onlyOpen, string? text = null);
-    Task<ServiceCase> GetAsync(Guid id);
+    Task<ServiceCase?> GetAsync(Guid id);
     Task<List<ShipmentRow>> ShipmentsAsync();
 }

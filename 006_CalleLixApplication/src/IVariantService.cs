@@ -16,5 +16,5 @@ public interface IVariantService
         IReadOnlyList<string> sizes, Guid? userId);
 
     /// <summary>Hücre = (Color, Size).</summary>
-    Task<VariantMatrix> MatrixAsync(Guid groupId);
+    Task<VariantMatrix?> MatrixAsync(Guid groupId);
 }

@@ -64,6 +64,7 @@ public enum StockMovementType
     ServiceBack = 16,          // Servisten dönüş stok geri alma
     Waste = 17,                // Fire stok çıkışı
     Damage = 18,               // Hasar stok çıkışı
+    DocumentCancelled = 19,    // Onaylı alış/satış belgesi iptalinde stok geri alma (iki yön)
 }
 /// <summary>
 /// Ürün birimi.
@@ -93,6 +94,7 @@ public enum PrintJobKind
     InfoReceipt = 1,
     TestPage = 2,
     ShiftReport = 3,
+    DayEnd = 4,                // Gün sonu raporu şeridi
 }
 public enum PrintJobStatus
 {

@@ -38,9 +38,12 @@ public sealed class InfrastructureStartTests : IDisposable
         return (string)cmd.ExecuteScalar()!;
     }
 
-    private async Task<SessionUser> OwnerAsync()
+    private Task<SessionUser> OwnerAsync() => OwnerAsync(_f);
+
+    /// <summary>First run: the owner is created and signed in (also used by the other infrastructure test files).</summary>
+    internal static async Task<SessionUser> OwnerAsync(PosDbContextFactory f)
     {
-        var auth = new AuthService(_f);
+        var auth = new AuthService(f);
         await auth.CreateOwnerAsync("patron", "İşletme Sahibi", "gizli123");
         return (await auth.LoginAsync("patron", "gizli123"))!;
     }

@@ -229,7 +229,7 @@ public sealed class LicenseService : ILicenseService, ILicenseGate
         // When the verdict is not Different, the document's DeviceId is replaced with this
         // machine's ID, so LicenseEvaluator's device check passes and the hardware decision
         // governs. When hw is null, the document's own DeviceId is compared.
-        var effDoc = hw is not null && hw.Verdict != HwVerdict.Different
+        var effDoc = hw is not null && hw.Verdict != HwVerdict.FarkliCihaz
             ? d with { DeviceId = DeviceId }
             : d;
         var ev = LicenseEvaluator.Evaluate(effDoc, DeviceId, eff);
@@ -238,13 +238,13 @@ public sealed class LicenseService : ILicenseService, ILicenseGate
         var reactRequired = false;
         string? sig = null;
         DateTimeOffset[]? starts = null;
-        if (hw is not null && hw.Verdict == HwVerdict.Different)
+        if (hw is not null && hw.Verdict == HwVerdict.FarkliCihaz)
         {
             ev = new Evaluation(LicenseStatus.Missing, null,
                 hw.Reason + " Verileriniz silinmez; Lisans ekranından yeni aktivasyon isteği oluşturun.");
             Log("HWID v2: farklı cihaz · " + Summary(hw));
         }
-        else if (hw is not null && hw.Verdict == HwVerdict.ReactivationRequired && ev.Status == LicenseStatus.Valid)
+        else if (hw is not null && hw.Verdict == HwVerdict.AyniCihazYenidenEslestir && ev.Status == LicenseStatus.Valid)
         {
             sig = ReactSig();
             // Only grace starts from the last 365 days count. If three or more remain, reactSince
@@ -272,7 +272,7 @@ public sealed class LicenseService : ILicenseService, ILicenseGate
                 ? new Evaluation(LicenseStatus.Missing, null, hw.Reason + " Yeniden etkinleştirme süresi doldu; satış için lisansı yeniden etkinleştirin. Verileriniz silinmez.")
                 : new Evaluation(LicenseStatus.Valid, ev.DaysLeft, hw.Reason + $" {reactDeadline.Value.LocalDateTime:dd.MM.yyyy} tarihine kadar program çalışmaya devam eder; internet varsa otomatik yeniden eşleştirilir, yoksa Lisans ekranından aktivasyon isteği oluşturun.");
         }
-        else if (hw is not null && hw.Verdict == HwVerdict.Minor && st.ReactivationSince is null)
+        else if (hw is not null && hw.Verdict == HwVerdict.AyniCihazYenidenEslestir && st.ReactivationSince is null)
         {
             Log("HWID v2: küçük donanım değişikliği (lisans geçerli) · " + Summary(hw));
         }
@@ -443,7 +443,7 @@ public sealed class LicenseService : ILicenseService, ILicenseGate
         if (hw is not null && !hw.Usable)
         {
             Log("v2 lisans yüklemesi reddedildi: " + hw.Verdict);
-            throw new PosException(hw.Verdict == HwVerdict.Different
+            throw new PosException(hw.Verdict == HwVerdict.FarkliCihaz
                 ? hw.Reason
                 : "Bu lisans dosyası bu bilgisayarın cihaz anahtarıyla eşleşmiyor. Programdan yeni aktivasyon isteği oluşturun.");
         }

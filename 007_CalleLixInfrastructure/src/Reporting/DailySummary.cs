@@ -19,7 +19,7 @@ public static partial class DailySummary
 
     private static DateTime DayOf(DateTime utc, int h) => BusinessDay.Of(Local(utc), h);
 
-    private static DateTime StartUtc(DateTime day, int h) => BusinessDay.Window(day, day, h).From;
+    private static DateTime StartUtc(DateTime day, int h) => BusinessDay.Window(day, day, h).FromUtc;
 
     public static async Task<Dictionary<DateTime, DayAgg>> LoadAsync(
         PosDbContext db, DateTime fromUtc, DateTime toUtc, int dayStartHour, bool products = false)
@@ -72,7 +72,7 @@ public static partial class DailySummary
             // F sums ReceiptSeq*4 plus the status value. For example, receipt 7 with status value
             // 2 adds 30, so a changed status or receipt shifts the fingerprint even when counts
             // match.
-            fp[d] = (c.S + 1, c.V + (s.Status == SaleStatus.Void ? 1 : 0),
+            fp[d] = (c.S + 1, c.V + (s.Status == SaleStatus.Cancelled ? 1 : 0),
                      c.F + s.ReceiptSeq * 4L + (int)s.Status, c.R, c.C);
         }
         var refunds = await db.Refunds.AsNoTracking()

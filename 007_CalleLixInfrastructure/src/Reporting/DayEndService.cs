@@ -23,7 +23,7 @@ public sealed class DayEndService : IDayEndService
     /// Bank transfers are grouped with cards. Card sales, card refunds and the mixed card share all
     /// include them.
     /// </summary>
-    private static bool IsCard(PaymentMethod m) => m is PaymentMethod.CreditCard or PaymentMethod.BankTransfer;
+    private static bool IsCard(PaymentMethod m) => m is PaymentMethod.CardExternalManual or PaymentMethod.CardIntegrated or PaymentMethod.Bank;
 
     /// <summary>Şu an açık iş gününün tarihi.</summary>
     public async Task<DateTime> TodayAsync()
@@ -66,7 +66,7 @@ public sealed class DayEndService : IDayEndService
     /// <summary>Seçili aralığın gün sonu raporu — iş günü sınırına göre.</summary>
     public async Task<DayReport> BuildAsync(DayQuery q, SessionUser by)
     {
-        if (!by.Can(Permission.DayEndView))
+        if (!by.Can(Permission.ViewReports))
             throw new PosException("Gün sonu raporunu görme yetkiniz yok.");
         // Only dates are compared, so the same day with different times is accepted.
         if (q.ToDay.Date < q.FromDay.Date) throw new PosException("Bitiş tarihi başlangıçtan önce olamaz.");
@@ -79,7 +79,7 @@ public sealed class DayEndService : IDayEndService
     /// geçmiş bir gün de kapatılabilir, gelecek bir gün kapatılamaz.</summary>
     public async Task<DayCloseInfo> CloseDayAsync(DateTime businessDay, string? note, bool acceptOpenShifts, SessionUser by)
     {
-        if (!by.Can(Permission.DayEndClose))
+        if (!by.Can(Permission.DayClose))
             throw new PosException("Gün sonu kapanışı yetkiniz yok.");
         var cfg = await _settings.GetAsync();
         var day = businessDay.Date;
@@ -166,7 +166,7 @@ public sealed class DayEndService : IDayEndService
     /// <summary>Termal şerit metnini yazıcı kuyruğuna koyar.</summary>
     public async Task PrintThermalAsync(DayReport report, SessionUser by)
     {
-        if (!by.Can(Permission.DayEndView))
+        if (!by.Can(Permission.ViewReports))
             throw new PosException("Gün sonu raporunu yazdırma yetkiniz yok.");
         var cfg = await _settings.GetAsync();
         await using var db = _dbf.CreateDbContext();
@@ -189,7 +189,7 @@ public sealed class DayEndService : IDayEndService
         var sales = db.Sales.AsNoTracking().AsQueryable();
         var refunds = db.Refunds.AsNoTracking().Include(r => r.Lines).AsQueryable();
         var cash = db.CashMovements.AsNoTracking().AsQueryable();
-        var coll = db.AccountTransactions.AsNoTracking().Where(t => t.Type == AccountTransactionType.Collection);
+        var coll = db.AccountTransactions.AsNoTracking().Where(t => t.Type == AccountTxType.Collection);
         var shiftQ = db.Shifts.AsNoTracking().AsQueryable();
 
         // A shift filter replaces the date window: every record of that shift counts, whatever day
@@ -227,7 +227,7 @@ public sealed class DayEndService : IDayEndService
             .Where(t => t.ReversalOfId != null && collIds.Contains(t.ReversalOfId!.Value))
             .Select(t => t.ReversalOfId!.Value).ToListAsync()).ToHashSet();
         // Kartla yapılan, ters kaydı olmayan tahsilatlar.
-        var cardColl = collList.Where(t => t.Method == PaymentMethod.CreditCard && !reversed.Contains(t.Id)).ToList();
+        var cardColl = collList.Where(t => t.Method == PaymentMethod.CardExternalManual && !reversed.Contains(t.Id)).ToList();
         var payments = done.SelectMany(s => s.Payments).ToList();
         var saleLines = done.SelectMany(s => s.Lines).ToList();
         var refundLines = refundList.SelectMany(r => r.Lines).ToList();
@@ -444,12 +444,12 @@ public sealed class DayEndService : IDayEndService
             AccountSales = payments.Where(p => p.Method == PaymentMethod.Account).Sum(p => p.Amount),
             MixedCount = mixed.Count, MixedCash = mixedPaysElams.Where(p => p.Method == PaymentMethod.Cash).Sum(p => p.Amount),
             MixedCard = mixedPaysElams.Where(p => IsCard(p.Method)).Sum(p => p.Amount), MixedAccount = mixedPaysElams.Where(p => p.Method == PaymentMethod.Account).Sum(p => p.Amount),
-            CashCollections = cashList.Sum(c => c.Type == CashMovementType.Collection ? c.Amount : 0), CardCollections = cardColl.Sum(t => t.Credit),
+            CashCollections = cashList.Sum(c => c.Type == CashMovementType.AccountCollection ? c.Amount : 0), CardCollections = cardColl.Sum(t => t.Credit),
             CashRefunds = -cashList.Sum(c => c.Type == CashMovementType.Refund ? c.Amount : 0), CardRefunds = refundList.Where(r => IsCard(r.Method)).Sum(r => r.Total),
             AccountRefunds = refundList.Where(r => r.Method == PaymentMethod.Account).Sum(r => r.Total),
-            OpeningCash = opening, CashSalesIn = cashList.Sum(c => c.Type == CashMovementType.SaleIn ? c.Amount : 0),
-            CashIn = cashList.Sum(c => c.Type == CashMovementType.Deposit ? c.Amount : 0), CashOut = -cashList.Sum(c => c.Type == CashMovementType.Withdrawal ? c.Amount : 0),
-            Expenses = -cashList.Sum(c => c.Type == CashMovementType.Expense ? c.Amount : 0), CancelledCash = -cashList.Sum(c => c.Type == CashMovementType.CancelReversal ? c.Amount : 0),
+            OpeningCash = opening, CashSalesIn = cashList.Sum(c => c.Type == CashMovementType.SaleCash ? c.Amount : 0),
+            CashIn = cashList.Sum(c => c.Type == CashMovementType.CashIn ? c.Amount : 0), CashOut = -cashList.Sum(c => c.Type == CashMovementType.CashOut ? c.Amount : 0),
+            Expenses = -cashList.Sum(c => c.Type == CashMovementType.Expense ? c.Amount : 0), CancelledCash = -cashList.Sum(c => c.Type == CashMovementType.SaleCancelCash ? c.Amount : 0),
             ExpectedCash = expectedCash,
             CountedCash = shifts.Count > 0 && !openShift ? counted : null, CashDifference = shifts.Count > 0 && !openShift ? diff : null,
             Shifts = shiftRows,

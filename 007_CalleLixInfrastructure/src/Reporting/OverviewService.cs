@@ -26,7 +26,7 @@ public sealed class OverviewService(
 
     public async Task<Overview> BuildAsync(SessionUser by)
     {
-        if (!by.Can(Permission.ReportsAccess))
+        if (!by.Can(Permission.ViewReports))
             throw new PosException("Genel bakışı görme yetkiniz yok.");
         var cfg = await settings.GetAsync();
         // TEK kaynak: bugünün iş günü (DayEndService.BuildAsync).
@@ -73,7 +73,7 @@ public sealed class OverviewService(
         // Most below the critical level come first; only eight are shown, while LowStockCount
         // keeps the full count.
         var low = stock.Where(x => x.Low).OrderBy(x => x.Stock - x.CriticalStock).ToList();
-        var debtors = await accounts.ListAsync(null, false, receivable: true);
+        var debtors = await accounts.ListAsync(null, false, onlyDebtors: true);
         // At most eight receipts from today's business-day window.
         var recent = await sales.GetHistoryAsync(fromUtc, toUtc, 8);
         var bl = await backups.ListAsync();
@@ -106,42 +106,44 @@ public sealed class OverviewService(
         if (overdue > 0) alerts.Add(new OverviewAlert("Vadesi geçmiş cari alacak: " + M(overdue) + ".", Critical: false));
         if (!r.ProfitComplete) // maliyeti eksik satırlar kârdan düşülmüyor — gizli kaybı göster
             alerts.Add(new OverviewAlert($"Bugün {r.MissingCostLines} satış satırında alış maliyeti kayıtlı değil; kâr eksik hesaplanıyor.", Critical: false));
-        var last = new Overview();
-        last.BusinessDay = today;
-        last.GeneratedAt = DateTime.Now;
-        last.SaleCount = r.SaleCount;
-        last.CancelledCount = r.CancelledCount;
-        last.RefundCount = r.RefundCount;
-        last.NetSales = r.NetSales;
-        last.RefundTotal = r.RefundTotal;
-        last.DiscountTotal = r.DiscountTotal;
-        last.AverageBasket = r.AverageBasket;
-        // Completed sales only, from the trend query rather than the day-end report.
-        last.YesterdayNetSales = day.NetSales;
-        last.CashSales = r.CashSales;
-        last.CardSales = r.CardSales;
-        last.AccountSales = r.AccountSales;
-        last.Collections = r.CashCollections + r.CardCollections;
-        last.Profit = r.Profit;
-        last.ProfitComplete = r.ProfitComplete;
-        last.MissingCostLines = r.MissingCostLines;
-        // Sums every currently open shift, including ones opened before today.
-        last.ExpectedCash = openShifts.Sum(s => s.ExpectedCash);
-        // This is today's close from the day-end result, unlike the alert above, which checks
-        // yesterday.
-        last.DayClosed = (r.Close != null);
-        last.OpenShifts = openShifts;
-        last.LowStock = low.Take(8).Select(r => new OverviewStock(r.Product, r.Stock, r.CriticalStock)).ToList();
-        last.LowStockCount = low.Count;
-        last.DebtTotal = debtors.Sum(a => a.Balance);
-        last.DebtorCount = debtors.Count;
-        last.OverdueTotal = overdue;
-        last.RecentSales = recent.Select(r => new OverviewSale(r.ReceiptSeq, r.At, r.Total, r.Cashier, r.PaymentSummary, r.Status)).ToList();
-        last.Week = week;
-        last.Alerts = alerts;
-        last.LastBackupAt = lastBackup != null ? Time.Local(lastBackup.CreatedAt) : null;
         var terminalList = await terminals.ListAsync();
-        last.Terminals = terminalList;
+        var last = new Overview
+        {
+            BusinessDay = today,
+            GeneratedAt = DateTime.Now,
+            SaleCount = r.SaleCount,
+            CancelledCount = r.CancelledCount,
+            RefundCount = r.RefundCount,
+            NetSales = r.NetSales,
+            RefundTotal = r.RefundTotal,
+            DiscountTotal = r.DiscountTotal,
+            AverageBasket = r.AverageBasket,
+            // Completed sales only, from the trend query rather than the day-end report.
+            YesterdayNetSales = day.NetSales,
+            CashSales = r.CashSales,
+            CardSales = r.CardSales,
+            AccountSales = r.AccountSales,
+            Collections = r.CashCollections + r.CardCollections,
+            Profit = r.Profit,
+            ProfitComplete = r.ProfitComplete,
+            MissingCostLines = r.MissingCostLines,
+            // Sums every currently open shift, including ones opened before today.
+            ExpectedCash = openShifts.Sum(s => s.ExpectedCash),
+            // This is today's close from the day-end result, unlike the alert above, which checks
+            // yesterday.
+            DayClosed = (r.Close != null),
+            OpenShifts = openShifts,
+            LowStock = low.Take(8).Select(r => new OverviewStock(r.Product, r.Stock, r.CriticalStock)).ToList(),
+            LowStockCount = low.Count,
+            DebtTotal = debtors.Sum(a => a.Balance),
+            DebtorCount = debtors.Count,
+            OverdueTotal = overdue,
+            RecentSales = recent.Select(r => new OverviewSale(r.ReceiptSeq, r.At, r.Total, r.Cashier, r.PaymentSummary, r.Status)).ToList(),
+            Week = week,
+            Alerts = alerts,
+            LastBackupAt = lastBackup != null ? Time.Local(lastBackup.CreatedAt) : null,
+            Terminals = terminalList,
+        };
         return last;
     }
 

@@ -60,7 +60,7 @@ public sealed class ReportCatalog : IReportCatalog
     /// Both card kinds add up to one "Kart" figure in the summaries; only the payments report keeps
     /// them on separate rows.
     /// </summary>
-    private static bool IsCard(PaymentMethod m) => m is PaymentMethod.CardManual or PaymentMethod.CardIntegrated;
+    private static bool IsCard(PaymentMethod m) => m is PaymentMethod.CardExternalManual or PaymentMethod.CardIntegrated;
 
     // ————————————————————— Catalogue —————————————————————
 
@@ -117,7 +117,7 @@ public sealed class ReportCatalog : IReportCatalog
     {
         // Permission is checked before the key is looked up, so a user without the right never
         // learns whether a key exists.
-        if (!by.Can(Permission.ReportsView)) throw new PosException("Raporları görme yetkiniz yok.");
+        if (!by.Can(Permission.ViewReports)) throw new PosException("Raporları görme yetkiniz yok.");
         var def = Defs.FirstOrDefault(d => d.Key == key) ?? throw new PosException("Rapor bulunamadı.");
         // toUtc is exclusive, so one second is taken off before printing; a range from midnight to
         // the next midnight reads as a single day rather than two.
@@ -256,7 +256,7 @@ public sealed class ReportCatalog : IReportCatalog
         var all = DayAgg.Sum(days.Values);
         // Percentages are rounded only here, at presentation.
         var total = all.Cash + all.CardManual + all.CardIntegrated + all.Account;
-        var collections = await db.AccountTransactions.AsNoTracking().Where(t => t.Type == AccountTransactionType.Collection && t.CreatedAt >= fromUtc && t.CreatedAt < toUtc)
+        var collections = await db.AccountTransactions.AsNoTracking().Where(t => t.Type == AccountTxType.Collection && t.CreatedAt >= fromUtc && t.CreatedAt < toUtc)
             .ToListAsync();
         // Reversal ids are read without a date limit, so a collection inside the period drops out
         // even when it was reversed after the period ended.
@@ -355,7 +355,7 @@ public sealed class ReportCatalog : IReportCatalog
         var refunded = refs.Sum(r => r.Total);
         return [name, sales.Count.ToString(), M(sales.Sum(s => s.Subtotal)), M(sales.Sum(s => s.DiscountTotal)), M(net),
             M(pays.Where(p => p.Method == PaymentMethod.Cash).Sum(p => p.Amount)), M(pays.Where(p => IsCard(p.Method)).Sum(p => p.Amount)),
-            M(pays.Where(p => p.Method == PaymentMethod.OnAccount).Sum(p => p.Amount)), M(refunded), M(net - refunded), M(revenue - cost)];
+            M(pays.Where(p => p.Method == PaymentMethod.Account).Sum(p => p.Amount)), M(refunded), M(net - refunded), M(revenue - cost)];
     }
 
     private record SaleData(List<Sale> Done, int Cancelled, List<Refund> Refunds, Dictionary<Guid, SaleLine> Src);
@@ -396,13 +396,13 @@ public sealed class ReportCatalog : IReportCatalog
             new[] { "", "" },
             new[] { "Nakit", M(pays.Where(p => p.Method == PaymentMethod.Cash).Sum(p => p.Amount)) },
             new[] { "Kart", M(pays.Where(p => IsCard(p.Method)).Sum(p => p.Amount)) },
-            new[] { "Veresiye (cari)", M(pays.Where(p => p.Method == PaymentMethod.OnAccount).Sum(p => p.Amount)) },
+            new[] { "Veresiye (cari)", M(pays.Where(p => p.Method == PaymentMethod.Account).Sum(p => p.Amount)) },
             new[] { "", "" },
             new[] { "İade adedi", refunds.Count.ToString() },
             new[] { "İade tutarı", M(refundNet) },
             new[] { "  nakit iade", M(refunds.Where(r => r.Method == PaymentMethod.Cash).Sum(r => r.Total)) },
             new[] { "  kart iade", M(refunds.Where(r => IsCard(r.Method)).Sum(r => r.Total)) },
-            new[] { "  cariye iade", M(refunds.Where(r => r.Method == PaymentMethod.OnAccount).Sum(r => r.Total)) },
+            new[] { "  cariye iade", M(refunds.Where(r => r.Method == PaymentMethod.Account).Sum(r => r.Total)) },
             new[] { "İade sonrası net satış", M(netAfterRefunds) },
             new[] { "", "" },
             new[] { "Maliyet (satış anındaki alış fiyatıyla)", M(costSum) },
@@ -449,7 +449,7 @@ public sealed class ReportCatalog : IReportCatalog
         var (done, _, refunds, _) = await LoadAsync(db, fromUtc, toUtc);
         var pays = done.SelectMany(s => s.Payments).ToList();
         var total = pays.Sum(p => p.Amount);
-        var collections = await db.AccountTransactions.AsNoTracking().Where(t => t.Type == AccountTransactionType.Collection && t.CreatedAt >= fromUtc && t.CreatedAt < toUtc)
+        var collections = await db.AccountTransactions.AsNoTracking().Where(t => t.Type == AccountTxType.Collection && t.CreatedAt >= fromUtc && t.CreatedAt < toUtc)
             .ToListAsync();
         var reversedIds = await db.AccountTransactions.AsNoTracking().Where(t => t.ReversalOfId != null).Select(t => t.ReversalOfId!.Value).ToListAsync();
         var reversed = reversedIds.ToHashSet();
@@ -467,9 +467,9 @@ public sealed class ReportCatalog : IReportCatalog
             Line("Nakit", p => p.Method == PaymentMethod.Cash, r => r.Method == PaymentMethod.Cash),
             // The two card kinds stay on separate rows: a manually declared entry and a
             // device-confirmed one are not the same fact and a row total must not hide the difference.
-            Line("Kart (harici terminal, kasiyer beyanı)", p => p.Method == PaymentMethod.CardManual, r => r.Method == PaymentMethod.CardManual),
+            Line("Kart (harici terminal, kasiyer beyanı)", p => p.Method == PaymentMethod.CardExternalManual, r => r.Method == PaymentMethod.CardExternalManual),
             Line("Kart (yazarkasa POS, cihaz onaylı)", p => p.Method == PaymentMethod.CardIntegrated, r => r.Method == PaymentMethod.CardIntegrated),
-            Line("Veresiye (cari hesaba)", p => p.Method == PaymentMethod.OnAccount, r => r.Method == PaymentMethod.OnAccount),
+            Line("Veresiye (cari hesaba)", p => p.Method == PaymentMethod.Account, r => r.Method == PaymentMethod.Account),
             new[] { "TOPLAM", pays.Count.ToString(), M(total), total == 0 ? "" : "100,0", M(refunds.Sum(r => r.Total)), M(total - refunds.Sum(r => r.Total)) },
             new[] { "", "", "", "", "", "" },
             new[] { "Cari tahsilat — nakit", collections.Count(t => t.Method == PaymentMethod.Cash).ToString(), M(collections.Where(t => t.Method == PaymentMethod.Cash).Sum(t => t.Credit)), "", "", "" },
@@ -568,7 +568,7 @@ public sealed class ReportCatalog : IReportCatalog
     {
         var list = await new RefundService(_factory).ListAsync(fromUtc, toUtc);
         var rows = list.Select(r => new[] { Time.Local(r.At).ToString("dd.MM.yyyy HH:mm", Tr), r.RefundSeq.ToString("D6"), r.SaleSeq.ToString("D6"), M(r.Total),
-            r.Method == PaymentMethod.Cash ? "Nakit" : r.Method == PaymentMethod.OnAccount ? "Cari hesaba" : "Kart", r.Reason, r.User }).ToList();
+            r.Method == PaymentMethod.Cash ? "Nakit" : r.Method == PaymentMethod.Account ? "Cari hesaba" : "Kart", r.Reason, r.User }).ToList();
         return new ReportTable("", ["Tarih", "İade no", "Satış fişi", "Tutar", "Şekil", "Neden", "Personel"], rows,
             $"{list.Count} iade · toplam {M(list.Sum(r => r.Total))}", [3]);
     }
@@ -597,9 +597,9 @@ public sealed class ReportCatalog : IReportCatalog
     /// </summary>
     private static string MoveLabel(StockMovementType t) => t switch
     {
-        StockMovementType.Opening => "Açılış", StockMovementType.Purchase => "Giriş", StockMovementType.Adjustment => "Çıkış",
-        StockMovementType.Sale => "Satış", StockMovementType.SaleCancel => "Satış iptali", StockMovementType.Correction => "Düzeltme",
-        StockMovementType.InventoryCount => "Sayım", _ => "İade",
+        StockMovementType.Opening => "Açılış", StockMovementType.PurchaseIn => "Giriş", StockMovementType.StockOut => "Çıkış",
+        StockMovementType.Sale => "Satış", StockMovementType.SaleCancel => "Satış iptali", StockMovementType.Adjustment => "Düzeltme",
+        StockMovementType.Count => "Sayım", _ => "İade",
     };
 
     private async Task<ReportTable> StockMovesAsync(DateTime fromUtc, DateTime toUtc)

@@ -28,6 +28,12 @@ public sealed class TradeReports
     /// </summary>
     private static string D(DateTime? utc) => utc is { } x ? Time.Local(x).ToString("dd.MM.yyyy", Tr) : "";
     private static string DT(DateTime utc) => Time.Local(utc).ToString("dd.MM.yyyy HH:mm", Tr);
+    private static string TypeText(AccountType t) => t switch
+    {
+        AccountType.Customer => "Müşteri",
+        AccountType.Supplier => "Tedarikçi",
+        _ => "Müşteri ve tedarikçi"
+    };
 
     private async Task<Dictionary<Guid, string>> NamesAsync(PosDbContext ctx) =>
         await ctx.Accounts.AsNoTracking().ToDictionaryAsync(a => a.Id, a => a.Name);
@@ -36,7 +42,7 @@ public sealed class TradeReports
     public async Task<ReportTable> BalancesAsync(bool suppliers)
     {
         await using var ctx = db.CreateDbContext();
-        var accounts = (await new TradeService(db).BalancesAsync())
+        var accounts = (await new AccountService(db).ListAsync())
             .Where(a => suppliers
                 ? a.Type is AccountType.Supplier or AccountType.Both
                 : a.Type is AccountType.Customer or AccountType.Both)
@@ -50,7 +56,7 @@ public sealed class TradeReports
             .OrderByDescending(Mine)
             .Select(a => new[]
             {
-                a.Code, a.Name, a.TypeText, a.Phone ?? "",
+                a.Code, a.Name, TypeText(a.Type), a.Phone ?? "",
                 M(Mine(a) > 0 ? Mine(a) : 0),
                 M(Mine(a) < 0 ? -Mine(a) : 0),
                 M(Mine(a))
@@ -195,9 +201,9 @@ public sealed class TradeReports
     {
         BankTxType.Collection => "Tahsilat",
         BankTxType.Payment => "Ödeme",
-        BankTxType.Deposit => "Kasadan yatırma",
-        BankTxType.Withdraw => "Kasaya çekme",
-        BankTxType.Charge => "Masraf",
+        BankTxType.TransferFromCash => "Kasadan yatırma",
+        BankTxType.TransferToCash => "Kasaya çekme",
+        BankTxType.Fee => "Masraf",
         BankTxType.Reversal => "Ters kayıt",
         _ => "Diğer"
     };
@@ -311,7 +317,7 @@ public sealed class TradeReports
             c.ClosedAt is { } closed ? ((int)(closed - c.ReceivedAt).TotalDays).ToString()
                 : ((int)(DateTime.UtcNow - c.ReceivedAt).TotalDays) + " (açık)"
         }).ToList();
-        int open = cases.Count(c => c.Status is not (ServiceStatus.Done or ServiceStatus.Delivered));
+        int open = cases.Count(c => c.Status is not (ServiceStatus.Closed or ServiceStatus.DeliveredToCustomer));
         return new ReportTable("",
             new[] { "Servis no", "Kabul", "Ürün", "Seri", "Müşteri", "Arıza", "Garanti", "Durum", "Tedarikçi", "Süre (gün)" },
             rows,
@@ -349,8 +355,8 @@ public sealed class TradeReports
     /// </summary>
     internal static string ShipText(ShipmentStatus s) => s switch
     {
-        ShipmentStatus.Shipped => "Gönderildi",
-        ShipmentStatus.Partial => "Kısmen döndü",
+        ShipmentStatus.Sent => "Gönderildi",
+        ShipmentStatus.PartiallyReturned => "Kısmen döndü",
         ShipmentStatus.Returned => "Döndü",
         _ => "İptal"
     };

@@ -138,7 +138,7 @@ public sealed class AccountService : IAccountService
     public async Task<Guid> CreateAsync(AccountInput input, decimal openingBalance, SessionUser by)
     {
         RequireModule();
-        Require(by, Permission.ManageAccounts, "Cari kart oluşturma yetkiniz yok.");
+        Require(by, Permission.AccountManage, "Cari kart oluşturma yetkiniz yok.");
         await using var db = _db.CreateDbContext();
         var account = new Account
         {
@@ -159,11 +159,11 @@ public sealed class AccountService : IAccountService
         {
             // The check sits after the account is built but before SaveChangesAsync, so a refusal
             // persists nothing.
-            Require(by, Permission.AdjustAccountBalance, "Açılış bakiyesi girmek için bakiye düzeltme yetkisi gerekir.");
+            Require(by, Permission.AccountAdjust, "Açılış bakiyesi girmek için bakiye düzeltme yetkisi gerekir.");
             db.AccountTransactions.Add(new AccountTransaction
             {
                 AccountId = account.Id,
-                Type = AccountTxType.OpeningBalance,
+                Type = AccountTxType.Opening,
                 Debit = opening > 0 ? opening : 0m,
                 Credit = opening < 0 ? -opening : 0m,
                 UserId = by.Id,
@@ -183,7 +183,7 @@ public sealed class AccountService : IAccountService
 
     public async Task UpdateAsync(Guid id, AccountInput input, SessionUser by)
     {
-        Require(by, Permission.ManageAccounts, "Cari kart düzenleme yetkiniz yok.");
+        Require(by, Permission.AccountManage, "Cari kart düzenleme yetkiniz yok.");
         await using var db = _db.CreateDbContext();
         var account = await db.Accounts.FindAsync(id) ?? throw new PosException("Cari bulunamadı.");
         // Denetim kaydı için önceki limit ve durum.
@@ -216,11 +216,11 @@ public sealed class AccountService : IAccountService
     public async Task<Guid> CollectAsync(Guid accountId, decimal amount,
         PaymentMethod method, string? description, Guid clientRequestId, SessionUser by)
     {
-        Require(by, Permission.CollectAccount, "Cari tahsilat yetkiniz yok.");
+        Require(by, Permission.AccountCollect, "Cari tahsilat yetkiniz yok.");
         amount = Money.Round(amount);
         // The check runs on the rounded amount, so an input that rounds to zero is rejected.
         if (amount <= 0) throw new PosException("Tahsilat tutarı sıfırdan büyük olmalı.");
-        if (method is not (PaymentMethod.Cash or PaymentMethod.Card))
+        if (method is not (PaymentMethod.Cash or PaymentMethod.CardExternalManual))
             throw new PosException("Tahsilat nakit veya kart olmalı.");
 
         await using var db = _db.CreateDbContext();
@@ -249,7 +249,7 @@ public sealed class AccountService : IAccountService
         {
             db.CashMovements.Add(new CashMovement
             {
-                ShiftId = shiftId, Type = CashMovementType.CollectionIn, Amount = amount,
+                ShiftId = shiftId, Type = CashMovementType.AccountCollection, Amount = amount,
                 UserId = by.Id, Description = "Cari tahsilat: " + account.Name,
             });
         }
@@ -268,7 +268,7 @@ public sealed class AccountService : IAccountService
     public async Task<Guid> AdjustAsync(Guid accountId, decimal debit, decimal credit,
         string reason, SessionUser by)
     {
-        Require(by, Permission.AdjustAccountBalance, "Cari bakiye düzeltme yetkiniz yok.");
+        Require(by, Permission.AccountAdjust, "Cari bakiye düzeltme yetkiniz yok.");
         debit = Money.Round(debit);
         credit = Money.Round(credit);
         // Tam olarak bir taraf girilir: borç (bakiye artar) veya alacak (bakiye azalır).
@@ -301,12 +301,12 @@ public sealed class AccountService : IAccountService
 
     /// <summary>Satış/iade hareketleri elle düzeltilmez (§13.5) — yalnız bu tipler ters
     /// kaydedilebilir; satış için satış iptali, iade için iade iptali kullanılır.</summary>
-    private static bool Reversible(AccountTxType t) => t is AccountTxType.OpeningBalance
+    private static bool Reversible(AccountTxType t) => t is AccountTxType.Opening
         or AccountTxType.Collection or AccountTxType.Adjustment;
 
     public async Task<Guid> ReverseAsync(Guid transactionId, string reason, SessionUser by)
     {
-        Require(by, Permission.AdjustAccountBalance, "Cari ters kayıt yetkiniz yok.");
+        Require(by, Permission.AccountAdjust, "Cari ters kayıt yetkiniz yok.");
         if (string.IsNullOrWhiteSpace(reason)) throw new PosException("Ters kayıt nedeni gerekli.");
 
         await using var db = _db.CreateDbContext();
@@ -340,7 +340,7 @@ public sealed class AccountService : IAccountService
             rev.ShiftId = await ShiftHelper.GetOrOpenAsync(db, by.Id);
             db.CashMovements.Add(new CashMovement
             {
-                ShiftId = rev.ShiftId.Value, Type = CashMovementType.CollectionIn, Amount = -orig.Credit,
+                ShiftId = rev.ShiftId.Value, Type = CashMovementType.AccountCollection, Amount = -orig.Credit,
                 UserId = by.Id, Description = "Cari tahsilat iptali: " + account.Name,
             });
         }
@@ -419,7 +419,7 @@ public sealed class AccountService : IAccountService
 
     public static string TypeText(AccountTxType t) => t switch
     {
-        AccountTxType.OpeningBalance => "Açılış",
+        AccountTxType.Opening => "Açılış",
         AccountTxType.Sale => "Satış",
         AccountTxType.Collection => "Tahsilat",
         AccountTxType.Refund => "İade",
@@ -429,7 +429,7 @@ public sealed class AccountService : IAccountService
         AccountTxType.SupplierPayment => "Tedarikçiye ödeme",
         AccountTxType.PurchaseReturn => "Alış iadesi",
         AccountTxType.SaleDocument => "Satış belgesi",
-        AccountTxType.SaleReturn => "Satış iadesi",
+        AccountTxType.SaleDocumentReturn => "Satış iadesi",
         _ => "Ters kayıt",
     };
 

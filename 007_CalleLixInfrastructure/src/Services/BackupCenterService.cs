@@ -230,7 +230,7 @@ public sealed partial class BackupCenterService : IBackupCenter
     /// </summary>
     public async Task<string> RotateRecoveryKeyAsync(SessionUser by)
     {
-        if (by.Role != Role.Admin) throw new PosException("Kurtarma anahtarını yalnızca işletme sahibi/yönetici yenileyebilir.");
+        if (by.Role != Role.Owner) throw new PosException("Kurtarma anahtarını yalnızca işletme sahibi/yönetici yenileyebilir.");
         lock (_lock)
         {
             var rk = RecoveryKey.Generate();
@@ -712,12 +712,12 @@ public sealed partial class BackupCenterService : IBackupCenter
                 var h = KposBackupFormat.ReadHeader(fs).Item1;
                 list.Add(new BackupEntry(Guid.Empty, h.CreatedUtc, "dosya", f,
                     Path.GetFileName(dir), false, new FileInfo(f).Length,
-                    true, false, null));
+                    true, false, null, null, 0, 0));
             }
             catch (Exception ex) when (ex is KposBackupFormat.BackupFormatException or IOException)
             {
                 list.Add(new BackupEntry(Guid.Empty, File.GetLastWriteTimeUtc(f), "dosya", f, "",
-                    false, new FileInfo(f).Length, false, false, "Başlık okunamadı (eksik veya bozuk dosya)"));
+                    false, new FileInfo(f).Length, false, false, "Başlık okunamadı (eksik veya bozuk dosya)", null, 0, 0));
             }
         }
         return list;
@@ -739,7 +739,7 @@ public sealed partial class BackupCenterService : IBackupCenter
         }
         catch (PosException ex)
         { return new BackupEntry(Guid.Empty, DateTime.MinValue, "doğrulama", file, "", false,
-            File.Exists(file) ? new FileInfo(file).Length : 0, false, false, ex.Message); }
+            File.Exists(file) ? new FileInfo(file).Length : 0, false, false, ex.Message, null, 0, 0); }
     }
 
     /// <summary>
@@ -795,7 +795,7 @@ public sealed partial class BackupCenterService : IBackupCenter
             List<string> known;
             using (var db = _f.CreateDbContext()) known = [.. db.Database.GetMigrations()];
             var (ok, note) = Compat(m.Schema, known);
-            if (!ok) return new RestoreResult(false, note);
+            if (!ok) return new RestoreResult(false, note, null, false, false);
 
             var (hasData, curId) = await CurrentAsync();
 
@@ -804,20 +804,20 @@ public sealed partial class BackupCenterService : IBackupCenter
             // Without a signed-in user, a restore is allowed only onto an install with no products
             // and no sales.
             if (by == null && hasData)
-                return new RestoreResult(false, "Bu bilgisayarda işletme verisi var; geri yükleme için yönetici girişi gerekir.");
-            if (by != null && by.Role != Role.Admin)
-                return new RestoreResult(false, "Geri yükleme yalnızca işletme sahibi/yönetici tarafından yapılabilir.");
+                return new RestoreResult(false, "Bu bilgisayarda işletme verisi var; geri yükleme için yönetici girişi gerekir.", null, false, false);
+            if (by != null && by.Role != Role.Owner)
+                return new RestoreResult(false, "Geri yükleme yalnızca işletme sahibi/yönetici tarafından yapılabilir.", null, false, false);
             // The demo and real data mismatch is checked only when data exists. An empty install
             // accepts either kind.
             if (m.IsDemo != cfg.IsDemoData && hasData)
                 return new RestoreResult(false, m.IsDemo
                     ? "Bu bir DEMO verisi yedeği; gerçek işletme verisine geri yüklenemez."
-                    : "Gerçek işletme yedeği demo kuruluma geri yüklenemez.");
+                    : "Gerçek işletme yedeği demo kuruluma geri yüklenemez.", null, false, false);
             if (hasData && !allowOtherBusiness)
             {
                 if (curId == null || curId != m.BusinessId)
                     return new RestoreResult(false,
-                        "Bu yedek bu işletmeye ait görünmüyor (işletme kimliği farklı). Bilerek yüklemek istiyorsanız ayrıca onaylamanız gerekir.");
+                        "Bu yedek bu işletmeye ait görünmüyor (işletme kimliği farklı). Bilerek yüklemek istiyorsanız ayrıca onaylamanız gerekir.", null, false, false);
             }
 
             // GÜVENLİK: yıkıcı adımdan önce mevcut verinin yedeği (eski yedekleme motoru).
@@ -942,7 +942,7 @@ public sealed partial class BackupCenterService : IBackupCenter
             }
         }
         catch (PosException ex)
-        { return new RestoreResult(false, ex.Message, safetyPath); }
+        { return new RestoreResult(false, ex.Message, safetyPath, false, false); }
         finally { _op.Release(); }
     }
 

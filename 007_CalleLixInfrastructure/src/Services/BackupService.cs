@@ -42,7 +42,7 @@ public sealed class BackupService : IBackupService
     {
         // A null user is a system call, as from RunAutoIfDueAsync. It skips the permission check
         // and the audit entry.
-        if (by is not null && !by.Can(Permission.BackupRestore))
+        if (by is not null && !by.Can(Permission.Backup))
             throw new PosException("Yedek alma yetkiniz yok.");
 
         // Serializes creating and restoring, so a restore never overwrites the database while a

@@ -59,7 +59,7 @@ public sealed partial class BranchService(IDbContextFactory<PosDbContext> factor
 
     public async Task<BranchIdentity> SetNameAsync(string code, string name, SessionUser by)
     {
-        if (!by.Can(Permission.Settings)) throw new PosException("Şube ayarlarını değiştirme yetkiniz yok.");
+        if (!by.Can(Permission.DeviceSettings)) throw new PosException("Şube ayarlarını değiştirme yetkiniz yok.");
         code = (code ?? "").Trim().ToUpperInvariant(); name = (name ?? "").Trim();
         // Input is trimmed and upper-cased first, so " nizip " passes as "NIZIP".
         if (code.Length is < 2 or > 16 || !code.All(ch => char.IsAsciiLetterOrDigit(ch) || ch == '-'))
@@ -75,7 +75,7 @@ public sealed partial class BranchService(IDbContextFactory<PosDbContext> factor
 
     public async Task<BranchIdentity> EnrollAsync(string hqUrl, string code, SessionUser by)
     {
-        if (!by.Can(Permission.Settings)) throw new PosException("Genel merkeze kayıt yetkiniz yok.");
+        if (!by.Can(Permission.DeviceSettings)) throw new PosException("Genel merkeze kayıt yetkiniz yok.");
         if (string.IsNullOrWhiteSpace(hqUrl) || string.IsNullOrWhiteSpace(code)) throw new PosException("Genel merkez adresini ve kayıt kodunu girin.");
         var b = await GetAsync();
         using var hq = new HqClient(hqUrl);

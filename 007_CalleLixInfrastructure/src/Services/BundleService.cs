@@ -14,7 +14,7 @@ public sealed class BundleService : IBundleService
     public async Task SetItemsAsync(Guid bundleProductId, IReadOnlyList<BundleLine> items, Guid? userId)
     {
         await using var db = _f.CreateDbContext();
-        await Authz.RequireAsync(db, userId, Permission.ProductManage, "Set ürün tanımlama");   // M42 P4
+        await Authz.RequireAsync(db, userId, Permission.ChangePrice, "Set ürün tanımlama");   // M42 P4
         var p = await db.Products.FindAsync(bundleProductId) ?? throw new PosException("Ürün bulunamadı.");
         // Checked before merging, so a negative line cannot cancel out a positive duplicate of the
         // same component.

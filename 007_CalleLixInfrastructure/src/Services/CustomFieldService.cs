@@ -28,7 +28,7 @@ public sealed class CustomFieldService : ICustomFieldService
         if (problem != null) throw new PosException(problem);
 
         await using var db = _dbf.CreateDbContext();
-        await Authz.RequireAsync(db, userId, Permission.FiyatlariDegistir, "Ek alan tanımlama");
+        await Authz.RequireAsync(db, userId, Permission.ChangePrice, "Ek alan tanımlama");
 
         // The cap counts inactive definitions too, because deactivation never deletes a row.
         if (await db.CustomFieldDefs.CountAsync() >= 40)
@@ -46,7 +46,7 @@ public sealed class CustomFieldService : ICustomFieldService
             Label = i.Label.Trim(),
             Type = i.Type,
             Unit = string.IsNullOrWhiteSpace(i.Unit) ? null : i.Unit.Trim(),
-            OptionsJson = i.Type == CustomFieldType.Secim
+            OptionsJson = i.Type == CustomFieldType.Choice
                 ? CustomFieldRules.OptionsToJson(CustomFieldRules.CleanOptions(i.Options)) : null,
             SortOrder = (await db.CustomFieldDefs.MaxAsync(x => (int?)x.SortOrder) ?? 0) + 10
         };
@@ -61,13 +61,13 @@ public sealed class CustomFieldService : ICustomFieldService
         IReadOnlyList<string>? options, bool active, Guid? userId)
     {
         await using var db = _dbf.CreateDbContext();
-        await Authz.RequireAsync(db, userId, Permission.FiyatlariDegistir, "Ek alan güncelleme");
+        await Authz.RequireAsync(db, userId, Permission.ChangePrice, "Ek alan güncelleme");
         var def = await db.CustomFieldDefs.FindAsync(id) ?? throw new PosException("Alan bulunamadı.");
 
         // Key and type can never change, so the stored ones are revalidated with the new label,
         // unit and options. Options count only for choice fields.
         var problem = CustomFieldRules.ValidateDefinition(new CustomFieldInput(
-            def.Key, label, def.Type, def.Type == CustomFieldType.Secim ? options : null, unit));
+            def.Key, label, def.Type, def.Type == CustomFieldType.Choice ? options : null, unit));
         if (problem != null) throw new PosException(problem);
         if (await db.CustomFieldDefs.AnyAsync(x => x.Id != id && x.IsActive && x.Label == label.Trim()))
             throw new PosException("Bu adla bir alan zaten var.");
@@ -75,7 +75,7 @@ public sealed class CustomFieldService : ICustomFieldService
         def.Label = label.Trim();
         def.Unit = string.IsNullOrWhiteSpace(unit) ? null : unit.Trim();
         def.IsActive = active;
-        if (def.Type == CustomFieldType.Secim)
+        if (def.Type == CustomFieldType.Choice)
             def.OptionsJson = CustomFieldRules.OptionsToJson(CustomFieldRules.CleanOptions(options));
 
         db.AuditLogs.Add(new AuditLog { UserId = userId, Action = "Ek ürün alanı güncellendi",
@@ -110,7 +110,7 @@ public sealed class CustomFieldService : ICustomFieldService
     public async Task SetValuesAsync(Guid productId, IReadOnlyDictionary<Guid, string?> values, Guid? userId)
     {
         await using var db = _dbf.CreateDbContext();
-        await Authz.RequireAsync(db, userId, Permission.FiyatlariDegistir, "Ürün ek alanı değiştirme");
+        await Authz.RequireAsync(db, userId, Permission.ChangePrice, "Ürün ek alanı değiştirme");
         if (!await db.Products.AnyAsync(p => p.Id == productId))
             throw new PosException("Ürün bulunamadı.");
 

@@ -27,7 +27,7 @@ public sealed class CustomerPriceService(IDbContextFactory<PosDbContext> factory
             throw new PosException("Bitiş tarihi başlangıçtan önce olamaz.");
 
         await using var db = factory.CreateDbContext();
-        await Authz.RequireAsync(db, userId, Permission.ProductsManage, "Müşteri fiyatı tanımlama");
+        await Authz.RequireAsync(db, userId, Permission.ChangePrice, "Müşteri fiyatı tanımlama");
         if (!await db.Accounts.AnyAsync(x => x.Id == e.AccountId)) throw new PosException("Cari bulunamadı.");
         var p = await db.Products.FindAsync(e.ProductId) ?? throw new PosException("Ürün bulunamadı.");
 
@@ -75,7 +75,7 @@ public sealed class CustomerPriceService(IDbContextFactory<PosDbContext> factory
     public async Task<bool> RemoveAsync(Guid accountId, Guid productId, Guid? userId)
     {
         await using var db = factory.CreateDbContext();
-        await Authz.RequireAsync(db, userId, Permission.ProductsManage, "Müşteri fiyatı kaldırma");
+        await Authz.RequireAsync(db, userId, Permission.ChangePrice, "Müşteri fiyatı kaldırma");
         // Soft delete: every active row for the pair is deactivated. Nothing is saved or logged
         // when none exist.
         var rows = await db.CustomerPrices.Where(x => x.AccountId == accountId && x.ProductId == productId && x.IsActive).ToListAsync();

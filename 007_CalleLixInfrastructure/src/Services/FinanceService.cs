@@ -16,9 +16,9 @@ public sealed class FinanceService : IFinanceService
     /// </summary>
     private static void RequireFor(FinanceKind k, SessionUser by)
     {
-        if (by.Can(Permission.CustomerManage)) return;
-        if (k == FinanceKind.Receipt && by.Can(Permission.TahsilatYap)) return;
-        throw new PosException(k == FinanceKind.Receipt ? "Tahsilat yetkiniz yok." : "Tedarikçi ödemesi yetkiniz yok.");
+        if (by.Can(Permission.AccountManage)) return;
+        if (k == FinanceKind.Collection && by.Can(Permission.AccountCollect)) return;
+        throw new PosException(k == FinanceKind.Collection ? "Tahsilat yetkiniz yok." : "Tedarikçi ödemesi yetkiniz yok.");
     }
 
     // ---------------- Finance entries ----------------
@@ -90,8 +90,8 @@ public sealed class FinanceService : IFinanceService
                 db.CashMovements.Add(new CashMovement
                 {
                     ShiftId = shiftId, UserId = by.Id,
-                    Amount = e.Kind == FinanceKind.Receipt ? -e.Amount : e.Amount,
-                    Type = e.Kind == FinanceKind.Receipt ? CashMovementType.CashOut : CashMovementType.CashIn,
+                    Amount = e.Kind == FinanceKind.Collection ? -e.Amount : e.Amount,
+                    Type = e.Kind == FinanceKind.Collection ? CashMovementType.CashOut : CashMovementType.CashIn,
                     Description = $"{e.No} ters kayıt: {acc.Name}"
                 });
             }
@@ -103,7 +103,7 @@ public sealed class FinanceService : IFinanceService
                 db.BankTransactions.Add(new BankTransaction
                 {
                     BankAccountId = bankId,
-                    Amount = e.Kind == FinanceKind.Receipt ? -e.Amount : e.Amount,
+                    Amount = e.Kind == FinanceKind.Collection ? -e.Amount : e.Amount,
                     Type = BankTxType.Reversal,
                     AccountId = acc.Id, FinanceEntryId = e.Id,
                     Description = $"{e.No} ters kayıt: {reason.Trim()}",
@@ -133,7 +133,7 @@ public sealed class FinanceService : IFinanceService
         await using var db = _factory.CreateDbContext();
         var docs = await db.TradeDocuments.AsNoTracking()
             .Where(d => d.AccountId == accountId
-                && d.Status != TradeDocStatus.Cancelled && d.Status != TradeDocStatus.Paid)
+                && d.Status != TradeDocStatus.Cancelled && d.Status != TradeDocStatus.Draft)
             .OrderBy(d => d.DueDate ?? d.DocDate).ToListAsync();
         var paid = await TradeLedger.PaidAsync(db, docs.Select(d => d.Id).ToList());
         var now = DateTime.UtcNow;
@@ -157,10 +157,10 @@ public sealed class FinanceService : IFinanceService
         var list = await q.OrderByDescending(e => e.Date).ToListAsync();
         var names = await db.Accounts.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.Name);
         var banks = await db.BankAccounts.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.Name);
-        return list.Select(e => new FinanceRow(e.Id, e.Date, e.No, e.Kind, e.AccountId,
-            names.GetValueOrDefault(e.AccountId, "—"), e.Amount, e.Channel,
+        return list.Select(e => new FinanceRow(e.Id, e.No, e.Kind, e.Date,
+            names.GetValueOrDefault(e.AccountId, "—"), e.Channel,
             e.BankAccountId is { } b ? banks.GetValueOrDefault(b, "—") : null,
-            e.Note, e.ReversedAt is not null)).ToList();
+            e.Amount, e.Allocations.Sum(x => x.Amount), e.Description, e.ReversedAt is not null)).ToList();
     }
 
     // ---------------- Banka hesapları ----------------
@@ -180,7 +180,7 @@ public sealed class FinanceService : IFinanceService
 
     public async Task<BankAccount> SaveBankAccountAsync(BankAccount a, SessionUser by)
     {
-        TradeLedger.Require(by, Permission.CustomerManage, "Banka hesabı yetkiniz yok.");
+        TradeLedger.Require(by, Permission.AccountManage, "Banka hesabı yetkiniz yok.");
         if (string.IsNullOrWhiteSpace(a.Name) || string.IsNullOrWhiteSpace(a.BankName))
             throw new PosException("Hesap adı ve banka adı gerekli.");
         await using var db = _factory.CreateDbContext();
@@ -240,15 +240,15 @@ public sealed class FinanceService : IFinanceService
 
     public async Task BankManualAsync(Guid bankAccountId, BankTxType type, decimal amount, string? description, SessionUser by)
     {
-        TradeLedger.Require(by, Permission.CustomerManage, "Banka hareketi yetkiniz yok.");
+        TradeLedger.Require(by, Permission.AccountManage, "Banka hareketi yetkiniz yok.");
         // Rounding happens before the zero check, so amounts that round to zero are rejected.
         amount = Money.Round(amount);
         if (amount == 0) throw new PosException("Tutar girin.");
-        if (type is not (BankTxType.CashToBank or BankTxType.BankToCash or BankTxType.Withdrawal or BankTxType.Adjustment))
+        if (type is not (BankTxType.TransferFromCash or BankTxType.TransferToCash or BankTxType.Payment or BankTxType.Other))
             throw new PosException("Geçersiz banka hareketi.");
         if (string.IsNullOrWhiteSpace(description)) throw new PosException("Açıklama gerekli.");
         // Only Adjustment may be negative; for the other types, the type sets the direction.
-        if (type != BankTxType.Adjustment && amount < 0) throw new PosException("Tutar pozitif girilmeli (yön hareket türünden belirlenir).");
+        if (type != BankTxType.Other && amount < 0) throw new PosException("Tutar pozitif girilmeli (yön hareket türünden belirlenir).");
         await TradeLedger.Gate.WaitAsync();
         try
         {
@@ -258,7 +258,7 @@ public sealed class FinanceService : IFinanceService
                     ?? throw new PosException("Banka hesabı bulunamadı.");
             // Withdrawal and BankToCash reduce the balance. CashToBank and Adjustment keep the
             // entered sign.
-            var signed = type switch { BankTxType.Withdrawal or BankTxType.BankToCash => -amount, _ => amount };
+            var signed = type switch { BankTxType.Payment or BankTxType.TransferToCash => -amount, _ => amount };
             db.BankTransactions.Add(new BankTransaction
             {
                 BankAccountId = b.Id, Amount = signed, Type = type,
@@ -266,16 +266,16 @@ public sealed class FinanceService : IFinanceService
             });
             // Transfers are mirrored in the cash drawer with the opposite sign. A missing open
             // shift throws before saving, so the bank row is never committed either.
-            if (type is BankTxType.CashToBank or BankTxType.BankToCash)
+            if (type is BankTxType.TransferFromCash or BankTxType.TransferToCash)
             {
                 var shiftId = await ShiftHelper.FindOpenAsync(db, by.Id)
                     ?? throw new PosException("Kasa aktarımı için önce kasayı açın.");
                 db.CashMovements.Add(new CashMovement
                 {
                     ShiftId = shiftId, UserId = by.Id,
-                    Amount = type == BankTxType.CashToBank ? -amount : amount,
-                    Type = type == BankTxType.CashToBank ? CashMovementType.CashOut : CashMovementType.CashIn,
-                    Description = $"{(type == BankTxType.CashToBank ? "Bankaya yatırılan" : "Bankadan çekilen")}: {b.Name} · {description.Trim()}"
+                    Amount = type == BankTxType.TransferFromCash ? -amount : amount,
+                    Type = type == BankTxType.TransferFromCash ? CashMovementType.CashOut : CashMovementType.CashIn,
+                    Description = $"{(type == BankTxType.TransferFromCash ? "Bankaya yatırılan" : "Bankadan çekilen")}: {b.Name} · {description.Trim()}"
                 });
             }
             db.AuditLogs.Add(new AuditLog { UserId = by.Id, Action = "Banka hareketi",
@@ -331,10 +331,10 @@ public sealed class FinanceService : IFinanceService
             var overdueOpen = false;
             // Only sale invoices and waybills that are past due, not Paid, still open and not
             // reversed add to the overdue total.
-            if (t.Type is AccountTxType.InvoiceSale or AccountTxType.WaybillSale
+            if (t.Type is AccountTxType.SaleDocument
                 && t.DueDate is { } due && due < now
                 && t.DocumentId is { } odid && docs.TryGetValue(odid, out var od)
-                && od.Status != TradeDocStatus.Paid && (od.Total - paid.GetValueOrDefault(odid)) > 0m
+                && od.Status != TradeDocStatus.Draft && (od.Total - paid.GetValueOrDefault(odid)) > 0m
                 && !reversed.Contains(t.Id))
             {
                 overdueOpen = true;

@@ -141,8 +141,8 @@ public sealed class LabelService : ILabelService
             // stop at zero, so 10 minus 12 gives 0.
             var price = r.Kind switch
             {
-                CampaignKind.Percent => Math.Round(p.SalePrice * (1 - r.Value / 100m), 2, MidpointRounding.AwayFromZero),
-                CampaignKind.Amount => Math.Max(0m, p.SalePrice - r.Value),
+                CampaignKind.PercentOff => Math.Round(p.SalePrice * (1 - r.Value / 100m), 2, MidpointRounding.AwayFromZero),
+                CampaignKind.AmountOffPerUnit => Math.Max(0m, p.SalePrice - r.Value),
                 _ => p.SalePrice
             };
             // Kinds that don't lower the price are ignored. The lowest price wins, and discounts

@@ -20,7 +20,7 @@ public sealed class LotService(IDbContextFactory<PosDbContext> f) : ILotService
         if (no.Length is > 40 or 0) throw new PosException("Lot numarası 1–40 karakter olmalı.");
 
         await using var db = f.CreateDbContext();
-        await Authz.RequireAsync(db, userId, Permission.ProductsAdjustStock, "Lot girişi");
+        await Authz.RequireAsync(db, userId, Permission.StockChange, "Lot girişi");
 
         var p = await db.Products.FindAsync(r.ProductId) ?? throw new PosException("Ürün bulunamadı.");
         if (p.TrackSerial || p.IsBundle || p.IsService)
@@ -141,7 +141,7 @@ public sealed class LotService(IDbContextFactory<PosDbContext> f) : ILotService
     {
         await using var db = f.CreateDbContext();
         var t = (today ?? DateTime.Today).Date;
-        await Authz.RequireAsync(db, userId, Permission.ProductsAdjustStock, "Fire düşme");
+        await Authz.RequireAsync(db, userId, Permission.StockChange, "Fire düşme");
         var lot = await db.StockLots.FindAsync(lotId) ?? throw new PosException("Lot bulunamadı.");
         if (!LotRules.IsExpired(lot.ExpiryDate, t))
             throw new PosException("Yalnızca süresi geçmiş lot fire olarak düşülebilir.");

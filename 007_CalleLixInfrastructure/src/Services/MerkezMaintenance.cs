@@ -37,7 +37,7 @@ public static class MerkezMaintenance
         var t = timeout ?? TimeSpan.FromSeconds(60);
         // Non-owners are refused before the service is touched, so both flags are false.
         if (by.Role != Role.Owner)
-            return new(new RestoreResult(false, "Merkez veritabanını yalnızca işletme sahibi geri yükleyebilir.", null),
+            return new(new RestoreResult(false, "Merkez veritabanını yalnızca işletme sahibi geri yükleyebilir.", null, false, false),
                 false, false);
 
         // The service is stopped only if it exists and is running, and only then restarted, so a
@@ -52,7 +52,7 @@ public static class MerkezMaintenance
                 await svc.StartAsync(t);
                 // The restarted flag reads IsRunning after the start attempt.
                 return new(new RestoreResult(false,
-                    "Merkez hizmeti durdurulamadı; verilere dokunulmadı. Kasalarda açık işlem olabilir; tekrar deneyin.", null),
+                    "Merkez hizmeti durdurulamadı; verilere dokunulmadı. Kasalarda açık işlem olabilir; tekrar deneyin.", null, false, false),
                     true, svc.IsRunning);
             }
         }
@@ -65,7 +65,7 @@ public static class MerkezMaintenance
         }
         catch (Exception ex)
         {
-            result = new RestoreResult(false, "Geri yükleme başarısız: " + ex.Message, null);
+            result = new RestoreResult(false, "Geri yükleme başarısız: " + ex.Message, null, false, false);
         }
         var restarted = false;
         if (was)

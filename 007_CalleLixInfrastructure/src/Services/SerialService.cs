@@ -66,7 +66,7 @@ public sealed class SerialService : ISerialService
         // Product.Stock rises by one per unit here. Scrapping an in-stock unit and handing out a
         // replacement each lower it by one.
         p.Stock += clean.Count;
-        db.StockMovements.Add(new StockMovement { ProductId = productId, Quantity = clean.Count, Type = StockMovementType.BatchIn,
+        db.StockMovements.Add(new StockMovement { ProductId = productId, Quantity = clean.Count, Type = StockMovementType.StockIn,
             UserId = by.Id, Reason = $"Seri numaralı giriş ({clean.Count} adet)" + (string.IsNullOrWhiteSpace(note) ? "" : ": " + note!.Trim()) });
         db.AuditLogs.Add(new AuditLog { UserId = by.Id, Action = "Seri stok girişi", Detail = $"{p.Name}: {clean.Count} adet ({string.Join(", ", clean.Take(5))}{(clean.Count > 5 ? "…" : "")})" });
         try { await db.SaveChangesAsync(); }
@@ -143,12 +143,12 @@ public sealed class SerialService : ISerialService
     /// girişi" is omitted, and the "Stok girişi: " prefix is stripped so the note is not repeated.
     /// </summary>
     private static string EventText(SerialEvent e)
-        => (e.Type switch { SerialEventType.StockIn => "Stok girişi", SerialEventType.Sale => "Satış", SerialEventType.Return => "İade",
-                            SerialEventType.SaleVoid => "Satış iptali", SerialEventType.SentToService => "Servise alındı",
-                            SerialEventType.ReturnedFromService => "Servisten döndü", SerialEventType.ServiceNote => "Servis notu",
-                            SerialEventType.DeliveryDateSet => "Teslim tarihi",
-                            SerialEventType.ReplacedOut => "Değişim (geri alındı)",
-                            SerialEventType.ReplacedIn => "Değişim (müşteriye verildi)",
+        => (e.Type switch { SerialEventType.StockIn => "Stok girişi", SerialEventType.Sold => "Satış", SerialEventType.Refunded => "İade",
+                            SerialEventType.SaleCancelled => "Satış iptali", SerialEventType.ServiceIn => "Servise alındı",
+                            SerialEventType.ServiceOut => "Servisten döndü", SerialEventType.ServiceNote => "Servis notu",
+                            SerialEventType.DeliveryDate => "Teslim tarihi",
+                            SerialEventType.ExchangedIn => "Değişim (geri alındı)",
+                            SerialEventType.ExchangedOut => "Değişim (müşteriye verildi)",
                             _ => "Hurdaya ayrıldı" })
            + (string.IsNullOrWhiteSpace(e.Detail) || e.Type == SerialEventType.StockIn && e.Detail == "Stok girişi" ? "" : " — " + e.Detail!.Replace("Stok girişi: ", ""));
 
@@ -200,7 +200,7 @@ public sealed class SerialService : ISerialService
 
     private static void RequireManage(SessionUser by)
     {
-        if (!by.Can(Permission.UserManage)) throw new PosException("Seri/garanti kaydını düzenleme yetkiniz yok.");
+        if (!by.Can(Permission.SerialManage)) throw new PosException("Seri/garanti kaydını düzenleme yetkiniz yok.");
     }
 
     public async Task ServiceAsync(Guid id, ServiceAction action, string note, SessionUser by)
@@ -215,12 +215,12 @@ public sealed class SerialService : ISerialService
         if (action == ServiceAction.SendToService)
         {
             if (u.Status != SerialStatus.Sold) throw new PosException($"Yalnızca satılmış ürün servise alınabilir (durum: {SerialRules.StatusText(u.Status)}).");
-            u.Status = SerialStatus.AtService; t = SerialEventType.SentToService;
+            u.Status = SerialStatus.InService; t = SerialEventType.ServiceIn;
         }
         else if (action == ServiceAction.ReturnFromService)
         {
-            if (u.Status != SerialStatus.AtService) throw new PosException("Ürün serviste görünmüyor.");
-            u.Status = SerialStatus.Sold; t = SerialEventType.ReturnedFromService;
+            if (u.Status != SerialStatus.InService) throw new PosException("Ürün serviste görünmüyor.");
+            u.Status = SerialStatus.Sold; t = SerialEventType.ServiceOut;
         }
         db.SerialEvents.Add(new SerialEvent { SerialUnitId = u.Id, Type = t, UserId = by.Id, SaleId = u.SaleId, Detail = note.Trim() });
         await db.SaveChangesAsync();
@@ -233,7 +233,7 @@ public sealed class SerialService : ISerialService
         RequireManage(by);
         await using var db = _db.CreateDbContext();
         var u = await db.SerialUnits.FirstOrDefaultAsync(x => x.Id == id) ?? throw new PosException("Seri kaydı bulunamadı.");
-        if (u.Status is not (SerialStatus.Sold or SerialStatus.AtService) || u.SoldAt is not { } sold)
+        if (u.Status is not (SerialStatus.Sold or SerialStatus.InService) || u.SoldAt is not { } sold)
             throw new PosException("Teslim tarihi yalnızca satılmış ürün için girilebilir.");
 
         // Yerel gün → UTC'de öğlen (TR saatinde her zaman aynı günde kalır; tarihi tutan tek kural).
@@ -255,7 +255,7 @@ public sealed class SerialService : ISerialService
         var period = (p.TrackWarranty && WarrantyModuleOn) ? WarrantyMath.Period(delivered, p.WarrantyMonths) : null;
         if (period is not null) { u.WarrantyStart = period.Value.Start; u.WarrantyEnd = period.Value.End; }
 
-        db.SerialEvents.Add(new SerialEvent { SerialUnitId = u.Id, Type = SerialEventType.DeliveryDateSet, UserId = by.Id,
+        db.SerialEvents.Add(new SerialEvent { SerialUnitId = u.Id, Type = SerialEventType.DeliveryDate, UserId = by.Id,
             SaleId = u.SaleId, WarrantyStart = u.WarrantyStart, WarrantyEnd = u.WarrantyEnd,
             Detail = deliveredLocalDate.ToString("dd.MM.yyyy")
                    + (period is { } pr ? $" · garanti bitişi {LocalOrNull(prevEnd)?.ToString("dd.MM.yyyy") ?? "—"} → {Time.Local(pr.End):dd.MM.yyyy}" : "") });
@@ -281,7 +281,7 @@ public sealed class SerialService : ISerialService
             if (p is not null)
             {
                 p.Stock -= 1;
-                db.StockMovements.Add(new StockMovement { ProductId = p.Id, Quantity = -1, Type = StockMovementType.Damaged,
+                db.StockMovements.Add(new StockMovement { ProductId = p.Id, Quantity = -1, Type = StockMovementType.Damage,
                     UserId = by.Id, Reason = $"Hurda (seri {u.Serial}): {reason.Trim()}" });
             }
         }
@@ -312,7 +312,7 @@ public sealed class SerialService : ISerialService
 
         var old = await db.SerialUnits.FirstOrDefaultAsync(x => x.Id == soldUnitId) ?? throw new PosException("Seri kaydı bulunamadı.");
         // A unit at service can be exchanged too; it still ends as Returned.
-        if (old.Status is not (SerialStatus.Sold or SerialStatus.AtService) || old.SaleId is null)
+        if (old.Status is not (SerialStatus.Sold or SerialStatus.InService) || old.SaleId is null)
             throw new PosException($"Yalnızca satılmış ürün değiştirilebilir (durum: {SerialRules.StatusText(old.Status)}).");
 
         var p = await db.Products.FindAsync(old.ProductId) ?? throw new PosException("Ürün bulunamadı.");
@@ -359,7 +359,7 @@ public sealed class SerialService : ISerialService
         // stock again.
         old.Status = SerialStatus.Returned;
         p.Stock -= 1;
-        db.StockMovements.Add(new StockMovement { ProductId = p.Id, Quantity = -1, Type = StockMovementType.Damaged,
+        db.StockMovements.Add(new StockMovement { ProductId = p.Id, Quantity = -1, Type = StockMovementType.Damage,
             UserId = by.Id, Reason = $"Değişim (satış #{seq:D6}): {old.Serial} → {fresh.Serial}" });
         // Serials is stored as one ", "-joined string. Only the entry exactly equal to the old
         // serial is swapped, so "A, B, C" with B replaced by D becomes "A, D, C". If the line is
@@ -368,10 +368,10 @@ public sealed class SerialService : ISerialService
             line.Serials = string.Join(", ", ses.Split(", ").Select(n => n == old.Serial ? fresh.Serial : n));
 
         var r = reason.Trim();
-        db.SerialEvents.Add(new SerialEvent { SerialUnitId = old.Id, Type = SerialEventType.ReplacedOut, UserId = by.Id,
+        db.SerialEvents.Add(new SerialEvent { SerialUnitId = old.Id, Type = SerialEventType.ExchangedIn, UserId = by.Id,
             SaleId = old.SaleId, WarrantyStart = old.WarrantyStart, WarrantyEnd = old.WarrantyEnd,
             Detail = $"Satış #{seq:D6}: yerine {fresh.Serial} verildi · {r}" });
-        db.SerialEvents.Add(new SerialEvent { SerialUnitId = fresh.Id, Type = SerialEventType.ReplacedIn, UserId = by.Id,
+        db.SerialEvents.Add(new SerialEvent { SerialUnitId = fresh.Id, Type = SerialEventType.ExchangedOut, UserId = by.Id,
             SaleId = old.SaleId, WarrantyStart = ws, WarrantyEnd = we,
             Detail = $"Satış #{seq:D6}: {old.Serial} yerine verildi · {(period is null ? "eski garanti devam ediyor" : "garanti yeniden başladı")} · {WarrantyBit(we)} · {r}" });
         db.AuditLogs.Add(new AuditLog { UserId = by.Id, Action = "Seri değişimi", Detail = $"{p.Name}: {old.Serial} → {fresh.Serial} (satış #{seq:D6}) · {r}" });
@@ -388,7 +388,7 @@ public sealed class SerialService : ISerialService
     {
         await using var db = _db.CreateDbContext();
         var units = await db.SerialUnits.AsNoTracking()
-            .Where(u => u.WarrantyEnd != null && (u.Status == SerialStatus.Sold || u.Status == SerialStatus.AtService))
+            .Where(u => u.WarrantyEnd != null && (u.Status == SerialStatus.Sold || u.Status == SerialStatus.InService))
             .OrderBy(u => u.WarrantyEnd).ToListAsync();
         var now = DateTime.UtcNow;
         // Filtered in memory against one "now", which is also used for the status column so the

@@ -32,24 +32,24 @@ public sealed partial class SerialTraceService : ISerialTraceService
 
     public static string EventText(SerialEventType t) => t switch
     {
-        SerialEventType.Received => "Stoka giriş",
+        SerialEventType.StockIn => "Stoka giriş",
         SerialEventType.Sold => "Perakende satış",
-        SerialEventType.Returned => "İade alındı",
-        SerialEventType.SaleVoided => "Satış iptali",
-        SerialEventType.ToService => "Servise alındı",
-        SerialEventType.FromService => "Servisten döndü",
+        SerialEventType.Refunded => "İade alındı",
+        SerialEventType.SaleCancelled => "Satış iptali",
+        SerialEventType.ServiceIn => "Servise alındı",
+        SerialEventType.ServiceOut => "Servisten döndü",
         SerialEventType.ServiceNote => "Servis notu",
-        SerialEventType.ServicePromised => "Teslim tarihi",
+        SerialEventType.DeliveryDate => "Teslim tarihi",
         SerialEventType.Scrapped => "Hurda",
-        SerialEventType.RexchangeReceived => "Değişimle geri alındı",
-        SerialEventType.RexchangeIssued => "Değişimle verildi",
-        SerialEventType.PurchaseFromSupplier => "Tedarikçiden alış",
-        SerialEventType.SoldWithInvoice => "Satış belgesiyle satış",
-        SerialEventType.ReturnedToSupplier => "Tedarikçiye iade",
-        SerialEventType.SentToSupplierWarranty => "Tedarikçiye garanti gönderimi",
-        SerialEventType.ReceivedFromSupplier => "Tedarikçiden döndü",
-        SerialEventType.PurchaseSourceOverride => "Alış kaynağı düzeltildi",
-        SerialEventType.ServiceReceiptLinked => "Servis kaydı açıldı",
+        SerialEventType.ExchangedIn => "Değişimle geri alındı",
+        SerialEventType.ExchangedOut => "Değişimle verildi",
+        SerialEventType.Purchased => "Tedarikçiden alış",
+        SerialEventType.SoldByDocument => "Satış belgesiyle satış",
+        SerialEventType.PurchaseReturned => "Tedarikçiye iade",
+        SerialEventType.SentToSupplier => "Tedarikçiye garanti gönderimi",
+        SerialEventType.BackFromSupplier => "Tedarikçiden döndü",
+        SerialEventType.SourceCorrected => "Alış kaynağı düzeltildi",
+        SerialEventType.ServiceCaseOpened => "Servis kaydı açıldı",
         _ => t.ToString(),
     };
     /// <summary>
@@ -60,7 +60,7 @@ public sealed partial class SerialTraceService : ISerialTraceService
     public async Task CorrectPurchaseSourceAsync(Guid unitId, Guid supplierId, DateTime? purchasedAtLocal, decimal? price, string note, SessionUser by)
     {
         // The permission check comes before any database work.
-        TradeLedger.Require(by, Permission.Backdate, "Seri kaydı düzeltme yetkiniz yok.");
+        TradeLedger.Require(by, Permission.TradeDocs, "Seri kaydı düzeltme yetkiniz yok.");
         if (string.IsNullOrWhiteSpace(note)) throw new PosException("Düzeltmenin dayanağını yazın (ör. tedarikçi faturası no).");
 
         await using var db = factory.CreateDbContext();
@@ -80,7 +80,7 @@ public sealed partial class SerialTraceService : ISerialTraceService
         u.PurchaseSourceNote = "Elle düzeltme: " + note.Trim();
         db.SerialEvents.Add(new SerialEvent
         {
-            SerialUnitId = u.Id, Type = SerialEventType.PurchaseSourceOverride, UserId = by.Id,
+            SerialUnitId = u.Id, Type = SerialEventType.SourceCorrected, UserId = by.Id,
             Detail = $"Alış kaynağı elle girildi: {sup.Code} {sup.Name} · {note.Trim()}"
         });
         db.AuditLogs.Add(new AuditLog { UserId = by.Id, Action = "Seri alış kaynağı düzeltildi", Detail = $"{u.Serial}: {sup.Name} · {note.Trim()}" });

@@ -18,7 +18,7 @@ public sealed class ServiceCaseService : IServiceCaseService
 
     public async Task<ServiceCase> OpenAsync(ServiceIntake i, SessionUser by)
     {
-        TradeLedger.Require(by, Permission.Warehouse, "Servis kaydı yetkiniz yok.");
+        TradeLedger.Require(by, Permission.ServiceCases, "Servis kaydı yetkiniz yok.");
         if (string.IsNullOrWhiteSpace(i.Fault)) throw new PosException("Arıza açıklaması gerekli.");
 
         // The gate is taken before any context is opened and released in finally, so a thrown
@@ -40,10 +40,10 @@ public sealed class ServiceCaseService : IServiceCaseService
                         (i.ProductId == null || u.ProductId == i.ProductId)).ToListAsync();
                 if (hits.Count > 1) throw new PosException("Bu seri numarası birden çok üründe kayıtlı; ürünü seçin.");
                 unit = hits.FirstOrDefault();
-                // Only Closed and Resolved count as finished, so a Returned or Replaced case still
-                // blocks a second intake for the same serial.
+                // Only Closed and DeliveredToCustomer count as finished, so an AtService or
+                // ReplacementApproved case still blocks a second intake for the same serial.
                 if (unit != null && await db.ServiceCases.AnyAsync(c => c.SerialUnitId == unit.Id
-                        && c.Status != ServiceStatus.Closed && c.Status != ServiceStatus.Resolved))
+                        && c.Status != ServiceStatus.Closed && c.Status != ServiceStatus.DeliveredToCustomer))
                     throw new PosException("Bu seri için açık bir servis kaydı zaten var.");
             }
             // FirstAsync throws if the unit's product row is missing. With no unit and no matching
@@ -106,7 +106,7 @@ public sealed class ServiceCaseService : IServiceCaseService
                 if (unit.Status == SerialStatus.Sold) unit.Status = SerialStatus.InService;
                 db.SerialEvents.Add(new SerialEvent
                 {
-                    SerialUnitId = unit.Id, Type = SerialEventType.Service, UserId = by.Id,
+                    SerialUnitId = unit.Id, Type = SerialEventType.ServiceCaseOpened, UserId = by.Id,
                     Detail = $"{c.No}: {c.Fault} · {warrantyNote}"
                 });
             }
@@ -121,22 +121,22 @@ public sealed class ServiceCaseService : IServiceCaseService
         finally { TradeLedger.Gate.Release(); }
     }
 
-    /// <summary>Durum değiştir. <see cref="ServiceStatus.InTransit"/> kendi yoludur; burada değil.</summary>
+    /// <summary>Durum değiştir. <see cref="ServiceStatus.SentToSupplier"/> kendi yoludur; burada değil.</summary>
     public async Task ChangeStatusAsync(Guid caseId, ServiceStatus status, string? note, SessionUser by)
     {
-        TradeLedger.Require(by, Permission.Warehouse, "Servis kaydı yetkiniz yok.");
+        TradeLedger.Require(by, Permission.ServiceCases, "Servis kaydı yetkiniz yok.");
         await using var db = Db.CreateDbContext();
         var c = await db.ServiceCases.FirstOrDefaultAsync(x => x.Id == caseId)
             ?? throw new PosException("Servis kaydı bulunamadı.");
-        // Only Closed cases are frozen. A Resolved case can still be moved again.
+        // Only Closed cases are frozen. A DeliveredToCustomer case can still be moved again.
         if (c.Status == ServiceStatus.Closed) throw new PosException("Kapanmış kayıt değiştirilemez.");
-        // InTransit is set only by ShipAsync, which also writes the shipment line and the stock
+        // SentToSupplier is set only by ShipAsync, which also writes the shipment line and the stock
         // change.
-        if (status == ServiceStatus.InTransit) throw new PosException("Tedarikçiye gönderim, gönderim belgesiyle yapılır.");
+        if (status == ServiceStatus.SentToSupplier) throw new PosException("Tedarikçiye gönderim, gönderim belgesiyle yapılır.");
         c.Status = status;
         db.ServiceCaseEvents.Add(new ServiceCaseEvent { CaseId = c.Id, Status = status, UserId = by.Id, Note = note?.Trim() });
 
-        if (status is ServiceStatus.Resolved or ServiceStatus.Closed)
+        if (status is ServiceStatus.DeliveredToCustomer or ServiceStatus.Closed)
         {
             var uid = c.SerialUnitId;
             var u = uid is Guid x2 ? await db.SerialUnits.FirstOrDefaultAsync(x => x.Id == x2) : null;
@@ -145,11 +145,11 @@ public sealed class ServiceCaseService : IServiceCaseService
             if (u != null && u.Status is SerialStatus.InService or SerialStatus.AtSupplier && u.ReplacedBySerialUnitId == null)
             {
                 u.Status = SerialStatus.Sold;
-                db.SerialEvents.Add(new SerialEvent { SerialUnitId = u.Id, Type = SerialEventType.Delivered,
+                db.SerialEvents.Add(new SerialEvent { SerialUnitId = u.Id, Type = SerialEventType.ServiceOut,
                     UserId = by.Id, Detail = $"{c.No}: müşteriye teslim edildi" });
             }
         }
-        // ClosedAt is set only on Closed. Resolved leaves it empty.
+        // ClosedAt is set only on Closed. DeliveredToCustomer leaves it empty.
         if (status == ServiceStatus.Closed) c.ClosedAt = DateTime.UtcNow;
         db.AuditLogs.Add(new AuditLog { UserId = by.Id, Action = "Servis durumu",
             Detail = $"{c.No}: {TradeNames.Service(status)}{(string.IsNullOrWhiteSpace(note) ? "" : " · " + note.Trim())}" });
@@ -165,7 +165,7 @@ public sealed class ServiceCaseService : IServiceCaseService
     public async Task<SupplierShipment> ShipAsync(Guid supplierId, IReadOnlyList<Guid> caseIds,
         string? carrier, string? trackingNo, SessionUser by)
     {
-        TradeLedger.Require(by, Permission.Warehouse, "Servis kaydı yetkiniz yok.");
+        TradeLedger.Require(by, Permission.ServiceCases, "Servis kaydı yetkiniz yok.");
         if (caseIds.Count == 0) throw new PosException("Gönderilecek servis kaydı seçin.");
         await TradeLedger.Gate.WaitAsync();
         try
@@ -196,16 +196,16 @@ public sealed class ServiceCaseService : IServiceCaseService
             {
                 // Throwing mid-loop leaves earlier changes only tracked. The transaction is
                 // disposed without commit, so nothing is stored.
-                if (c.Status is ServiceStatus.Resolved or ServiceStatus.Closed)
+                if (c.Status is ServiceStatus.DeliveredToCustomer or ServiceStatus.Closed)
                     throw new PosException($"{c.No} kapanmış; gönderilemez.");
                 // A case already tied to another supplier is refused. A case with no supplier
                 // takes the chosen one on the next line.
                 if (c.SupplierAccountId is Guid existing && existing != sup.Id)
                     throw new PosException($"{c.No}: ürün başka bir tedarikçiden alınmış; bu tedarikçiye gönderilemez.");
                 c.SupplierAccountId ??= sup.Id;
-                c.Status = ServiceStatus.InTransit;
+                c.Status = ServiceStatus.SentToSupplier;
                 shipment.Lines.Add(new SupplierShipmentLine { ShipmentId = shipment.Id, ServiceCaseId = c.Id });
-                db.ServiceCaseEvents.Add(new ServiceCaseEvent { CaseId = c.Id, Status = ServiceStatus.InTransit,
+                db.ServiceCaseEvents.Add(new ServiceCaseEvent { CaseId = c.Id, Status = ServiceStatus.SentToSupplier,
                     UserId = by.Id, Note = $"{shipment.No} ile {sup.Name}'e gönderildi"
                         + (shipment.TrackingNo == null ? "" : $" · takip {shipment.TrackingNo}") });
 
@@ -217,12 +217,12 @@ public sealed class ServiceCaseService : IServiceCaseService
                         var prod = await db.Products.FirstAsync(x => x.Id == u.ProductId);
                         prod.Stock -= 1;
                         db.StockMovements.Add(new StockMovement { ProductId = prod.Id, Quantity = -1,
-                            Type = StockMovementType.Reservation, UserId = by.Id,
+                            Type = StockMovementType.ServiceOut, UserId = by.Id,
                             AccountId = sup.Id, SerialUnitId = u.Id,
                             Reason = $"Garanti gönderimi {shipment.No} ({c.No})" });
                     }
                     u.Status = SerialStatus.AtSupplier;
-                    db.SerialEvents.Add(new SerialEvent { SerialUnitId = u.Id, Type = SerialEventType.ReturnedToSupplier,
+                    db.SerialEvents.Add(new SerialEvent { SerialUnitId = u.Id, Type = SerialEventType.SentToSupplier,
                         UserId = by.Id, Detail = $"{shipment.No} → {sup.Name}" + (shipment.TrackingNo == null ? "" : $" · takip {shipment.TrackingNo}") });
                 }
             }
@@ -250,7 +250,7 @@ public sealed class ServiceCaseService : IServiceCaseService
     /// <summary>Tedarikçi cevabını işle: onarıldı / yenisi / değiştirildi / reddedildi.</summary>
     public async Task ShipmentReturnAsync(Guid shipmentId, Guid caseId, string result, SessionUser by)
     {
-        TradeLedger.Require(by, Permission.Warehouse, "Servis kaydı yetkiniz yok.");
+        TradeLedger.Require(by, Permission.ServiceCases, "Servis kaydı yetkiniz yok.");
         if (string.IsNullOrWhiteSpace(result)) throw new PosException("Tedarikçi cevabını / sonucu yazın.");
         await TradeLedger.Gate.WaitAsync();
         try
@@ -268,13 +268,13 @@ public sealed class ServiceCaseService : IServiceCaseService
             line.Result = result.Trim();
             // The shipment closes only when every line is back. For example, 2 of 3 returned gives
             // Partial.
-            sh.Status = sh.Lines.All(l => l.ReturnedAt != null) ? ShipmentStatus.Closed : ShipmentStatus.Partial;
+            sh.Status = sh.Lines.All(l => l.ReturnedAt != null) ? ShipmentStatus.Returned : ShipmentStatus.PartiallyReturned;
 
             var c = await db.ServiceCases.FirstAsync(x => x.Id == caseId);
-            // The case becomes Returned whatever the supplier's result was. The result text is
+            // The case becomes AtService whatever the supplier's result was. The result text is
             // kept on the line and in the event.
-            c.Status = ServiceStatus.Returned;
-            db.ServiceCaseEvents.Add(new ServiceCaseEvent { CaseId = c.Id, Status = ServiceStatus.Returned, UserId = by.Id,
+            c.Status = ServiceStatus.AtService;
+            db.ServiceCaseEvents.Add(new ServiceCaseEvent { CaseId = c.Id, Status = ServiceStatus.AtService, UserId = by.Id,
                 Note = $"Tedarikçiden döndü ({sh.No}): {result.Trim()}" });
 
             // Döndüğü yer: tedarikçi elindeyken stoktan çıkmış olabilir — onu geri koy.
@@ -286,7 +286,7 @@ public sealed class ServiceCaseService : IServiceCaseService
                 // shipment number. That Reason format must stay in step, or returned units will
                 // not be put back in stock.
                 var fromThis = await db.StockMovements.AnyAsync(m => m.SerialUnitId == u.Id
-                    && m.Type == StockMovementType.Reservation && m.Reason!.Contains(sh.No));
+                    && m.Type == StockMovementType.ServiceOut && m.Reason!.Contains(sh.No));
                 // Stock is restored only when this shipment took the unit out of stock. Otherwise
                 // the unit belongs to a customer and goes back to InService without any stock
                 // change.
@@ -296,11 +296,11 @@ public sealed class ServiceCaseService : IServiceCaseService
                     prod.Stock += 1;
                     u.Status = SerialStatus.InStock;
                     db.StockMovements.Add(new StockMovement { ProductId = prod.Id, Quantity = 1,
-                        Type = StockMovementType.ReturnIn, UserId = by.Id, AccountId = sh.SupplierAccountId,
+                        Type = StockMovementType.ServiceBack, UserId = by.Id, AccountId = sh.SupplierAccountId,
                         SerialUnitId = u.Id, Reason = $"Garantiden dönüş {sh.No} ({c.No})" });
                 }
                 else u.Status = SerialStatus.InService;
-                db.SerialEvents.Add(new SerialEvent { SerialUnitId = u.Id, Type = SerialEventType.ReturnedFromSupplier,
+                db.SerialEvents.Add(new SerialEvent { SerialUnitId = u.Id, Type = SerialEventType.BackFromSupplier,
                     UserId = by.Id, Detail = $"{sh.No}: {result.Trim()}" });
             }
             // Each reply is appended with " · ", and an empty earlier response is skipped so the
@@ -316,7 +316,7 @@ public sealed class ServiceCaseService : IServiceCaseService
     /// <summary>Garanti değişimi: müşterinin serisi yerine stoktaki aynı ürünün başka bir serisi verilir.</summary>
     public async Task<string> ReplaceAsync(Guid caseId, Guid newUnitId, string? note, SessionUser by)
     {
-        TradeLedger.Require(by, Permission.Warehouse, "Servis kaydı yetkiniz yok.");
+        TradeLedger.Require(by, Permission.ServiceCases, "Servis kaydı yetkiniz yok.");
         await TradeLedger.Gate.WaitAsync();
         try
         {
@@ -354,22 +354,22 @@ public sealed class ServiceCaseService : IServiceCaseService
             // keeps its status.
             if (old.Status is SerialStatus.Sold or SerialStatus.InService) old.Status = SerialStatus.Scrapped;
 
-            db.SerialEvents.Add(new SerialEvent { SerialUnitId = old.Id, Type = SerialEventType.Replaced, UserId = by.Id,
+            db.SerialEvents.Add(new SerialEvent { SerialUnitId = old.Id, Type = SerialEventType.ExchangedIn, UserId = by.Id,
                 Detail = $"{c.No}: yerine {nu.Serial} verildi · {note!.Trim()}" });
-            db.SerialEvents.Add(new SerialEvent { SerialUnitId = nu.Id, Type = SerialEventType.WarrantyReplacement, UserId = by.Id,
+            db.SerialEvents.Add(new SerialEvent { SerialUnitId = nu.Id, Type = SerialEventType.ExchangedOut, UserId = by.Id,
                 WarrantyStart = nu.WarrantyStart, WarrantyEnd = nu.WarrantyEnd,
                 Detail = $"{c.No}: {old.Serial} yerine müşteriye verildi · {note!.Trim()}" });
             product.Stock -= 1;
             db.StockMovements.Add(new StockMovement { ProductId = product.Id, Quantity = -1,
-                Type = StockMovementType.Reservation, UserId = by.Id,
+                Type = StockMovementType.StockOut, UserId = by.Id,
                 AccountId = nu.CustomerAccountId, SerialUnitId = nu.Id,
                 Reason = $"Garanti değişimi {c.No}: {old.Serial} → {nu.Serial}" });
 
             c.ReplacementSerialUnitId = nu.Id;
-            // Replaced is neither Closed nor Resolved, so the case still counts as open in
+            // ReplacementApproved is neither Closed nor DeliveredToCustomer, so the case still counts as open in
             // OpenAsync and ListAsync.
-            c.Status = ServiceStatus.Replaced;
-            db.ServiceCaseEvents.Add(new ServiceCaseEvent { CaseId = c.Id, Status = ServiceStatus.Replaced, UserId = by.Id,
+            c.Status = ServiceStatus.ReplacementApproved;
+            db.ServiceCaseEvents.Add(new ServiceCaseEvent { CaseId = c.Id, Status = ServiceStatus.ReplacementApproved, UserId = by.Id,
                 Note = $"Değişim: {old.Serial} → {nu.Serial}. {note.Trim()}" });
             db.AuditLogs.Add(new AuditLog { UserId = by.Id, Action = "Garanti değişimi",
                 Detail = $"{c.No}: {old.Serial} → {nu.Serial}" });
@@ -384,8 +384,8 @@ public sealed class ServiceCaseService : IServiceCaseService
     {
         await using var db = Db.CreateDbContext();
         var q = db.ServiceCases.AsNoTracking().AsQueryable();
-        // Open means neither Closed nor Resolved, the same rule OpenAsync uses.
-        if (onlyOpen) q = q.Where(c => c.Status != ServiceStatus.Closed && c.Status != ServiceStatus.Resolved);
+        // Open means neither Closed nor DeliveredToCustomer, the same rule OpenAsync uses.
+        if (onlyOpen) q = q.Where(c => c.Status != ServiceStatus.Closed && c.Status != ServiceStatus.DeliveredToCustomer);
         if (!string.IsNullOrWhiteSpace(text))
         {
             var t = text.Trim(); var key = CalleLix.Domain.SerialUnit.Key(t);

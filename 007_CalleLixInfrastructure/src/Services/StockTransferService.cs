@@ -54,14 +54,14 @@ public sealed class StockTransferService : IStockTransferService
             outgoing ? $"{t.ToBranchCode} — {t.ToBranchName}" : $"{t.FromBranchCode} — {t.FromBranchName}",
             t.Status, Time.Local(t.CreatedAt), t.CreatedBy, t.ReceivedAt is { } ra ? Time.Local(ra) : null,
             t.ReceivedBy, t.Lines.Count, t.Lines.Sum(l => l.Quantity), t.Note,
-            !outgoing && t.Status == TransferStatus.Sent,
+            !outgoing && t.Status == TransferStatus.InTransit,
             t.Lines.Select(l => new TransferLineRow(
-                l.ProductName, l.Barcode, l.StockCode, l.Quantity, l.ReceivedQuantity, l.UnitCost)).ToList());
+                l.Id, l.ProductName, l.Barcode, l.Quantity, l.ReceivedQuantity, l.ProductId is not null)).ToList());
     }
 
     public async Task<TransferRow> SendAsync(Guid toBranchId, IReadOnlyList<TransferLineInput> lines, string? note, SessionUser by)
     {
-        if (!by.Can(Permission.InventoryAdjust)) throw new PosException("Stok değiştirme yetkiniz yok.");
+        if (!by.Can(Permission.StockChange)) throw new PosException("Stok değiştirme yetkiniz yok.");
         if (lines.Count == 0) throw new PosException("Transfer edilecek ürün ekleyin.");
         if (lines.Any(l => l.Quantity <= 0)) throw new PosException("Miktarlar sıfırdan büyük olmalı.");
         // One line per product keeps one stock movement and one transfer line per product.
@@ -144,7 +144,7 @@ public sealed class StockTransferService : IStockTransferService
 
     public async Task<TransferRow> ReceiveAsync(Guid transferId, IReadOnlyList<ReceiveLine> lines, string? note, SessionUser by)
     {
-        if (!by.Can(Permission.InventoryAdjust)) throw new PosException("Stok değiştirme yetkiniz yok.");
+        if (!by.Can(Permission.StockChange)) throw new PosException("Stok değiştirme yetkiniz yok.");
 
         await using var db = _factory.CreateDbContext();
         var meStr = await Get(db, "Branch.Id");
@@ -157,7 +157,7 @@ public sealed class StockTransferService : IStockTransferService
         if (t.ToBranchId != me) throw new PosException("Bu transfer bu şubeye gönderilmemiş.");
         // Received and Discrepancy transfers are both rejected, so stock is added only once per
         // transfer.
-        if (t.Status != TransferStatus.Sent) throw new PosException("Bu transfer zaten teslim alınmış.");
+        if (t.Status != TransferStatus.InTransit) throw new PosException("Bu transfer zaten teslim alınmış.");
 
         // Duplicate LineIds make ToDictionary throw before anything is changed.
         var given = lines.ToDictionary(l => l.LineId, l => l.ReceivedQuantity);
@@ -200,7 +200,7 @@ public sealed class StockTransferService : IStockTransferService
         if (diff && string.IsNullOrWhiteSpace(note))
             throw new PosException("Gönderilenden farklı miktar teslim alınıyor; farkın nedenini yazın.");
 
-        t.Status = diff ? TransferStatus.Discrepancy : TransferStatus.Received;
+        t.Status = diff ? TransferStatus.ReceivedWithDifference : TransferStatus.Received;
         t.ReceivedAt = DateTime.UtcNow;
         t.ReceivedBy = by.DisplayName;
         t.ReceiveNote = string.IsNullOrWhiteSpace(note) ? null : note.Trim();
@@ -238,7 +238,7 @@ public sealed class StockTransferService : IStockTransferService
                 Id = s.Id, TransferNo = s.TransferNo, FromBranchId = s.FromBranchId,
                 FromBranchCode = s.FromBranchCode, FromBranchName = s.FromBranchName,
                 ToBranchId = s.ToBranchId, ToBranchCode = s.ToBranchCode, ToBranchName = s.ToBranchName,
-                Status = TransferStatus.Sent, CreatedAt = s.CreatedAt, CreatedBy = s.CreatedBy, Note = s.Note,
+                Status = TransferStatus.InTransit, CreatedAt = s.CreatedAt, CreatedBy = s.CreatedBy, Note = s.Note,
                 Lines = s.Lines.Select(l => new StockTransferLine
                 {
                     Id = l.Id, TransferId = s.Id,
@@ -254,7 +254,7 @@ public sealed class StockTransferService : IStockTransferService
             });
         }
         // Merkez yalnızca gönderen şube için teslim alma durumunu geri yazar.
-        else if (existing.FromBranchId == me && existing.Status == TransferStatus.Sent && s.Status != TransferStatus.Sent)
+        else if (existing.FromBranchId == me && existing.Status == TransferStatus.InTransit && s.Status != TransferStatus.InTransit)
         {
             // The sender copies the receiving result only once, while its copy is still Sent.
             // Later pushes for the same transfer change nothing.

@@ -63,8 +63,8 @@ internal static class TradeLedger
     /// <summary>
     /// Dealer accounts both supply and buy.
     /// </summary>
-    internal static bool CanSupply(AccountType t) => t is AccountType.Supplier or AccountType.Dealer;
-    internal static bool CanBuy(AccountType t) => t is AccountType.Customer or AccountType.Dealer;
+    internal static bool CanSupply(AccountType t) => t is AccountType.Supplier or AccountType.Both;
+    internal static bool CanBuy(AccountType t) => t is AccountType.Customer or AccountType.Both;
 
     /// <summary>
     /// Kilitsiz çekirdek — çağıran Gate'i kendisi alır.
@@ -81,7 +81,7 @@ internal static class TradeLedger
         if (!acc.IsActive) throw new PosException("Pasif cariye işlem yapılamaz.");
 
         BankAccount? bank = null;
-        if (i.Channel == FinanceChannel.BankTransfer)
+        if (i.Channel == FinanceChannel.Bank)
         {
             bank = await db.BankAccounts.FirstOrDefaultAsync(b => b.Id == i.BankAccountId)
                    ?? throw new PosException("Banka hesabı seçin.");
@@ -117,11 +117,11 @@ internal static class TradeLedger
                     throw new PosException("Eşleştirilen belge bu cariye ait değil.");
                 if (doc.Status is TradeDocStatus.Draft or TradeDocStatus.Cancelled)
                     throw new PosException($"{doc.No}: taslak veya iptal belgeye ödeme eşleştirilemez.");
-                // Collections match only sales invoices and waybills. Payments match only purchase
-                // invoices and purchase returns.
+                // Collections match only sales and purchase returns (money in). Payments match only
+                // purchases and sales returns (money out).
                 var ok = i.Kind == FinanceKind.Collection
-                    ? doc.Kind is TradeDocKind.SalesInvoice or TradeDocKind.Waybill
-                    : doc.Kind is TradeDocKind.PurchaseInvoice or TradeDocKind.PurchaseReturn;
+                    ? doc.Kind is TradeDocKind.Sale or TradeDocKind.PurchaseReturn
+                    : doc.Kind is TradeDocKind.Purchase or TradeDocKind.SaleReturn;
                 if (!ok)
                     throw new PosException($"{doc.No}: {(i.Kind == FinanceKind.Collection ? "tahsilat" : "ödeme")} bu belge türüne eşleştirilemez.");
                 // For example, a total of 1000 with 600 already paid leaves 400 open, so an
@@ -166,7 +166,7 @@ internal static class TradeLedger
             {
                 ShiftId = sid.Value, UserId = by.Id,
                 Amount = i.Kind == FinanceKind.Collection ? amount : -amount,
-                Type = i.Kind == FinanceKind.Collection ? CashMovementType.CustomerPayment : CashMovementType.SupplierPayment,
+                Type = i.Kind == FinanceKind.Collection ? CashMovementType.AccountCollection : CashMovementType.CashOut,
                 Description = $"{e.No} {(i.Kind == FinanceKind.Collection ? "tahsilat" : "tedarikçiye ödeme")}: {acc.Name}"
             });
         }
@@ -177,7 +177,7 @@ internal static class TradeLedger
             {
                 BankAccountId = bank.Id, Date = e.Date,
                 Amount = i.Kind == FinanceKind.Collection ? amount : -amount,
-                Type = i.Kind == FinanceKind.Collection ? BankTxType.Deposit : BankTxType.Withdrawal,
+                Type = i.Kind == FinanceKind.Collection ? BankTxType.Collection : BankTxType.Payment,
                 AccountId = acc.Id, FinanceEntryId = e.Id,
                 Description = $"{e.No} {acc.Name}", UserId = by.Id
             });
@@ -210,7 +210,7 @@ internal static class TradeLedger
     internal static PaymentMethod Method(FinanceChannel c) => c switch
     {
         FinanceChannel.Cash => PaymentMethod.Cash,
-        FinanceChannel.CreditCard => PaymentMethod.Card,
-        _ => PaymentMethod.BankTransfer
+        FinanceChannel.Card => PaymentMethod.CardExternalManual,
+        _ => PaymentMethod.Bank
     };
 }

@@ -46,7 +46,7 @@ public sealed class TradeService : ITradeService
             // At draft time a return only has to point at an approved, non-cancelled document of
             // the matching kind for the same account. Quantity limits are checked at approval in
             // CheckReturnAsync.
-            if (input.Kind is TradeDocKind.PurchaseReturn or TradeDocKind.SalesReturn)
+            if (input.Kind is TradeDocKind.PurchaseReturn or TradeDocKind.SaleReturn)
             {
                 if (input.OriginalDocumentId is not { } oid)
                     throw new PosException("İade belgesi için asıl belgeyi seçin.");
@@ -178,7 +178,7 @@ public sealed class TradeService : ITradeService
             var acc = await db.Accounts.FirstAsync(a => a.Id == d.AccountId);
             // Return quantities are checked at approval, not at save, because only approved
             // returns count toward what has already been returned.
-            if (d.Kind is TradeDocKind.PurchaseReturn or TradeDocKind.SalesReturn)
+            if (d.Kind is TradeDocKind.PurchaseReturn or TradeDocKind.SaleReturn)
                 await CheckReturnAsync(db, d);
 
             if (d.Kind == TradeDocKind.Sale) await AccountRules.RequireForSaleAsync(db, acc.Id, d.Total);
@@ -186,10 +186,10 @@ public sealed class TradeService : ITradeService
             // sales return credit it.
             var (deb, cre, type) = d.Kind switch
             {
-                TradeDocKind.Purchase => (0m, d.Total, AccountTxType.PurchaseInvoice),
-                TradeDocKind.Sale => (d.Total, 0m, AccountTxType.SalesInvoice),
+                TradeDocKind.Purchase => (0m, d.Total, AccountTxType.Purchase),
+                TradeDocKind.Sale => (d.Total, 0m, AccountTxType.SaleDocument),
                 TradeDocKind.PurchaseReturn => (d.Total, 0m, AccountTxType.PurchaseReturn),
-                _ => (0m, d.Total, AccountTxType.SalesReturn)
+                _ => (0m, d.Total, AccountTxType.SaleDocumentReturn)
             };
             // The ledger entry is dated on the document date, not on the approval time.
             db.AccountTransactions.Add(new AccountTransaction
@@ -272,7 +272,7 @@ public sealed class TradeService : ITradeService
             await using var tx = await db.Database.BeginTransactionAsync();
             var d = await db.TradeDocuments.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == id)
                     ?? throw new PosException("Belge bulunamadı.");
-            if (d.Status is not (TradeDocStatus.Approved or TradeDocStatus.PartialDelivery))
+            if (d.Status is not (TradeDocStatus.Approved or TradeDocStatus.PartiallyDelivered))
                 throw new PosException("Teslimat yalnızca onaylı ve tamamlanmamış belgeye yapılabilir.");
             await DeliverCoreAsync(db, d, deliveries, by);
             await db.SaveChangesAsync();
@@ -364,7 +364,7 @@ public sealed class TradeService : ITradeService
                             if (u.SupplierAccountId != d.AccountId)
                                 throw new PosException(serials[i] + " bu tedarikçiden alınmamış; başka bir carinin alışına iade edilemez.");
                             u.Status = SerialStatus.Returned;
-                            db.SerialEvents.Add(new SerialEvent { SerialUnitId = u.Id, Type = SerialEventType.Returned, UserId = by.Id,
+                            db.SerialEvents.Add(new SerialEvent { SerialUnitId = u.Id, Type = SerialEventType.PurchaseReturned, UserId = by.Id,
                                 Detail = "Alış iadesi " + d.No });
                             break;
                         default: // satış iadesi → tekrar stok girişi (durum: yeniden stokta)
@@ -374,7 +374,7 @@ public sealed class TradeService : ITradeService
                                 || u.CustomerAccountId != d.AccountId)
                                 throw new PosException(serials[i] + " bu müşteriye satılmış görünmüyor; iade alınamaz.");
                             u.Status = SerialStatus.InStock;
-                            db.SerialEvents.Add(new SerialEvent { SerialUnitId = u.Id, Type = SerialEventType.SaleReturned, UserId = by.Id,
+                            db.SerialEvents.Add(new SerialEvent { SerialUnitId = u.Id, Type = SerialEventType.Refunded, UserId = by.Id,
                                 Detail = "Satış iadesi " + d.No });
                             break;
                     }
@@ -386,7 +386,7 @@ public sealed class TradeService : ITradeService
             }
             else if (!inbound && !p.NoStockTracking && p.Stock < del.Quantity && policy != "allow")
             {
-                if (policy != "approve" || !by.Can(Permission.AdjustStock))
+                if (policy != "approve" || !by.Can(Permission.StockChange))
                     throw new PosException($"Stok yetersiz: “{p.Name}” (stok {p.Stock:0.###}, istenen {del.Quantity:0.###}). Stok kuralı: {(policy == "block" ? "engelle" : "yetkili onayı")}.");
             }
             var change = inbound ? del.Quantity : -del.Quantity;
@@ -399,10 +399,10 @@ public sealed class TradeService : ITradeService
                 ProductId = p.Id, Quantity = change,
                 Type = d.Kind switch
                 {
-                    TradeDocKind.Purchase => StockMovementType.Purchase,
+                    TradeDocKind.Purchase => StockMovementType.PurchaseIn,
                     TradeDocKind.Sale => StockMovementType.Sale,
-                    TradeDocKind.PurchaseReturn => StockMovementType.PurchaseReturn,
-                    _ => StockMovementType.SaleReturn
+                    TradeDocKind.PurchaseReturn => StockMovementType.PurchaseReturnOut,
+                    _ => StockMovementType.Return
                 },
                 UserId = by.Id, DocumentId = d.Id, AccountId = d.AccountId,
                 UnitCost = d.Kind is TradeDocKind.Purchase or TradeDocKind.PurchaseReturn ? unitCost : p.PurchasePrice,
@@ -413,7 +413,7 @@ public sealed class TradeService : ITradeService
         // Status is derived from all lines together. Example: one line at 5/5 and another at 0/2
         // gives PartialDelivery.
         d.Status = d.Lines.All(l => l.DeliveredQuantity >= l.Quantity) ? TradeDocStatus.Completed
-            : d.Lines.Any(l => l.DeliveredQuantity > 0) ? TradeDocStatus.PartialDelivery : TradeDocStatus.Approved;
+            : d.Lines.Any(l => l.DeliveredQuantity > 0) ? TradeDocStatus.PartiallyDelivered : TradeDocStatus.Approved;
     }
 
     // ===== İPTAL =====
@@ -464,7 +464,7 @@ public sealed class TradeService : ITradeService
                             };
                             // Serial-tracked return documents cannot be cancelled. This check only
                             // runs for lines that have deliveries and stock tracking.
-                            if (d.Kind is TradeDocKind.PurchaseReturn or TradeDocKind.SalesReturn)
+                            if (d.Kind is TradeDocKind.PurchaseReturn or TradeDocKind.SaleReturn)
                                 throw new PosException("Seri numaralı iade belgesi iptal edilemez; ters yönde yeni belge düzenleyin.");
                             foreach (var u in units)
                             {
@@ -481,7 +481,7 @@ public sealed class TradeService : ITradeService
                                 db.SerialEvents.Add(new SerialEvent
                                 {
                                     SerialUnitId = u.Id, Type = d.Kind == TradeDocKind.Purchase
-                                        ? SerialEventType.Returned : SerialEventType.UndoneBySaleCancel,
+                                        ? SerialEventType.PurchaseReturned : SerialEventType.SaleCancelled,
                                     UserId = by.Id, Detail = d.No + " iptal edildi: " + reason.Trim()
                                 });
                             }
@@ -497,10 +497,10 @@ public sealed class TradeService : ITradeService
                 }
                 // ters kayıt
                 var txs = await db.AccountTransactions.Where(t => t.DocumentId == d.Id && t.ReversalOfId == null
-                    && t.Type != AccountTxType.CancelAdjustment).ToListAsync();
+                    && t.Type != AccountTxType.Reversal).ToListAsync();
                 foreach (var t in txs) db.AccountTransactions.Add(new AccountTransaction
                 {
-                    AccountId = t.AccountId, Type = AccountTxType.CancelAdjustment,
+                    AccountId = t.AccountId, Type = AccountTxType.Reversal,
                     Debit = t.Credit, Credit = t.Debit, ReversalOfId = t.Id,
                     UserId = by.Id, DocumentId = d.Id, Description = d.No + " iptali: " + reason.Trim()
                 });
