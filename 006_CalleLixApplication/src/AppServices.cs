@@ -137,6 +137,48 @@ public sealed class ScanService
     }
 
     /// <summary>
+    /// Okutulan/yazılan tek kodu çözer: terazi etiketi (açıksa), ürün barkodu, seri numarası;
+    /// "2*kod" ile miktar verilir. Hiçbiri tutmazsa ürünsüz ve hatasız sonuç döner — çağıran
+    /// kod/ad aramasına geçer. Etikette ürün yoksa ya da etiket okunamadıysa Error dolar.
+    /// </summary>
+    public async Task<ScanResult> ResolveAsync(string text)
+    {
+        var (qty, code) = SplitQuantity(text ?? "");
+        if (code.Length == 0) return new ScanResult(null, qty, null, false, null);
+
+        var settings = await _settings.GetAsync();
+        var profiles = settings.ScaleBarcodeEnabled ? ScaleProfiles.Load(settings) : [];
+        if (ScaleBarcode.TryParse(code, profiles) is { } label)
+        {
+            // Etiket önekleri ürün barkodlarından önce gelir (ürün kaydı çakışan barkodu reddeder).
+            var p = await _catalog.FindByPluAsync(label.ItemCode);
+            if (p is null)
+                return new ScanResult(null, qty, null, true, $"Terazi etiketindeki ürün kodu ({label.ItemCode}) hiçbir aktif ürünün PLU'su değil.") { Label = label, Code = code };
+            var sale = ScaleBarcode.ToSale(label, p.Unit, p.SalePrice);
+            if (sale is null)
+                return new ScanResult(null, qty, null, true, $"“{p.Name}” terazi etiketi satışa uygun değil (sıfır, eksi veya sınır üstü değer ya da fiyatsız ürün).") { Label = label, Code = code };
+            return new ScanResult(p, sale.Quantity, sale.LabelTotal, true, null) { Label = label, Code = code };
+        }
+
+        if (await _catalog.FindByBarcodeAsync(code) is { } byBarcode)
+            return new ScanResult(byBarcode, qty, null, false, null) { Code = code };
+
+        if (_serials is not null)
+        {
+            var (sp, pick, message) = await _serials.ResolveScanAsync(code);
+            if (message is not null) return new ScanResult(null, qty, null, false, message) { Code = code };
+            // Bir seri tek parçadır; miktar öneki yok sayılır.
+            if (sp is not null && pick is not null) return new ScanResult(sp, 1m, null, false, null, pick) { Code = code };
+        }
+
+        // Etiket önekiyle başlayıp okunamayan kod: ad aramasına düşmek yerine nedeni gösterilir.
+        if (ScaleBarcode.Diagnose(code, profiles) is { } why)
+            return new ScanResult(null, qty, null, false, why) { Code = code };
+
+        return new ScanResult(null, qty, null, false, null) { Code = code };
+    }
+
+    /// <summary>
     /// The code part must not be empty; "2 * 8690" gives quantity 2 and code "8690".
     /// </summary>
     private static readonly Regex QtyPrefix =

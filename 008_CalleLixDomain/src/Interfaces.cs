@@ -88,6 +88,8 @@ public enum WeighSource
     ScaleLabel = 1,
     LiveScale = 2,
     Simulator = 3,
+    /// <summary>Elle girilen ağırlık.</summary>
+    Manual = 4,
 }
 public enum PrintJobKind
 {

@@ -33,18 +33,18 @@ public sealed class CashDrawerService : ICashDrawerService
 
     public async Task<DrawerOpenResult> OpenAsync(string reason, SessionUser by, bool manual, CancellationToken ct = default)
     {
-        var s = await _settings.GetAsync(ct);
+        var s = await _settings.GetAsync();
         // A disabled drawer returns without writing an audit entry. Only attempts that get past
-        // this check are logged.
-        if (!s.DrawerEnabled) return new DrawerOpenResult(false, "Çekmece açık olarak işaretli değil (Settings).");
-        if (string.IsNullOrWhiteSpace(s.PrinterAddress))
+        // this check are logged. A manual open is not held back by the cash-sale setting.
+        if (!manual && !s.OpenDrawerOnCash) return new DrawerOpenResult(false, "Çekmece açık olarak işaretli değil (Settings).");
+        if (string.IsNullOrWhiteSpace(s.PrinterName))
             return await LogAsync(by, reason, false, "çekmece yazıcı adresi ayarlı değil");
         // Any exception from the transport, cancellation included, becomes a logged failure
         // carrying its message.
         try
         {
-            await _transport.SendBytesAsync(s.PrinterAddress.Trim(),
-                ESCPOS.ToDrawerPulse(s), s.PrinterPort, ct);
+            await _transport.SendAsync(PrinterTarget.Parse(s.PrinterName),
+                DrawerCommand.Kick(), ct);
             return await LogAsync(by, reason, true, null);
         }
         catch (Exception ex) { return await LogAsync(by, reason, false, ex.Message); }

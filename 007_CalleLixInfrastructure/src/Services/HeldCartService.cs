@@ -70,7 +70,7 @@ public sealed class HeldCartService : IHeldCartService
         // A missing cart gives a null owner and skips the permission check. The conditional update
         // below then affects no rows and throws.
         if (owner is { } o && o != userId)
-            await Guard.RequireAsync(db, userId, Permission.DeleteHeldCarts, "Bu sepet başka bir personele ait. Devralmak için yetki gerekir.");
+            await Guard.RequireAsync(db, userId, Permission.TakeOverCart, "Bu sepet başka bir personele ait. Devralmak için yetki gerekir.");
 
         var now = DateTime.UtcNow;
         // Status moves from Held to Resumed in a single conditional UPDATE, so when two tills
@@ -153,11 +153,11 @@ public sealed class HeldCartService : IHeldCartService
         // Başkasının sepetini silmek (salt-okunur okuma ile; silmede ayrıca atomik koruma var)
         var owner = await db.HeldCarts.AsNoTracking().Where(h => h.Id == id).Select(h => (Guid?)h.UserId).FirstOrDefaultAsync();
         if (owner is { } ow && ow != userId)
-            await Guard.RequireAsync(db, userId, Permission.DeleteHeldCarts, "Bu sepet başka bir personele ait. Silmek için yetki gerekir.");
+            await Guard.RequireAsync(db, userId, Permission.TakeOverCart, "Bu sepet başka bir personele ait. Silmek için yetki gerekir.");
 
         // Yalnızca hâlâ "bekliyor" ise sil; geri alınmış / zaten silinmiş sepet etkilemez (atomik)
         var affected = await db.HeldCarts.Where(h => h.Id == id && h.Status == HeldCartStatus.Held)
-            .ExecuteUpdateAsync(s => s.SetProperty(h => h.Status, HeldCartStatus.Dismissed));
+            .ExecuteUpdateAsync(s => s.SetProperty(h => h.Status, HeldCartStatus.Deleted));
         // The deletion is logged only when this call actually dismissed the cart.
         if (affected == 1)
         {

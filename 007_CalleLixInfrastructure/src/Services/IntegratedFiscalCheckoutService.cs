@@ -20,7 +20,7 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
 
     private static readonly FiscalState[] Path =
     {
-        FiscalState.Created, FiscalState.Submitting, FiscalState.DeviceSubmitted, FiscalState.DeviceApproved,
+        FiscalState.Created, FiscalState.SentToDevice, FiscalState.WaitingForPayment, FiscalState.PaymentConfirmed,
     };
 
     public IntegratedFiscalCheckoutService(
@@ -35,7 +35,7 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
     private static void Advance(FiscalTransaction t, FiscalState target, string? message = null)
     {
         // Walks along Path one state at a time so each hop passes FiscalStateMachine.Move. For
-        // example, Created to DeviceApproved goes through Submitting and then DeviceSubmitted.
+        // example, Created to PaymentConfirmed goes through SentToDevice and then WaitingForPayment.
         // When either state is off Path or the target is behind the current state, a single Move
         // is made instead.
         var from = Array.IndexOf(Path, t.State);
@@ -54,7 +54,7 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
     {
         var lines = new List<FiscalLine>();
         lines.AddRange(s.Lines.Select((l, i) =>
-            new FiscalLine(l.ProductName, l.Quantity, l.UnitPrice, l.VatRate, l.Total, UnitType.Adet)));
+            new FiscalLine(l.ProductName, l.Quantity, l.UnitPrice, l.VatRate, l.Total, UnitType.Piece)));
         var pays = new List<FiscalPayment>();
         pays.AddRange(s.Payments.Select(p => new FiscalPayment(p.Method, p.Amount)));
         return new FiscalSaleRequest(t.Id, lines, pays, s.Total);
@@ -75,19 +75,19 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
 
         var st = await _settings.GetAsync();
         var device = _devices.Resolve(st);
-        var composed = await _std.ComposeAsync(db, r, CheckoutMode.Integrated, false);
+        var composed = await _std.ComposeAsync(db, r, CheckoutMode.IntegratedFiscal, false);
         var s = composed.Sale;
-        var hasCardPayment = s.Payments.Any(p => p.Method == PaymentMethod.Kart);
-        var hasMixedCash = s.Payments.Any(p => p.Method == PaymentMethod.Nakit);
+        var hasCardPayment = s.Payments.Any(p => p.Method == PaymentMethod.CardIntegrated);
+        var hasMixedCash = s.Payments.Any(p => p.Method == PaymentMethod.Cash);
         // Capability checks run before any transaction row is written, so an unsupported payment
-        // mix leaves no record. Card plus cash also requires MixedPayment.
+        // mix leaves no record. Card plus cash also requires SplitPayment.
         if (hasCardPayment && !device.Capabilities.HasFlag(FiscalCapabilities.CardPayment))
             throw new PosException("Bu cihaz adaptörü kart ödemesini desteklemiyor.");
-        if (hasCardPayment && hasMixedCash && !device.Capabilities.HasFlag(FiscalCapabilities.MixedPayment))
+        if (hasCardPayment && hasMixedCash && !device.Capabilities.HasFlag(FiscalCapabilities.SplitPayment))
             throw new PosException("Bu cihaz adaptörü parçalı ödemeyi desteklemiyor.");
 
         var ids = s.Lines.Select(l => l.ProductId).ToList();
-        // Products missing from this lookup are sent to the device with UnitType.Adet.
+        // Products missing from this lookup are sent to the device with UnitType.Piece.
         var units = await db.Products.AsNoTracking().Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, p => p.Unit);
         var t = new FiscalTransaction
         {
@@ -106,11 +106,11 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
         // device charges, this row and the open-state check above still block a second charge for
         // the same ClientRequestId.
         await db.SaveChangesAsync(); // işlem cihaza göndermeden ÖNCE kalıcı
-        Advance(t, FiscalState.Submitting); // (yazıldı) → sonra cihaza
+        Advance(t, FiscalState.SentToDevice); // (yazıldı) → sonra cihaza
         await db.SaveChangesAsync();
 
         var lines = new List<FiscalLine>(s.Lines.Select(l =>
-            new FiscalLine(l.ProductName, l.Quantity, l.UnitPrice, l.VatRate, l.Total, units.GetValueOrDefault(l.ProductId, UnitType.Adet))));
+            new FiscalLine(l.ProductName, l.Quantity, l.UnitPrice, l.VatRate, l.Total, units.GetValueOrDefault(l.ProductId, UnitType.Piece))));
         var pays = new List<FiscalPayment>(s.Payments.Select(p => new FiscalPayment(p.Method, p.Amount)));
         var req = new FiscalSaleRequest(t.Id, lines, pays, s.Total);
 
@@ -122,15 +122,15 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
                 // The device reference is saved as soon as the document opens, so a later
                 // QueryAsync can find the document even if the sale never completes.
                 t.DeviceRef = docRef; // belge AÇILDIĞINDA (fiş basılmadan) kaydedilir
-                Advance(t, FiscalState.DeviceSubmitted);
+                Advance(t, FiscalState.WaitingForPayment);
                 await db.SaveChangesAsync();
             }, ct);
         }
         catch (Exception ex)
         {
-            // Any exception here, including cancellation through ct, is recorded as Ambiguous and
+            // Any exception here, including cancellation through ct, is recorded as Timeout and
             // never as not charged, because the device may already have taken the payment.
-            res = new DeviceResult(DeviceResultKind.Ambiguous, $"Cihaz iletişiminde beklenmeyen hata: {ex.Message}", null, null);
+            res = new DeviceResult(DeviceResultKind.Timeout, $"Cihaz iletişiminde beklenmeyen hata: {ex.Message}", null, null);
         }
         // A reference saved by the callback is kept; the result's reference fills in only when the
         // callback never ran.
@@ -146,26 +146,26 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
         if (res.IsDefinitelyNotCharged)
         {
             // A Cancelled result ends in Cancelled; every other definitely-not-charged result ends
-            // in Closed.
-            Advance(t, res.Kind == DeviceResultKind.Cancelled ? FiscalState.Cancelled : FiscalState.Closed,
+            // in Failed.
+            Advance(t, res.Kind == DeviceResultKind.Cancelled ? FiscalState.Cancelled : FiscalState.Failed,
                 res.Message);
             await db.SaveChangesAsync();
             throw new PosException(
-                $"{(res.Kind == DeviceResultKind.Rejected ? "Ödeme reddedildi" : res.Kind == DeviceResultKind.Cancelled ? "İşlem iptal edildi" : "Yazarkasa işlemi yapılamadı")}" +
+                $"{(res.Kind == DeviceResultKind.Declined ? "Ödeme reddedildi" : res.Kind == DeviceResultKind.Cancelled ? "İşlem iptal edildi" : "Yazarkasa işlemi yapılamadı")}" +
                 $"{(string.IsNullOrWhiteSpace(res.Message) ? "." : $": {res.Message}")} Tahsilat yapılmadı; sepet korundu.");
         }
 
-        if (res.Kind == DeviceResultKind.Inconsistent)
+        if (res.Kind == DeviceResultKind.Unknown)
         {
-            // The state reaches DeviceApproved first, so NeedsReconcile is entered from the
+            // The state reaches PaymentConfirmed first, so FiscalFinalizationPending is entered from the
             // approved state.
-            Advance(t, FiscalState.DeviceApproved); // para alındı bilgisi geldi
-            Advance(t, FiscalState.NeedsReconcile, res.Message);
+            Advance(t, FiscalState.PaymentConfirmed); // para alındı bilgisi geldi
+            Advance(t, FiscalState.FiscalFinalizationPending, res.Message);
             await db.SaveChangesAsync();
             throw new PosException("Ödeme alındı ancak mali belge tamamlanmadı. Satış henüz kaydedilmedi; yeniden tahsilat YAPMAYIN. Cihazdaki sorunu giderip Ayarlar > Mali İşlemler'den sorgulayın.");
         }
         // belirsiz sonuç
-        Advance(t, FiscalState.Ambiguous, res.Message);
+        Advance(t, FiscalState.UnknownResult, res.Message);
         await db.SaveChangesAsync();
         throw new PosException(
             "Yazarkasadan yanıt alınamadı; işlemin sonucu BELİRSİZ. Ödeme alınmış olabilir: yeniden tahsilat YAPMAYIN. Ayarlar > Mali İşlemler'den sorgulayın.");
@@ -184,23 +184,23 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
         t.DeviceTotal = receipt.DeviceTotal ?? t.DeviceTotal;
         if (!string.IsNullOrWhiteSpace(receipt.DeviceSerial)) t.DeviceSerial = receipt.DeviceSerial;
         if (!string.IsNullOrWhiteSpace(receipt.DeviceModel)) t.Model = receipt.DeviceModel;
-        // Only states before approval advance. NeedsReconcile and NeedsManualReview, reached
+        // Only states before approval advance. FiscalFinalizationPending and ReconciliationRequired, reached
         // through reconcile or manual paths, are left as they are.
-        if (t.State is FiscalState.Created or FiscalState.Submitting or FiscalState.DeviceSubmitted or FiscalState.Ambiguous)
-            Advance(t, FiscalState.DeviceApproved, message);
+        if (t.State is FiscalState.Created or FiscalState.SentToDevice or FiscalState.WaitingForPayment or FiscalState.UnknownResult)
+            Advance(t, FiscalState.PaymentConfirmed, message);
 
         // When the device reports no total, this check is skipped. Otherwise the comparison is
         // exact, so a device total of 99.99 against a sale total of 100.00 blocks the sale.
         if (receipt.DeviceTotal is { } dt && dt != composed.Sale.Total)
         {
-            Advance(t, FiscalState.NeedsManualReview,
+            Advance(t, FiscalState.ReconciliationRequired,
                 $"Cihaz tutarı ({dt:N2}) ile CalleLix tutarı ({composed.Sale.Total:N2}) farklı.");
             await db.SaveChangesAsync();
             throw new PosException(
                 $"Yazarkasa tutarı ({dt:N2} TL) satış tutarından ({composed.Sale.Total:N2} TL) farklı. Satış kaydedilmedi; yetkili mutabakatı gerekiyor.");
         }
         // The approval is saved before PersistAsync, so a failed sale write still leaves
-        // DeviceApproved on record for the catch below.
+        // PaymentConfirmed on record for the catch below.
         await db.SaveChangesAsync();
 
         try
@@ -208,7 +208,7 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
             var cr = await _std.PersistAsync(db, composed, r, sale =>
             {
                 t.SaleId = sale.Id;
-                if (t.State != FiscalState.SalePersisted) t.State = FiscalStateMachine.Move(t.State, FiscalState.SalePersisted);
+                if (t.State != FiscalState.Completed) t.State = FiscalStateMachine.Move(t.State, FiscalState.Completed);
                 t.UpdatedAt = DateTime.UtcNow;
             });
             return cr;
@@ -218,11 +218,11 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
             // satış kaydı yazılamadı; mali işlem onaylı kalır → mutabakat gerekir
             await using var db2 = _dbFactory.CreateDbContext();
             var tx = await db2.FiscalTransactions.FirstAsync(x => x.Id == t.Id);
-            // Only DeviceApproved is moved on. A transaction already in NeedsReconcile or
-            // NeedsManualReview keeps its state.
-            if (tx.State == FiscalState.DeviceApproved)
+            // Only PaymentConfirmed is moved on. A transaction already in FiscalFinalizationPending or
+            // ReconciliationRequired keeps its state.
+            if (tx.State == FiscalState.PaymentConfirmed)
             {
-                tx.State = FiscalStateMachine.Move(tx.State, FiscalState.NeedsReconcile);
+                tx.State = FiscalStateMachine.Move(tx.State, FiscalState.FiscalFinalizationPending);
                 tx.Message = "Cihaz onayladı, satış kaydı yazılamadı: " + ex.Message;
                 tx.UpdatedAt = DateTime.UtcNow;
                 await db2.SaveChangesAsync();
@@ -267,7 +267,7 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
         if (existing is not null)
         {
             t.SaleId = existing.Id;
-            t.State = FiscalState.SalePersisted;
+            t.State = FiscalState.Completed;
             await db.SaveChangesAsync();
             return $"Satış #{existing.ReceiptSeq:D6} zaten kayıtlı; işlem kapatıldı.";
         }
@@ -277,24 +277,24 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
         db.AuditLogs.Add(new AuditLog { UserId = by.Id, Action = "Mali işlem sorgulandı", Detail = $"{t.Id:N} → {res.Kind}: {res.Message}" });
         if (res.IsConfirmed)
         {
-            var composed = await _std.ComposeAsync(db, r, CheckoutMode.Integrated, true);
+            var composed = await _std.ComposeAsync(db, r, CheckoutMode.IntegratedFiscal, true);
             var cr = await FinalizeAsync(db, t, r, composed, res.Receipt, res.Message);
             return $"Cihaz işlemi onayladı. Satış #{cr.ReceiptSeq:D6} kaydedildi; yeniden tahsilat yapılmadı.";
         }
-        if (res.Kind is DeviceResultKind.Rejected or DeviceResultKind.Cancelled)
+        if (res.Kind is DeviceResultKind.Declined or DeviceResultKind.Cancelled)
         {
             // Daha önce ödeme alındı bilgisi geldiyse otomatik kapatma yapılmaz; yetkili elle sonuçlandırır.
-            if (t.State is FiscalState.DeviceApproved or FiscalState.NeedsReconcile)
+            if (t.State is FiscalState.PaymentConfirmed or FiscalState.FiscalFinalizationPending)
             {
-                t.State = FiscalStateMachine.Move(t.State, FiscalState.NeedsManualReview);
+                t.State = FiscalStateMachine.Move(t.State, FiscalState.ReconciliationRequired);
                 t.Message = "Çelişki: daha önce ödeme alındı bilgisi geldi, cihaz şimdi işlem yok diyor. " + res.Message;
                 await db.SaveChangesAsync();
                 return "Cihaz bu işlem için ödeme göstermiyor ancak daha önce ödeme alındı bilgisi gelmişti. Yetkili elle sonuçlandırmalı.";
             }
-            // A transaction in NeedsManualReview closes as Closed. Cancelled is used only for a
+            // A transaction in ReconciliationRequired closes as Failed. Cancelled is used only for a
             // cancel result on a transaction that got past Created.
-            Advance(t, t.State == FiscalState.NeedsManualReview ? FiscalState.Closed
-                     : res.Kind == DeviceResultKind.Cancelled && t.State != FiscalState.Created ? FiscalState.Cancelled : FiscalState.Closed,
+            Advance(t, t.State == FiscalState.ReconciliationRequired ? FiscalState.Failed
+                     : res.Kind == DeviceResultKind.Cancelled && t.State != FiscalState.Created ? FiscalState.Cancelled : FiscalState.Failed,
                 res.Message);
             await db.SaveChangesAsync();
             return "Cihazda bu işlem için ödeme yok. İşlem kapatıldı; satış kaydedilmedi. Müşteriden yeniden tahsilat yapılabilir.";
@@ -304,14 +304,14 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
         t.Message = res.Message is { Length: > 400 } m ? m[..400] : res.Message;
         t.UpdatedAt = DateTime.UtcNow;
         await db.SaveChangesAsync();
-        return res.Kind == DeviceResultKind.Inconsistent
+        return res.Kind == DeviceResultKind.Unknown
             ? "Belge cihazda hâlâ açık: " + res.Message
             : "Sonuç hâlâ belirsiz: " + (res.Message ?? "cihaz yanıt vermedi") + " Cihaz raporundan kontrol edip elle sonuçlandırabilirsiniz.";
     }
 
     public async Task ResolveManuallyAsync(Guid fiscalTxId, bool paid, string? receiptNo, string note, SessionUser by)
     {
-        if (!by.Can(Permission.DeleteSaleOrAdmin)) throw new PosException("Mali işlemi elle sonuçlandırma yetkiniz yok (Müdür veya Yönetici gerekir).");
+        if (!by.Can(Permission.CancelSale)) throw new PosException("Mali işlemi elle sonuçlandırma yetkiniz yok (Müdür veya Yönetici gerekir).");
         if (string.IsNullOrWhiteSpace(note)) throw new PosException("Açıklama gerekli.");
         var (db, t, r) = await LoadOpenAsync(fiscalTxId);
         await using var _ = db;
@@ -320,10 +320,10 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
         if (!paid)
         {
             // An unpaid close from an approved or reconcile state must pass through
-            // NeedsManualReview before Closed.
-            if (t.State is FiscalState.DeviceApproved or FiscalState.NeedsReconcile)
-                t.State = FiscalStateMachine.Move(t.State, FiscalState.NeedsManualReview);
-            t.State = FiscalStateMachine.Move(t.State, FiscalState.Closed);
+            // ReconciliationRequired before Failed.
+            if (t.State is FiscalState.PaymentConfirmed or FiscalState.FiscalFinalizationPending)
+                t.State = FiscalStateMachine.Move(t.State, FiscalState.ReconciliationRequired);
+            t.State = FiscalStateMachine.Move(t.State, FiscalState.Failed);
             t.Message = "Elle kapatıldı (ödeme alınmadı): " + note.Trim();
             t.UpdatedAt = DateTime.UtcNow;
             await db.SaveChangesAsync();
@@ -334,7 +334,7 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
             throw new PosException("Ödeme alındı olarak kaydetmek için cihazın bastığı fiş numarasını girin.");
         // The audit entry is saved before finalizing, so it remains even if FinalizeAsync throws.
         await db.SaveChangesAsync();
-        var composed = await _std.ComposeAsync(db, r, CheckoutMode.Integrated, true);
+        var composed = await _std.ComposeAsync(db, r, CheckoutMode.IntegratedFiscal, true);
         await FinalizeAsync(db, t, r, composed,
             new FiscalReceiptInfo(t.Brand, t.Model, t.DeviceSerial, t.FiscalDocumentNo ?? t.DeviceRef, receiptNo.Trim(), t.ZNo, t.EkuInfo, null, null, "Elle onay: " + by.DisplayName),
             "Elle onaylandı: " + note.Trim());

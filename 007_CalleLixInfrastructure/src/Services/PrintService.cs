@@ -81,7 +81,7 @@ public sealed class PrintService : IPrintService
         var cashier = await db.Users.Where(u => u.Id == sale.UserId).Select(u => u.DisplayName).FirstOrDefaultAsync() ?? "";
         db.PrintJobs.Add(new PrintJob
         {
-            SaleId = saleId, Kind = PrintJobKind.Receipt, IsReprint = true,
+            SaleId = saleId, Kind = PrintJobKind.InfoReceipt, IsReprint = true,
             Content = ReceiptFormatter.Format(sale, cashier, cfg, true, null)
         });
         db.AuditLogs.Add(new AuditLog { UserId = userId, Action = "Fiş yeniden yazdırma",

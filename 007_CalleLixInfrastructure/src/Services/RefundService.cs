@@ -52,7 +52,7 @@ public sealed class RefundService : IRefundService
         if (string.IsNullOrWhiteSpace(r.Reason))
             throw new PosException("İade nedeni gerekli.");
         // Only cash, card or account refunds are accepted.
-        if (r.Method is not (PaymentMethod.Cash or PaymentMethod.Card or PaymentMethod.Account))
+        if (r.Method is not (PaymentMethod.Cash or PaymentMethod.CardExternalManual or PaymentMethod.Account))
             throw new PosException("Geçersiz iade yöntemi.");
 
         await using var db = _factory.CreateDbContext();
@@ -122,7 +122,7 @@ public sealed class RefundService : IRefundService
                 // longer found, get no stock change.
                 if (product is { IsBundle: true })
                     await BundleStock.ApplyAsync(db, product, l.Quantity, 1,
-                        StockMovementType.Refund, sale.Id, by.Id,
+                        StockMovementType.Return, sale.Id, by.Id,
                         $"İade #{sale.ReceiptSeq:D6}: {r.Reason.Trim()}", DateTime.Today);
                 else if (product is not null && !product.NoStockTracking)
                 {
@@ -130,7 +130,7 @@ public sealed class RefundService : IRefundService
                     db.StockMovements.Add(new StockMovement
                     {
                         ProductId = product.Id, Quantity = l.Quantity,
-                        Type = StockMovementType.Refund, SaleId = sale.Id,
+                        Type = StockMovementType.Return, SaleId = sale.Id,
                         UserId = by.Id,
                         Reason = $"İade #{sale.ReceiptSeq:D6}: {r.Reason.Trim()}"
                     });

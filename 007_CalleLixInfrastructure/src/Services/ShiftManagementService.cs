@@ -63,7 +63,7 @@ public sealed class ShiftManagementService : IShiftManagement
         // Tutar 0 ile otomatik açılan vardiyanın önce tutar girmesine izin ver;
         // sonraki değişiklikler (manuel vardiyada) yetki ister.
         bool canEdit = (s.UserId == by.Id && s.AutoOpened && s.OpeningCash == 0)
-                       || by.Can(Permission.ReportsManage);
+                       || by.Can(Permission.ShiftClose);
         if (!canEdit)
             throw new PosException("Açılış tutarını değiştirme yetkiniz yok.");
 
@@ -91,7 +91,7 @@ public sealed class ShiftManagementService : IShiftManagement
             throw new PosException("Açıklama gerekli.");
 
         await using var db = _f.CreateDbContext();
-        await Guard.RequireAsync(db, userId, Permission.CashManage, "Kasa giriş / çıkış kaydı yetkiniz yok.");
+        await Guard.RequireAsync(db, userId, Permission.CashMove, "Kasa giriş / çıkış kaydı yetkiniz yok.");
 
         var shiftId = await ShiftHelper.FindOpenAsync(db, userId)
                       ?? throw new PosException("Önce kasayı açın.");
@@ -128,7 +128,7 @@ public sealed class ShiftManagementService : IShiftManagement
         return await BuildAsync(db, s);
     }
 
-    private static bool IsCard(PaymentMethod m) => m is PaymentMethod.DebitCard or PaymentMethod.CreditCard;
+    private static bool IsCard(PaymentMethod m) => m is PaymentMethod.CardExternalManual or PaymentMethod.CardIntegrated;
 
     private static async Task<ShiftSummary> BuildAsync(PosDbContext db, Shift s)
     {
@@ -141,10 +141,10 @@ public sealed class ShiftManagementService : IShiftManagement
         // Vardiyadaki kartlı cari tahsilatlar.
         var collections = await db.AccountTransactions.AsNoTracking()
             .Where(t => t.ShiftId == s.Id && t.Type == AccountTxType.Collection
-                   && t.Method == PaymentMethod.DebitCard)
+                   && t.Method == PaymentMethod.CardExternalManual)
             .ToListAsync();
         // These IDs are used to find reversing entries. A collection that has been reversed is
-        // left out of the card collection total. Only DebitCard collections are selected.
+        // left out of the card collection total. Only CardExternalManual collections are selected.
         var collIds = collections.Select(t => t.Id).ToList();
         // İptal edilmiş (tombstone) tahsilatlar toplama girmez.
         var reversed = (await db.AccountTransactions.AsNoTracking()
@@ -174,23 +174,23 @@ public sealed class ShiftManagementService : IShiftManagement
             s.ClosedAt,
             s.OpeningCash,
             totalSales.Count,
-            cash.Where(c => c.Type == CashMovementType.CashSale).Sum(c => c.Amount),
+            cash.Where(c => c.Type == CashMovementType.SaleCash).Sum(c => c.Amount),
             payments.Where(p => IsCard(p.Method)).Sum(p => p.Amount),
-            -cash.Where(c => c.Type == CashMovementType.CashRefund).Sum(c => c.Amount),
+            -cash.Where(c => c.Type == CashMovementType.Refund).Sum(c => c.Amount),
             refunds.Where(r => IsCard(r.Method)).Sum(r => r.Total),
             cash.Where(c => c.Type == CashMovementType.CashIn).Sum(c => c.Amount),
             -(cash.Where(c => c.Type == CashMovementType.CashOut || c.Type == CashMovementType.Expense).Sum(c => c.Amount)),
-            -cash.Where(c => c.Type == CashMovementType.Cancel).Sum(c => c.Amount),
+            -cash.Where(c => c.Type == CashMovementType.SaleCancelCash).Sum(c => c.Amount),
             expected,
             s.ClosedAt is null ? null : s.CountedCash,
             s.ClosedAt is null ? null : s.Difference,
             totalSales.Sum(x => x.DiscountTotal),
             s.AutoOpened,
             s.Note,
-            payments.Where(p => p.Method == PaymentMethod.AccountTransfer).Sum(p => p.Amount),
-            cash.Where(c => c.Type == CashMovementType.CollectionCash).Sum(c => c.Amount),
+            payments.Where(p => p.Method == PaymentMethod.Account).Sum(p => p.Amount),
+            cash.Where(c => c.Type == CashMovementType.AccountCollection).Sum(c => c.Amount),
             collections.Where(t => !reversed.Contains(t.Id)).Sum(t => t.Credit),
-            refunds.Where(r => r.Method == PaymentMethod.AccountTransfer).Sum(r => r.Total),
+            refunds.Where(r => r.Method == PaymentMethod.Account).Sum(r => r.Total),
             -cash.Where(c => c.Type == CashMovementType.Expense).Sum(c => c.Amount),
             s.UserId,
             s.ClosedByUserId == null ? null : users.GetValueOrDefault(s.ClosedByUserId.Value));
@@ -217,9 +217,9 @@ public sealed class ShiftManagementService : IShiftManagement
         bool sameTerminalShared = await ShiftHelper.SharedAsync(db)
                                   && s.TerminalId == TerminalScope.Current;
 
-        // The owner, anyone on the same terminal in shared mode, or a ReportsManage holder may
+        // The owner, anyone on the same terminal in shared mode, or a ShiftClose holder may
         // close the shift.
-        if (s.UserId != by.Id && !sameTerminalShared && !by.Can(Permission.ReportsManage))
+        if (s.UserId != by.Id && !sameTerminalShared && !by.Can(Permission.ShiftClose))
             throw new PosException("Başka kasiyerin vardiyasını kapatma yetkiniz yok.");
 
         // This is built while ClosedAt is still null, so ExpectedCash is computed live from the
@@ -279,7 +279,7 @@ public sealed class ShiftManagementService : IShiftManagement
         if (from.ClosedAt is not null)
             throw new PosException("Bu vardiya zaten kapatılmış.");
 
-        if (from.UserId != by.Id && !by.Can(Permission.ReportsManage))
+        if (from.UserId != by.Id && !by.Can(Permission.ShiftClose))
             throw new PosException("Başka kasiyerin kasasını devretme yetkiniz yok.");
 
         if (toUserId == from.UserId)
@@ -290,7 +290,7 @@ public sealed class ShiftManagementService : IShiftManagement
             throw new PosException("Devralacak personel bulunamadı veya pasif.");
         // Effective permissions come from role plus PermissionsCsv, and the receiver must be able
         // to sell.
-        if (!Permissions.Effective(to.Role, to.PermissionsCsv).Contains(Permission.SalesNew))
+        if (!Permissions.Effective(to.Role, to.PermissionsCsv).Contains(Permission.Sell))
             throw new PosException($"{to.DisplayName} satış yetkisine sahip değil; kasa devredilemez.");
 
         // The receiver's open shifts are checked on any terminal, not only this one.
@@ -401,7 +401,7 @@ public sealed class ShiftManagementService : IShiftManagement
 
     public async Task<List<ShiftSummary>> ListForAsync(SessionUser by, DateTime fromUtc, DateTime toUtc, bool openOnly = false)
     {
-        bool all = by.Can(Permission.ReportsView) || by.Can(Permission.ReportsManage);
+        bool all = by.Can(Permission.ViewReports) || by.Can(Permission.ShiftClose);
         await using var db = _f.CreateDbContext();
 
         IQueryable<Shift> q = db.Shifts.AsNoTracking();
@@ -452,16 +452,16 @@ public sealed class ShiftManagementService : IShiftManagement
     }
 
     /// <summary>
-    /// Every type not listed, including CollectionCash, falls back to "Cari tahsilat".
+    /// Every type not listed, including AccountCollection, falls back to "Cari tahsilat".
     /// </summary>
     public static string TypeText(CashMovementType t) => t switch
     {
-        CashMovementType.CashSale => "Nakit satış",
-        CashMovementType.Cancel => "Satış iptali",
+        CashMovementType.SaleCash => "Nakit satış",
+        CashMovementType.SaleCancelCash => "Satış iptali",
         CashMovementType.CashIn => "Kasa girişi",
         CashMovementType.CashOut => "Kasa çıkışı",
         CashMovementType.Expense => "Gider",
-        CashMovementType.CashRefund => "Nakit iade",
+        CashMovementType.Refund => "Nakit iade",
         _ => "Cari tahsilat"
     };
 

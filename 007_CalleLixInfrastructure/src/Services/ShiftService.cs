@@ -1,9 +1,5 @@
 using CalleLix.Infrastructure.Persistence;
 using CalleLix.Application;
-using CalleLix.Application.Financials;
-using CalleLix.Application.Inventory;
-using CalleLix.Application.Sales;
-using CalleLix.Infrastructure.Repositories;
 using CalleLix.Domain;
 using Microsoft.EntityFrameworkCore;
 

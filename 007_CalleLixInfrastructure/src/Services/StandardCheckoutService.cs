@@ -28,7 +28,7 @@ public sealed class StandardCheckoutService : IStandardCheckoutService
         var existing = await db.Sales.AsNoTracking().FirstOrDefaultAsync(s => s.ClientRequestId == r.ClientRequestId);
         // A repeat returns the stored sale's figures, not figures computed from this request.
         if (existing is not null)
-            return new CheckoutResult(existing.Id, existing.ReceiptSeq, existing.Total, existing.ChangeGiven, Duplicate: true);
+            return new CheckoutResult(existing.Id, existing.ReceiptSeq, existing.Total, existing.ChangeGiven, AlreadyProcessed: true);
 
         var c = await ComposeAsync(db, r, CheckoutMode.Standard, skipGates: false);
         return await PersistAsync(db, c, r, null);
@@ -44,12 +44,12 @@ public sealed class StandardCheckoutService : IStandardCheckoutService
         if (r.Lines.Count == 0) throw new PosException("Sepet boş.");
         if (r.Lines.Any(l => l.Quantity <= 0 || l.UnitPrice < 0 || l.Discount < 0)) throw new PosException("Sepette geçersiz satır var.");
         if (r.CartDiscount < 0) throw new PosException("Sepet indirimi negatif olamaz.");
-        if (mode == CheckoutMode.Standard && r.Payments.Any(p => p.Method == PaymentMethod.IntegratedCard))
+        if (mode == CheckoutMode.Standard && r.Payments.Any(p => p.Method == PaymentMethod.CardIntegrated))
             throw new PosException("Entegre kart ödemesi standart modda kullanılamaz.");
-        if (mode == CheckoutMode.YazarkasaIntegration && r.Payments.Any(p => p.Method is not (PaymentMethod.Cash or PaymentMethod.IntegratedCard)))
+        if (mode == CheckoutMode.IntegratedFiscal && r.Payments.Any(p => p.Method is not (PaymentMethod.Cash or PaymentMethod.CardIntegrated)))
             throw new PosException("Yazarkasa entegrasyonu açıkken ödeme nakit veya cihazdan kart olmalıdır.");
 
-        var creditSum = Money.Round(r.Payments.Where(p => p.Method == PaymentMethod.Credit).Sum(p => p.Amount));
+        var creditSum = Money.Round(r.Payments.Where(p => p.Method == PaymentMethod.Account).Sum(p => p.Amount));
         if (creditSum > 0 && _license is not null && !_license.HasModule("accounts"))
             throw new PosException("Lisansınız Cari Hesap modülünü içermiyor; veresiye satış yapılamaz.");
         if (creditSum > 0 && r.AccountId is null) throw new PosException("Veresiye satış için önce cari (müşteri) seçin.");
@@ -67,11 +67,11 @@ public sealed class StandardCheckoutService : IStandardCheckoutService
         {
             if (user is null || !user.IsActive) throw new PosException("Kullanıcı bulunamadı veya pasif. Yeniden giriş yapın.");
             // perms cannot be null here, because the line above already rejected a missing user.
-            if (!perms!.Contains(Permission.Sale)) throw new PosException("Satış yapma yetkiniz yok.");
+            if (!perms!.Contains(Permission.Sell)) throw new PosException("Satış yapma yetkiniz yok.");
         }
         // The credit, discount and customer-price permission checks run even when skipGates is
         // set. A missing user then blocks them, because perms is null.
-        if (creditSum > 0 && (perms is null || !perms.Contains(Permission.CreditSale)))
+        if (creditSum > 0 && (perms is null || !perms.Contains(Permission.AccountSale)))
             throw new PosException("Cariye (veresiye) satış yetkiniz yok.");
 
         // The same account rule runs again inside the transaction at persist time, checked against
@@ -101,7 +101,7 @@ public sealed class StandardCheckoutService : IStandardCheckoutService
                 throw new PosException($"“{l.Name}” tartım kaydı geçersiz (ağırlık sıfır, eksi veya olağan dışı).");
             // Quantity must equal the weight either in kilograms or in whole grams. A 1.25 kg
             // reading accepts a quantity of 1.25 or 1250 and nothing else.
-            if (w.Source is WeighSource.BarcodeEmbedded or WeighSource.ScaleReading
+            if (w.Source is WeighSource.ScaleLabel or WeighSource.LiveScale
                 && l.Quantity != w.Kg && l.Quantity != Math.Round(w.Kg * 1000m))   // miktar = kg veya gram
                 throw new PosException($"“{l.Name}” satır miktarı tartılan ağırlıkla uyuşmuyor.");
         }
@@ -154,7 +154,7 @@ public sealed class StandardCheckoutService : IStandardCheckoutService
                 Method = cp.Method,
                 Amount = cp.Amount,
                 Tendered = tendered,
-                VerifiedByDevice = mode == CheckoutMode.YazarkasaIntegration && cp.Method == PaymentMethod.IntegratedCard,
+                VerifiedByDevice = mode == CheckoutMode.IntegratedFiscal && cp.Method == PaymentMethod.CardIntegrated,
                 Reference = cp.Reference
             });
         }
@@ -207,7 +207,7 @@ public sealed class StandardCheckoutService : IStandardCheckoutService
         var tracked = await SerialRules.ValidateAsync(db, r);
 
         // Stok kuralları sunucu tarafında da uygulanır.
-        if (!skipGates) await StockRules.EnforceAsync(db, sale.Lines, cfg, perms, r, isManagerOverride: false, alarm: false);
+        if (!skipGates) await StockRules.EnforceAsync(db, sale.Lines, cfg, perms, r, consume: false, tracking: false);
 
         return new ComposedSale(sale, user, cfg, hasDiscount) { Tracked = tracked };
     }
@@ -278,7 +278,7 @@ public sealed class StandardCheckoutService : IStandardCheckoutService
                 // Stock is checked again inside the transaction and under CommitGate, so a sale
                 // composed earlier is judged against stock at commit. This runs even when
                 // ComposeAsync was called with skipGates.
-                await StockRules.EnforceAsync(db, sale.Lines, cfg, c.User is null ? null : Permissions.Effective(c.User.Role, c.User.PermissionsCsv), r, isManagerOverride: true, alarm: true);
+                await StockRules.EnforceAsync(db, sale.Lines, cfg, c.User is null ? null : Permissions.Effective(c.User.Role, c.User.PermissionsCsv), r, consume: true, tracking: true);
             }
 
             // The max read and the insert both run while CommitGate is held and inside the
@@ -321,14 +321,14 @@ public sealed class StandardCheckoutService : IStandardCheckoutService
             if (cashIn > 0)
                 db.CashMovements.Add(new CashMovement
                 {
-                    ShiftId = shiftId, SaleId = sale.Id, Type = CashMovementType.Sale, Amount = cashIn, UserId = r.UserId, Description = $"Satış #{seq:D6}"
+                    ShiftId = shiftId, SaleId = sale.Id, Type = CashMovementType.SaleCash, Amount = cashIn, UserId = r.UserId, Description = $"Satış #{seq:D6}"
                 });
 
             // --- Cari hesap: veresiye payı cari bakiyesine borç olarak işlenir.
             string? accountName = null;
             if (sale.AccountId is { } accId)
             {
-                var debt = sale.Payments.Where(p => p.Method == PaymentMethod.Credit).Sum(p => p.Amount);
+                var debt = sale.Payments.Where(p => p.Method == PaymentMethod.Account).Sum(p => p.Amount);
                 var acc = await AccountRules.RequireForSaleAsync(db, accId, debt);
                 accountName = acc.Name;
                 if (debt > 0)
@@ -352,7 +352,7 @@ public sealed class StandardCheckoutService : IStandardCheckoutService
 
             // --- Yazdırma işi: otomatik yazdırma açıksa ve standart moddaysa fiş kuyruğa girer (transaction içinde).
             if (cfg.AutoPrint && sale.Mode == CheckoutMode.Standard)
-                db.PrintJobs.Add(new PrintJob { SaleId = sale.Id, Kind = PrintJobKind.Fis, Content = ReceiptFormatter.Format(sale, c.User?.DisplayName ?? "", cfg, sale80mm: false, creditAccount: accountName) });
+                db.PrintJobs.Add(new PrintJob { SaleId = sale.Id, Kind = PrintJobKind.InfoReceipt, Content = ReceiptFormatter.Format(sale, c.User?.DisplayName ?? "", cfg, reprint: false, accountName: accountName) });
 
             // extra runs after all entries above are added and before the save, so whatever it
             // adds is committed or rolled back together with the sale.
@@ -370,7 +370,7 @@ public sealed class StandardCheckoutService : IStandardCheckoutService
                 await using var fresh = _db.CreateDbContext();
                 var existing = await fresh.Sales.AsNoTracking().FirstOrDefaultAsync(s => s.ClientRequestId == r.ClientRequestId);
                 if (existing is not null)
-                    return new CheckoutResult(existing.Id, existing.ReceiptSeq, existing.Total, existing.ChangeGiven, Duplicate: true);
+                    return new CheckoutResult(existing.Id, existing.ReceiptSeq, existing.Total, existing.ChangeGiven, AlreadyProcessed: true);
                 // With no sale for this request id, a failed save on a sale with a held cart is
                 // reported as that cart being converted by another checkout. Any other failure is
                 // rethrown.

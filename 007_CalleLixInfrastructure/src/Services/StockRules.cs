@@ -41,7 +41,7 @@ public static class StockRules
             await db.SaveChangesAsync();
             throw new PosException("PIN veya şifre hatalı.");
         }
-        if (!Permissions.Effective(a.Role, a.PermissionsCsv).Contains(Permission.SaleWithoutStock)) throw new PosException(a.DisplayName + " stok yetersizken satışı onaylama yetkisine sahip değil.");
+        if (!Permissions.Effective(a.Role, a.PermissionsCsv).Contains(Permission.SellWithoutStock)) throw new PosException(a.DisplayName + " stok yetersizken satışı onaylama yetkisine sahip değil.");
         a.FailedAttempts = 0;
         await db.SaveChangesAsync();
         // Expired approvals are pruned here before a new one is added, so the static store holds
@@ -78,7 +78,7 @@ public static class StockRules
         var which = string.Join(", ", short_);
         if (policy == "block")
             throw new PosException("Stok yetersiz, satış engellendi: " + which + ". Stok girişi yapın veya yetkili Ayarlar > Satış bölümünden stok kuralını değiştirsin.");
-        if (perms?.Contains(Permission.SaleWithoutStock) == true)
+        if (perms?.Contains(Permission.SellWithoutStock) == true)
         {
             if (consume) db.AuditLogs.Add(new AuditLog { UserId = r.UserId, Action = "Stok yetersiz satış", Detail = "Satışı yapan yetkili: " + which });
             return;
