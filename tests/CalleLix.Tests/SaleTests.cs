@@ -75,6 +75,24 @@ public sealed class SaleTests : IDisposable
     }
 
     [Fact]
+    public async Task Sale_with_the_real_licence_service_and_no_licence_is_refused_with_its_reason()
+    {
+        var owner = await InfrastructureStartTests.OwnerAsync(_f);
+        var tea = await ProductAsync("Çay 500 g", 25m, 10);
+        var license = new CalleLix.Infrastructure.Licensing.LicenseService(
+            new CalleLix.Licensing.LicenseVerifier(CalleLix.Licensing.TrustedKeyStore.LoadEmbedded(), allowTestKeys: false),
+            Path.Combine(_dir, "license"), CalleLix.Infrastructure.Licensing.DeviceIdentity.Compute(),
+            evidence: new CalleLix.Infrastructure.Licensing.WindowsDeviceEvidence(appTag: "CalleLix-Cihaz-v2", keyDir: _dir));
+        var checkout = new StandardCheckoutService(_f, _settings, license);
+
+        var ex = await Assert.ThrowsAsync<PosException>(() => checkout.CompleteAsync(Sale(owner.Id, tea, 1, new CheckoutPayment(PaymentMethod.Cash, 25m))));
+
+        Assert.Equal(license.SaleBlockedReason, ex.Message);
+        Assert.Contains("lisans", ex.Message, StringComparison.OrdinalIgnoreCase);
+        Assert.Equal(10m, await StockAsync(tea.Id));
+    }
+
+    [Fact]
     public async Task Repeating_a_request_returns_the_stored_sale_and_writes_nothing_more()
     {
         var owner = await InfrastructureStartTests.OwnerAsync(_f);
