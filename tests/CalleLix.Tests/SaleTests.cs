@@ -93,6 +93,25 @@ public sealed class SaleTests : IDisposable
     }
 
     [Fact]
+    public async Task Serial_tracked_product_is_sold_by_its_serial_and_traced_to_the_receipt()
+    {
+        var owner = await InfrastructureStartTests.OwnerAsync(_f);
+        var phone = await _catalog.SaveProductAsync(new Product { Name = "Telefon X", SalePrice = 9000m, VatRate = 20, TrackSerial = true }, null);
+        var serials = new SerialService(_f);
+        await serials.StockInAsync(phone.Id, ["IMEI-001", "IMEI-002"], "ilk parti", owner);
+        var pick = (await serials.AvailableAsync(phone.Id)).Single(x => x.Serial == "IMEI-002");
+
+        var r = await _checkout.CompleteAsync(new CheckoutRequest(Guid.NewGuid(), owner.Id,
+            [new CheckoutLine(phone.Id, phone.Name, 1, 9000m, 20, SerialIds: [pick.Id])], [new CheckoutPayment(PaymentMethod.Cash, 9000m)]));
+
+        var trace = Assert.Single(await new SerialTraceService(_f).TraceAsync("IMEI-002"));
+        Assert.Equal(SerialStatus.Sold, trace.Status);
+        Assert.Equal((true, 9000m), (trace.Sold, trace.SalePrice));
+        Assert.Contains(r.ReceiptSeq.ToString(), trace.SaleDocNo);
+        Assert.Equal("IMEI-001", Assert.Single(await serials.AvailableAsync(phone.Id)).Serial);
+    }
+
+    [Fact]
     public async Task Repeating_a_request_returns_the_stored_sale_and_writes_nothing_more()
     {
         var owner = await InfrastructureStartTests.OwnerAsync(_f);
