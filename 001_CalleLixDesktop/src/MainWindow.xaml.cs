@@ -44,6 +44,9 @@ public partial class MainWindow : Window
             u.OfferFound += o => Dispatcher.BeginInvoke(() => ShowOffer(o, toast: true));
         // Keeps the menu highlight in step when the page changes from code.
         vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.Page)) SelectNav(vm.Page); };
+        // Yönetim bölümü değişince de (ör. panelin kendi listesinden) vurgu izlesin.
+        S<ManageViewModel>().PropertyChanged += (_, e) =>
+        { if (e.PropertyName == nameof(ManageViewModel.Selected)) SelectNav(vm.Page); };
         // Ctrl+F: sayfa içi aramaya odaklan (PageSearch)
         PreviewKeyDown += (_, e) =>
         {
@@ -137,7 +140,7 @@ public partial class MainWindow : Window
 
     private async System.Threading.Tasks.Task CheckUpdatesAsync()
     {
-        var r = await S<UpdateCoordinator>().CheckAsync(manual: true);
+        var r = await S<UpdateCoordinator>().CheckAsync(force: true);
         if (r.Offer is { } o) ShowOffer(o, toast: false);
         else S<IDialogs>().Info(r.Message);
     }
@@ -330,6 +333,8 @@ public partial class MainWindow : Window
     {
         // Only the "nav" group; the staff radio is left out.
         var rs = Radios(this).Where(r => r.GroupName == "nav").ToList();
+        // On the manage page the radio of the open section ("manage:<key>") is the one to mark.
+        if (page == "manage" && S<ManageViewModel>().Selected is { } section) page = "manage:" + section.Key;
         var hit = rs.FirstOrDefault(r => r.CommandParameter as string == page);
         // Checking a radio raises Checked and so calls Nav; the Page comparison there stops it
         // from navigating again.
@@ -348,8 +353,26 @@ public partial class MainWindow : Window
             vm.EnterManageCommand.Execute(null);
             return;
         }
+        // Yönetim bölümü ("manage:categories" gibi): panele geçip o bölümü açar.
+        if (p.StartsWith("manage:"))
+        {
+            _ = OpenSectionAsync(vm, p["manage:".Length..]);
+            return;
+        }
         // Zaten açık sayfanın sekmesi yeniden seçilirse tekrar gitme
         if (vm.Page != p) vm.GoCommand.Execute(p);
+    }
+
+    /// <summary>
+    /// GoAsync refuses the manage page without permission; the section is opened only once the
+    /// page is there.
+    /// </summary>
+    private static async Task OpenSectionAsync(ShellViewModel vm, string key)
+    {
+        // Checking the radio from SelectNav lands here too; the open section is not reloaded.
+        if (vm.Page == "manage" && S<ManageViewModel>().Selected?.Key == key) return;
+        if (vm.Page != "manage") await vm.GoAsync("manage");
+        if (vm.Page == "manage") await S<ManageViewModel>().OpenAsync(key);
     }
 
     private static IEnumerable<RadioButton> Radios(DependencyObject root)

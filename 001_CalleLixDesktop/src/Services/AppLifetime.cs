@@ -149,9 +149,9 @@ public sealed class AppLifetime
             // with 0 gives 0.
             var notice = TrialNotice.Next(lic, DateTimeOffset.UtcNow, last == 0 && !sent.ContainsKey(lic.LicenseNo) ? null : last);
             if (notice is null) return;
-            _tray?.ShowBalloonTip(12000, notice.Value.Title, notice.Value.Text, System.Windows.Forms.ToolTipIcon.Info);
+            _tray?.ShowBalloonTip(12000, notice.Value.Title, notice.Value.Message, System.Windows.Forms.ToolTipIcon.Info);
             // The step is recorded per license number only after the balloon is shown.
-            sent[lic.LicenseNo] = notice.Value.Step;
+            sent[lic.LicenseNo] = notice.Value.Threshold;
             File.WriteAllText(markerPath, System.Text.Json.JsonSerializer.Serialize(sent));
         }
         catch (Exception ex) { Serilog.Log.Debug(ex, "Deneme süresi bildirimi"); }
@@ -205,7 +205,7 @@ public sealed class AppLifetime
             _tray.ShowBalloonTip(5000, "CalleLix", "CalleLix arka planda çalışmaya devam ediyor. Tamamen kapatmak için sistem tepsisindeki simgeyi kullanabilirsiniz.", ToolTipIcon.Info);
             // The save is not awaited; marking the hint as shown means later hides skip the
             // balloon.
-            _ = _sp.GetRequiredService<ISettingsService>().SaveAsync(cfg with { TrayHintShown = true });
+            _ = _sp.GetRequiredService<ISettingsService>().SaveAsync(cfg with { TrayHintShown = true }, null);
         }
     }
 

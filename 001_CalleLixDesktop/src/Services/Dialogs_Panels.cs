@@ -1,5 +1,6 @@
 using System.Windows;
 using CalleLix.Application;
+using CalleLix.Desktop.Controls;
 using CalleLix.Desktop.ViewModels;
 using CalleLix.Desktop.Views;
 using CalleLix.Domain;
@@ -60,6 +61,30 @@ public sealed partial class Dialogs
     {
         var w = new CreditSaleWindow(customer, total) { Owner = Owner };
         return w.ShowDialog() == true ? w.Result : null;
+    }
+
+    /// <summary>
+    /// Lists every staff member; the approver's PIN or password is checked by the checkout
+    /// service, not here.
+    /// </summary>
+    public (Guid, string)? AskStockApproval(string reason, string? error)
+    {
+        var staff = Task.Run(() => _staff.LoginTilesAsync()).GetAwaiter().GetResult();
+        var w = new StockApprovalWindow(reason, error ?? "", staff) { Owner = Owner };
+        return w.ShowDialog() == true ? (w.ApproverId, w.Secret) : null;
+    }
+
+    /// <summary>
+    /// The current user is left out of the list, since the receiver must be someone else; the
+    /// window verifies the receiver's PIN or password itself.
+    /// </summary>
+    public HandoverAnswer? AskHandover(ShiftSummary shift, Guid currentUserId)
+    {
+        var staff = Task.Run(() => _staff.LoginTilesAsync()).GetAwaiter().GetResult()
+            .Where(t => t.Id != currentUserId).ToList();
+        var w = new HandoverWindow(shift, staff, VerifyAsync) { Owner = Owner };
+        return w.ShowDialog() == true && w.Receiver is { } receiver
+            ? new HandoverAnswer(w.Counted, w.Note ?? "", receiver) : null;
     }
 
     public decimal? AskQuantity(string product, decimal current, bool allowDecimal, string unit)

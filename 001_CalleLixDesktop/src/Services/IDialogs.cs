@@ -37,15 +37,16 @@ public interface IDialogs
     DateTime? PickDate(string title, string text, DateTime initial);
     decimal? AskAmount(string title, string text, decimal initial);
     decimal? AskQuantity(string product, decimal current, bool allowDecimal, string unit);
-    (Guid user, string reason)? AskStockApproval(string reason, string? error);
+    /// <summary>Approving staff member and the PIN or password they typed; null if refused.</summary>
+    (Guid user, string secret)? AskStockApproval(string reason, string? error);
     /// <summary>
-    /// These return answer types, not nullables, so any cancel must be carried inside the answer.
+    /// The answer types below are null when the user cancels.
     /// </summary>
-    CreditSaleAnswer AskCreditSale(AccountRow customer, decimal total);
+    CreditSaleAnswer? AskCreditSale(AccountRow customer, decimal total);
     (decimal amount, string note)? AskCashMove(string title, string hint);
     (decimal counted, string note)? AskCloseShift(ShiftSummary shift);
-    DayCloseAnswer AskDayClose(DayReport report);
+    DayCloseAnswer? AskDayClose(DayReport report);
     bool PrintDocument(ReportDocument document);
-    HandoverAnswer AskHandover(ShiftSummary shift, Guid currentUserId);
-    WeighResult Weigh(WeighingSession session);
+    HandoverAnswer? AskHandover(ShiftSummary shift, Guid currentUserId);
+    WeighResult? Weigh(WeighingSession session);
 }

@@ -40,7 +40,7 @@ public static class LabelPrinting
         if (total > MaxLabelsPerJob) return $"Tek seferde en fazla {MaxLabelsPerJob} etiket basılabilir (seçilen: {total}). Listeyi bölün.";
         if (p.Connection == PrinterConnection.WindowsQueue && string.IsNullOrWhiteSpace(p.PrinterName))
             return "Etiket yazıcısı seçilmemiş: Ayarlar → Cihazlar → Barkod Etiket Yazıcıları.";
-        if (p.Connection == PrinterConnection.Network && string.IsNullOrWhiteSpace(p.Host))
+        if (p.Connection == PrinterConnection.Tcp && string.IsNullOrWhiteSpace(p.Host))
             return "Ağ etiket yazıcısının IP adresi girilmemiş.";
         // Stops at the first item with a blocking problem and prefixes its name; non-blocking
         // problems never stop the job.
@@ -79,7 +79,7 @@ public static class LabelPrinting
                     await transport.SendAsync(p.Target(), Zpl.Job(p, d, labels), ct);
                     break;
                 default:
-                    if (p.Connection == PrinterConnection.FileDeneme)
+                    if (p.Connection == PrinterConnection.File)
                     {
                         // Fiziksel yazıcı olmadan akış testi: PDF olarak çıktı klasörüne.
                         Directory.CreateDirectory(p.PrinterName);
@@ -106,9 +106,9 @@ public static class LabelPrinting
             return new LabelPrintResult(false, 0, "Etiketler yazıcıya gönderilemedi: " + ex.Message);
         }
 
-        string where = p.Connection == PrinterConnection.Network
+        string where = p.Connection == PrinterConnection.Tcp
             ? $"ağ yazıcısına ({p.Host}:{p.Port})"
-            : p.Connection == PrinterConnection.FileDeneme ? "dosyaya (deneme)" : $"Windows yazıcı kuyruğuna ({p.PrinterName})";
+            : p.Connection == PrinterConnection.File ? "dosyaya (deneme)" : $"Windows yazıcı kuyruğuna ({p.PrinterName})";
         return new LabelPrintResult(true, copies,
             $"{copies} etiket {where} gönderildi. Etiketlerin çıktığını yazıcıdan kontrol edin " +
             "(kâğıt bitmesi/sıkışma her yazıcıda bildirilmez).");

@@ -62,7 +62,7 @@ public static class LicenseQaCli
                     if (url != null)
                     {
                         var s0 = await settings.GetAsync();
-                        await settings.SaveAsync(s0 with { LicenseServerUrl = url });
+                        await settings.SaveAsync(s0 with { LicenseServerUrl = url }, null);
                     }
                     Describe(await lic.ActivateOnlineAsync(key, version), lines);
                     break;
@@ -76,7 +76,7 @@ public static class LicenseQaCli
                     if (url != null)
                     {
                         var s0 = await settings.GetAsync();
-                        await settings.SaveAsync(s0 with { LicenseServerUrl = url });
+                        await settings.SaveAsync(s0 with { LicenseServerUrl = url }, null);
                     }
                     var status = await lic.RefreshAsync();
                     lines.Add($"LisansDurumu: {status.Status}");

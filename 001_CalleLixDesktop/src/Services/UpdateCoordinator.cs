@@ -125,11 +125,11 @@ public sealed class UpdateCoordinator
     public UpdatePolicy.Context Context(UpdateManifest m, bool authenticode, SessionUser? user, bool cartBusy)
     {
         return new(CurrentVersion,
-            CanInstall: user?.Can(Permission.SettingsWrite) == true,
-            CartOrSaleBusy: cartBusy,
-            TerminalRegistered: TerminalConfig.Load(AppPaths.TerminalConfigPath).IsClient,
-            OfferSigned: Trust.Verify(m, "CalleLix").Item1,
-            Authenticode: authenticode,
+            CanInstall: user?.Can(Permission.DeviceSettings) == true,
+            CartBusy: cartBusy,
+            IsClientTerminal: TerminalConfig.Load(AppPaths.TerminalConfigPath).IsClient,
+            ManifestVerified: Trust.Verify(m, "CalleLix").Item1,
+            AuthenticodeSigned: authenticode,
             Channel: m.Channel, OfferVersion: m.Version, MinUpgradeFrom: m.MinUpgradeFrom);
     }
 
@@ -148,7 +148,7 @@ public sealed class UpdateCoordinator
         // The code-signing outcome is only known after download, so Authenticode is assumed here.
         // A block whose text mentions "kod imzalama" is left to the real check in
         // InstallFileAsync.
-        if (pre.Block is not null && !pre.Block.Contains("kod imzalama")) return pre.Block;
+        if (pre.EngelNedeni is not null && !pre.EngelNedeni.Contains("kod imzalama")) return pre.EngelNedeni;
 
         var file = await _support.DownloadAsync(offer, Dir, progress, ct);
         return await InstallFileAsync(file, offer.Manifest, user, cartBusy, confirm, source: "cevrimici");
@@ -183,12 +183,12 @@ public sealed class UpdateCoordinator
 
         bool authenticode = Authenticode.IsSigned(path);
         var decision = UpdatePolicy.Evaluate(Context(m, authenticode, user, cartBusy()));
-        if (decision.Block is not null) return decision.Block;
+        if (decision.EngelNedeni is not null) return decision.EngelNedeni;
 
         if (!confirm($"CalleLix {m.Version} ({(m.Channel == "kararli" ? "kararlı" : "test")}) kurulacak.\n\n" +
                      "Program kapanacak, güncelleme öncesi veritabanı yedeği alınacak ve Windows yönetici izni (UAC) " +
                      "isteyecek. Kurulumdan sonra program kendiliğinden açılır." +
-                     (decision.Warning is null ? "" : "\n\n" + decision.Warning) + "\n\nDevam edilsin mi?"))
+                     (decision.PanelEtiketi is null ? "" : "\n\n" + decision.PanelEtiketi) + "\n\nDevam edilsin mi?"))
             return "Kurulumdan vazgeçildi.";
 
         // Checked again because a sale may have started while the confirmation dialog was open.

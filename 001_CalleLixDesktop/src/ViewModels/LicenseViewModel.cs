@@ -75,17 +75,17 @@ public sealed partial class LicenseViewModel(ILicenseService lic, IDialogs dialo
     /// <summary>Üst şeridin rengi/simgesi: ok | warn | err.</summary>
     public string StatusKind => Info.Status switch
     {
-        LicenseStatus.Active => Info.DaysLeft is <= 15 ? "warn" : "ok",
+        LicenseStatus.Valid => Info.DaysLeft is <= 15 ? "warn" : "ok",
         LicenseStatus.Expired => "warn",
         _ => "err",
     };
 
     public string StatusTitle => Info.Status switch
     {
-        LicenseStatus.Active => Info.IsTestLicense ? "Lisans etkin (TEST LİSANSI)" : "Lisans etkin",
+        LicenseStatus.Valid => Info.IsTestLicense ? "Lisans etkin (TEST LİSANSI)" : "Lisans etkin",
         LicenseStatus.Expired => "Lisans süresi doldu",
-        LicenseStatus.NotActivated => "CalleLix etkinleştirilmemiş",
-        LicenseStatus.WrongDevice => "Lisans bu bilgisayara ait değil",
+        LicenseStatus.Missing => "CalleLix etkinleştirilmemiş",
+        LicenseStatus.DeviceMismatch => "Lisans bu bilgisayara ait değil",
         LicenseStatus.NotYetValid => "Lisans henüz başlamadı",
         _ => "Lisans doğrulanamadı",
     };
@@ -96,7 +96,7 @@ public sealed partial class LicenseViewModel(ILicenseService lic, IDialogs dialo
     /// </summary>
     public string StatusText => Info.Status switch
     {
-        LicenseStatus.Active => Info.ReactivationRequired
+        LicenseStatus.Valid => Info.ReactivationRequired
             ? Info.Message
             : (Info.DaysLeft is { } d ? $"Bitişe {d} gün kaldı. " : "Süresiz lisans. ") +
               (Info.ClockRollbackSuspected
@@ -104,7 +104,7 @@ public sealed partial class LicenseViewModel(ILicenseService lic, IDialogs dialo
                   : "İnternet bağlantısı gerekmez."),
         LicenseStatus.Expired =>
             "Yeni satış yapılamaz. Ürünleriniz, stoklarınız ve satış geçmişiniz korunur; geçmiş, ayarlar ve yedekleme açıktır. Yenileme lisansını aşağıdan yükleyin.",
-        LicenseStatus.NotActivated =>
+        LicenseStatus.Missing =>
             "Satışa başlamak için lisansı etkinleştirin. İnternet yoksa çevrimdışı aktivasyonu kullanın.",
         _ => Info.Message + " Verileriniz etkilenmez.",
     };
@@ -353,9 +353,9 @@ public sealed partial class LicenseViewModel(ILicenseService lic, IDialogs dialo
         IsBusy = true;
         try
         {
-            // The customer code, name and phone are always sent as null from this screen.
+            // The error code, contact name and phone are always sent as null from this screen.
             var result = await _support.SendProblemAsync(subject, contact, AppVersion,
-                customerCode: null, customerName: null, phone: null,
+                errorCode: null, contactName: null, contactPhone: null,
                 includeDiagnostics: includeDiag);
             SaySupport(result.Message);
         }

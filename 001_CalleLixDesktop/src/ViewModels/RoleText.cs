@@ -5,12 +5,12 @@ namespace CalleLix.Desktop.ViewModels;
 public static class RoleText
 {
     /// <summary>
-    /// Every role other than Manager and Admin shows as cashier.
+    /// Every role other than Manager and Owner shows as cashier.
     /// </summary>
     public static string Of(Role r) => r switch
     {
         Role.Manager => "Müdür",
-        Role.Admin => "Yönetici",
+        Role.Owner => "Yönetici",
         _ => "Kasiyer"
     };
 

@@ -54,9 +54,9 @@ public sealed partial class ShellViewModel : ObservableObject
     private bool Can(Permission p) => Session?.Can(p) ?? false;
 
     public bool StockLicensed => _gate.HasModule("stock");
-    public bool NavProducts => Can(Permission.ProductsManage);
-    public bool NavStock => StockLicensed && Can(Permission.StockManage);
-    public bool NavStaff => Can(Permission.StaffManage);
+    public bool NavProducts => Can(Permission.ChangePrice);
+    public bool NavStock => StockLicensed && Can(Permission.StockChange);
+    public bool NavStaff => Can(Permission.UserManagement);
     /// <summary>Cari/Müşteri modülü lisansta açık mı.</summary>
     private bool AccountsLicensed => _gate.HasModule("accounts");
 
@@ -66,22 +66,21 @@ public sealed partial class ShellViewModel : ObservableObject
     /// <summary>Menü, işletme profiline göre gösterilsin mi (kilit değil, yalnız görünürlük).</summary>
     private bool Profile(string menu, bool hasData) => BusinessProfiles.ShowsMenu(_profile, menu, _showAllMenus, hasData);
 
-    public bool NavSerials => (SerialLicensed || _hasSerialData) && Profile("serials", _hasSerialData) && (Can(Permission.WarrantyManage) || Can(Permission.StockManage) || Can(Permission.ReportsView));
-    public bool NavReports => Can(Permission.ReportsView);
+    public bool NavSerials => (SerialLicensed || _hasSerialData) && Profile("serials", _hasSerialData) && (Can(Permission.SerialManage) || Can(Permission.StockChange) || Can(Permission.ViewReports));
+    public bool NavReports => Can(Permission.ViewReports);
     /// <summary>
     /// Unlike trade and finance, the accounts menu ignores the business profile.
     /// </summary>
-    public bool NavAccounts => (AccountsLicensed || _hasAccountData) && (Can(Permission.AccountsManage)
-                                 || Can(Permission.SupplierAccountsManage) || Can(Permission.AccountsCollect)
-                                 || Can(Permission.AccountsPay));
-    public bool NavTrade => (AccountsLicensed || _hasAccountData) && Profile("trade", _hasAccountData) && Can(Permission.TradeManage);
-    public bool NavFinance => (AccountsLicensed || _hasAccountData) && Profile("finance", _hasAccountData) && Can(Permission.FinanceManage);
-    public bool NavService => (SerialLicensed || _hasSerialData) && Profile("service", _hasSerialData) && Can(Permission.ServiceManage);
-    public bool NavSettings => Can(Permission.SettingsManage) || Can(Permission.PrintManage);
+    public bool NavAccounts => (AccountsLicensed || _hasAccountData) && (Can(Permission.AccountManage)
+                                 || Can(Permission.AccountCollect) || Can(Permission.Finance));
+    public bool NavTrade => (AccountsLicensed || _hasAccountData) && Profile("trade", _hasAccountData) && Can(Permission.TradeDocs);
+    public bool NavFinance => (AccountsLicensed || _hasAccountData) && Profile("finance", _hasAccountData) && Can(Permission.Finance);
+    public bool NavService => (SerialLicensed || _hasSerialData) && Profile("service", _hasSerialData) && Can(Permission.ServiceCases);
+    public bool NavSettings => Can(Permission.DeviceSettings);
     public bool NavManage => Session is { } a && ManageViewModel.HasAny(a);
     /// <summary>Panel girişi: bölümlerden en az biri açıksa etkin.</summary>
     public bool NavManageGroup => NavManage || NavProducts || NavStock || NavReports || NavStaff || NavSettings || NavAccounts || NavSerials || NavTrade || NavFinance || NavService;
-    public bool NavLicense => Can(Permission.LicenseManage);
+    public bool NavLicense => Can(Permission.LicenseSettings);
 
     /// <summary>
     /// The Nav properties are computed and raise no change events themselves. Any new one must be
@@ -140,7 +139,7 @@ public sealed partial class ShellViewModel : ObservableObject
     /// <summary>
     /// True for any non-Active status, even when the chip text is empty.
     /// </summary>
-    public bool LicenseChipBad => _gate.Current.Status != LicenseStatus.Active;
+    public bool LicenseChipBad => _gate.Current.Status != LicenseStatus.Valid;
 
     /// <summary>Yetkisi ya da lisansı olmayan bölüme geçilmesin.</summary>
     private bool Allowed(string page) => page switch
@@ -256,7 +255,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // Without a usable licence, neither login nor setup is reachable.
         if (!_gate.Current.HasUsableLicense)
         {
-            _lic.Load(required: true);
+            _lic.Load(showContinue: true);
             Current = _lic;
             Page = "license";
             return;
@@ -287,7 +286,7 @@ public sealed partial class ShellViewModel : ObservableObject
             await GoAsync("license");
             return;
         }
-        _lic.Load(required: true);
+        _lic.Load(showContinue: true);
         Current = _lic;
         Page = "license";
     }
@@ -305,7 +304,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
         _login.Notice = "";
         // Giriş sesi, uygulamadaki ilk girişte çalınmaz.
-        if (_loggedBefore) SoundService.Instance.Play(SoundEvent.Login);
+        if (_loggedBefore) SoundService.Instance.Play(SoundEvent.StaffSwitched);
         _loggedBefore = true;
         Session = u;
         _sale.Session = u;
@@ -333,7 +332,7 @@ public sealed partial class ShellViewModel : ObservableObject
         _ = RefreshModuleStateAsync();
         // Any status other than Active, even with a usable licence, opens the licence screen
         // instead of sales.
-        _ = GoAsync(_gate.Current.Status == LicenseStatus.Active ? "sale" : "license");
+        _ = GoAsync(_gate.Current.Status == LicenseStatus.Valid ? "sale" : "license");
     }
 
     /// <summary>Lisans modülleri, rapor kataloğu ve işletme profiline göre açık bölümleri tazeler.</summary>
@@ -437,7 +436,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 Current = _settings;
                 break;
             case "license":
-                _lic.Load(_gate.Current.Status == LicenseStatus.Active);
+                _lic.Load(_gate.Current.Status == LicenseStatus.Valid);
                 Current = _lic;
                 // Lisans değişmiş olabilir; modül durumu tazelenir.
                 await RefreshModuleStateAsync();
@@ -465,7 +464,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // Only the latest 200 jobs are counted. For example, 3 gave-up jobs give "⚠ 3 fiş
         // basılamadı"; zero clears the text so the warning hides.
         var all = await _print.GetJobsAsync(200);
-        var failed = all.Count(j => j.Status == PrintJobStatus.GaveUp);
+        var failed = all.Count(j => j.Status == PrintJobStatus.Failed);
         FailedPrints = failed > 0 ? $"⚠ {failed} fiş basılamadı" : "";
     }
 

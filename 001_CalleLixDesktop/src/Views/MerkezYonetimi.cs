@@ -115,7 +115,7 @@ internal static class MerkezYonetimi
         };
         BackupUi.RestoreOverride = async (file, key, pass, other, prog) =>
         {
-            var o = await MerkezMaintenance.RestoreAsync(center, svc, file, key, pass, user, other, prog);
+            var o = await MerkezMaintenance.RestoreAsync(center, svc, file, key, pass, user, other, prog, CancellationToken.None);
             // If the service was running before the restore but did not restart, the result
             // becomes a failure with a manual-start warning. This happens even when the restore
             // itself succeeded.
@@ -186,7 +186,7 @@ internal sealed class MerkezLoginWindow : Window
                 var u = await auth.LoginAsync(_u.Text.Trim(), _p.Password);
                 if (u is null) { Fail("Kullanıcı adı veya şifre hatalı."); return; }
                 // Valid credentials without BackupRestore also count as a failed attempt.
-                if (!u.Can(Permission.BackupRestore)) { Fail("Bu kullanıcının yedekleme yetkisi yok."); return; }
+                if (!u.Can(Permission.Backup)) { Fail("Bu kullanıcının yedekleme yetkisi yok."); return; }
                 User = u;
                 DialogResult = true;
             }

@@ -30,7 +30,7 @@ public sealed class UpdateToast : Window
         panel.Children.Add(Ui.Text("CalleLix için yeni bir güncelleme mevcut.", 15, true));
         // Any channel other than "kararli" is labelled test, matching the full update window.
         var info = Ui.Text("Sürüm " + o.Version + (o.Channel == "kararli" ? "" : " (test)"),
-            13, foreground: "InkSoft");
+            13, brush: "InkSoft");
         info.Margin = new Thickness(0, 4, 0, 10);
         panel.Children.Add(info);
 

@@ -47,7 +47,7 @@ public sealed class UpdateWindow : Window
         // Divides bytes by 1048576, e.g. 52428800 shows as "50.0 MB"; the decimal separator
         // follows the current culture.
         panel.Children.Add(Ui.Text($"Boyut: {o.Size / 1048576.0:0.0} MB" +
-            (string.IsNullOrEmpty(o.MinWindows) ? "" : $" · {o.MinWindows}"), 12.5, foreground: "InkSoft"));
+            (string.IsNullOrEmpty(o.MinWindows) ? "" : $" · {o.MinWindows}"), 12.5, brush: "InkSoft"));
 
         var notes = new TextBox
         {
