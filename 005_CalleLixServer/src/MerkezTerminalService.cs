@@ -23,7 +23,7 @@ public sealed class MerkezTerminalService( TerminalService inner,
     {
         // Checked before anything changes, so a caller without this permission leaves the terminal
         // untouched.
-        if (!by.Can(Permission.YoneticiAyarlar))
+        if (!by.Can(Permission.DeviceSettings))
             throw new PosException("Kasa ayarlarını değiştirme yetkiniz yok.");
         if (id == CalleLix.Infrastructure.Persistence.TerminalScope.Current)
             throw new PosException("Şu an kullandığınız kasanın bağlantısı kaldırılamaz; başka bir kasadan yapın.");

@@ -83,7 +83,7 @@ public sealed class TerminalService : ITerminalService
 
     public async Task RenameAsync(Guid id, string name, SessionUser by)
     {
-        if (!by.Can(Permission.ChangePrice)) throw new PosException("Kasa ayarlarını değiştirme yetkiniz yok.");
+        if (!by.Can(Permission.DeviceSettings)) throw new PosException("Kasa ayarlarını değiştirme yetkiniz yok.");
         if (string.IsNullOrWhiteSpace(name)) throw new PosException("Kasa adı gerekli.");
         await using var db = _f.CreateDbContext();
         var t = await db.Terminals.FindAsync(id) ?? throw new PosException("Kasa bulunamadı.");
@@ -104,7 +104,7 @@ public sealed class TerminalService : ITerminalService
 
     public async Task SetActiveAsync(Guid id, bool active, SessionUser by)
     {
-        if (!by.Can(Permission.ChangePrice)) throw new PosException("Kasa ayarlarını değiştirme yetkiniz yok.");
+        if (!by.Can(Permission.DeviceSettings)) throw new PosException("Kasa ayarlarını değiştirme yetkiniz yok.");
         await using var db = _f.CreateDbContext();
         var t = await db.Terminals.FindAsync(id) ?? throw new PosException("Kasa bulunamadı.");
         // Both guards apply only when deactivating; activation skips them.

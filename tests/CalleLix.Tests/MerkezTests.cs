@@ -1,0 +1,105 @@
+using System.Net;
+using System.Net.Sockets;
+using CalleLix.Application;
+using CalleLix.Domain;
+using CalleLix.Remote;
+using CalleLix.Server;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Data.Sqlite;
+
+namespace CalleLix.Tests;
+
+/// <summary>
+/// The Merkez server as ServerOptions starts it (no licence gate), reached by a till's RemoteClient
+/// on 127.0.0.1.
+/// </summary>
+public sealed class MerkezTests : IAsyncLifetime
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "callelix-merkez-" + Guid.NewGuid().ToString("N"));
+    private readonly int _port = FreePort(SocketType.Stream, ProtocolType.Tcp);
+    private readonly int _discoveryPort = FreePort(SocketType.Dgram, ProtocolType.Udp);
+    private WebApplication _app = null!;
+
+    private string Url => $"https://127.0.0.1:{_port}";
+
+    public async Task InitializeAsync() => _app = await ServerHost.StartAsync(new ServerOptions
+    {
+        DataDir = _dir,
+        Port = _port,
+        Certificate = ServerHost.CreateCertificate("localhost"),
+        Quiet = true,
+        DiscoveryPort = _discoveryPort,
+    });
+
+    public async Task DisposeAsync()
+    {
+        await _app.StopAsync();
+        await _app.DisposeAsync();
+        SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private static int FreePort(SocketType type, ProtocolType protocol)
+    {
+        using var s = new Socket(AddressFamily.InterNetwork, type, protocol);
+        s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)s.LocalEndPoint!).Port;
+    }
+
+    private static T Proxy<T>(RemoteClient client) where T : class => (T)RemoteProxy<T>.Create(client);
+
+    /// <summary>Pairs a till with the code shown on the Merkez and returns its client.</summary>
+    private async Task<(RemoteClient Client, PairResponse Pair)> PairAsync()
+    {
+        using var first = new RemoteClient(Url);
+        var pair = await first.PairAsync(new PairRequest(ServerHost.PairingCode(_dir), "cihaz-1", "KASA-1"));
+        Assert.True(pair.Ok, pair.Error);
+        return (new RemoteClient(Url, first.SeenThumbprint) { TerminalKey = pair.TerminalKey }, pair);
+    }
+
+    [Fact]
+    public async Task A_paired_till_creates_the_owner_signs_in_sells_and_reads_the_sale_back()
+    {
+        var (client, pair) = await PairAsync();
+        using var _ = client;
+        var auth = Proxy<IAuthService>(client);
+
+        Assert.False(await auth.HasUsersAsync());
+        await auth.CreateOwnerAsync("patron", "İşletme Sahibi", "gizli123");
+        var owner = (await auth.LoginAsync("patron", "gizli123"))!;
+        var product = await Proxy<ICatalogService>(client).SaveProductAsync(
+            new Product { Name = "Çay 1 kg", Barcode = "8690001000011", SalePrice = 150m, VatRate = 10m, Stock = 5m }, owner.Id);
+        var sold = await Proxy<IStandardCheckoutService>(client).CompleteAsync(new CheckoutRequest(
+            Guid.NewGuid(), owner.Id, [new CheckoutLine(product.Id, product.Name, 2m, 150m, 10m)],
+            [new CheckoutPayment(PaymentMethod.Cash, 300m, 300m)]));
+        var sale = await Proxy<ISalesService>(client).GetAsync(sold.SaleId);
+
+        Assert.Equal(300m, sale!.Total);
+        Assert.Equal(pair.TerminalId, sale.TerminalId);
+        Assert.Equal(2m, Assert.Single(sale.Lines).Quantity);
+    }
+
+    [Fact]
+    public async Task A_wrong_code_is_not_paired_and_a_call_without_a_session_is_refused()
+    {
+        using var stranger = new RemoteClient(Url);
+        var wrong = await stranger.PairAsync(new PairRequest("YANLIS99", "cihaz-2", "KASA-2"));
+        var (client, _) = await PairAsync();
+        using var c = client;
+
+        var refused = await Assert.ThrowsAsync<PosException>(() =>
+            Proxy<ISalesService>(client).GetHistoryAsync(DateTime.UtcNow.AddDays(-1), DateTime.UtcNow));
+
+        Assert.False(wrong.Ok);
+        Assert.Null(wrong.TerminalKey);
+        Assert.StartsWith("Merkezde oturum yok", refused.Message);
+    }
+
+    [Fact]
+    public async Task Discovery_answers_a_probe_with_the_https_port()
+    {
+        var found = await Discovery.FindAsync(TimeSpan.FromSeconds(2), _discoveryPort, IPAddress.Loopback);
+
+        Assert.Equal($"https://127.0.0.1:{_port}", Assert.Single(found).Url);
+    }
+}
