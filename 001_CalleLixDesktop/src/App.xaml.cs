@@ -347,11 +347,9 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>
-    /// QUADANO_QA_SHOTS names one scenario (Shots.cs); otherwise the switches pick one, or the full
-    /// run follows (Shots.12.cs).
+    /// The QA dispatcher (Shots.12.cs): it signs in the demo owner; a switch picks one scenario,
+    /// otherwise the full run follows.
     /// </summary>
     private static Task RunShotsAsync(ServiceProvider sp, MainWindow win, string dir) =>
-        string.IsNullOrEmpty(Environment.GetEnvironmentVariable("QUADANO_QA_SHOTS"))
-            ? Shots.RunAsync(sp, (Window)win, dir)
-            : Shots.RunAsync((IServiceProvider)sp, win, dir);
+        Shots.RunAsync(sp, win, dir);
 }

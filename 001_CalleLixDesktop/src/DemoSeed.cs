@@ -37,14 +37,14 @@ internal static class DemoSeed
         // KeyNotFoundException.
         var items = new (string Name, string Bc, string Cat, decimal Price, decimal Vat, UnitType Unit)[]
         {
-            ("Süt 1L","8690000000011","Süt & Kahvaltılık",27.55m,10,UnitType.Adet),("Beyaz Peynir 500g","8690000000028","Süt & Kahvaltılık",129.90m,10,UnitType.Adet),
-            ("Yumurta 15'li","8690000000035","Süt & Kahvaltılık",89.50m,10,UnitType.Adet),("Zeytin 400g","8690000000042","Süt & Kahvaltılık",74.00m,10,UnitType.Adet),
-            ("Ekmek","8690000000059","Fırın",12.50m,1,UnitType.Adet),("Simit","8690000000066","Fırın",15.00m,1,UnitType.Adet),
-            ("Su 1.5L","8690000000073","İçecek",9.00m,10,UnitType.Adet),("Kola 2.5L","8690000000080","İçecek",54.90m,20,UnitType.Adet),
-            ("Çay 500g","8690000000097","Temel Gıda",189.00m,10,UnitType.Adet),("Makarna 500g","8690000000103","Temel Gıda",22.75m,10,UnitType.Adet),
-            ("Pirinç 1kg","8690000000110","Temel Gıda",64.90m,10,UnitType.Adet),("Ayçiçek Yağı 1L","8690000000127","Temel Gıda",92.00m,10,UnitType.Adet),
-            ("Çikolata","8690000000134","Atıştırmalık",24.00m,20,UnitType.Adet),("Cips","8690000000141","Atıştırmalık",39.90m,20,UnitType.Adet),
-            ("Bulaşık Deterjanı","8690000000158","Temizlik",79.90m,20,UnitType.Adet),
+            ("Süt 1L","8690000000011","Süt & Kahvaltılık",27.55m,10,UnitType.Piece),("Beyaz Peynir 500g","8690000000028","Süt & Kahvaltılık",129.90m,10,UnitType.Piece),
+            ("Yumurta 15'li","8690000000035","Süt & Kahvaltılık",89.50m,10,UnitType.Piece),("Zeytin 400g","8690000000042","Süt & Kahvaltılık",74.00m,10,UnitType.Piece),
+            ("Ekmek","8690000000059","Fırın",12.50m,1,UnitType.Piece),("Simit","8690000000066","Fırın",15.00m,1,UnitType.Piece),
+            ("Su 1.5L","8690000000073","İçecek",9.00m,10,UnitType.Piece),("Kola 2.5L","8690000000080","İçecek",54.90m,20,UnitType.Piece),
+            ("Çay 500g","8690000000097","Temel Gıda",189.00m,10,UnitType.Piece),("Makarna 500g","8690000000103","Temel Gıda",22.75m,10,UnitType.Piece),
+            ("Pirinç 1kg","8690000000110","Temel Gıda",64.90m,10,UnitType.Piece),("Ayçiçek Yağı 1L","8690000000127","Temel Gıda",92.00m,10,UnitType.Piece),
+            ("Çikolata","8690000000134","Atıştırmalık",24.00m,20,UnitType.Piece),("Cips","8690000000141","Atıştırmalık",39.90m,20,UnitType.Piece),
+            ("Bulaşık Deterjanı","8690000000158","Temizlik",79.90m,20,UnitType.Piece),
             ("Domates (kg)","8690000000165","Manav",44.90m,1,UnitType.Kilogram),("Elma (kg)","8690000000172","Manav",36.00m,1,UnitType.Kilogram),("Muz (kg)","8690000000189","Manav",79.00m,1,UnitType.Kilogram),
         };
         foreach (var (name, bc, c, price, vat, unit) in items)

@@ -73,7 +73,7 @@ public sealed class ScriptedDialogs : IDialogs
     /// <summary>
     /// This dialog always throws, so a scenario cannot reach it.
     /// </summary>
-    public (decimal Amount, string? Reason)? AskDiscount(string title, decimal baseAmount,
+    public (decimal amount, string? reason)? AskDiscount(string title, decimal baseAmount,
         decimal current, string? reason) => throw new InvalidOperationException(
         "QA: indirim penceresi istendi");
     public Func<IReadOnlyList<HeldCartRow>, (Guid, bool)?>? HeldPick { get; set; }
@@ -122,11 +122,11 @@ public sealed class ScriptedDialogs : IDialogs
     /// </summary>
     public decimal? AskQuantity(string product, decimal current, bool allowDecimal, string? unit) =>
         Next(Amounts, "miktar: " + product);
-    public Queue<(Guid OverrideId, string Reason)?> StockApprovals { get; } = new();
-    public (Guid OverrideId, string Reason)? AskStockApproval(string reason, string error)
+    public Queue<(Guid user, string secret)?> StockApprovals { get; } = new();
+    public (Guid user, string secret)? AskStockApproval(string reason, string? error)
     {
         // The error part is appended only when it is non-empty.
-        Shown.Add("Stok onayı: " + reason + (error.Length > 0 ? " / " + error : ""));
+        Shown.Add("Stok onayı: " + reason + (!string.IsNullOrEmpty(error) ? " / " + error : ""));
         return Next(StockApprovals, "stok onayı");
     }
     public CreditSaleAnswer AskCreditSale(AccountRow customer, decimal total)
@@ -134,9 +134,9 @@ public sealed class ScriptedDialogs : IDialogs
         Shown.Add($"Veresiye satış: {customer.Name} {total:N2}");
         return Next(CreditSales, "veresiye satış");
     }
-    public (decimal Amount, string? Note)? AskCashMove(string title, string hint) =>
+    public (decimal amount, string? note)? AskCashMove(string title, string hint) =>
         Next(CashMoves, "kasa hareketi: " + title);
-    public (decimal Counted, string? Note)? AskCloseShift(ShiftSummary shift) =>
+    public (decimal counted, string? note)? AskCloseShift(ShiftSummary shift) =>
         Next(Closings, "kasa kapanışı");
     public DayCloseAnswer AskDayClose(DayReport report) =>
         Next(DayCloses, "gün sonu kapanışı");

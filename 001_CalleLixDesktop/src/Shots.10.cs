@@ -116,7 +116,7 @@ internal static partial class Shots
             await Pump();
             var staff = sp.GetRequiredService<IStaffService>();
             // The cashier is created while the owner is still signed in, before the logout below.
-            await staff.CreateAsync(new StaffInput("kasiyer", "Mehmet Kaya", CalleLix.Domain.Role.Cashier, true), "sifre123", "4821", owner);
+            await staff.CreateAsync(new StaffInput("kasiyer", "Mehmet Kaya", CalleLix.Domain.Role.Cashier, true, null), "sifre123", "4821", owner);
             await shell.LogoutCommand.ExecuteAsync(null);
             await Pump();
             login.Username = "kasiyer"; login.Password = "sifre123";

@@ -70,7 +70,7 @@ internal static partial class Shots
                 string.Join(" | ", vm.Devices.Select(r => $"{r.Name}: {r.State} (gerçek cihazda: {r.Verified})")));
 
             // IP boşken kaydet: hata beklenir
-            vm.Connection = CalleLix.Application.PrinterConnection.Network;
+            vm.Connection = CalleLix.Application.PrinterConnection.Tcp;
             // An empty host with a network connection is expected to be rejected, leaving an error
             // status.
             vm.Host = "";
@@ -137,7 +137,7 @@ internal static partial class Shots
             lock (bin) bin.Clear();
             sale.SearchText = "8690000000059";
             await sale.SubmitCommand.ExecuteAsync(null);
-            scripted.Pays.Enqueue(new[] { new CalleLix.Application.CheckoutPayment(CalleLix.Domain.PaymentMethod.Card, sale.Total, 0m, null) });
+            scripted.Pays.Enqueue(new[] { new CalleLix.Application.CheckoutPayment(CalleLix.Domain.PaymentMethod.CardExternalManual, sale.Total, 0m, null) });
             await sale.PayCommand.ExecuteAsync("Card");
             await Task.Delay(400);
             await Pump();
@@ -158,11 +158,8 @@ internal static partial class Shots
 
             // Temizlik: bu bilgisayarın yazıcısı geri, çekmece testi kapalı
             var settingsSvc2 = settingsSvc;
-            // with { } copies the record, so the edits below don't change the instance the service
-            // returned.
-            var loc = await settingsSvc2.GetAsync() with { };
-            loc.PrinterName = keptPrinter;
-            loc.OpenDrawerOnCash = false;
+            // with copies the record, so the edits don't change the instance the service returned.
+            var loc = await settingsSvc2.GetAsync() with { PrinterName = keptPrinter, OpenDrawerOnCash = false };
             await settingsSvc2.SaveAsync(loc, shell.Session.Id);
             // Runs after the restore, so pending receipts use the restored printer name.
             await sp.GetRequiredService<CalleLix.Application.IPrintService>().ProcessPendingAsync();   // bekleyen fişler işlenir
@@ -178,5 +175,50 @@ internal static partial class Shots
             // the logged failure.
             try { listener.Stop(); } catch { }
         }
+    }
+
+    /// <summary>
+    /// Sahte ESC/POS ağ yazıcısı: gelen her baytı <paramref name="bin"/>'e ekler ve DLE EOT n durum
+    /// sorularını yanıtlar (n=2 kapak baytı <paramref name="cover"/>'dan, diğerleri "hazır" 0x12).
+    /// İptal edilene ya da dinleyici durdurulana kadar bağlantı kabul eder.
+    /// </summary>
+    private static async Task FakePrinterAsync(System.Net.Sockets.TcpListener listener,
+        System.Collections.Generic.List<byte> bin, Func<int> cover, CancellationToken ct)
+    {
+        try
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                var client = await listener.AcceptTcpClientAsync(ct);
+                _ = Task.Run(async () =>
+                {
+                    using (client)
+                    {
+                        var stream = client.GetStream();
+                        var buf = new byte[4096];
+                        int prev2 = -1, prev1 = -1;
+                        try
+                        {
+                            int n;
+                            while ((n = await stream.ReadAsync(buf, ct)) > 0)
+                            {
+                                lock (bin) bin.AddRange(buf.Take(n));
+                                for (var i = 0; i < n; i++)
+                                {
+                                    if (prev2 == 0x10 && prev1 == 0x04)
+                                        await stream.WriteAsync(new[] { buf[i] == 2 ? (byte)cover() : (byte)0x12 }, ct);
+                                    prev2 = prev1; prev1 = buf[i];
+                                }
+                            }
+                        }
+                        catch (Exception ex) when (ex is IOException or OperationCanceledException
+                                                       or System.Net.Sockets.SocketException) { }
+                    }
+                }, ct);
+            }
+        }
+        // Stopping the listener or cancelling ends the accept loop.
+        catch (Exception ex) when (ex is OperationCanceledException or System.Net.Sockets.SocketException
+                                       or ObjectDisposedException) { }
     }
 }

@@ -19,7 +19,7 @@ internal static partial class Shots
     /// Belirtilen dizine ilgili ekran görüntülerini alır, ardından uygulamayı kapatır.
     /// Geliştirme görselleme (GUI) kontrolü işlemi için tasarlanmıştır.
     /// </summary>
-    public static async Task RunAsync(ServiceProvider sp, Window win, string dir)
+    public static async Task RunAsync(ServiceProvider sp, MainWindow win, string dir)
     {
         System.IO.Directory.CreateDirectory(dir);
             var shell = sp.GetRequiredService<ShellViewModel>();
@@ -148,18 +148,16 @@ internal static partial class Shots
             await CatalogScenarioAsync(sp, win, dir, shell);
             await SalesHistoryScenarioAsync(sp, win, dir, shell);
             await ManageScenarioAsync(sp, win, dir, shell, login, sale);
-            await DevicesScenarioAsync(sp, win, dir, shell, sale);
-            await ScaleScenarioAsync(sp, win, dir, shell, sale);
+            await HardwareScenarioAsync(sp, shell, win, dir, sale);
+            await QaScaleScenario(win, sp, shell, sale, dir);
             {
                 var settings = sp.GetRequiredService<ISettingsService>();
                 try
                 {
-                    // The with expression copies the settings record, so the changes below are
-                    // made on a new instance before SaveAsync stores them.
-                    var current = await settings.GetAsync() with { };
-                    current.FiscalEnabled = true;
-                    current.FiscalBrand = "Simülatör (test)";
-                    current.ScaleBarcodeEnabled = true;
+                    // The with expression copies the settings record with these changes before
+                    // SaveAsync stores them.
+                    var current = await settings.GetAsync() with
+                    { FiscalEnabled = true, FiscalBrand = "Simülatör (test)", ScaleBarcodeEnabled = true };
                     await settings.SaveAsync(current, shell.Session.Id);
 
                     // The cast to the concrete provider reaches Simulator. If another provider
@@ -176,26 +174,26 @@ internal static partial class Shots
                     };
                     // Card payment equals the line total for quantity 2, for example 2 × 12.50 =
                     // 25.00.
-                    var payment = new[] { new CheckoutPayment(PaymentMethod.Card, 2 * milk.SalePrice) };
+                    var payment = new[] { new CheckoutPayment(PaymentMethod.CardIntegrated, 2 * milk.SalePrice) };
 
                     var good = await integrated.CompleteAsync(new CheckoutRequest(
-                        CorrelationId: Guid.NewGuid(),
-                        Session: shell.Session.Id,
-                        Items: items,
+                        ClientRequestId: Guid.NewGuid(),
+                        UserId: shell.Session.Id,
+                        Lines: items,
                         Payments: payment));
                     Serilog.Log.Information("QA entegre satış (simülatör): fiş sıra {Seq}, tutar {Total}", good.ReceiptSeq, good.Total);
 
-                    // The second checkout runs against the TimeoutThenCommit scenario and is
+                    // The second checkout runs against the TimeoutThenPaid scenario and is
                     // expected to throw PosException. Only that exception is caught here, so any
                     // other error skips the reset below and goes to the outer catch.
-                    fiscalProvider.Simulator.Scenario = SimScenario.TimeoutThenCommit;
+                    fiscalProvider.Simulator.Scenario = SimScenario.TimeoutThenPaid;
                     try
                     {
                         _ = await integrated.CompleteAsync(new CheckoutRequest(
-                            CorrelationId: Guid.NewGuid(),
-                            Session: shell.Session.Id,
-                            Items: new[] { new CheckoutLine(milk.Id, milk.Name, 1, milk.SalePrice, milk.VatRate) },
-                            Payments: new[] { new CheckoutPayment(PaymentMethod.Card, milk.SalePrice) }));
+                            ClientRequestId: Guid.NewGuid(),
+                            UserId: shell.Session.Id,
+                            Lines: new[] { new CheckoutLine(milk.Id, milk.Name, 1, milk.SalePrice, milk.VatRate) },
+                            Payments: new[] { new CheckoutPayment(PaymentMethod.CardIntegrated, milk.SalePrice) }));
                     }
                     catch (PosException ex)
                     {
@@ -224,7 +222,7 @@ internal static partial class Shots
 
                     // Reconciles every listed row, including the uncertain one from the timeout
                     // scenario, up to 100 rows.
-                    var rows = await integrated.ListAsync(includeAll: true, limit: 100);
+                    var rows = await integrated.ListAsync(openOnly: false, take: 100);
                     foreach (var row in rows)
                     {
                         var result = await integrated.ReconcileAsync(row.Id, shell.Session);
@@ -234,8 +232,7 @@ internal static partial class Shots
                     // Empties the cart and turns the fiscal device off again. ScaleBarcodeEnabled
                     // is left on.
                     sale.Items.Clear();
-                    current = await settings.GetAsync() with { };
-                    current.FiscalEnabled = false;
+                    current = await settings.GetAsync() with { FiscalEnabled = false };
                     await settings.SaveAsync(current, shell.Session.Id);
                 }
                 catch (Exception ex)

@@ -72,14 +72,14 @@ static partial class Shots
             var profiles = new List<LabelPrinterProfile>
             {
                 new() { Name = "QA TSPL (dosya)", Language = LabelLanguage.Tspl,
-                        Connection = PrinterConnection.WindowsPrinter, PrinterName = outDir,
+                        Connection = PrinterConnection.WindowsQueue, PrinterName = outDir,
                         Dpi = 203, IsDefault = true, DefaultTemplateId = tpl.Id },
                 new() { Name = "QA ZPL 300 DPI (dosya)", Language = LabelLanguage.Zpl,
-                        Connection = PrinterConnection.WindowsPrinter, PrinterName = outDir,
+                        Connection = PrinterConnection.WindowsQueue, PrinterName = outDir,
                         Dpi = 300 },
                 new() { Name = "QA Windows sürücüsü (PDF dosyası)",
                         Language = LabelLanguage.WindowsDriver,
-                        Connection = PrinterConnection.WindowsPrinter, PrinterName = outDir,
+                        Connection = PrinterConnection.WindowsQueue, PrinterName = outDir,
                         Dpi = 203 },
             };
             LabelPrinterStore.Save(AppPaths.DataDir, profiles);
@@ -152,6 +152,22 @@ static partial class Shots
     static T? ByName<T>(System.Windows.DependencyObject root, string name) where T : System.Windows.DependencyObject =>
         FindChild<T>(root, t => System.Windows.Automation.AutomationProperties.GetName(t) == name);
 
+    /// <summary>Görsel ağaçta kökten başlayarak (kök dahil) T türündeki bütün öğeler, belge sırasıyla.</summary>
+    static IEnumerable<T> FindAll<T>(System.Windows.DependencyObject root) where T : System.Windows.DependencyObject
+    {
+        if (root is T self) yield return self;
+        // Only visuals have visual children; a Run or other content element ends the walk there.
+        if (root is not (System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D)) yield break;
+        for (var i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(root); i++)
+            foreach (var t in FindAll<T>(System.Windows.Media.VisualTreeHelper.GetChild(root, i)))
+                yield return t;
+    }
+
+    /// <summary>Görsel ağaçta koşula uyan ilk T; koşul yoksa ilk T, bulunamazsa null.</summary>
+    static T? FindChild<T>(System.Windows.DependencyObject root, Func<T, bool>? match = null)
+        where T : System.Windows.DependencyObject =>
+        FindAll<T>(root).FirstOrDefault(t => match is null || match(t));
+
     /// <summary>
     /// Raising ClickEvent directly runs Click handlers only; a Command bound to the button is not
     /// executed this way.
@@ -169,7 +185,7 @@ static partial class Shots
         return await cat.SaveProductAsync(new Product
         {
             Name = name, Barcode = barcode, SalePrice = price, PurchasePrice = cost,
-            VatRate = 20, Stock = stock, Unit = UnitType.Adet, IsActive = true, ShowInQuickSale = true,
+            VatRate = 20, Stock = stock, Unit = UnitType.Piece, IsActive = true, ShowInQuickSale = true,
         }, null);
     }
 }

@@ -93,7 +93,7 @@ internal static partial class Shots
             var setProd = await cat.FindByBarcodeAsync("9190") ?? await cat.SaveProductAsync(new CalleLix.Domain.Product
             {
                 Name = "Bilgisayar Seti", Barcode = "9190", SalePrice = 4600m, VatRate = 20,
-                Unit = CalleLix.Domain.UnitType.Adet, NoStockTracking = true, IsActive = true, ShowInQuickSale = true,
+                Unit = CalleLix.Domain.UnitType.Piece, NoStockTracking = true, IsActive = true, ShowInQuickSale = true,
             }, uid);
             await bundles.SetItemsAsync(setProd.Id, new[]
             {
@@ -130,7 +130,7 @@ internal static partial class Shots
                 {
                     new CalleLix.Application.CheckoutLine(setProd.Id, setProd.Name, 2m, setProd.SalePrice, setProd.VatRate, 0),
                 },
-                new[] { new CalleLix.Application.CheckoutPayment(CalleLix.Domain.PaymentMethod.Nakit, setProd.SalePrice * 2, setProd.SalePrice * 2) }));
+                new[] { new CalleLix.Application.CheckoutPayment(CalleLix.Domain.PaymentMethod.Cash, setProd.SalePrice * 2, setProd.SalePrice * 2) }));
             var monAfter = (await cat.GetProductAsync(mon.Id))!.Stock;
             var klvAfter = (await cat.GetProductAsync(klv.Id))!.Stock;
             var mouAfter = (await cat.GetProductAsync(mou.Id))!.Stock;
@@ -207,14 +207,14 @@ internal static partial class Shots
 
             // FEFO önizlemesi: etiket verisi ilk düşecek lotu (L2611-A) ve SKT'yi (+18 gün) vermeli.
             var labels = sp.GetRequiredService<CalleLix.Application.ILabelService>();
-            var lab = (await labels.ProductsForPrintAsync(new[] { krem.Id })).Single();
+            var lab = (await labels.ProductsForPrintAsync(new List<Guid> { krem.Id })).Single();
             // This runs after the write-off. Of the remaining lots, L2611-A (+18 days) expires
             // before L2701-C (+200 days), so it is the one expected to be deducted first.
             ModCheck(lab.Lot == "L2611-A" && lab.Expiry == DateTime.Today.AddDays(18),
                      "Etiket verisi: ilk düşecek lot L2611-A / SKT +18 gün (gelen: " + lab.Lot + ")");
             var fields2 = CalleLix.Application.LabelData.FromProduct(lab.Product, "Demo", null, lab.Lot, lab.Expiry);
             // The label expiry field is compared as text in dd.MM.yyyy form.
-            ModCheck(fields2[CalleLix.Application.LabelField.Lot] == "L2611-A" && fields2[CalleLix.Application.LabelField.Expiry] == DateTime.Today.AddDays(18).ToString("dd.MM.yyyy"),
+            ModCheck(fields2[CalleLix.Application.LabelField.Lot] == "L2611-A" && fields2[CalleLix.Application.LabelField.ExpiryDate] == DateTime.Today.AddDays(18).ToString("dd.MM.yyyy"),
                      "Etiket alanları Lot ve Son kullanma tarihi doğru dolu");
 
             // ── Ek alan tanımları ───────────────────────────────────────────
@@ -252,10 +252,10 @@ internal static partial class Shots
             ModCheck(vals["olcu"].Value == "5-10 mm" && vals["uzunluk_mm"].Value == "135", "Ek alan değerleri pencereden kaydedildi");
 
             // ── Müşteri özel fiyatı ─────────────────────────────────────────
-            var accAId = await accounts.CreateAsync(new CalleLix.Application.AccountInput("QA-A", "Müşteri A", CalleLix.Domain.AccountType.MusteriVeTedarikci), 0, shell.Session);
-            await accounts.CreateAsync(new CalleLix.Application.AccountInput("QA-B", "Müşteri B", CalleLix.Domain.AccountType.MusteriVeTedarikci), 0, shell.Session);
+            var accAId = await accounts.CreateAsync(new CalleLix.Application.AccountInput("QA-A", "Müşteri A", CalleLix.Domain.AccountType.Both, null, null, null, null, null, false, 0m, 0, true, null), 0, shell.Session);
+            await accounts.CreateAsync(new CalleLix.Application.AccountInput("QA-B", "Müşteri B", CalleLix.Domain.AccountType.Both, null, null, null, null, null, false, 0m, 0, true, null), 0, shell.Session);
             var boya = await EnsureProduct(cat, "İç Cephe Boyası 15L", "9401", 100m, 60m, 20m);
-            await prices.SetAsync(new CalleLix.Application.CustomerPriceEntry(accAId, boya.Id, 90m), uid);
+            await prices.SetAsync(new CalleLix.Application.CustomerPriceEntry(accAId, boya.Id, 90m, null), uid);
 
             // Satışta müşteri seçimi.
             await shell.GoAsync("sale");
@@ -266,7 +266,7 @@ internal static partial class Shots
             var B = accs.First(x => x.Name == "Müşteri B");
             // A no-op Changed callback, since the item is added directly rather than through the
             // sale screen's own add path.
-            sale.Items.Add(new CartItemVM { ProductId = boya.Id, Name = boya.Name, UnitPrice = boya.SalePrice, VatRate = boya.VatRate, Unit = CalleLix.Domain.UnitType.Adet, Quantity = 1, Changed = () => { } });
+            sale.Items.Add(new CartItemVM { ProductId = boya.Id, Name = boya.Name, UnitPrice = boya.SalePrice, VatRate = boya.VatRate, Unit = CalleLix.Domain.UnitType.Piece, Quantity = 1, Changed = () => { } });
             await Pump();
             ModCheck(sale.Items[0].UnitPrice == 100m, "Müşterisiz: liste fiyatı 100 ₺");
             Snap(win, Path.Combine(dir, "m09-satis-musterisiz.png"));
@@ -290,7 +290,7 @@ internal static partial class Shots
             // Fiyatı tanımsız ürün (Klavye): müşteri seçili kalırken satışta hiçbir fiyat değişmez.
             sale.Customer = A;
             await Task.Delay(600);
-            sale.Items.Add(new CartItemVM { ProductId = klv.Id, Name = klv.Name, UnitPrice = klv.SalePrice, VatRate = klv.VatRate, Unit = CalleLix.Domain.UnitType.Adet, Quantity = 1, Changed = () => { } });
+            sale.Items.Add(new CartItemVM { ProductId = klv.Id, Name = klv.Name, UnitPrice = klv.SalePrice, VatRate = klv.VatRate, Unit = CalleLix.Domain.UnitType.Piece, Quantity = 1, Changed = () => { } });
             await Task.Delay(700); await Pump();
             ModCheck(sale.Items[1].UnitPrice == 450m, "Fiyatı tanımsız ürün liste fiyatında kaldı");
             // The cart and customer are reset so the sale screen is left empty after the scenario.

@@ -13,6 +13,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using CalleLix.Desktop.ViewModels;
 using CalleLix.Desktop.Views;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace CalleLix.Desktop;
 
@@ -345,16 +346,16 @@ internal static partial class Shots
         var snd = CalleLix.Desktop.Services.SoundService.Instance;
         snd.Apply(new CalleLix.Application.TerminalConfig { SoundEnabled = false });
         int playedBefore = snd.Played;
-        snd.Play(CalleLix.Application.SoundEvent.ButtonClick);
+        snd.Play(CalleLix.Application.SoundEvent.ScanOk);
         Check(snd.Played == playedBefore, $"ses kapalıyken hiçbir ses çalınmaz");
         snd.Apply(new CalleLix.Application.TerminalConfig
         { SoundEnabled = true, SoundVolume = 40, SoundDisabled = "PayCard" });
         playedBefore = snd.Played;
-        snd.Play(CalleLix.Application.SoundEvent.TenderCard);
+        snd.Play(CalleLix.Application.SoundEvent.PayCard);
         Check(snd.Played == playedBefore, $"kapatılan olay (kart seçimi) çalmaz");
-        foreach (var ev in new[] { CalleLix.Application.SoundEvent.SaleComplete,
-            CalleLix.Application.SoundEvent.ButtonClick, CalleLix.Application.SoundEvent.StockSave,
-            CalleLix.Application.SoundEvent.Error })
+        foreach (var ev in new[] { CalleLix.Application.SoundEvent.PaymentDone,
+            CalleLix.Application.SoundEvent.ScanOk, CalleLix.Application.SoundEvent.ItemAdded,
+            CalleLix.Application.SoundEvent.CriticalError })
         {
             playedBefore = snd.Played;
             snd.Play(ev);
@@ -366,7 +367,7 @@ internal static partial class Shots
         }
         // Okuma sesi çalma beklemez: 200 çağrı milisaniyelerde tamam.
         var sw = System.Diagnostics.Stopwatch.StartNew();
-        for (int i = 0; i < 200; i++) snd.Play(CalleLix.Application.SoundEvent.ButtonClick);
+        for (int i = 0; i < 200; i++) snd.Play(CalleLix.Application.SoundEvent.ScanOk);
         // 200 calls in under 200 ms means less than 1 ms per call on average.
         Check(sw.ElapsedMilliseconds < 200, $"200 hızlı okuma sesi arayüzü bekletmez ({sw.ElapsedMilliseconds} ms)");
         // A default config puts sound settings back after the test.
@@ -416,5 +417,55 @@ internal static partial class Shots
         dev.Up();
         await Task.Delay(700);
         await Pump();
+    }
+
+    /// <summary>Sayar; yalnız başarısızlık sorun sayısını artırır (GEÇTİ/SORUN günlüğe yazılır).</summary>
+    static void Check(bool ok, string what)
+    {
+        _saleChecks++;
+        if (ok) { Serilog.Log.Information("QA satış GEÇTİ: {What}", what); return; }
+        _saleProblems++;
+        Serilog.Log.Warning("QA satış SORUN: {What}", what);
+    }
+
+    /// <summary>Öğenin <paramref name="ancestor"/> içindeki kapladığı alan (DIP).</summary>
+    static Rect BoundsIn(FrameworkElement el, FrameworkElement ancestor) =>
+        el.TransformToAncestor(ancestor).TransformBounds(new Rect(0, 0, el.ActualWidth, el.ActualHeight));
+
+    /// <summary>Öğenin sınırsız alanda istediği genişlik (yazının sarılmadan kapladığı yer).</summary>
+    static double NaturalWidth(FrameworkElement el)
+    {
+        el.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+        var w = el.DesiredSize.Width;
+        // The next layout pass measures it again with its real constraint.
+        el.InvalidateMeasure();
+        return w;
+    }
+
+    /// <summary>
+    /// Satış sepetini <paramref name="n"/> kaleme getirir: fazlası sondan çıkar, eksiği örnek
+    /// adlarla (biri 60 karakterden uzun) eklenir. Satırlar kataloğa değil, yalnız ekrana aittir.
+    /// </summary>
+    static void Seed(int n)
+    {
+        var sale = App.Services.GetRequiredService<QuickSaleViewModel>();
+        while (sale.Items.Count > n) sale.Items.RemoveAt(sale.Items.Count - 1);
+        while (sale.Items.Count < n)
+        {
+            var i = sale.Items.Count;
+            sale.Items.Add(new CartItemVM
+            {
+                ProductId = Guid.NewGuid(), Name = SampleNames[i % SampleNames.Length],
+                UnitPrice = 10m + i % 7 * 2.5m, VatRate = 10, Unit = CalleLix.Domain.UnitType.Piece,
+                Quantity = 1, Changed = () => { },
+            });
+        }
+    }
+
+    /// <summary>QA kategori düğmesi: seçilince şeritteki diğer seçimleri kaldırır (katalog yüklenmez).</summary>
+    static void OpenChip(CategoryChip c)
+    {
+        foreach (var other in App.Services.GetRequiredService<QuickSaleViewModel>().Chips)
+            if (!ReferenceEquals(other, c)) other.IsSelected = false;
     }
 }

@@ -74,9 +74,9 @@ internal static partial class Shots
             // Yeni cari kartı (ticari alıcı): veresiye, 5.000 limit, 30 gün vade.
             await shell.GoAsync("accounts");
             await Pump();
-            dlg.Edits.Enqueue((new AccountInput(null, "Ali Çelik", AccountType.Commercial, "0532 111 22 33",
+            dlg.Edits.Enqueue((new AccountInput(null, "Ali Çelik", AccountType.Customer, "0532 111 22 33",
                 null, "Moda Cad. No:4 Kadıköy", null, null,
-                Veresiye: true, CreditLimit: 5000m, DueDays: 30, IsActive: true, Note: null), 0m));
+                HasCreditLimit: true, CreditLimit: 5000m, DueDays: 30, IsActive: true, Notes: null), 0m));
             await vm.NewCommand.ExecuteAsync(null);
             await Pump();
             Log.Information("QA cari: yeni cari → “{Status}” (hata={Err}); listede {Count} cari, seçili {Sel}",
@@ -160,8 +160,8 @@ internal static partial class Shots
             // Veresiyesi kapalı, limitsiz cari: peşinatlı cari satışta borç farkı ölçülür.
             await shell.GoAsync("accounts");
             await Pump();
-            dlg.Edits.Enqueue((new AccountInput(null, "Veli Demir", AccountType.Commercial, "0533 222 33 44",
-                null, null, null, null, Veresiye: false, CreditLimit: 0m, DueDays: 0, IsActive: true, Note: null), 0m));
+            dlg.Edits.Enqueue((new AccountInput(null, "Veli Demir", AccountType.Customer, "0533 222 33 44",
+                null, null, null, null, HasCreditLimit: false, CreditLimit: 0m, DueDays: 0, IsActive: true, Notes: null), 0m));
             await vm.NewCommand.ExecuteAsync(null);
             await Pump();
             // The check uses the difference from this starting balance, so an opening balance does

@@ -104,14 +104,14 @@ internal static partial class Shots
             var camps = manage.Campaigns;
             camps.NewCommand.Execute(null);
             camps.Name = "Kola 3 al 2 öde";
-            camps.Kind = CampaignKind.ThreeForTwo;
+            camps.Kind = CampaignKind.BuyXPayY;
             camps.ProductId = camps.Products.First(x => x.Label == "Kola 2.5L").Value;
             camps.BuyQty = "3"; camps.PayQty = "2";
             await camps.SaveCommand.ExecuteAsync(null);
             Log.Information("QA kampanya: kaydet → “{Status}” (hata={Err}); liste: {Rows}", camps.Status, camps.StatusError,
                 string.Join(" / ", camps.Items.Select(x => $"{x.Name} · {x.Rule} · {x.Target} · {x.State}")));
             camps.NewCommand.Execute(null);
-            camps.Name = "Hatalı"; camps.Kind = CampaignKind.Percent; camps.ForCategory = true;
+            camps.Name = "Hatalı"; camps.Kind = CampaignKind.PercentOff; camps.ForCategory = true;
             // A percentage above 100 exercises the campaign validation; status and error flag are
             // logged.
             camps.CategoryId = camps.Categories.First().Value; camps.Value = "150";
@@ -292,7 +292,7 @@ internal static partial class Shots
 
             async Task<int> salesCount()
             {
-                return await salesSvc.CountAsync();
+                return (await salesSvc.SearchAsync(new SalesQuery(DateTime.UtcNow.AddYears(-50), DateTime.UtcNow.AddDays(1)))).Total;
             }
         }
         catch (Exception ex)

@@ -3,16 +3,11 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using CalleLix.Application;
-using CalleLix.Application.Backup;
 using CalleLix.Desktop.Services;
 using CalleLix.Desktop.ViewModels;
 using CalleLix.Domain;
 using CalleLix.Hardware.Printing;
-using CalleLix.Infrastructure.Backup;
-using CalleLix.Infrastructure.Hardware;
 using CalleLix.Infrastructure.Persistence;
-using CalleLix.Licensing.Activation;
-using CalleLix.Remote.Protocol;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 
@@ -70,13 +65,13 @@ internal static partial class Shots
             // The count is taken after clearing filters so the clear step below can be checked
             // against it.
             int all = vm.Rows.Count;
-            vm.StatusFilter = SaleStatusFilter.HasReturn;
+            vm.StatusFilter = SaleStatusFilter.Refunded;
             await Task.Delay(400);
             Log.Information("QA geçmiş: durum “İadesi olan” → {Rows}; {Summary}", Rows(), vm.Summary);
             // Each filter is reset before the next is set, so the logged rows show the effect of
             // one filter at a time.
             vm.StatusFilter = SaleStatusFilter.All;
-            vm.PaymentFilter = PaymentFilter.Credit;
+            vm.PaymentFilter = PaymentFilter.Account;
             await Task.Delay(400);
             Log.Information("QA geçmiş: ödeme “Veresiye” → {Rows}", Rows());
             vm.PaymentFilter = PaymentFilter.All;
@@ -112,8 +107,8 @@ internal static partial class Shots
 
             // Totals are formatted with the invariant culture so the log looks the same under any
             // UI culture.
-            string Rows() => string.Join(" / ", vm.Rows.Select(r => $"{r.Ticket} {r.Total.ToString("N2", CultureInfo.InvariantCulture)}"));
-            async Task Search(string text) { vm.Search = text; await Task.Delay(400); }
+            string Rows() => string.Join(" / ", vm.Rows.Select(r => $"{r.ReceiptSeq} {r.Total.ToString("N2", CultureInfo.InvariantCulture)}"));
+            async Task Search(string text) { vm.SearchText = text; await Task.Delay(400); }
         }
         catch (Exception ex) { Log.Error(ex, "QA satış geçmişi senaryosu başarısız"); }
     }
@@ -131,42 +126,42 @@ internal static partial class Shots
 
             // ----------------- Ürün arama / filtre / sıralama -------------------
             await shell.GoAsync("products");
-            await Settle();
+            await SettleAsync();
             Log.Information("QA ürün: liste → {Summary}; ilk 5: {Names}", vm.Summary,
                 string.Join(", ", vm.Rows.Take(5).Select(r => r.Name)));
 
             vm.Search = "ÇAY";
-            await Settle();
+            await SettleAsync();
             Log.Information("QA ürün: arama “ÇAY” → {Names}", Names());
 
             vm.Search = "8690000000011";
-            await Settle();
+            await SettleAsync();
             Log.Information("QA ürün: arama barkod → {Names}", Names());
 
             // The barcode search is cleared first, otherwise the category result would be narrowed
             // by it.
             vm.Search = "";
             vm.CategoryFilter = vm.CategoryOptions.First(o => o.Label == "Manav").Value;
-            await Settle();
+            await SettleAsync();
             Log.Information("QA ürün: kategori “Manav” → {Names}", Names());
             // Guid.Empty resets the category filter.
             vm.CategoryFilter = Guid.Empty;
 
-            vm.StockFilter = ProductStockFilter.Zero;
-            await Settle();
+            vm.StockFilter = ProductStockFilter.Out;
+            await SettleAsync();
             Log.Information("QA ürün: stok “Tükenen” → {Names}; boş durum: {Empty} “{Title}”",
                 Names(), vm.IsEmpty, vm.EmptyTitle);
             vm.ClearFiltersCommand.Execute(null);
-            await Settle();
+            await SettleAsync();
 
-            vm.SortCommand.Execute("SalePrice:desc"); await Settle();
+            vm.SortCommand.Execute("SalePrice:desc"); await SettleAsync();
             Log.Information("QA ürün: fiyata göre büyükten küçüğe → {Rows}",
                 string.Join(", ", vm.Rows.Take(4).Select(r => $"{r.Name} {r.SalePrice:N2}")));
-            vm.SortCommand.Execute("Name:asc"); await Settle();
+            vm.SortCommand.Execute("Name:asc"); await SettleAsync();
 
             // ------------------- Seçim → düzenleme → kaydetme -------------------
             vm.Selected = vm.Rows.First(r => r.Name == "Ekmek");
-            await Settle();
+            await SettleAsync();
             Log.Information("QA ürün: seçim → kart “{Title}”: {Name}, fiyat {Price}, stok {Stock}; değişiklik var={Dirty}",
                 vm.FormTitle, vm.Name, vm.SalePrice, vm.Stock, vm.IsDirty);
 
@@ -175,13 +170,13 @@ internal static partial class Shots
             // prompt fires on that assignment. False keeps Ekmek and its edited price on the card.
             dlg.Confirms.Enqueue(false); // “kaydedilmemiş değişiklik” → Hayır, seçim iptal
             vm.Selected = vm.Rows.First(r => r.Name == "Simit");
-            await Settle();
+            await SettleAsync();
             Log.Information("QA ürün: değişiklik varken başka ürüne geçiş, onay reddedildi → kart hâlâ {Name} (fiyat {Price}), seçili satır {Sel}, değişiklik var={Dirty}; uyarı: {Text}",
                 vm.Name, vm.SalePrice, vm.Selected?.Name, vm.IsDirty, dlg.Shown.LastOrDefault());
 
             // This saves Ekmek with the 13,50 entered before the refused switch.
             await vm.SaveCommand.ExecuteAsync(null);
-            await Settle();
+            await SettleAsync();
             Log.Information("QA ürün: kaydet → “{Status}” (hata={Err}); listede Ekmek {Price}; değişiklik var={Dirty}",
                 vm.Status, vm.StatusError, vm.Rows.First(r => r.Name == "Ekmek").SalePrice.ToString("N2"), vm.IsDirty);
 
@@ -202,7 +197,7 @@ internal static partial class Shots
                 vm.Status, vm.Categories.FirstOrDefault(c => c.Id == vm.CategoryId)?.Name);
 
             await vm.SaveCommand.ExecuteAsync(null);
-            await Settle();
+            await SettleAsync();
             Log.Information("QA ürün: yeni ürün → “{Status}” (hata={Err}); {Summary}; seçili {Sel}",
                 vm.Status, vm.StatusError, vm.Summary, vm.Selected?.Name);
 
@@ -215,44 +210,44 @@ internal static partial class Shots
             vm.Barcode = "8690000000288";
             // The product's own barcode must not count as a duplicate, so this save has to pass.
             await vm.SaveCommand.ExecuteAsync(null); // aynı barkodla şu anki ürüne yeniden kaydet → geçmeli
-            await Settle();
+            await SettleAsync();
 
             // ------------------- Stok filtresi · pasife al / tekrar aç -----------
-            vm.StockFilter = ProductStockFilter.Low; await Settle();
+            vm.StockFilter = ProductStockFilter.Low; await SettleAsync();
             Log.Information("QA ürün: stok “Kritik stokta” → {Names}", Names());
             await Pump();
             Snap(win, Path.Combine(dir, "43-urunler-suzgec.png"));
-            vm.ClearFiltersCommand.Execute(null); await Settle();
+            vm.ClearFiltersCommand.Execute(null); await SettleAsync();
 
-            vm.Selected = vm.Rows.First(r => r.Name == "Ayran 1L"); await Settle();
+            vm.Selected = vm.Rows.First(r => r.Name == "Ayran 1L"); await SettleAsync();
             // The confirmation is queued before the toggle command asks for it.
             dlg.Confirms.Enqueue(true); // “Pasife alınsın mı?” → Evet
             await vm.ToggleActiveCommand.ExecuteAsync(null);
-            await Settle();
+            await SettleAsync();
             Log.Information("QA ürün: pasife al → “{Status}”; aktif listede var mı={In}",
                 vm.Status, vm.Rows.Any(r => r.Name == "Ayran 1L"));
 
-            vm.StateFilter = ProductStateFilter.Passive; await Settle();
+            vm.StateFilter = ProductStateFilter.Passive; await SettleAsync();
             Log.Information("QA ürün: durum “Pasif ürünler” → {Names}", Names());
             // This assumes the passive list holds the just-deactivated product first. An empty
             // list throws and aborts the scenario.
             vm.Selected = vm.Rows.First();
-            await Settle();
+            await SettleAsync();
             await vm.ToggleActiveCommand.ExecuteAsync(null);
-            await Settle();
-            vm.ClearFiltersCommand.Execute(null); await Settle();
+            await SettleAsync();
+            vm.ClearFiltersCommand.Execute(null); await SettleAsync();
             Log.Information("QA ürün: yeniden aktifleştir → “{Status}”; aktif listede var mı={In}",
                 vm.Status, vm.Rows.Any(r => r.Name == "Ayran 1L"));
 
-            vm.Selected = vm.Rows.First(r => r.Name == "Ayran 1L"); await Settle();
+            vm.Selected = vm.Rows.First(r => r.Name == "Ayran 1L"); await SettleAsync();
             Snap(win, Path.Combine(dir, "03-urunler.png"));
 
             // ------------------------------ Stok hareketleri -------------------
-            await shell.GoAsync("stock"); await Settle();
+            await shell.GoAsync("stock"); await SettleAsync();
             Log.Information("QA stok: açılış → önerilen (kritik stokta) {Matches}; {Summary}",
                 string.Join(", ", stockVm.Matches.Select(m => $"{m.Name} {m.Stock:0.###}")), stockVm.Summary);
 
-            stockVm.ProductSearch = "ayran"; await Settle();
+            stockVm.ProductSearch = "ayran"; await SettleAsync();
             Log.Information("QA stok: ürün ara “ayran” → {Matches}", string.Join(", ", stockVm.Matches.Select(m => m.Name)));
 
             // No product is picked yet, so this apply is expected to report an error.
@@ -260,7 +255,7 @@ internal static partial class Shots
             Log.Information("QA stok: ürün seçmeden kaydet → “{Status}” (hata={Err})", stockVm.Status, stockVm.StatusError);
 
             stockVm.PickCommand.Execute(stockVm.Matches.First());
-            await Settle();
+            await SettleAsync();
             Log.Information("QA stok: seçili → {Name} ({Sub}); mevcut stok {Stock}, {Crit}, kritik={Low}",
                 stockVm.SelectedName, stockVm.SelectedSub, stockVm.CurrentStock, stockVm.CriticalText, stockVm.SelectedLow);
 
@@ -270,35 +265,35 @@ internal static partial class Shots
 
             // 40 + 24 = 64, which is above the critical level of 50, so SelectedLow is expected to
             // turn false after this step.
-            stockVm.Type = StockMovementType.Purchase; stockVm.Quantity = "24"; stockVm.Reason = "Tedarikçi irsaliyesi 7788";
+            stockVm.Type = StockMovementType.PurchaseIn; stockVm.Quantity = "24"; stockVm.Reason = "Tedarikçi irsaliyesi 7788";
             await stockVm.ApplyCommand.ExecuteAsync(null);
-            await Settle();
+            await SettleAsync();
             Log.Information("QA stok: giriş 24 → “{Status}”; mevcut stok {Stock}, kritik={Low}",
                 stockVm.Status, stockVm.CurrentStock, stockVm.SelectedLow);
 
             // The waste-out step takes the stock from 64 to 61.
-            stockVm.Type = StockMovementType.WasteOut; stockVm.Quantity = "3"; stockVm.Reason = "Fire: son kullanma";
+            stockVm.Type = StockMovementType.Waste; stockVm.Quantity = "3"; stockVm.Reason = "Fire: son kullanma";
             await stockVm.ApplyCommand.ExecuteAsync(null);
-            await Settle();
+            await SettleAsync();
             Log.Information("QA stok: çıkış 3 → “{Status}”; {Summary}", stockVm.Status, stockVm.Summary);
 
-            stockVm.OnlySelected = true; await Settle();
+            stockVm.OnlySelected = true; await SettleAsync();
             Log.Information("QA stok: “Yalnızca seçili ürün” → {Rows}; {Summary}",
                 string.Join(" / ", stockVm.Rows.Select(r => $"{r.Product} {r.TypeText} {r.QtyText} [{r.Reason}] {r.User}")), stockVm.Summary);
             Snap(win, Path.Combine(dir, "44-stok-secili-urun.png"));
             // The flag is reset so the description search below covers every product's movements.
             stockVm.OnlySelected = false;
 
-            stockVm.Search = "İRSALİYE"; await Settle();
+            stockVm.Search = "İRSALİYE"; await SettleAsync();
             Log.Information("QA stok: arama “İRSALİYE” (açıklama) → {Rows}",
                 string.Join(" / ", stockVm.Rows.Select(r => $"{r.Product} {r.QtyText} [{r.Reason}]")));
             stockVm.Search = "";
-            stockVm.TypeFilter = 4; await Settle();
+            stockVm.TypeFilter = 4; await SettleAsync();
             Log.Information("QA stok: tür “Satış” → {Count} hareket; tümü çıkış mı={AllOut}; {Summary}",
                 stockVm.Rows.Count, stockVm.Rows.All(r => r.IsOut), stockVm.Summary);
-            stockVm.TypeFilter = 0; stockVm.Search = "böyle bir hareket yok"; await Settle();
+            stockVm.TypeFilter = 0; stockVm.Search = "böyle bir hareket yok"; await SettleAsync();
             Log.Information("QA stok: sonuçsuz arama → boş={Empty}: “{Title}”", stockVm.IsEmpty, stockVm.EmptyTitle);
-            stockVm.ClearFiltersCommand.Execute(null); await Settle();
+            stockVm.ClearFiltersCommand.Execute(null); await SettleAsync();
             Snap(win, Path.Combine(dir, "04-stok.png"));
             await shell.GoAsync("sale"); await Pump();
 

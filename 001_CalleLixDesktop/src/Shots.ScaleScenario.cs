@@ -22,7 +22,7 @@ internal static partial class Shots
     /// Terazi sihirbazı + tartım ekranı + tartımlı satış: ekranlar, geçersiz bağlantı,
     /// simülatörle tartım, elle miktar geçidi ve gram satırlı satışın belgede izlenmesi.
     /// </summary>
-    internal static async Task QaScaleScenario(Window win, IServiceProvider sp, MainWindow shell, SaleViewModel sale, string dir)
+    internal static async Task QaScaleScenario(Window win, IServiceProvider sp, ShellViewModel shell, QuickSaleViewModel sale, string dir)
     {
         // Any failure is logged by the catch at the end and swallowed, so the caller never sees an
         // exception from this scenario.
@@ -60,7 +60,7 @@ internal static partial class Shots
             await Pump();
             // First throws if the link list has no serial entry. The same applies to the TCP
             // lookup below.
-            scales.Link = scales.Links.First(l => l.Value == ScaleLinkType.SerialPort);
+            scales.Link = scales.Links.First(l => l.Value == ScaleLinkType.Serial);
             scales.Port = "COM97"; scales.Name = "Kasa terazisi (SW-II)";
             await scales.TestCommand.ExecuteAsync(null);
             await Pump();
@@ -68,7 +68,7 @@ internal static partial class Shots
                 scales.Status, scales.StatusError, scales.ErrorDetail.Replace(Environment.NewLine, " "));
             Snap(win, Path.Combine(dir, "46c-teraziler-sw2-baglanti-yok.png"));
 
-            scales.Link = scales.Links.First(l => l.Value == ScaleLinkType.RawTcp);
+            scales.Link = scales.Links.First(l => l.Value == ScaleLinkType.SerialOverTcp);
             // The first octet is above 255, so this is not a valid IPv4 address, and saving should
             // be refused.
             scales.Host = "999.1.1.1";
@@ -90,7 +90,7 @@ internal static partial class Shots
                 await Pump();
                 Log.Information("QA terazi simülatörü: {Label} → ağırlık “{W}” durum “{State}” · “{Status}”",
                     button.Label, scales.LiveWeight, scales.LiveState, scales.Status);
-                if (button.Scenario == SimScaleScenario.Stable) Snap(win, Path.Combine(dir, "46d-teraziler-simulator.png"));
+                if (button.Scenario == SimScaleScenario.Kg1250) Snap(win, Path.Combine(dir, "46d-teraziler-simulator.png"));
             }
 
             scales.LabelCode = ScaleBarcode.WithCheckDigit("270010101250");
@@ -114,25 +114,25 @@ internal static partial class Shots
             async Task bkt(string label, SimScaleScenario sc)
             { scaleHost.Simulator.Apply(sc); scaleHost.Guard.Reset(); scaleHost.Simulator.Apply(sc);
               await Task.Delay(400); await Pump(); }
-            await bkt("1,250 kg kararlı", SimScaleScenario.Stable);
+            await bkt("1,250 kg kararlı", SimScaleScenario.Kg1250);
             await bkt("aynı tartım tekrar", SimScaleScenario.Repeat);
-            await bkt("kefe boş (0 kg)", SimScaleScenario.PlateZero);
-            await bkt("0,250 kg kararlı", SimScaleScenario.StableLight);
-            await bkt("kararsız", SimScaleScenario.Moving);
+            await bkt("kefe boş (0 kg)", SimScaleScenario.Empty);
+            await bkt("0,250 kg kararlı", SimScaleScenario.Kg0250);
+            await bkt("kararsız", SimScaleScenario.Unstable);
             await bkt("bağlantı kopması", SimScaleScenario.Disconnected);
-            await bkt("bozuk veri", SimScaleScenario.Malformed);
+            await bkt("bozuk veri", SimScaleScenario.Corrupt);
             await bkt("eksi ağırlık", SimScaleScenario.Negative);
-            await bkt("eksi ağırlık sonrası 5 kg (kefe boş görülmedi)", SimScaleScenario.StableHeavy);
-            await bkt("kefe boşaltıldı", SimScaleScenario.PlateZero);
-            await bkt("5 kg kararlı", SimScaleScenario.StableHeavy);
+            await bkt("eksi ağırlık sonrası 5 kg (kefe boş görülmedi)", SimScaleScenario.Kg5);
+            await bkt("kefe boşaltıldı", SimScaleScenario.Empty);
+            await bkt("5 kg kararlı", SimScaleScenario.Kg5);
 
             // Makes the weigh dialog decline once, with the plate reading empty when the tile is
             // added. It is restored to true right after, because the later steps expect
             // confirmation.
             dlg.WeighConfirm = false;
-            scaleHost.Simulator.Apply(SimScaleScenario.PlateZero);
+            scaleHost.Simulator.Apply(SimScaleScenario.Empty);
             await sale.AddTileCommand.ExecuteAsync(domates);
-            await bkt("kararlı ama kasiyer vazgeçti", SimScaleScenario.StableLight);
+            await bkt("kararlı ama kasiyer vazgeçti", SimScaleScenario.Kg0250);
             dlg.WeighConfirm = true;
 
             // A quantity prefix. The log checks that the scale was not consulted for this line.
@@ -173,9 +173,9 @@ internal static partial class Shots
             var kgUrun = (await catalog.GetProductsAsync(new ProductFilter("Domates", null,
                 false, false, false, 500))).First(x => x.Unit == UnitType.Kilogram);
             // Same empty, reset, stable order as bkt, so the window opens on a stable reading.
-            scaleHost.Simulator.Apply(SimScaleScenario.PlateZero);
+            scaleHost.Simulator.Apply(SimScaleScenario.Empty);
             scaleHost.Guard.Reset();
-            scaleHost.Simulator.Apply(SimScaleScenario.Stable);
+            scaleHost.Simulator.Apply(SimScaleScenario.Kg1250);
             var wWin = new WeighWindow(scaleHost.Session(kgUrun)) { Owner = win };
             wWin.Show();
             await Task.Delay(1400); await Pump();
@@ -189,7 +189,7 @@ internal static partial class Shots
             Shots.Snap(wWin, Path.Combine(dir, "46h-tartim-penceresi-baglanti-yok.png"));
             wWin.Close();
 
-            scaleHost.Simulator.Apply(SimScaleScenario.Stable);
+            scaleHost.Simulator.Apply(SimScaleScenario.Kg1250);
             await shell.GoAsync("manage"); await manage.OpenAsync("scales"); await Task.Delay(300);
             // Iterates a snapshot because removal changes Scales. Each row is re-found by Id in
             // the live collection, and a true confirmation is queued before each remove.
@@ -200,4 +200,9 @@ internal static partial class Shots
         }
         catch (Exception ex) { Log.Error(ex, "QA terazi senaryosu başarısız"); }
     }
+
+    /// <summary>Günlük için sepet satırı: ad, miktar × birim fiyat = tutar ve tartım kaynağı.</summary>
+    private static string ItemSummary(CartItemVM i) =>
+        $"{i.Name} {i.Quantity:0.###} {i.UnitLabel} × {i.UnitPrice:N2} = {i.LineTotal:N2}" +
+        (i.WeighText.Length > 0 ? " · " + i.WeighText : "");
 }

@@ -29,17 +29,17 @@ internal static partial class Shots
             switch (Environment.GetEnvironmentVariable("QUADANO_QA_SHOTS"))
             {
                 case "stok":
-                    await StockScenarioAsync(sp, win, dir, shell, login, sale); break;
+                    await CatalogScenarioAsync(sp, win, dir, shell); break;
                 case "yonetim":
-                    await ManageScenarioAsync(sp, win, dir, shell); break;
+                    await ManageScenarioAsync(sp, win, dir, shell, login, sale); break;
                 case "kabul061":
                     await Kabul061ScenarioAsync(sp, win, dir, shell); break;
                 case "rapor":
-                    await ReportScenarioAsync(sp, win, dir, shell); break;
+                    await ReportsScenarioAsync(sp, win, dir, shell); break;
                 case "cache":
                     await CacheScenarioAsync(sp, win, dir, shell); break;
                 case "front":
-                    await FrontDeskScenarioAsync(sp, win, dir, shell, sale); break;
+                    await SaleScreenScenarioAsync(sp, win, dir, shell, sale); break;
                 case "systray":
                     break;
                 case "istemci":
