@@ -16,7 +16,7 @@ public sealed record HqAllowance(bool Licensed, int MaxBranches, string Message)
     public static HqAllowance FromLicense(LicenseInfo i)
     {
         // Any non-active status blocks new branches, whatever modules or limit the licence lists.
-        if (i.Status != LicenseStatus.Active)
+        if (i.Status != LicenseStatus.Valid)
             return new(false, 0, $"Genel merkezde geçerli lisans yok: {i.Message}");
         // Without the module the licence still counts as valid, but it allows only a single
         // branch.

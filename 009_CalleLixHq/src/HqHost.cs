@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using CalleLix.Application;
-using CalleLix.Infrastructure.Data;
 using CalleLix.Infrastructure.Security;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
@@ -60,13 +59,13 @@ public static class HqHost
         {
             var req = await http.Request.ReadFromJsonAsync<CalleLix.Application.HqEnrollRequest>(SyncJson.Options);
             if (req is null || req.BranchId == Guid.Empty)
-                return Results.Json(new CalleLix.Application.HqEnrollResponse(false, "Geçersiz istek."), SyncJson.Options);
+                return Results.Json(new CalleLix.Application.HqEnrollResponse(false, "Geçersiz istek.", null, null), SyncJson.Options);
 
             // The block check comes after the body is parsed but before any code lookup. A blocked
             // address cannot test codes, though a malformed request is answered first.
             if (enrollThrottle.IsBlocked(ClientIp(http), DateTime.UtcNow))
                 return Results.Json(new CalleLix.Application.HqEnrollResponse(false,
-                    "Çok sayıda hatalı deneme yapıldı; bu adres bir süre engellendi. Birkaç dakika sonra yeniden deneyin."), SyncJson.Options);
+                    "Çok sayıda hatalı deneme yapıldı; bu adres bir süre engellendi. Birkaç dakika sonra yeniden deneyin.", null, null), SyncJson.Options);
 
             using var db = f.CreateDbContext();
             // Codes are trimmed and upper-cased before hashing. Stored hashes must be made from
@@ -79,7 +78,7 @@ public static class HqHost
             {
                 enrollThrottle.Fail(ClientIp(http), DateTime.UtcNow);
                 return Results.Json(new CalleLix.Application.HqEnrollResponse(false,
-                    "Kayıt kodu geçersiz, kullanılmış veya süresi dolmuş. Genel merkezden yeni kod alın."), SyncJson.Options);
+                    "Kayıt kodu geçersiz, kullanılmış veya süresi dolmuş. Genel merkezden yeni kod alın.", null, null), SyncJson.Options);
             }
 
             // Şube kimliği ile şube kodu arasındaki bağ sınanır.
@@ -90,7 +89,7 @@ public static class HqHost
                 x => x.Code == code.BranchCode && x.Id != req.BranchId);
             if (catisma)
                 return Results.Json(new CalleLix.Application.HqEnrollResponse(false,
-                    $"{code.BranchCode} kodlu başka bir şube zaten kayıtlı."), SyncJson.Options);
+                    $"{code.BranchCode} kodlu başka bir şube zaten kayıtlı.", null, null), SyncJson.Options);
 
             // The branch code comparison ignores case. A known branch ID arriving with a different
             // code is refused, throttled and audited.
@@ -102,7 +101,7 @@ public static class HqHost
                     Detail = $"kod {code.BranchCode}, kimlik {req.BranchId} ({mevcut.Code}) · {ClientIp(http)}" });
                 await db.SaveChangesAsync();
                 return Results.Json(new CalleLix.Application.HqEnrollResponse(false,
-                    "Bu şube kimliği genel merkezde başka bir şube koduyla kayıtlı; kayıt reddedildi."),
+                    "Bu şube kimliği genel merkezde başka bir şube koduyla kayıtlı; kayıt reddedildi.", null, null),
                     SyncJson.Options);
             }
 
@@ -126,7 +125,7 @@ public static class HqHost
                 {
                     db.Audit.Add(new HqAudit { Actor = $"şube:{code.BranchCode}", Action = "Şube kaydı reddedildi (şube hakkı)", Detail = red });
                     await db.SaveChangesAsync();
-                    return Results.Json(new CalleLix.Application.HqEnrollResponse(false, red), SyncJson.Options);
+                    return Results.Json(new CalleLix.Application.HqEnrollResponse(false, red, null, null), SyncJson.Options);
                 }
             }
 

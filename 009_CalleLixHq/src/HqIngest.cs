@@ -151,7 +151,7 @@ public static class HqIngest
                         CreatedAt = t.CreatedAt, UpdatedAt = DateTime.UtcNow, Payload = it.Payload,
                     });
                 }
-                else if (bid == row.ToBranchId && row.Status == TransferStatus.Sent && t.Status != TransferStatus.Sent)
+                else if (bid == row.ToBranchId && row.Status == TransferStatus.InTransit && t.Status != TransferStatus.InTransit)
                 {
                     // Start from the stored payload and take only the receive fields from the
                     // incoming one. A line that is missing from the incoming payload gets a null

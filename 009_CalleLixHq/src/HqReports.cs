@@ -99,7 +99,7 @@ public static class HqReports
                 S.Count(s => s.Status == SaleStatus.Cancelled),
                 gross, refTotal, gross - refTotal,
                 P.Where(p => p.Method == PaymentMethod.Cash).Sum(p => p.Amount),
-                P.Where(p => p.Method is PaymentMethod.Card or PaymentMethod.SmartCard).Sum(p => p.Amount),
+                P.Where(p => p.Method is PaymentMethod.CardExternalManual or PaymentMethod.CardIntegrated).Sum(p => p.Amount),
                 P.Where(p => p.Method == PaymentMethod.Account).Sum(p => p.Amount), gp,
                 complete, basis, b.LastSyncAt));
         }

@@ -1,5 +1,3 @@
-using CalleLix.Domain.Entities;
-using CalleLix.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace CalleLix.Hq;

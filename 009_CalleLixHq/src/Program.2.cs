@@ -23,7 +23,7 @@ if (args.Contains("--yonetici"))
     {
         await HqAdmin.CreateUserAsync(db,
             Arg("--yonetici", 1)!, Arg("--yonetici", 3) ?? "", Arg("--yonetici", 2),
-            isAdmin: true, branchAccess: "*", note: "komut satırı");
+            isAdmin: true, branchCodes: "*", actor: "komut satırı");
         Console.WriteLine("Yönetici eklendi.");
     });
 if (args.Contains("--kullanici"))
@@ -31,14 +31,14 @@ if (args.Contains("--kullanici"))
     {
         await HqAdmin.CreateUserAsync(db,
             Arg("--kullanici", 1)!, "", Arg("--kullanici", 2),
-            isAdmin: false, branchAccess: Arg("--kullanici", 3) ?? "", note: "komut satırı");
+            isAdmin: false, branchCodes: Arg("--kullanici", 3) ?? "", actor: "komut satırı");
         Console.WriteLine("Kullanıcı eklendi.");
     });
 if (args.Contains("--kayit-kodu"))
     return await Act(async db =>
     {
         var code = await HqAdmin.CreateEnrollCodeAsync(db,
-            Arg("--kayit-kodu", 1)!, Arg("--kayit-kodu", 2) ?? "", note: "komut satırı");
+            Arg("--kayit-kodu", 1)!, Arg("--kayit-kodu", 2) ?? "", actor: "komut satırı");
         Console.WriteLine("Şube kayıt kodu (7 gün, tek kullanımlık): " + code);
     });
 
@@ -48,12 +48,12 @@ var licDir = Arg("--license-dir") ?? Path.Combine(
     "CalleLix", "license");
 // This is built only after the admin commands have returned, so adding users or enrolment codes
 // never needs a licence.
-var license = new LicenseService(new LicenseVerifier(TrustedKeyStore.LoadEmbedded()),
+var license = new LicenseService(new LicenseVerifier(TrustedKeyStore.LoadEmbedded(), allowTestKeys: false),
     licDir, DeviceIdentity.Compute(),
-    deviceEvidence: new WindowsDeviceEvidence(appTag: "CalleLix-Cihaz-v2"));
+    evidence: new WindowsDeviceEvidence(appTag: "CalleLix-Cihaz-v2"));
 if (args.Contains("--lisans-istek"))
 {
-    Console.WriteLine(license.CreateActivationRequest(version: "1.0.0-rc.6"));
+    Console.WriteLine(license.CreateActivationRequest(null, appVersion: "1.0.0-rc.6"));
     return 0;
 }
 var lic = Arg("--lisans-yukle");

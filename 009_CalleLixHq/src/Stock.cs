@@ -1,8 +1,4 @@
 using System.Text.Json;
-using CalleLix.Application.Services;
-using CalleLix.Domain.Enums;
-using CalleLix.Infrastructure.Data;
-using CalleLix.Infrastructure.Models;
 using CalleLix.Licensing;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;

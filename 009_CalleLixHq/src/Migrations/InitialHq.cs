@@ -14,109 +14,322 @@ namespace CalleLix.Hq.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // SQLite stores the Guid and DateTime columns as TEXT and bool as INTEGER.
             migrationBuilder.CreateTable(
-                name: "LicenseClaimTokens",
+                name: "Audit",
                 columns: table => new
                 {
-                    ClaimTokenId = table.Column<Guid>(type: "TEXT", nullable: false),
-                    ClaimTokenHash = table.Column<string>(type: "TEXT", maxLength: 256, nullable: false),
-                    LicenseKey = table.Column<string>(type: "TEXT", maxLength: 256, nullable: false),
-                    ActivationId = table.Column<Guid>(type: "TEXT", nullable: false),
-                    PublicKeyThumbprintSha256 = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
-                    BoundCallerIdentity = table.Column<string>(type: "TEXT", maxLength: 512, nullable: false),
-                    ClaimScope = table.Column<string>(type: "TEXT", maxLength: 256, nullable: true),
-                    IssuedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    ExpiresAtUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    IsConsumed = table.Column<bool>(type: "INTEGER", nullable: false),
-                    ConsumedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
+                    Id = table.Column<long>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    At = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    Actor = table.Column<string>(type: "TEXT", nullable: false),
+                    Action = table.Column<string>(type: "TEXT", nullable: false),
+                    Detail = table.Column<string>(type: "TEXT", nullable: false)
                 },
                 constraints: table =>
                 {
-                    table.PrimaryKey("PK_LicenseClaimTokens", x => x.ClaimTokenId);
+                    table.PrimaryKey("PK_Audit", x => x.Id);
                 });
 
-            // Created after LicenseClaimTokens, which the foreign key below needs to exist.
             migrationBuilder.CreateTable(
-                name: "LicenseActivations",
+                name: "Branches",
                 columns: table => new
                 {
-                    ActivationId = table.Column<Guid>(type: "TEXT", nullable: false),
-                    ClaimTokenId = table.Column<Guid>(type: "TEXT", nullable: false),
-                    DeviceId = table.Column<string>(type: "TEXT", maxLength: 256, nullable: false),
-                    PublicKeyThumbprintSha256 = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
-                    TerminalIdentity = table.Column<string>(type: "TEXT", maxLength: 256, nullable: true),
-                    StoreScope = table.Column<string>(type: "TEXT", maxLength: 128, nullable: true),
-                    LicenseKey = table.Column<string>(type: "TEXT", maxLength: 256, nullable: false),
-                    RedemptionState = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
-                    RevokedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
-                    RevokeReason = table.Column<string>(type: "TEXT", maxLength: 1024, nullable: true),
-                    LicenseTier = table.Column<string>(type: "TEXT", maxLength: 64, nullable: true),
-                    EntitlementsJson = table.Column<string>(type: "TEXT", maxLength: 4000, nullable: true),
-                    RequestFingerprint = table.Column<string>(type: "TEXT", maxLength: 256, nullable: true),
-                    ActivatedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    UpdatedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: false)
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Code = table.Column<string>(type: "TEXT", nullable: false),
+                    Name = table.Column<string>(type: "TEXT", nullable: false),
+                    KeyHash = table.Column<string>(type: "TEXT", nullable: false),
+                    EnrolledAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    IsActive = table.Column<bool>(type: "INTEGER", nullable: false),
+                    LastSyncAt = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    LastSeq = table.Column<long>(type: "INTEGER", nullable: false),
+                    PendingAtLastPush = table.Column<int>(type: "INTEGER", nullable: false),
+                    LastSaleAt = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    AppVersion = table.Column<string>(type: "TEXT", nullable: true),
+                    MachineName = table.Column<string>(type: "TEXT", nullable: true)
                 },
                 constraints: table =>
                 {
-                    table.PrimaryKey("PK_LicenseActivations", x => x.ActivationId);
-                    // Restrict blocks deleting a claim token while an activation still points at
-                    // it, so activations must be removed first.
-                    table.ForeignKey(
-                        name: "FK_LicenseActivations_LicenseClaimTokens_ClaimTokenId",
-                        column: x => x.ClaimTokenId,
-                        principalTable: "LicenseClaimTokens",
-                        principalColumn: "ClaimTokenId",
-                        onDelete: ReferentialAction.Restrict);
+                    table.PrimaryKey("PK_Branches", x => x.Id);
                 });
 
-            // Unique, so a claim token can back at most one activation row; a second insert with
-            // the same ClaimTokenId fails in the database regardless of the IsConsumed flag.
+            migrationBuilder.CreateTable(
+                name: "EnrollCodes",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    CodeHash = table.Column<string>(type: "TEXT", nullable: false),
+                    BranchCode = table.Column<string>(type: "TEXT", nullable: false),
+                    BranchName = table.Column<string>(type: "TEXT", nullable: false),
+                    ExpiresAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    UsedAt = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    UsedByBranchId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    CreatedAt = table.Column<DateTime>(type: "TEXT", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_EnrollCodes", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Payments",
+                columns: table => new
+                {
+                    Id = table.Column<long>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    BranchId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    SaleId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Method = table.Column<int>(type: "INTEGER", nullable: false),
+                    Amount = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Payments", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Products",
+                columns: table => new
+                {
+                    BranchId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Name = table.Column<string>(type: "TEXT", nullable: false),
+                    Barcode = table.Column<string>(type: "TEXT", nullable: true),
+                    StockCode = table.Column<string>(type: "TEXT", nullable: true),
+                    SalePrice = table.Column<long>(type: "INTEGER", nullable: false),
+                    PurchasePrice = table.Column<long>(type: "INTEGER", nullable: false),
+                    Stock = table.Column<long>(type: "INTEGER", nullable: false),
+                    CriticalStock = table.Column<long>(type: "INTEGER", nullable: false),
+                    Unit = table.Column<int>(type: "INTEGER", nullable: false),
+                    IsActive = table.Column<bool>(type: "INTEGER", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    Seq = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Products", x => new { x.BranchId, x.Id });
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Refunds",
+                columns: table => new
+                {
+                    BranchId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    SaleId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    RefundSeq = table.Column<long>(type: "INTEGER", nullable: false),
+                    CreatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    Method = table.Column<int>(type: "INTEGER", nullable: false),
+                    Total = table.Column<long>(type: "INTEGER", nullable: false),
+                    Reason = table.Column<string>(type: "TEXT", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Refunds", x => new { x.BranchId, x.Id });
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Rejected",
+                columns: table => new
+                {
+                    Id = table.Column<long>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    BranchId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Seq = table.Column<long>(type: "INTEGER", nullable: false),
+                    Kind = table.Column<string>(type: "TEXT", nullable: false),
+                    EntityId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Error = table.Column<string>(type: "TEXT", nullable: false),
+                    Payload = table.Column<string>(type: "TEXT", nullable: false),
+                    At = table.Column<DateTime>(type: "TEXT", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Rejected", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "SaleLines",
+                columns: table => new
+                {
+                    BranchId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    SaleId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductName = table.Column<string>(type: "TEXT", nullable: false),
+                    Quantity = table.Column<long>(type: "INTEGER", nullable: false),
+                    UnitPrice = table.Column<long>(type: "INTEGER", nullable: false),
+                    Discount = table.Column<long>(type: "INTEGER", nullable: false),
+                    Total = table.Column<long>(type: "INTEGER", nullable: false),
+                    UnitCost = table.Column<long>(type: "INTEGER", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_SaleLines", x => new { x.BranchId, x.Id });
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Sales",
+                columns: table => new
+                {
+                    BranchId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ReceiptSeq = table.Column<long>(type: "INTEGER", nullable: false),
+                    CreatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    Status = table.Column<int>(type: "INTEGER", nullable: false),
+                    Subtotal = table.Column<long>(type: "INTEGER", nullable: false),
+                    DiscountTotal = table.Column<long>(type: "INTEGER", nullable: false),
+                    VatTotal = table.Column<long>(type: "INTEGER", nullable: false),
+                    Total = table.Column<long>(type: "INTEGER", nullable: false),
+                    RefundedTotal = table.Column<long>(type: "INTEGER", nullable: false),
+                    TerminalId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    CancelledAt = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    Seq = table.Column<long>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Sales", x => new { x.BranchId, x.Id });
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Transfers",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    FromBranchId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ToBranchId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Status = table.Column<int>(type: "INTEGER", nullable: false),
+                    CreatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    Payload = table.Column<string>(type: "TEXT", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Transfers", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "Users",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Username = table.Column<string>(type: "TEXT", nullable: false),
+                    DisplayName = table.Column<string>(type: "TEXT", nullable: false),
+                    PasswordHash = table.Column<string>(type: "TEXT", nullable: false),
+                    BranchAccess = table.Column<string>(type: "TEXT", nullable: false),
+                    IsAdmin = table.Column<bool>(type: "INTEGER", nullable: false),
+                    IsActive = table.Column<bool>(type: "INTEGER", nullable: false),
+                    FailedLogins = table.Column<int>(type: "INTEGER", nullable: false),
+                    LockedUntil = table.Column<DateTime>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_Users", x => x.Id);
+                });
+
             migrationBuilder.CreateIndex(
-                name: "IX_LicenseActivations_ClaimTokenId",
-                table: "LicenseActivations",
-                column: "ClaimTokenId",
+                name: "IX_Branches_Code",
+                table: "Branches",
+                column: "Code",
                 unique: true);
 
-            // Unique pair: a device may hold several activations only under different public-key
-            // thumbprints, and repeating an exact device/key pair is rejected.
             migrationBuilder.CreateIndex(
-                name: "IX_LicenseActivations_DeviceId_PublicKeyThumbprintSha256",
-                table: "LicenseActivations",
-                columns: new[] { "DeviceId", "PublicKeyThumbprintSha256" },
+                name: "IX_Branches_KeyHash",
+                table: "Branches",
+                column: "KeyHash");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_EnrollCodes_CodeHash",
+                table: "EnrollCodes",
+                column: "CodeHash",
                 unique: true);
 
-            // Not unique, so one license key can have many activations.
             migrationBuilder.CreateIndex(
-                name: "IX_LicenseActivations_LicenseKey",
-                table: "LicenseActivations",
-                column: "LicenseKey");
+                name: "IX_Payments_BranchId_SaleId",
+                table: "Payments",
+                columns: new[] { "BranchId", "SaleId" });
 
-            // Unique, so lookups by token hash return at most one row and two tokens with the same
-            // hash cannot coexist.
             migrationBuilder.CreateIndex(
-                name: "IX_LicenseClaimTokens_ClaimTokenHash",
-                table: "LicenseClaimTokens",
-                column: "ClaimTokenHash",
+                name: "IX_Products_Barcode",
+                table: "Products",
+                column: "Barcode");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Refunds_BranchId_CreatedAt",
+                table: "Refunds",
+                columns: new[] { "BranchId", "CreatedAt" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Rejected_BranchId_Seq",
+                table: "Rejected",
+                columns: new[] { "BranchId", "Seq" },
                 unique: true);
 
-            // Column order matters: this serves filters on LicenseKey alone or LicenseKey plus an
-            // expiry range, not expiry alone.
             migrationBuilder.CreateIndex(
-                name: "IX_LicenseClaimTokens_LicenseKey_ExpiresAtUtc",
-                table: "LicenseClaimTokens",
-                columns: new[] { "LicenseKey", "ExpiresAtUtc" });
+                name: "IX_SaleLines_BranchId_SaleId",
+                table: "SaleLines",
+                columns: new[] { "BranchId", "SaleId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Sales_BranchId_CreatedAt",
+                table: "Sales",
+                columns: new[] { "BranchId", "CreatedAt" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Transfers_FromBranchId",
+                table: "Transfers",
+                column: "FromBranchId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Transfers_ToBranchId",
+                table: "Transfers",
+                column: "ToBranchId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Transfers_UpdatedAt",
+                table: "Transfers",
+                column: "UpdatedAt");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_Users_Username",
+                table: "Users",
+                column: "Username",
+                unique: true);
         }
 
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            // Dropped before LicenseClaimTokens because its foreign key references that table.
             migrationBuilder.DropTable(
-                name: "LicenseActivations");
+                name: "Audit");
 
             migrationBuilder.DropTable(
-                name: "LicenseClaimTokens");
+                name: "Branches");
+
+            migrationBuilder.DropTable(
+                name: "EnrollCodes");
+
+            migrationBuilder.DropTable(
+                name: "Payments");
+
+            migrationBuilder.DropTable(
+                name: "Products");
+
+            migrationBuilder.DropTable(
+                name: "Refunds");
+
+            migrationBuilder.DropTable(
+                name: "Rejected");
+
+            migrationBuilder.DropTable(
+                name: "SaleLines");
+
+            migrationBuilder.DropTable(
+                name: "Sales");
+
+            migrationBuilder.DropTable(
+                name: "Transfers");
+
+            migrationBuilder.DropTable(
+                name: "Users");
         }
     }
 }
