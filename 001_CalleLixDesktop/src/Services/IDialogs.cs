@@ -22,7 +22,7 @@ public interface IDialogs
     /// </summary>
     string? Prompt(string title, string label, string initial = "");
     (decimal amount, string? reason)? AskDiscount(string title, decimal baseAmount, decimal current, string? reason);
-    (Guid id, bool includePending)? PickHeldCart(IReadOnlyList<HeldCartRow> rows);
+    (Guid id, bool delete)? PickHeldCart(IReadOnlyList<HeldCartRow> rows);
     string? PickImage();
     string? PickFile(string filter);
     string? SaveFile(string defaultName, string filter);
@@ -30,7 +30,7 @@ public interface IDialogs
     void Info(string text);
     (AccountInput input, decimal opening)? EditAccount(Account? existing, bool allowOpening);
     (decimal amount, PaymentMethod method, string? reference)? AskCollection(AccountRow account);
-    (decimal amount, decimal runningAfter, string reason)? AskAdjustment(AccountRow account);
+    (decimal debit, decimal credit, string reason)? AskAdjustment(AccountRow account);
     AccountRow? PickAccount(SessionUser by);
     RefundRequest? AskRefund(Sale sale, IReadOnlyList<RefundableLine> lines, decimal paidOnAccount);
     IReadOnlyList<SerialPick>? PickSerials(string product, IReadOnlyList<SerialPick> available, int count);

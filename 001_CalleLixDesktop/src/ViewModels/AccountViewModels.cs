@@ -53,7 +53,7 @@ public sealed class StatementItem
     {
         AccountTxType.Opening => "Açılış",
         AccountTxType.Sale => "Satış",
-        AccountTxType.Payment => "Tahsilat",
+        AccountTxType.Collection => "Tahsilat",
         AccountTxType.Refund => "İade",
         AccountTxType.Adjustment => "Düzeltme",
         _ => "Ters kayıt",

@@ -332,7 +332,7 @@ public sealed partial class AccountsViewModel : ObservableObject
         if (r is null) return;
         try
         {
-            await _svc.CollectAsync(s.Row.Id, r.Value.amount, r.Value.method, r.Value.desc, Guid.NewGuid(), Session);
+            await _svc.CollectAsync(s.Row.Id, r.Value.amount, r.Value.method, r.Value.reference, Guid.NewGuid(), Session);
             var b = await _svc.BalanceAsync(s.Row.Id);
             // A positive balance means the customer owes; a negative one is shown as credit,
             // matching BalanceLabel.
@@ -351,7 +351,7 @@ public sealed partial class AccountsViewModel : ObservableObject
         if (r is null) return;
         try
         {
-            await _svc.AdjustAsync(s.Row.Id, r.Value.debit, r.Value.credit, r.Value.desc, Session);
+            await _svc.AdjustAsync(s.Row.Id, r.Value.debit, r.Value.credit, r.Value.reason, Session);
             Say("Bakiye düzeltmesi kaydedildi.");
             await SelectAsync(s.Row.Id);
         }

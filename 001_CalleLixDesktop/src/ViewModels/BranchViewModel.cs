@@ -53,7 +53,7 @@ public sealed partial class BranchViewModel : ObservableObject
     public string HqAddress => Identity?.HqUrl ?? "—";
     public string Pending => Identity?.Pending.ToString() ?? "0";
 
-    public bool CanEdit => Session?.Can(Permission.ManageSettings) ?? false;
+    public bool CanEdit => Session?.Can(Permission.DeviceSettings) ?? false;
 
     partial void OnIdentityChanged(BranchIdentity? value)
     {

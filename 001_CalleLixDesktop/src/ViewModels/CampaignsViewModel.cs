@@ -19,7 +19,7 @@ public sealed partial class CampaignsViewModel(ICampaignService service, ICatalo
     public IReadOnlyList<Choice<CampaignKind>> Kinds { get; } =
     [
         new(CampaignKind.PercentOff, "Yüzde indirim (%)"),
-        new(CampaignKind.AmountOff, "Adet başı indirim (₺)"),
+        new(CampaignKind.AmountOffPerUnit, "Adet başı indirim (₺)"),
         new(CampaignKind.BuyXPayY, "X al Y öde"),
     ];
 
@@ -65,7 +65,7 @@ public sealed partial class CampaignsViewModel(ICampaignService service, ICatalo
     /// </summary>
     public string ValueLabel => Kind switch { CampaignKind.PercentOff => "İndirim yüzdesi (%)", _ => "Adet başına indirim (₺)" };
     public string FormTitle => EditingId == null ? "Yeni kampanya" : "Kampanyayı düzenle";
-    public bool CanEdit => Session?.Can(Permission.ManageCatalog) == true;
+    public bool CanEdit => Session?.Can(Permission.ChangePrice) == true;
     public bool HasSelection => Selected is not null;
     public string ToggleText => Selected?.Row.IsActive == false ? "Etkinleştir" : "Durdur";
 

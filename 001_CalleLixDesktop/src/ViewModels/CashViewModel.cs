@@ -132,7 +132,7 @@ public sealed partial class CashViewModel : ObservableObject
     /// açılış nakdini düzeltebilir.</summary>
     public bool CanFixOpening =>
         _mine is { } m && (m is { AutoOpened: true } && m.OpeningCash == 0 ||
-                           Session?.Can(Permission.SettingsEdit) == true);
+                           Session?.Can(Permission.DeviceSettings) == true);
 
     /// <summary>Bir vardiya seçiliyse — panel ancak o zaman açılır.</summary>
     public bool HasSelection => Selected is not null;
@@ -146,7 +146,7 @@ public sealed partial class CashViewModel : ObservableObject
             var s = Selected;
             // The user's own open shift is excluded here; it is closed through CloseMine.
             return s is not null && s.IsOpen && (s.Summary.ShiftId != _mine?.ShiftId)
-                   && Session?.Can(Permission.SettingsEdit) == true;
+                   && Session?.Can(Permission.DeviceSettings) == true;
         }
     }
 
@@ -408,7 +408,7 @@ public sealed partial class CashViewModel : ObservableObject
         {
             await _shifts.OpenAsync(Session.Id, amount);
             OpeningText = "";
-            SoundService.Instance.Play(SoundEvent.ShiftOpen);
+            SoundService.Instance.Play(SoundEvent.ShiftOpened);
             Say("Kasa " + Fmt.M(amount) + " açılış nakdiyle açıldı.");
             await LoadAsync();
         }
@@ -450,8 +450,8 @@ public sealed partial class CashViewModel : ObservableObject
 
         try
         {
-            await _shifts.CashMoveAsync(Session.Id, type, move.Value.Amount, move.Value.Reason);
-            Say(title + ": " + Fmt.M(move.Value.Amount) + " kaydedildi.");
+            await _shifts.CashMoveAsync(Session.Id, type, move.Value.amount, move.Value.note);
+            Say(title + ": " + Fmt.M(move.Value.amount) + " kaydedildi.");
             await LoadAsync();
         }
         catch (PosException ex)
@@ -482,7 +482,7 @@ public sealed partial class CashViewModel : ObservableObject
         try
         {
             var done = await _shifts.CloseAsync(s.ShiftId, counted, note, Session);
-            SoundService.Instance.Play(SoundEvent.ShiftClose);
+            SoundService.Instance.Play(SoundEvent.ShiftClosed);
             Say($"Kasa kapatıldı. Beklenen {Fmt.M(done.ExpectedCash)}, sayılan {Fmt.M(done.CountedCash.GetValueOrDefault())}, fark {Fmt.M(done.Difference.GetValueOrDefault())}.");
             await LoadAsync();
             // LoadAsync rebuilt History with new objects, so the closed shift is reselected by id.

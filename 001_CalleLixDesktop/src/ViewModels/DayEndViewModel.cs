@@ -98,7 +98,7 @@ public sealed partial class DayEndViewModel(IDayEndService svc, IDialogs dialogs
     /// today, and only to a user with the CloseDay permission.
     /// </summary>
     public bool CanClose => Report != null && SingleDay && Shift is null && Staff is null && Report.Close is null
-                            && (Session?.Can(Permission.CloseDay) ?? false) && From.Date <= _today;
+                            && (Session?.Can(Permission.DayClose) ?? false) && From.Date <= _today;
 
     private Guid? Shift => ShiftId == Guid.Empty ? null : ShiftId;
     private Guid? Staff => UserId == Guid.Empty ? null : UserId;

@@ -36,8 +36,8 @@ public sealed partial class DevicesViewModel(ISettingsService settings, IPrinter
     public IReadOnlyList<Choice<PrinterConnection>> ConnectionOptions { get; } =
     [
         new(PrinterConnection.None, "Yazıcı yok"),
-        new(PrinterConnection.Windows, "Windows yazıcısı (USB / sürücülü)"),
-        new(PrinterConnection.Network, "Ağ yazıcısı (Ethernet / Wi-Fi)"),
+        new(PrinterConnection.WindowsQueue, "Windows yazıcısı (USB / sürücülü)"),
+        new(PrinterConnection.Tcp, "Ağ yazıcısı (Ethernet / Wi-Fi)"),
         new(PrinterConnection.Serial, "Seri port (COM)"),
         new(PrinterConnection.File, "Dosyaya yazdır (deneme)"),
     ];
@@ -68,13 +68,13 @@ public sealed partial class DevicesViewModel(ISettingsService settings, IPrinter
     [ObservableProperty] private bool statusError;
     [ObservableProperty] private bool isBusy;
 
-    public bool IsWindows => Connection == PrinterConnection.Windows;
-    public bool IsTcp => Connection == PrinterConnection.Network;
+    public bool IsWindows => Connection == PrinterConnection.WindowsQueue;
+    public bool IsTcp => Connection == PrinterConnection.Tcp;
     public bool IsSerial => Connection == PrinterConnection.Serial;
     public bool IsFile => Connection == PrinterConnection.File;
     public bool HasPrinter => Connection != PrinterConnection.None;
-    public bool CanEdit => Session?.Can(Permission.UsersManage) ?? false;
-    public bool CanOpenDrawer => Session?.Can(Permission.CashDrawer) ?? false;
+    public bool CanEdit => Session?.Can(Permission.UserManagement) ?? false;
+    public bool CanOpenDrawer => Session?.Can(Permission.OpenDrawer) ?? false;
 
     partial void OnConnectionChanged(PrinterConnection value)
     {
@@ -105,9 +105,9 @@ public sealed partial class DevicesViewModel(ISettingsService settings, IPrinter
         Connection = target.Connection;
         // If no Windows printer is saved, the first installed one is used so the picker is not
         // empty when switching to Windows.
-        WindowsPrinter = target.Connection == PrinterConnection.Windows ? target.Name : WindowsPrinters.FirstOrDefault();
+        WindowsPrinter = target.Connection == PrinterConnection.WindowsQueue ? target.Name : WindowsPrinters.FirstOrDefault();
         Host = target.Host;
-        Port = (target.Connection == PrinterConnection.Network ? target.Port : 9100).ToString();
+        Port = (target.Connection == PrinterConnection.Tcp ? target.Port : 9100).ToString();
         // The same fallback applies to serial ports.
         SerialPort = target.Connection == PrinterConnection.Serial ? target.Name : SerialPorts.FirstOrDefault();
         Baud = target.Connection == PrinterConnection.Serial ? target.BaudRate : 9600;
@@ -115,7 +115,7 @@ public sealed partial class DevicesViewModel(ISettingsService settings, IPrinter
         if (target.Connection == PrinterConnection.Serial && SerialPort is not null && !SerialPorts.Contains(SerialPort))
             SerialPorts.Add(SerialPort);
         // A saved Windows printer that is no longer installed is still added so it stays visible.
-        if (target.Connection == PrinterConnection.Windows && WindowsPrinter is not null && !WindowsPrinters.Contains(WindowsPrinter))
+        if (target.Connection == PrinterConnection.WindowsQueue && WindowsPrinter is not null && !WindowsPrinters.Contains(WindowsPrinter))
             WindowsPrinters.Add(WindowsPrinter);
 
         // ScaleSummary is computed from the scale provider and is not raised on its own.
@@ -146,10 +146,10 @@ public sealed partial class DevicesViewModel(ISettingsService settings, IPrinter
         return Connection switch
         {
             PrinterConnection.None => (new PrinterTarget(PrinterConnection.None, "", "", 9100, 9600), null),
-            PrinterConnection.Windows => string.IsNullOrWhiteSpace(WindowsPrinter)
+            PrinterConnection.WindowsQueue => string.IsNullOrWhiteSpace(WindowsPrinter)
                 ? (null, "Windows yazıcısını seçin.")
                 : (PrinterTarget.Parse(WindowsPrinter), null),
-            PrinterConnection.Network => string.IsNullOrWhiteSpace(Host) ? (null, "Yazıcının IP adresini girin (yazıcının kendi ayar fişinde yazar).")
+            PrinterConnection.Tcp => string.IsNullOrWhiteSpace(Host) ? (null, "Yazıcının IP adresini girin (yazıcının kendi ayar fişinde yazar).")
                 : !int.TryParse(Port, out int p) || p is <= 0 or > 65535 ? (null, "Port 1–65535 arasında olmalı (çoğu yazıcıda 9100).")
                 : (PrinterTarget.Parse($"TCP:{Host.Trim()}:{p}"), null),
             PrinterConnection.Serial => string.IsNullOrWhiteSpace(SerialPort) ? (null, "Seri portu seçin.")
@@ -197,7 +197,7 @@ public sealed partial class DevicesViewModel(ISettingsService settings, IPrinter
         IsBusy = true;
         try
         {
-            PrinterStatus status = await transport.QueryStatusAsync(target);
+            PrinterStatus status = await transport.QueryStatusAsync(target, default);
             PrinterStatus = (target.SupportsRealtimeStatus ? "" : "Windows/dosya bağlantısında gerçek zamanlı durum okunamaz · ") + status.Message;
             PrinterStatusGood = status.Ready;
             // An unknown status is marked bad only where real-time status can be read. On Windows
@@ -222,8 +222,8 @@ public sealed partial class DevicesViewModel(ISettingsService settings, IPrinter
             System.Collections.Generic.List<PrintJobRow> jobs = await print.GetJobsAsync(5);
             // The outcome is taken from the first Test job in the last 5 jobs. If none is found,
             // ok is false and the message falls back to "bilinmeyen hata".
-            PrintJobRow? test = jobs.FirstOrDefault(j => j.Kind == Domain.PrintJobKind.Test);
-            bool ok = test?.Status == Domain.PrintJobStatus.Sent;
+            PrintJobRow? test = jobs.FirstOrDefault(j => j.Kind == Domain.PrintJobKind.TestPage);
+            bool ok = test?.Status == Domain.PrintJobStatus.Printed;
             Say(ok
                 ? (Connection == PrinterConnection.File ? "Test fişi dosyaya yazıldı (gerçek yazıcı değil)." : "Test fişi yazıcıya gönderildi. Kâğıtta Türkçe harflerin doğru çıktığını kontrol edin.")
                 : $"Test fişi yazdırılamadı: {test?.Error ?? "bilinmeyen hata"} İş yazdırma kuyruğunda bekliyor; Ayarlar > Yazdırma işleri'nden yeniden denenebilir.", !ok);
@@ -238,7 +238,7 @@ public sealed partial class DevicesViewModel(ISettingsService settings, IPrinter
     {
         // Without a session there is no user to record against, so nothing happens.
         if (Session is null) return;
-        DrawerOpenResult r = await drawer.OpenAsync("Donanım testi", Session, forced: true);
+        DrawerOpenResult r = await drawer.OpenAsync("Donanım testi", Session, manual: true);
         DrawerStatus = r.Message;
         DrawerStatusBad = !r.Opened;
         await LoadDrawerHistoryAsync();

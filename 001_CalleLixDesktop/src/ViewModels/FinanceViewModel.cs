@@ -116,8 +116,8 @@ public sealed partial class FinanceViewModel(IFinanceService finance, IAccountSe
         // Collections show only sales documents; payments show only purchase documents.
         var tahsilat = KindIndex == 0;
         foreach (var d in docs)
-            if (tahsilat ? d.Kind is TradeDocKind.SalesInvoice or TradeDocKind.SalesOrder
-                         : d.Kind is TradeDocKind.PurchaseInvoice or TradeDocKind.PurchaseOrder)
+            if (tahsilat ? d.Kind is TradeDocKind.Sale
+                         : d.Kind is TradeDocKind.Purchase)
                 OpenDocs.Add(new AllocRow(d));
     }
 
@@ -162,13 +162,13 @@ public sealed partial class FinanceViewModel(IFinanceService finance, IAccountSe
             // LoadAsync reloads the account only when its id changed, so the balance and open
             // documents are refreshed explicitly here.
             await LoadAccountAsync();
-            SoundService.Instance.Play(SoundEvent.PaymentCompleted);
+            SoundService.Instance.Play(SoundEvent.PaymentDone);
             Say($"{entry.No} kaydedildi: {Fmt.M(entry.Amount)}" + (allocs.Count > 0 ? $", {allocs.Count} belgeye dağıtıldı." : "."));
         }
         catch (PosException ex)
         {
             Say(ex.Message, true);
-            SoundService.Instance.Play(SoundEvent.Error);
+            SoundService.Instance.Play(SoundEvent.PaymentFailed);
         }
     }
     [RelayCommand]
@@ -280,8 +280,8 @@ public sealed partial class FinanceViewModel(IFinanceService finance, IAccountSe
         var type = BankTxType switch
         {
             0 => BankTxKind.Fee,
-            1 => BankTxKind.Deposit,
-            2 => BankTxKind.Withdrawal,
+            1 => BankTxKind.TransferFromCash,
+            2 => BankTxKind.TransferToCash,
             _ => BankTxKind.Other,
         };
         try

@@ -53,9 +53,9 @@ public sealed partial class ManageViewModel : ObservableObject
 
     /// <summary>Whether this role has any sections at all.</summary>
     public static bool HasAny(SessionUser u) =>
-        u.Can(Permission.ViewSalesReport) || u.Can(Permission.ManageCatalog)
-        || u.Can(Permission.ManageTerminals) || u.Can(Permission.ViewAuditLog)
-        || u.Can(Permission.TakeBackup);
+        u.Can(Permission.ViewReports) || u.Can(Permission.ChangePrice)
+        || u.Can(Permission.DeviceSettings) || u.Can(Permission.ViewAudit)
+        || u.Can(Permission.Backup);
 
     /// <summary>Set when the session changes: rebuild the nav from the role's permissions.</summary>
     public SessionUser? Session
@@ -77,28 +77,28 @@ public sealed partial class ManageViewModel : ObservableObject
             if (value is null) return;
             // The order of these adds is the nav order, and the first one is what LoadAsync opens
             // by default.
-            if (value.Can(Permission.ViewSalesReport))
+            if (value.Can(Permission.ViewReports))
                 Sections.Add(new("overview", "Genel bakış", "Bugünün satışı, kasalar, uyarılar"));
-            if (value.Can(Permission.ManageCatalog))
+            if (value.Can(Permission.ChangePrice))
                 Sections.Add(new("categories", "Kategoriler", "Ad, sıra, etkin / pasif"));
-            if (value.Can(Permission.ManageCatalog))
+            if (value.Can(Permission.ChangePrice))
                 Sections.Add(new("campaigns", "Kampanyalar", "Yüzde, adet başı, X al Y öde"));
-            if (value.Can(Permission.ManageTerminals))
+            if (value.Can(Permission.DeviceSettings))
                 Sections.Add(new("terminals", "Kasalar", "Kasa adları ve durumları"));
-            if (value.Can(Permission.ManageTerminals))
+            if (value.Can(Permission.DeviceSettings))
                 Sections.Add(new("devices", "Donanım", "Yazıcı, çekmece, barkod okuyucu"));
-            if (value.Can(Permission.ManageTerminals))
+            if (value.Can(Permission.DeviceSettings))
                 Sections.Add(new("scales", "Teraziler", "Canlı tartım, etiket barkodu, simülatör"));
-            if (value.Can(Permission.TransferStock))
+            if (value.Can(Permission.StockChange))
                 Sections.Add(new("transfers", "Şube transferleri", "Şubeler arası ürün gönderme / teslim alma"));
-            if (value.Can(Permission.ManageTerminals))
+            if (value.Can(Permission.DeviceSettings))
                 Sections.Add(new("branch", "Şube ve genel merkez", "Şube kimliği, genel merkeze gönderim"));
             // Shown only on client terminals, whatever the role.
-            if (_isClient && (value.Can(Permission.ActivateLicense) || value.Can(Permission.ManageTerminals)))
+            if (_isClient && (value.Can(Permission.LicenseSettings) || value.Can(Permission.DeviceSettings)))
                 Sections.Add(new("merkez", "Merkez ve lisans", "Merkez lisansı, kasa bağlantıları"));
-            if (value.Can(Permission.ViewAuditLog))
+            if (value.Can(Permission.ViewAudit))
                 Sections.Add(new("audit", "İşlem kayıtları", "Kim, ne zaman, ne yaptı"));
-            if (value.Can(Permission.TakeBackup))
+            if (value.Can(Permission.Backup))
                 Sections.Add(new("backup", "Yedekleme", "Yedek al, doğrula, geri yükle"));
         }
     }

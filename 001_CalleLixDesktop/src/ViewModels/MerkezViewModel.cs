@@ -54,8 +54,8 @@ public sealed partial class MerkezViewModel : ObservableObject
     {
         Licensing.LicenseStatus.Valid => L.IsTestLicense ? "Geçerli (TEST lisansı — ticari kullanım için değil)" : "Geçerli",
         Licensing.LicenseStatus.Expired => "Süresi dolmuş — yeni satış kapalı",
-        Licensing.LicenseStatus.NotInstalled => "Merkezde lisans yok — kasalar bağlanamaz",
-        Licensing.LicenseStatus.WrongMachine => "Lisans başka bilgisayar için",
+        Licensing.LicenseStatus.Missing => "Merkezde lisans yok — kasalar bağlanamaz",
+        Licensing.LicenseStatus.DeviceMismatch => "Lisans başka bilgisayar için",
         Licensing.LicenseStatus.NotYetValid => "Lisans henüz başlamadı",
         _ => "Geçersiz lisans",
     };
@@ -87,8 +87,8 @@ public sealed partial class MerkezViewModel : ObservableObject
     public string DeviceId => L?.DeviceId ?? "";
     public string PairingCode => string.IsNullOrEmpty(Status?.PairingCode) ? "—" : Status!.PairingCode!;
 
-    public bool CanLicense => Session?.Can(Permission.MerkezLisans) ?? false;
-    public bool CanDevices => Session?.Can(Permission.TerminalYonet) ?? false;
+    public bool CanLicense => Session?.Can(Permission.LicenseSettings) ?? false;
+    public bool CanDevices => Session?.Can(Permission.DeviceSettings) ?? false;
     /// <summary>
     /// The row for this computer can never be revoked or toggled, and only paired rows can be
     /// revoked.

@@ -65,7 +65,7 @@ public sealed partial class PaymentViewModel : ObservableObject
     public bool IsComplete => Remaining == 0 && Payments.Count > 0;
     public bool HasChange => Change > 0;
     public bool IsCash => Method == PaymentMethod.Cash;
-    public bool IsCard => Method == PaymentMethod.Card;
+    public bool IsCard => Method == PaymentMethod.CardExternalManual;
 
     public string TotalText => Fmt.M(Total);
     public string PaidText => Fmt.M(Paid);
@@ -91,7 +91,7 @@ public sealed partial class PaymentViewModel : ObservableObject
     private void SetCash() => Method = PaymentMethod.Cash;
 
     [RelayCommand]
-    private void SetCard() => Method = PaymentMethod.Card;
+    private void SetCard() => Method = PaymentMethod.CardExternalManual;
 
     /// <summary>Sayı tuşu girişi (0-9, virgül, ←, C).</summary>
     [RelayCommand]
@@ -131,7 +131,7 @@ public sealed partial class PaymentViewModel : ObservableObject
         {
             // A card row gives no change, so it may not exceed what remains.
             if (amount > Remaining) { Error = "Kart tutarı kalan tutarı aşamaz."; return; }
-            Payments.Add(new PaymentEntry(PaymentMethod.Card, amount, amount, Integrated));
+            Payments.Add(new PaymentEntry(Integrated ? PaymentMethod.CardIntegrated : PaymentMethod.CardExternalManual, amount, amount, Integrated));
         }
         Input = "";
     }

@@ -59,7 +59,7 @@ public sealed partial class CartItemVM : ObservableObject
     public Application.CampaignHit? Campaign { get; private set; }
     public decimal CampaignDiscount => Campaign?.Discount ?? 0m;
     /// <summary>Ölçülerek (kg/g/lt) satılan ürün — adet değil, miktar satılır.</summary>
-    public bool Weighed => Unit is UnitType.Kilogram or UnitType.Gram or UnitType.Liter;
+    public bool Weighed => Unit is UnitType.Kilogram or UnitType.Gram or UnitType.Litre;
 
     /// <summary>Satıra yazılabilir (en fazla) indirim — kampanya payı düşülmüş hâliyle.</summary>
     public decimal ManualDiscount => Math.Min(Discount, Gross - CampaignDiscount);
@@ -83,9 +83,9 @@ public sealed partial class CartItemVM : ObservableObject
     /// <summary>Fatura satırında: tartıyla mı yoksa etiket/simülatörle mi geldiği.</summary>
     public string WeighText => Weighing?.Source switch
     {
-        Domain.WeighSource.Scale => "Teraziden tartıldı",
+        Domain.WeighSource.LiveScale => "Teraziden tartıldı",
         Domain.WeighSource.Simulator => "Teraziden · SİMÜLATÖR (deneme)",
-        Domain.WeighSource.Label => "Terazi etiketi",
+        Domain.WeighSource.ScaleLabel => "Terazi etiketi",
         _ => FromScale ? "Terazi etiketi" : ""
     };
 
@@ -135,7 +135,7 @@ public sealed partial class CartItemVM : ObservableObject
     public decimal LineTotal => Gross - CampaignDiscount - ManualDiscount;
     public string LineTotalText => Fmt.M(LineTotal);
     public string UnitPriceText => Fmt.M(UnitPrice) + " / " + UnitLabel;
-    public string UnitLabel => Unit switch { UnitType.Kilogram => "kg", UnitType.Gram => "g", UnitType.Liter => "lt", _ => "adet" };
+    public string UnitLabel => Unit switch { UnitType.Kilogram => "kg", UnitType.Gram => "g", UnitType.Litre => "lt", _ => "adet" };
     /// <summary>
     /// Every measured unit, including gram, steps by 0.25.
     /// </summary>
@@ -175,7 +175,7 @@ public sealed class ProductTile(Product p)
     public Product Product { get; } = p;
     public string Name => Product.Name;
     public string PriceText => Fmt.M(Product.SalePrice);
-    public string UnitText => Product.Unit switch { UnitType.Kilogram => "/ kg", UnitType.Gram => "/ g", UnitType.Liter => "/ lt", _ => "" };
+    public string UnitText => Product.Unit switch { UnitType.Kilogram => "/ kg", UnitType.Gram => "/ g", UnitType.Litre => "/ lt", _ => "" };
     /// <summary>
     /// A critical level of 0 turns the warning off. A stock equal to the level counts as low.
     /// </summary>

@@ -95,7 +95,7 @@ public sealed partial class ProductsViewModel : ObservableObject
         new Option<UnitType>(UnitType.Piece, "Adet"),
         new Option<UnitType>(UnitType.Kilogram, "Kilogram"),
         new Option<UnitType>(UnitType.Gram, "Gram"),
-        new Option<UnitType>(UnitType.Liter, "Litre")
+        new Option<UnitType>(UnitType.Litre, "Litre")
     };
 
     public static decimal[] VatRates { get; } = new decimal[4]
@@ -214,8 +214,8 @@ public sealed partial class ProductsViewModel : ObservableObject
     [
         new Choice<ProductStockFilter>(ProductStockFilter.All, "Tüm stok durumları"),
         new Choice<ProductStockFilter>(ProductStockFilter.Low, "Kritik stokta"),
-        new Choice<ProductStockFilter>(ProductStockFilter.Empty, "Tükenen"),
-        new Choice<ProductStockFilter>(ProductStockFilter.Available, "Stokta olan")
+        new Choice<ProductStockFilter>(ProductStockFilter.Out, "Tükenen"),
+        new Choice<ProductStockFilter>(ProductStockFilter.InStock, "Stokta olan")
     ];
 
 

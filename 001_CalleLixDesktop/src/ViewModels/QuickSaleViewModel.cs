@@ -264,7 +264,7 @@ public sealed partial class QuickSaleViewModel : ObservableObject
     private async Task UpdateFiscalBannerAsync(PosSettings cfg)
     {
         if (!cfg.FiscalEnabled) { FiscalBanner = ""; FiscalBannerIsError = false; return; }
-        var pending = await _fiscal.ListAsync(ambiguousOnly: true);
+        var pending = await _fiscal.ListAsync(openOnly: true);
         FiscalBannerIsError = pending.Count > 0;
         FiscalBanner = pending.Count > 0
             ? $"Yazarkasa: {cfg.FiscalBrand} · {pending.Count} işlemin sonucu belirsiz. Ayarlar > Mali işlemler'den sorgulayın; aynı müşteriden yeniden tahsilat yapmayın."
@@ -280,8 +280,8 @@ public sealed partial class QuickSaleViewModel : ObservableObject
         (LicenseBanner, LicenseBannerIsError) = info.Status switch
         {
             Licensing.LicenseStatus.Expired => ("Lisans süresi doldu — yeni satış yapılamaz. Verileriniz korunur. Lisans ekranından yenileyin.", true),
-            Licensing.LicenseStatus.Active when info.DaysLeft is { } d && d <= warn => ($"Lisans süresinin bitmesine {d} gün kaldı.", false),
-            Licensing.LicenseStatus.Active => (info.IsTestLicense ? "TEST LİSANSI — ticari kullanım için değildir." : "", false),
+            Licensing.LicenseStatus.Valid when info.DaysLeft is { } d && d <= warn => ($"Lisans süresinin bitmesine {d} gün kaldı.", false),
+            Licensing.LicenseStatus.Valid => (info.IsTestLicense ? "TEST LİSANSI — ticari kullanım için değildir." : "", false),
             _ => ("Geçerli lisans yok — satış yapılamaz.", true),
         };
     }
@@ -318,8 +318,8 @@ public sealed partial class QuickSaleViewModel : ObservableObject
         // Arama: kategoriden bağımsız, tüm satılır ürünlerde kod/ad/marka/barkod/SKU.
         // Kategori/Favori seçimi yalnızca arama boşken anlamlıdır.
         var filter = search.Length > 0
-            ? new ProductFilter(search, null, false, false, false, Limit: 120)
-            : new ProductFilter(null, _selectedCategory, false, true, _favorites, Limit: 300);
+            ? new ProductFilter(search, null, false, false, false, Take: 120)
+            : new ProductFilter(null, _selectedCategory, false, true, _favorites, Take: 300);
         var products = await _catalog.GetProductsAsync(filter);
         if (version != _searchVersion) return;
         Tiles.Clear();
@@ -343,7 +343,7 @@ public sealed partial class QuickSaleViewModel : ObservableObject
         if (scan.Error is not null)
         {
             Notify(scan.Error, true);
-            Sound(Application.SoundEvent.Error);
+            Sound(Application.SoundEvent.InvalidBarcode);
             SearchText = "";
             FocusSearchRequested?.Invoke();
             return;
@@ -354,7 +354,7 @@ public sealed partial class QuickSaleViewModel : ObservableObject
             _lastAddOk = false;
             await AddProductAsync(scan.Product!, scan.Quantity, scan.FromScaleLabel, scan.LabelTotal, scan.Serial,
                 scan: !scan.FromScaleLabel && ScanService.SplitQuantity(text).Quantity == 1 && !text.Contains('*'), labelWeighing: scan.Weighing);
-            if (_lastAddOk) Sound(Application.SoundEvent.Success);
+            if (_lastAddOk) Sound(Application.SoundEvent.ScanOk);
             SearchText = "";
             FocusSearchRequested?.Invoke();
             return;
@@ -363,12 +363,12 @@ public sealed partial class QuickSaleViewModel : ObservableObject
         // Kod veya ürün adı: tek eşleşme varsa sepete eklenir.
         var (qty, code) = ScanService.SplitQuantity(text);
         // A limit of 2 is enough to tell one match from several.
-        var matches = await _catalog.GetProductsAsync(new ProductFilter(code, null, false, false, false, Limit: 2));
+        var matches = await _catalog.GetProductsAsync(new ProductFilter(code, null, false, false, false, Take: 2));
         if (matches.Count == 1)
         {
             _lastAddOk = false;
             await AddProductAsync(matches[0], qty, scan: !text.Contains('*'));
-            if (_lastAddOk) Sound(Application.SoundEvent.Success);
+            if (_lastAddOk) Sound(Application.SoundEvent.ScanOk);
             SearchText = "";
         }
         else if (matches.Count == 0) { Notify("Ürün bulunamadı: " + code, true); Sound(Application.SoundEvent.NotFound); }
@@ -395,7 +395,7 @@ public sealed partial class QuickSaleViewModel : ObservableObject
         if (qp.Success && Fmt.TryDec(qp.Groups[1].Value, out var tq) && tq > 0) qty = tq;
         _lastAddOk = false;
         await AddProductAsync(t.Product, qty, scan: !qp.Success);
-        if (_lastAddOk) Sound(Application.SoundEvent.Tap);
+        if (_lastAddOk) Sound(Application.SoundEvent.ItemAdded);
         if (SearchText.Length > 0) SearchText = "";
         FocusSearchRequested?.Invoke();
     }
@@ -636,7 +636,7 @@ public sealed partial class QuickSaleViewModel : ObservableObject
         // Clearing runs Recalc, which also resets owner, held-cart id and cart discount.
         Items.Clear();
         Notify("Sepet iptal edildi");
-        Sound(Application.SoundEvent.CancelAll);
+        Sound(Application.SoundEvent.Cancelled);
         FocusSearchRequested?.Invoke();
     }
 
@@ -710,7 +710,7 @@ public sealed partial class QuickSaleViewModel : ObservableObject
                     // If the product can no longer be read, the unit falls back to Adet and the
                     // category stays null.
                     var line = new CartItemVM { ProductId = l.ProductId, Name = l.Name, UnitPrice = l.UnitPrice, VatRate = l.VatRate,
-                        TrackSerial = serial, Quantity = l.Quantity, Unit = product?.Unit ?? UnitType.Adet, CategoryId = product?.CategoryId, Changed = OnItemChanged };
+                        TrackSerial = serial, Quantity = l.Quantity, Unit = product?.Unit ?? UnitType.Piece, CategoryId = product?.CategoryId, Changed = OnItemChanged };
                     if (serial)
                         line.SetSerials(l.SerialIds!.Select((id, k) => new SerialPick(id, l.Serials is { } s && k < s.Count ? s[k] : "?", default)).ToList());
                     line.Discount = l.Discount; line.DiscountReason = l.DiscountReason;
@@ -763,7 +763,7 @@ public sealed partial class QuickSaleViewModel : ObservableObject
 
         // Sonucu belirsiz mali işlem varsa kullanıcıya sorulur.
         if (fiscal
-            && (await _fiscal.ListAsync(ambiguousOnly: true)).Count > 0
+            && (await _fiscal.ListAsync(openOnly: true)).Count > 0
             && !_dialogs.Confirm("Sonucu belirsiz mali işlem var", "Önceki bir yazarkasa işleminin sonucu belirsiz. O müşteriden ödeme alınmış olabilir. Bu satış FARKLI bir müşteriye aitse devam edin; aynı müşteriyse önce Ayarlar > Mali işlemler'den sorgulayın. Devam edilsin mi?"))
         { FocusSearchRequested?.Invoke(); return; }
 
@@ -773,11 +773,11 @@ public sealed partial class QuickSaleViewModel : ObservableObject
             Notify(_license.SaleBlockedReason!, true);
             return;
         }
-        Sound(method switch { "Card" => SoundEvent.Card, "Account" => SoundEvent.CreditSaleStarted, "Split" => SoundEvent.SplitPayment, _ => SoundEvent.Payment });
+        Sound(method switch { "Card" => SoundEvent.PayCard, "Account" => SoundEvent.PayAccount, "Split" => SoundEvent.PaySplit, _ => SoundEvent.PayCash });
         IReadOnlyList<CheckoutPayment>? pays;
         if (method == "Account")
         {
-            if (!Session.Can(Permission.CreditSale))
+            if (!Session.Can(Permission.AccountSale))
             {
                 Notify("Cariye (veresiye) satış yetkiniz yok. Yetkili kullanıcı gerekli.", true);
                 return;
@@ -804,7 +804,7 @@ public sealed partial class QuickSaleViewModel : ObservableObject
         }
         else
         {
-            pays = Total == 0 ? Array.Empty<CheckoutPayment>() : await _dialogs.PayAsync(Total, method == "Card" ? PaymentMethod.Card : PaymentMethod.Cash, fiscal);
+            pays = Total == 0 ? Array.Empty<CheckoutPayment>() : await _dialogs.PayAsync(Total, method == "Card" ? PaymentMethod.CardExternalManual : PaymentMethod.Cash, fiscal);
         }
         if (pays is null) { FocusSearchRequested?.Invoke(); return; }
         await CompleteSaleAsync(pays, cfg);
@@ -822,9 +822,87 @@ public sealed partial class QuickSaleViewModel : ObservableObject
         if (down > 0)
             list.Add(downMethod == PaymentMethod.Cash
                 ? new CheckoutPayment(PaymentMethod.Cash, down, down, null)
-                : new CheckoutPayment(PaymentMethod.Card, down, 0, null));
-        if (rest > 0) list.Add(new CheckoutPayment(PaymentMethod.Credit, rest, 0, null));
+                : new CheckoutPayment(PaymentMethod.CardExternalManual, down, 0, null));
+        if (rest > 0) list.Add(new CheckoutPayment(PaymentMethod.Account, rest, 0, null));
         return list;
+    }
+
+    /// <summary>
+    /// Ödemesi alınmış sepeti satışa çevirir: yazarkasa entegrasyonu açıksa cihaz üzerinden
+    /// (entegre akış), değilse standart akışla. Stok yetersizse yetkili onayı istenir ve aynı istek
+    /// onayla yeniden gönderilir. Başarıda sepet boşalır, nakit ödemede çekmece açılır ve fiş
+    /// kuyruğu işlenir. Dönüş: kaydedilen satış; vazgeçilir veya hata olursa null (sepet korunur).
+    /// </summary>
+    public async Task<CheckoutResult?> CompleteSaleAsync(IReadOnlyList<CheckoutPayment> pays, PosSettings? cfg = null)
+    {
+        if (Items.Count == 0 || Session is not { } by) return null;
+        cfg ??= await _settings.GetAsync();
+        // The request id belongs to this cart as it stands (Recalc renews it on every change), so
+        // paying the same cart again after an unclear failure cannot record it twice.
+        var req = new CheckoutRequest(_requestId, by.Id,
+            Items.Select(i => new CheckoutLine(i.ProductId, i.Name, i.Quantity, i.UnitPrice, i.VatRate, i.ManualDiscount, i.DiscountReason,
+                i.LabelTotal, i.TrackSerial ? i.Serials.Select(s => s.Id).ToList() : null, i.Weighing)).ToList(),
+            pays, _cartStartedUtc, EffectiveCartDiscount, CartDiscountReason, Customer?.Id, _cartCreatedBy, _heldCartId);
+        IsBusy = true;
+        try
+        {
+            CheckoutResult r;
+            while (true)
+            {
+                try
+                {
+                    r = cfg.FiscalEnabled ? await _fiscal.CompleteAsync(req) : await _checkout.CompleteAsync(req);
+                    break;
+                }
+                catch (PosException ex) when (ex.Message.Contains(StockPolicies.ApprovalMarker))
+                {
+                    var token = await AskStockApprovalAsync(req.ClientRequestId, ex.Message);
+                    if (token is null) { Notify("Stok onayı verilmedi; satış tamamlanmadı.", true); return null; }
+                    req = req with { StockApproval = token };
+                }
+            }
+            Items.Clear();
+            Customer = null;
+            var done = $"Satış tamamlandı · Fiş #{r.ReceiptSeq:D6}" + (r.Change > 0 ? " · Para üstü " + Fmt.M(r.Change) : "");
+            Notify(done);
+            Sound(SoundEvent.PaymentDone);
+            // Nakit ödemede çekmece açılır; ayarda kapalıysa servis açmaz. Açılması gerekirken
+            // açılamadıysa uyarı ekranda kalır.
+            if (pays.Any(p => p.Method == PaymentMethod.Cash))
+            {
+                var d = await _drawer.OpenAsync($"Nakit satış #{r.ReceiptSeq:D6}", by, manual: false);
+                if (!d.Opened && cfg.OpenDrawerOnCash) Notify(done + " · Çekmece açılamadı: " + d.Message, true);
+            }
+            _ = Task.Run(ProcessPrintQueueAsync);
+            return r;
+        }
+        catch (PosException ex)
+        {
+            Notify(ex.Message, true);
+            Sound(SoundEvent.PaymentFailed);
+            return null;
+        }
+        finally
+        {
+            IsBusy = false;
+            FocusSearchRequested?.Invoke();
+        }
+    }
+
+    /// <summary>
+    /// Yetkili onayı: onaylayan ve PIN/şifresi sorulur, servis tek-kullanımlık onay belirteci verir.
+    /// Hatalı girişte aynı pencere hata metniyle yeniden açılır. Vazgeçilirse null.
+    /// </summary>
+    private async Task<Guid?> AskStockApprovalAsync(Guid requestId, string reason)
+    {
+        string? error = null;
+        while (true)
+        {
+            var a = _dialogs.AskStockApproval(reason, error);
+            if (a is null) return null;
+            try { return await _checkout.ApproveStockAsync(requestId, a.Value.user, a.Value.secret); }
+            catch (PosException ex) { error = ex.Message; }
+        }
     }
 
     private async Task ProcessPrintQueueAsync()

@@ -21,17 +21,17 @@ public sealed partial class SalesViewModel : ObservableObject
     /// Only completed sales can be cancelled, and only when a session holding the permission
     /// exists. A null Session gives false.
     /// </summary>
-    public bool CanCancel => Selected is { Status: SaleStatus.Tamamlandı } && (Session?.Can(Permission.IptalEt) ?? false);
-    public bool CanRefund => Selected is { Status: SaleStatus.Tamamlandı } && (Session?.Can(Permission.IadeYap) ?? false);
+    public bool CanCancel => Selected is { Status: SaleStatus.Completed } && (Session?.Can(Permission.CancelSale) ?? false);
+    public bool CanRefund => Selected is { Status: SaleStatus.Completed } && (Session?.Can(Permission.Refund) ?? false);
 
     public ObservableCollection<SaleItem> Rows { get; } = new();
     public ObservableCollection<PeriodChip> Periods { get; } = new();
     public IReadOnlyList<Choice<SaleStatusFilter>> StatusOptions { get; } = new[]
-    { new Choice<SaleStatusFilter>(SaleStatusFilter.Hepsi, "Tüm durumlar"), new(SaleStatusFilter.Tamamlandı, "Tamamlanan"),
-      new(SaleStatusFilter.İptaller, "İptal edilen"), new(SaleStatusFilter.İadeli, "İadesi olan") };
+    { new Choice<SaleStatusFilter>(SaleStatusFilter.All, "Tüm durumlar"), new(SaleStatusFilter.Completed, "Tamamlanan"),
+      new(SaleStatusFilter.Cancelled, "İptal edilen"), new(SaleStatusFilter.Refunded, "İadesi olan") };
     public IReadOnlyList<Choice<PaymentFilter>> PaymentOptions { get; } = new[]
-    { new Choice<PaymentFilter>(PaymentFilter.Hepsi, "Tüm ödemeler"), new(PaymentFilter.Nakit, "Nakit"),
-      new(PaymentFilter.Kart, "Kart"), new(PaymentFilter.Veresiye, "Veresiye") };
+    { new Choice<PaymentFilter>(PaymentFilter.All, "Tüm ödemeler"), new(PaymentFilter.Cash, "Nakit"),
+      new(PaymentFilter.Card, "Kart"), new(PaymentFilter.Account, "Veresiye") };
 
     [ObservableProperty] private DateTime from = DateTime.Today;
     [ObservableProperty] private DateTime to = DateTime.Today;
@@ -75,7 +75,7 @@ public sealed partial class SalesViewModel : ObservableObject
     /// Dates are not counted as filters. This flag only chooses which empty-list message is shown.
     /// </summary>
     public bool HasFilters => SearchText.Length > 0 || UserId != Guid.Empty || TerminalId != Guid.Empty
-        || StatusFilter != SaleStatusFilter.Hepsi || PaymentFilter != PaymentFilter.Hepsi;
+        || StatusFilter != SaleStatusFilter.All || PaymentFilter != PaymentFilter.All;
 
     public SalesViewModel(ISalesService sales, IPrintService print, IDialogs dialogs,
         IRefundService refunds, IAccountService accounts,
@@ -94,7 +94,7 @@ public sealed partial class SalesViewModel : ObservableObject
     private void Say(string s, bool err = false) { Status = s; StatusError = err; }
     private int _version;
     private bool _loading;     // tarih/dönem/süz programlı koyulurken yeniden-yükleme YOK
-    private SaleSort _sort = SaleSort.RecordedAt; private bool _desc = true; private int _skip;
+    private SaleSort _sort = SaleSort.Date; private bool _desc = true; private int _skip;
     private int _total;        // ana tarih süzgecinin eşleştirdiği toplam
 
     private void OnPeriod(PeriodChip c)
@@ -208,7 +208,7 @@ public sealed partial class SalesViewModel : ObservableObject
         // instead.
         _loading = true;
         SearchText = ""; UserId = Guid.Empty; TerminalId = Guid.Empty;
-        StatusFilter = SaleStatusFilter.Hepsi; PaymentFilter = PaymentFilter.Hepsi;
+        StatusFilter = SaleStatusFilter.All; PaymentFilter = PaymentFilter.All;
         _loading = false;
         OnPropertyChanged(nameof(HasFilters));
         _ = ReloadAsync();
@@ -220,7 +220,7 @@ public sealed partial class SalesViewModel : ObservableObject
         // The argument has the form "Field:dir". An unknown or missing field sorts by RecordedAt,
         // and a missing direction sorts descending. A new sort also returns to the first page.
         var parts = (arg ?? "").Split(':');
-        _sort = parts[0] switch { "ReceiptSeq" => SaleSort.ReceiptSeq, "Total" => SaleSort.ToplamTutar, _ => SaleSort.RecordedAt };
+        _sort = parts[0] switch { "ReceiptSeq" => SaleSort.Receipt, "Total" => SaleSort.Total, _ => SaleSort.Date };
         _desc = parts.Length < 2 || parts[1] == "desc";
         _ = ReloadAsync();
     }
@@ -317,9 +317,9 @@ public sealed partial class SalesViewModel : ObservableObject
 
     private static string PayLabel(PaymentMethod m) => m switch
     {
-        PaymentMethod.Nakit => "Nakit",
-        PaymentMethod.KrediKarti => "Kart (yazarkasa)",
-        PaymentMethod.Veresiye => "Veresiye (cari hesaba)",
+        PaymentMethod.Cash => "Nakit",
+        PaymentMethod.CardIntegrated => "Kart (yazarkasa)",
+        PaymentMethod.Account => "Veresiye (cari hesaba)",
             _ => "Kart (harici)",
         };
 
@@ -340,12 +340,12 @@ public sealed partial class SalesViewModel : ObservableObject
             // D6 pads the number with zeros, so 42 shows as 000042.
             DTitle = $"Fiş #{s.ReceiptSeq:D6}";
             DDate = s.CreatedAt.ToLocalTime().ToString("d MMMM yyyy dddd · HH:mm", Fmt.Tr);
-            DCancelled = s.Status == SaleStatus.İptalEdildi;
+            DCancelled = s.Status == SaleStatus.Cancelled;
             // A cancelled sale is never also shown as refunded, even when RefundedTotal > 0.
             DRefunded = !DCancelled && s.RefundedTotal > 0m;
             // Statuses other than cancelled and completed take their text from the shared
             // converter. A null result shows as empty.
-            DState = DCancelled ? "İptal edildi" : DRefunded ? "İadesi var" : s.Status == SaleStatus.Tamamlandı ? "Tamamlandı" : (TrText.Instance.Convert(s.Status, typeof(string), null!, Fmt.Tr) as string ?? "");
+            DState = DCancelled ? "İptal edildi" : DRefunded ? "İadesi var" : s.Status == SaleStatus.Completed ? "Tamamlandı" : (TrText.Instance.Convert(s.Status, typeof(string), null!, Fmt.Tr) as string ?? "");
             DCancelReason = DCancelled ? $"İptal nedeni: {s.CancelReason}" + (s.CancelledAt is { } c ? $" ({c.ToLocalTime():dd.MM.yyyy HH:mm})" : "") : "";
 
             DMeta.Add(new("Kasiyer", row.Cashier));
@@ -368,7 +368,7 @@ public sealed partial class SalesViewModel : ObservableObject
             DTotals.Add(new("KDV (dahil)", Fmt.M(s.VatTotal)));
             foreach (var p in s.Payments) DTotals.Add(new(PayLabel(p.Method), Fmt.M(p.Amount)));
             if (s.ChangeGiven > 0) DTotals.Add(new("Para üstü", Fmt.M(s.ChangeGiven)));
-            if (s.RefundedTotal > 0) DTotals.Add(new("İade edilen", "−" + Fmt.M(s.RefundedTotal), Warn: true));
+            if (s.RefundedTotal > 0) DTotals.Add(new("İade edilen", "−" + Fmt.M(s.RefundedTotal), Negative: true));
 
             var txt = string.Join("\n", s.Lines.Select(l =>
                 l.Quantity.ToString("0.###", Fmt.Tr) + " × " + l.ProductName + "  —  " + Fmt.M(l.Total)
@@ -401,7 +401,7 @@ public sealed partial class SalesViewModel : ObservableObject
             if (refundable.All(l => l.RefundableQty <= 0)) { Say("Bu satışın tüm ürünleri zaten iade edilmiş.", true); return; }
             // Only the Veresiye (account) part of the payment is passed to the dialog as
             // creditSpent.
-            var creditSpent = sale.Payments.Where(p => p.Method == PaymentMethod.Veresiye).Sum(p => p.Amount);
+            var creditSpent = sale.Payments.Where(p => p.Method == PaymentMethod.Account).Sum(p => p.Amount);
             var req = _dialogs.AskRefund(sale, refundable, creditSpent);
             if (req is null) return;
             try
@@ -413,8 +413,8 @@ public sealed partial class SalesViewModel : ObservableObject
                 // The status message is set after the reload, so the success text is not wiped
                 // when the reload clears an earlier error.
                 Say($"İade #{r.RefundSeq:D6} tamamlandı: {Fmt.M(r.Total)} "
-                    + (req.Method == PaymentMethod.Veresiye ? "cari hesaba alacak yazıldı."
-                       : req.Method == PaymentMethod.Nakit ? "nakit iade edildi." : "kart iadesi harici terminalden yapılmalı."));
+                    + (req.Method == PaymentMethod.Account ? "cari hesaba alacak yazıldı."
+                       : req.Method == PaymentMethod.Cash ? "nakit iade edildi." : "kart iadesi harici terminalden yapılmalı."));
             }
             catch (PosException ex) { Say(ex.Message, true); }
         }

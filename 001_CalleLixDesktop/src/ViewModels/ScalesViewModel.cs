@@ -69,7 +69,7 @@ public sealed partial class ScalesViewModel : ObservableObject
     }
 
     public SessionUser? Session { get; set; }
-    public bool CanEdit => Session?.Can(Permission.SettingsManage) ?? false;
+    public bool CanEdit => Session?.Can(Permission.DeviceSettings) ?? false;
 
     public ObservableCollection<ScaleRowVM> Scales { get; } = [];
     public ObservableCollection<string> Ports { get; } = [];
@@ -81,8 +81,8 @@ public sealed partial class ScalesViewModel : ObservableObject
     public IReadOnlyList<int> BaudOptions { get; } = [1200, 2400, 4800, 9600, 19200, 38400];
     public IReadOnlyList<Choice<ScaleReadMode>> ReadModes { get; } =
     [
-        new(ScaleReadMode.Pull, "PC ile iletişim (CalleLix sorar) — önerilen"),
-        new(ScaleReadMode.Push, "Terazi kendisi gönderir (kararlıda / sürekli)"),
+        new(ScaleReadMode.Request, "PC ile iletişim (CalleLix sorar) — önerilen"),
+        new(ScaleReadMode.Stream, "Terazi kendisi gönderir (kararlıda / sürekli)"),
     ];
     public IReadOnlyList<Choice<string>> Placements { get; } =
     [
@@ -100,13 +100,13 @@ public sealed partial class ScalesViewModel : ObservableObject
 
     public IEnumerable<ScaleModel> BrandModels => AllModels.Where(m => m.Brand == Brand);
     public bool IsSerial => Link?.Value == ScaleLinkType.Serial;
-    public bool IsTcp => Link?.Value == ScaleLinkType.Tcp;
+    public bool IsTcp => Link?.Value == ScaleLinkType.SerialOverTcp;
     public bool IsSimulator => Model?.Kind == ScaleKind.Simulator;
-    public bool IsLabelModel => Model?.Kind == ScaleKind.LabelBarcode;
+    public bool IsLabelModel => Model?.Kind == ScaleKind.Label;
     /// <summary>
     /// Model cannot be null on the right of &amp;&amp; because a null Kind fails the pattern first.
     /// </summary>
-    public bool IsLiveModel => Model?.Kind is ScaleKind.SerialLive or ScaleKind.Simulator
+    public bool IsLiveModel => Model?.Kind is ScaleKind.Live or ScaleKind.Simulator
                                               && Model.DriverAvailable;
     public bool ModelUnsupported => Model?.Unsupported ?? false;
     public bool CanSave => CanEdit && !ModelUnsupported;
@@ -138,12 +138,12 @@ public sealed partial class ScalesViewModel : ObservableObject
         {
             if (value.Links.HasFlag(ScaleLinks.Serial))
                 Links.Add(new(ScaleLinkType.Serial, "RS-232 / USB-seri dönüştürücü (COM)"));
-            if (value.Links.HasFlag(ScaleLinks.Tcp))
-                Links.Add(new(ScaleLinkType.Tcp, "RS-232 → Ethernet dönüştürücü (IP)"));
-            if (value.Links.HasFlag(ScaleLinks.Simulator))
-                Links.Add(new(ScaleLinkType.Simulator, "Uygulama içi (simülatör)"));
-            if (value.Kind == ScaleKind.LabelBarcode || value.Unsupported)
-                Links.Add(new(ScaleLinkType.None, value.Kind == ScaleKind.LabelBarcode
+            if (value.Links.HasFlag(ScaleLinks.SerialOverTcp))
+                Links.Add(new(ScaleLinkType.SerialOverTcp, "RS-232 → Ethernet dönüştürücü (IP)"));
+            if (value.Links.HasFlag(ScaleLinks.Internal))
+                Links.Add(new(ScaleLinkType.Internal, "Uygulama içi (simülatör)"));
+            if (value.Kind == ScaleKind.Label || value.Unsupported)
+                Links.Add(new(ScaleLinkType.None, value.Kind == ScaleKind.Label
                     ? "Kablo bağlantısı yok — etiket barkodu okutulur"
                     : "Bağlantı yok (desteklenmiyor)"));
         }
@@ -196,7 +196,7 @@ public sealed partial class ScalesViewModel : ObservableObject
             var model = s.Model;
             (string state, bool ok, bool fail) = !s.Enabled ? ("Kapalı", false, false)
                 : model is null || model.Unsupported ? ("Desteklenmiyor", false, true)
-                : model.Kind == ScaleKind.LabelBarcode ? ("Etiket barkodu", false, false)
+                : model.Kind == ScaleKind.Label ? ("Etiket barkodu", false, false)
                 : model.Kind == ScaleKind.Simulator ? ("Simülatör", false, false)
                 : active && _provider.LastOk == true ? ("Bağlı", true, false)
                 : active && _provider.LastOk == false ? ("Bağlanamadı", false, true)
@@ -388,7 +388,7 @@ public sealed partial class ScalesViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            var r = await scale.ReadAsync();
+            var r = await scale.ReadAsync(default);
             ShowReading(r, scale);
             // Only the registered device is probed and its row status refreshed, so trying unsaved
             // settings never changes a row's "Bağlı" or "Bağlanamadı" state.
@@ -485,7 +485,7 @@ public sealed partial class ScalesViewModel : ObservableObject
             Say("Simülatör senaryoları yalnızca “Tartım simülatörü” modelinde kullanılır.", true);
             return;
         }
-        var r = await _provider.Simulator.ReadAsync();
+        var r = await _provider.Simulator.ReadAsync(default);
         ShowReading(r, _provider.Simulator);
         Say($"Simülatör: {b.Label}" +
             (r.DeviceError is null ? $" → {r.Kg.ToString("0.000", Fmt.Tr)} kg {(r.Stable ? "kararlı" : "kararsız")}" : $" → {r.DeviceError}"),
@@ -539,7 +539,7 @@ public sealed partial class ScalesViewModel : ObservableObject
             // At most five conflicts are named, and an ellipsis marks the rest.
             ConflictText = list.Count == 0
                 ? "Çakışma yok: hiçbir ürün barkodu terazi etiketi önekleriyle başlamıyor."
-                : $"{list.Count} ürün barkodu terazi etiketi aralığında: {string.Join(", ", list.Take(5).Select(x => $"{x.Name} ({x.Barcode})"))}" +
+                : $"{list.Count} ürün barkodu terazi etiketi aralığında: {string.Join(", ", list.Take(5).Select(x => $"{x.Name} ({x.ProductBarcode})"))}" +
                   (list.Count > 5 ? " …" : "") + ". Normal barkod önce aranır; bu ürünlerin barkodlarını değiştirmeniz önerilir.";
         }
         catch (PosException ex) { ConflictText = ex.Message; }

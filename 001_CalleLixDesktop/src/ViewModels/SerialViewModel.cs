@@ -6,6 +6,7 @@ using CalleLix.Application;
 using CalleLix.Desktop.Services;
 using CalleLix.Domain;
 using CalleLix.Infrastructure.Reporting;
+using CalleLix.Infrastructure.Services;
 
 namespace CalleLix.Desktop.ViewModels;
 
@@ -106,7 +107,7 @@ public sealed partial class SerialViewModel : ObservableObject
     /// <summary>
     /// A null session never allows stock entry.
     /// </summary>
-    public bool CanStockIn => Licensed && (Session?.Can(Permission.SalesEdit) ?? false);
+    public bool CanStockIn => Licensed && (Session?.Can(Permission.StockChange) ?? false);
 
     /// <summary>
     /// Recomputed on every access. CR, LF, ';' and ',' all separate, and blanks are dropped: "A1,
@@ -154,16 +155,16 @@ public sealed partial class SerialViewModel : ObservableObject
     {
         WarrantyState.Active => $"Garanti devam ediyor · {I.WarrantyDaysLeft} gün kaldı",
         WarrantyState.Expired => "Garanti süresi doldu",
-        WarrantyState.Voided => "Garanti sona erdi (ürün iade edildi / satışta değil)",
-        WarrantyState.NotStarted => "Henüz satılmadı",
+        WarrantyState.Ended => "Garanti sona erdi (ürün iade edildi / satışta değil)",
+        WarrantyState.NotSold => "Henüz satılmadı",
         _ => "Garanti takibi yok",
     };
     public bool RWarrantyActive => I?.Warranty == WarrantyState.Active;
-    public bool RWarrantyBad => I?.Warranty is WarrantyState.Expired or WarrantyState.Voided;
+    public bool RWarrantyBad => I?.Warranty is WarrantyState.Expired or WarrantyState.Ended;
     /// <summary>
-    /// Managing a unit needs the SalesVoid permission, not SalesEdit.
+    /// Managing a unit needs the SerialManage permission, not StockChange.
     /// </summary>
-    public bool CanManage => HasResult && (Session?.Can(Permission.SalesVoid) ?? false);
+    public bool CanManage => HasResult && (Session?.Can(Permission.SerialManage) ?? false);
 
     public bool CanService => CanManage && RIsSold;
     public bool CanDelivery => CanManage && RIsSold;
@@ -303,7 +304,7 @@ public sealed partial class SerialViewModel : ObservableObject
         var txt = _dialogs.Prompt("Servis kaydı", info.Product + " · " + info.Serial + "\nYapılan işlem / müşteri şikâyeti:");
         // Null means the dialog was cancelled. An empty note is still recorded.
         if (txt is null) return;
-        try { await _svc.ServiceAsync(info.Id, ServiceAction.NoteOnly, txt, Session); SayQuery("Servis notu kaydedildi."); await ReloadSelectedAsync(); }
+        try { await _svc.ServiceAsync(info.Id, ServiceAction.Note, txt, Session); SayQuery("Servis notu kaydedildi."); await ReloadSelectedAsync(); }
         catch (PosException ex) { SayQuery(ex.Message, true); }
     }
 
@@ -317,7 +318,7 @@ public sealed partial class SerialViewModel : ObservableObject
         if (txt is null) return;
         try
         {
-            await _svc.ServiceAsync(info.Id, back ? ServiceAction.ReturnedFromService : ServiceAction.SentToService, txt, Session);
+            await _svc.ServiceAsync(info.Id, back ? ServiceAction.ReturnFromService : ServiceAction.SendToService, txt, Session);
             SayQuery(back ? "Ürün servisten döndü olarak işaretlendi." : "Ürün servise alındı.");
             await ReloadSelectedAsync();
         }

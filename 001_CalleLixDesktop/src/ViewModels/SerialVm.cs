@@ -2,7 +2,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CalleLix.Application;
-using CalleLix.Application.Reports;
 using CalleLix.Domain;
 
 namespace CalleLix.Desktop.ViewModels;
@@ -15,12 +14,12 @@ public static class SerialText
     /// </summary>
     public static string Status(SerialStatus s) => s switch
     {
-        SerialStatus.Stokta => "Stokta",
-        SerialStatus.Satildi => "Satıldı",
-        SerialStatus.Iade => "İade edildi",
-        SerialStatus.ServiseAlindi => "Serviste",
-        SerialStatus.Iadede => "Tedarikçiye iade edildi",
-        SerialStatus.Konsinye => "Tedarikçide",
+        SerialStatus.InStock => "Stokta",
+        SerialStatus.Sold => "Satıldı",
+        SerialStatus.Returned => "İade edildi",
+        SerialStatus.InService => "Serviste",
+        SerialStatus.ReturnedToSupplier => "Tedarikçiye iade edildi",
+        SerialStatus.AtSupplier => "Tedarikçide",
         _ => "Hurda"
     };
 
@@ -51,8 +50,8 @@ public sealed class SerialStockItem
     /// In-stock rows show only the entry date. Any other status shows its label, plus the sale date
     /// whenever SoldAt is set.
     /// </summary>
-    public string Sub => Row.Status == SerialStatus.Stokta
+    public string Sub => Row.Status == SerialStatus.InStock
         ? $"Giriş {Row.StockInAt:dd.MM.yyyy}"
         : SerialText.Status(Row.Status) + (Row.SoldAt is null ? "" : $" · {Row.SoldAt:dd.MM.yyyy}");
-    public bool InStock => Row.Status == SerialStatus.Stokta;
+    public bool InStock => Row.Status == SerialStatus.InStock;
 }

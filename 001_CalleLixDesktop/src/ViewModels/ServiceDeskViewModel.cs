@@ -33,7 +33,7 @@ public sealed partial class ServiceDeskViewModel : ObservableObject
     /// shipment flow may set.</summary>
     public static Option<ServiceStatus>[] Statuses { get; } =
         [.. Enum.GetValues<ServiceStatus>()
-            .Where(s => s != ServiceStatus.WithSupplier)
+            .Where(s => s != ServiceStatus.SentToSupplier)
             .Select(s => new Option<ServiceStatus>(s, TradeNames.Service(s)))];
 
     public ServiceDeskViewModel(ISerialTraceService trace, IServiceCaseService cases,
@@ -56,7 +56,7 @@ public sealed partial class ServiceDeskViewModel : ObservableObject
     [ObservableProperty] public partial bool OnlyOpen { get; set; } = true;
     [ObservableProperty] public partial string CaseSearch { get; set; } = "";
     [ObservableProperty] public partial CaseItem? SelectedCase { get; set; }
-    [ObservableProperty] public partial ServiceStatus NewStatus { get; set; } = ServiceStatus.Investigating;
+    [ObservableProperty] public partial ServiceStatus NewStatus { get; set; } = ServiceStatus.Inspecting;
     [ObservableProperty] public partial string StatusNote { get; set; } = "";
     [ObservableProperty] public partial Guid? ShipSupplierId { get; set; }
     [ObservableProperty] public partial string Carrier { get; set; } = "";
@@ -90,7 +90,7 @@ public sealed partial class ServiceDeskViewModel : ObservableObject
     {
         Suppliers.Clear();
         foreach (var a in (await _accounts.ListAsync(null))
-                 .Where(a => a.Type is AccountType.Supplier or AccountType.Importer))
+                 .Where(a => a.Type is AccountType.Supplier or AccountType.Both))
             Suppliers.Add(a);
         await LoadCasesAsync();
     }

@@ -192,7 +192,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private async Task ConnectAsync()
     {
         // When no user session is set, the permission check is skipped.
-        if (Session is not null && !Session.Can(Permission.SettingsManage))
+        if (Session is not null && !Session.Can(Permission.DeviceSettings))
         {
             ConnectionInfo = "Bu ayarı değiştirme yetkiniz yok."; ConnectionError = true; return;
         }
@@ -210,7 +210,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private void Disconnect()
     {
-        if (Session is not null && !Session.Can(Permission.SettingsManage))
+        if (Session is not null && !Session.Can(Permission.DeviceSettings))
         {
             ConnectionInfo = "Bu ayarı değiştirme yetkiniz yok."; ConnectionError = true; return;
         }
@@ -238,7 +238,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         finally { klavye.Kind = eski; }
     }
 
-    public bool FiscalHint => FiscalBrand switch
+    public string FiscalHint => FiscalBrand switch
     {
         // Hugin REST (varsayılan port 4443). Adaptör, Hugin'in yayımladığı bir API
         // belgesine göre yazıldı (REST/HTTPS, JWT, basic auth, {code, data}) ve sahte
@@ -391,7 +391,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private async Task SaveAsync()
     {
-        if (Session is not null && !Session.Can(Permission.SettingsManage))
+        if (Session is not null && !Session.Can(Permission.DeviceSettings))
         {
             Say("Ayarları değiştirme yetkiniz yok.", true);
             return;
@@ -466,7 +466,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private async Task TestPrintAsync()
     {
-        if (Session is not null && !Session.Can(Permission.SettingsManage))
+        if (Session is not null && !Session.Can(Permission.DeviceSettings))
         {
             Say("Ayarları değiştirme yetkiniz yok.", true);
             return;
@@ -480,7 +480,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         // The first listed job is taken as the test page just queued. With no job, the message
         // ends with an empty error.
         var job = Jobs.FirstOrDefault();
-        var printed = job is not null && job.Status == PrintJobStatus.Printed;
+        var printed = job is not null && job.Status == Domain.PrintJobStatus.Printed;
         Say(printed
                 ? "Test sayfası gönderildi (fiziksel çıktıyı yazıcıdan kontrol edin)."
                 : "Test yazdırması başarısız: " + job?.Error,
@@ -512,11 +512,11 @@ public sealed partial class SettingsViewModel : ObservableObject
             // is stored here.
             var device = _devices.Resolve(Build());
             var result = await device.TestConnectionAsync(CancellationToken.None);
-            FiscalTestError = result.Kind != DeviceResultKind.Success;
+            FiscalTestError = result.Kind != DeviceResultKind.Confirmed;
             FiscalTestResult = (FiscalTestError ? "Bağlantı kurulamadı: " : "Bağlı. ") + result.Message;
 
             // Seri no alanı boşsa Hugin cihazının bildirdiği seri numarasıyla doldurulur.
-            if (result.Kind == DeviceResultKind.Success && device is HuginFiscalAdapter
+            if (result.Kind == DeviceResultKind.Confirmed && device is HuginFiscalAdapter
                                                          && string.IsNullOrWhiteSpace(FiscalSerial)
                                                          && result.DeviceRef is { Length: > 0 } reportedSerial)
                 FiscalSerial = reportedSerial;
@@ -554,7 +554,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         if (note is null) return;
         try
         {
-            await _fiscal.ResolveManuallyAsync(row.Id, resolvedAsPaid: false, null, note, Session);
+            await _fiscal.ResolveManuallyAsync(row.Id, paid: false, null, note, Session);
             Say("İşlem ödeme alınmadı olarak kapatıldı; satış kaydedilmedi.", false);
         }
         catch (PosException ex) { Say(ex.Message, true); }
@@ -573,7 +573,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         if (note is null) return;
         try
         {
-            await _fiscal.ResolveManuallyAsync(row.Id, resolvedAsPaid: true, slip, note, Session);
+            await _fiscal.ResolveManuallyAsync(row.Id, paid: true, slip, note, Session);
             Say("Satış kaydedildi; yeniden tahsilat yapılmadı.", false);
         }
         catch (PosException ex) { Say(ex.Message, true); }

@@ -2,8 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CalleLix.Application;
 using CalleLix.Desktop.Services;
-using CalleLix.Domain.Models;
-using CalleLix.Infrastructure.Repositories;
 
 namespace CalleLix.Desktop.ViewModels;
 

@@ -87,27 +87,27 @@ public sealed partial class StockViewModel : ObservableObject
         new((int)StockMovementType.StockIn,         "Stok girişi"),
         new((int)StockMovementType.StockOut,        "Stok çıkışı"),
         new((int)StockMovementType.Sale,            "Satış"),
-        new((int)StockMovementType.SaleVoid,        "Satış iptali"),
-        new((int)StockMovementType.Refund,          "İade"),
+        new((int)StockMovementType.SaleCancel,        "Satış iptali"),
+        new((int)StockMovementType.Return,          "İade"),
         new((int)StockMovementType.Adjustment,      "Düzeltme"),
-        new((int)StockMovementType.Transfer,        "Şubeye transfer"),
+        new((int)StockMovementType.TransferOut,        "Şubeye transfer"),
         new((int)StockMovementType.TransferIn,      "Şubeden gelen"),
-        new((int)StockMovementType.Stocktake,       "Sayım"),
-        new((int)StockMovementType.OpeningBalance,  "Açılış"),
+        new((int)StockMovementType.Count,       "Sayım"),
+        new((int)StockMovementType.Opening,  "Açılış"),
     ];
 
     /// <summary>Hareket türünün Türkçe adı.</summary>
     public static string TypeLabel(StockMovementType t) => t switch
     {
-        StockMovementType.OpeningBalance => "Açılış",
+        StockMovementType.Opening => "Açılış",
         StockMovementType.StockIn        => "Giriş",
         StockMovementType.StockOut       => "Çıkış",
         StockMovementType.Sale           => "Satış",
-        StockMovementType.SaleVoid       => "Satış iptali",
+        StockMovementType.SaleCancel       => "Satış iptali",
         StockMovementType.Adjustment     => "Düzeltme",
-        StockMovementType.Stocktake      => "Sayım",
-        StockMovementType.Refund         => "İade",
-        StockMovementType.Transfer       => "Şubeye transfer",
+        StockMovementType.Count      => "Sayım",
+        StockMovementType.Return         => "İade",
+        StockMovementType.TransferOut       => "Şubeye transfer",
         StockMovementType.TransferIn     => "Şubeden gelen",
         _ => t.ToString(),
     };
@@ -176,12 +176,12 @@ public sealed partial class StockViewModel : ObservableObject
         // matches.
         var version = ++_matchVersion;
         var text = ProductSearch.Trim();
-        // An empty search lists up to 8 active, tracked products by most recent movement. With
-        // text, it lists up to 8 of all products by name.
+        // An empty search lists up to 8 active products by name. With text, it lists up to 8 of
+        // all products by name.
         var q = text.Length == 0
             ? await _catalog.SearchProductsAsync(new ProductQuery(
-                null, null, ProductStockFilter.Tracked,
-                ProductStateFilter.Active, ProductSort.RecentMove, false,
+                null, null, ProductStockFilter.All,
+                ProductStateFilter.Active, ProductSort.Name, false,
                 0, 8))
             : await _catalog.SearchProductsAsync(new ProductQuery(
                 text, null, ProductStockFilter.All,
@@ -281,9 +281,9 @@ public sealed partial class StockViewModel : ObservableObject
         // Search is sent untrimmed and becomes null only when it is blank. If no product is
         // selected, OnlySelected does not filter, and TypeFilter 0 means all types.
         var q = await _catalog.SearchStockAsync(new StockMoveQuery(
-            From: fromUtc, To: toUtc,
-            Term: Search.Trim().Length == 0 ? null : Search,
-            OnlyProduct: OnlySelected ? Selected?.Id : null,
+            FromUtc: fromUtc, ToUtc: toUtc,
+            Text: Search.Trim().Length == 0 ? null : Search,
+            ProductId: OnlySelected ? Selected?.Id : null,
             Type: TypeFilter == 0 ? null : (StockMovementType)TypeFilter,
             Skip: _skip, Take: PageSize));
         if (version != _version) return;
@@ -316,7 +316,7 @@ public sealed partial class StockViewModel : ObservableObject
     [RelayCommand]
     private async Task ApplyAsync()
     {
-        if (Session is null || !Session.Can(Permission.MovementEdit))
+        if (Session is null || !Session.Can(Permission.StockChange))
         { Say("Stok değiştirme yetkiniz yok.", true); return; }
         if (Selected is not { } p) { Say("Önce ürün seçin.", true); return; }
 

@@ -102,7 +102,7 @@ public sealed partial class TradeViewModel : ObservableObject
     public async Task LoadAsync()
     {
         // The indexes follow KindFilters order. 0, or any unknown value, means all kinds.
-        TradeDocKind? kind = KindFilter switch { 1 => TradeDocKind.Purchase, 2 => TradeDocKind.Sale, 3 => TradeDocKind.ReturnIn, 4 => TradeDocKind.ReturnOut, _ => null };
+        TradeDocKind? kind = KindFilter switch { 1 => TradeDocKind.Purchase, 2 => TradeDocKind.Sale, 3 => TradeDocKind.SaleReturn, 4 => TradeDocKind.PurchaseReturn, _ => null };
         // At most 500 rows are fetched. ListInfo notes when the total is larger than that.
         var (rows, total) = await trade.ListAsync(new TradeDocFilter(kind, null, null, null, string.IsNullOrWhiteSpace(Search) ? null : Search, null, OnlyOpen, 0, 500));
         Docs.Clear();
@@ -121,7 +121,7 @@ public sealed partial class TradeViewModel : ObservableObject
 
     private async Task LoadAccountsAsync()
     {
-        var all = await accounts.ListAsync(null, activeOnly: false);
+        var all = await accounts.ListAsync(null, includeInactive: true);
         bool purchase = TradeNames.IsPurchaseSide(Kind);
         AccountOptions.Clear();
         foreach (var a in all.Where(a => purchase ? a.Type is AccountType.Supplier or AccountType.Both : a.Type is AccountType.Customer or AccountType.Both))
@@ -139,7 +139,7 @@ public sealed partial class TradeViewModel : ObservableObject
         DocDate = DateTime.Today; DueDate = null;
         ExternalNo = ""; Description = "";
         // New sales and ReturnOut documents default to VAT-inclusive prices.
-        PricesIncludeVat = k is TradeDocKind.Sale or TradeDocKind.ReturnOut;
+        PricesIncludeVat = k is TradeDocKind.Sale or TradeDocKind.PurchaseReturn;
         DocDiscountText = "0";
         Lines.Clear();
         PayAmountText = ""; DeliverAll = true; PaidText = "";
@@ -162,7 +162,7 @@ public sealed partial class TradeViewModel : ObservableObject
         if (d is null || d.Kind is not (TradeDocKind.Purchase or TradeDocKind.Sale) || d.Status is TradeDocStatus.Draft or TradeDocStatus.Cancelled)
         { Say("İade için önce onaylı bir alış veya satış belgesi seçin.", true); return; }
         // A purchase is returned with ReturnIn and a sale with ReturnOut.
-        var dir = d.Kind == TradeDocKind.Purchase ? TradeDocKind.ReturnIn : TradeDocKind.ReturnOut;
+        var dir = d.Kind == TradeDocKind.Purchase ? TradeDocKind.SaleReturn : TradeDocKind.PurchaseReturn;
         // NewAsync clears _originalId, the account, the discount settings and the lines, so the
         // return's original-document fields must be set after it.
         await NewAsync(dir);
@@ -389,7 +389,7 @@ public sealed partial class TradeViewModel : ObservableObject
         decimal pay = D(PayAmountText);
         string what = Kind switch { TradeDocKind.Purchase => "Stok girişi ve tedarikçi borcu", TradeDocKind.Sale => "Stok çıkışı ve müşteri borcu", _ => "İade hareketleri" };
         if (!dialogs.Confirm("Belge onaylansın mı?", $"{what} oluşturulacak{(DeliverAll ? " (tamamı teslim)" : " (teslimat ayrıca girilecek)")}." +
-            (pay > 0 ? $" Peşin {(Kind is TradeDocKind.Sale or TradeDocKind.ReturnIn ? "tahsilat" : "ödeme")}: {Fmt.M(pay)} ({Channels[PayChannel].Label})." : "") +
+            (pay > 0 ? $" Peşin {(Kind is TradeDocKind.Sale or TradeDocKind.SaleReturn ? "tahsilat" : "ödeme")}: {Fmt.M(pay)} ({Channels[PayChannel].Label})." : "") +
             "\nOnaylanan belge düzenlenemez; düzeltme iptal veya iade belgesiyle yapılır.")) return;
         try
         {
@@ -404,10 +404,10 @@ public sealed partial class TradeViewModel : ObservableObject
             doc = await trade.ApproveAsync(doc.Id, DeliverAll, pay > 0 ? new TradePaymentInput((FinanceChannel)(PayChannel + 1), pay, PayBankId) : null, Session);
             await LoadAsync();
             await OpenAsync(doc.Id);
-            SoundService.Instance.Play(SoundEvent.Confirm);
+            SoundService.Instance.Play(SoundEvent.PaymentDone);
             Say($"{doc.No} onaylandı: {TradeNames.Status(doc.Status)}. Toplam {Fmt.M(doc.Total)}.");
         }
-        catch (PosException ex) { Say(ex.Message, true); SoundService.Instance.Play(SoundEvent.Error); }
+        catch (PosException ex) { Say(ex.Message, true); SoundService.Instance.Play(SoundEvent.PaymentFailed); }
     }
 
     [RelayCommand]

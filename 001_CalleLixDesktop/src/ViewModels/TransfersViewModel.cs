@@ -17,7 +17,7 @@ public sealed record TransferListItem(TransferRow Row)
     /// </summary>
     public string State => Row.Status switch
     {
-        TransferStatus.Pending => Row.Outgoing ? "Yolda" : "Teslim bekliyor",
+        TransferStatus.InTransit => Row.Outgoing ? "Yolda" : "Teslim bekliyor",
         TransferStatus.Received => "Teslim alındı",
         _ => "Teslim alındı (fark var)",
     };
@@ -104,7 +104,7 @@ public sealed partial class TransfersViewModel : ObservableObject
     /// Receiving needs both a waiting transfer and the StockCount permission.
     /// </summary>
     public bool CanReceive => (Selected?.Waiting ?? false) && CanEdit;
-    public bool CanEdit => Session?.Can(Permission.StockCount) ?? false;
+    public bool CanEdit => Session?.Can(Permission.StockChange) ?? false;
     public string SelectedTitle => Selected is null ? "" : $"{Selected.No} · {Selected.Branch} · {Selected.State}";
     public bool HasSelection => Selected is not null;
 
@@ -148,7 +148,7 @@ public sealed partial class TransfersViewModel : ObservableObject
         // Queries shorter than two non-space characters only clear the list.
         if (q.Trim().Length < 2) return;
         var prods = await _catalog.GetProductsAsync(new ProductFilter(q, CategoryId: null,
-            ActiveOnly: false, LowStockOnly: false, OutOfStockOnly: false, Take: 8));
+            IncludeInactive: true, Take: 8));
         // Serial-tracked products are filtered out after Take: 8, so fewer than eight results may
         // show.
         foreach (var p in prods.Where(p => !p.TrackSerial)) SearchResults.Add(p);

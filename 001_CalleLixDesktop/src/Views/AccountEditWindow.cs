@@ -147,7 +147,7 @@ public sealed class AccountEditWindow : Window
         };
         root.Children.Add(active);
 
-        var err = Ui.Text("", 13, bold: true, color: "Danger");
+        var err = Ui.Text("", 13, bold: true, brush: "Danger");
         err.Margin = new Thickness(0, 8, 0, 0);
         root.Children.Add(err);
 

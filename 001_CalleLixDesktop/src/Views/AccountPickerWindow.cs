@@ -37,14 +37,14 @@ public sealed class AccountPickerWindow : Window
             HorizontalContentAlignment = HorizontalAlignment.Stretch };
         ScrollViewer.SetHorizontalScrollBarVisibility(_list, ScrollBarVisibility.Disabled);
         f.Children.Add(_list);
-        _empty = Ui.Text("", 13, wf: "InkSoft");
+        _empty = Ui.Text("", 13, brush: "InkSoft");
         _empty.Margin = new Thickness(0, 6, 0, 0);
         f.Children.Add(_empty);
         var bottom = new DockPanel { Margin = new Thickness(0, 14, 0, 0) };
         var addBtn = Ui.Btn("+ Yeni cari", "GhostBtn");
         addBtn.Margin = new Thickness(0);
         // Without AccountEdit the button stays disabled and explains why in its tooltip.
-        addBtn.IsEnabled = by.Can(Permission.AccountEdit);
+        addBtn.IsEnabled = by.Can(Permission.AccountManage);
         if (!addBtn.IsEnabled) addBtn.ToolTip = "Cari kart oluşturma yetkiniz yok";
         DockPanel.SetDock(addBtn, Dock.Left);
         bottom.Children.Add(addBtn);
@@ -78,7 +78,7 @@ public sealed class AccountPickerWindow : Window
         ok.Click += (_, _) => Done();
         addBtn.Click += async (_, _) =>
         {
-            var win = new AccountEditWindow(null, by.Can(Permission.PriceEdit)) { Owner = this };
+            var win = new AccountEditWindow(null, by.Can(Permission.ChangePrice)) { Owner = this };
             if (win.ShowDialog() != true || win.Result == null) return;
             try
             {
@@ -110,7 +110,7 @@ public sealed class AccountPickerWindow : Window
             var left = new StackPanel();
             left.Children.Add(Ui.Text(r.Name, 15, true));
             left.Children.Add(Ui.Text(r.Code + (r.Phone == null ? "" : " · " + r.Phone) +
-                                      (r.HasCreditLimit ? " · limit " + Fmt.M(r.CreditLimit) : ""), 12.5, wf: "InkSoft"));
+                                      (r.HasCreditLimit ? " · limit " + Fmt.M(r.CreditLimit) : ""), 12.5, brush: "InkSoft"));
             var bal = Ui.Text(Form.BalanceText(r.Balance), 14, true, r.Balance > 0 ? "Danger" : "InkSoft");
             bal.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(bal, 1);

@@ -40,7 +40,7 @@ public sealed class CloseShiftWindow : Window
         var diff = Ui.Text("Kasadaki nakdi sayıp girin.", 15, bold: true, brush: "InkSoft");
         diff.Margin = new Thickness(0, 12, 0, 0);
         sp.Children.Add(diff);
-        var note = Form.Field(sp, "Açıklama (fark varsa zorunlu)", placeholder: "ör. 10 TL para üstü hatası");
+        var note = Form.Field(sp, "Açıklama (fark varsa zorunlu)", hint: "ör. 10 TL para üstü hatası");
         var err = Ui.Text("", 13, bold: true, brush: "Danger");
         err.Margin = new Thickness(0, 8, 0, 0);
         sp.Children.Add(err);
@@ -65,7 +65,7 @@ public sealed class CloseShiftWindow : Window
             diff.Foreground = b;
         };
 
-        Form.Buttons(sp, "Kasayı kapat").Save.Click += (_, _) =>
+        Form.Buttons(sp, "Kasayı kapat").Item2.Click += (_, _) =>
         {
             var c = Difference();
             if (c == null || c == Invalid) { err.Text = "Sayılan nakdi girin."; return; }

@@ -40,7 +40,7 @@ public sealed class CreditSaleWindow : Window
             method = m;
             foreach (var (mm, b) in buttons) b.Style = Ui.Res<Style>(mm == m ? "Btn" : "GhostBtn");
         }
-        foreach (var (m, label) in new[] { (PaymentMethod.Cash, "Peşinat nakit"), (PaymentMethod.Card, "Peşinat kart (harici)") })
+        foreach (var (m, label) in new[] { (PaymentMethod.Cash, "Peşinat nakit"), (PaymentMethod.CardExternalManual, "Peşinat kart (harici)") })
         {
             var b = new Button { Content = label, Focusable = false, Margin = new Thickness(0, 0, 6, 0), MinHeight = 44 };
             b.Click += (_, _) => Select(m);
@@ -89,7 +89,7 @@ public sealed class CreditSaleWindow : Window
             return Fmt.TryDec(box.Text, out var cv) ? Money.Round(cv) : -1;
         }
         box.TextChanged += (_, _) => Recalc();
-        Form.Buttons(panel, "Veresiye satışı onayla").b.Click += (_, _) =>
+        Form.Buttons(panel, "Veresiye satışı onayla").Item2.Click += (_, _) =>
         {
             // The value is parsed again on confirm instead of reusing the preview.
             decimal depositValue = ParseOrZero();

@@ -22,7 +22,7 @@ public sealed class CustomFieldsWindow : Window
         Ui.Base(this, "Ek ürün alanları", 640);
         var col = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
         col.Children.Add(Ui.Text("Ek alanlar — " + p.Name, 20, bold: true));
-        col.Children.Add(Ui.Text("Yalnızca doldurduğunuz alanlar kaydedilir; boş bırakılanlar ürüne eklenmez.", 13, color: "InkSoft"));
+        col.Children.Add(Ui.Text("Yalnızca doldurduğunuz alanlar kaydedilir; boş bırakılanlar ürüne eklenmez.", 13, brush: "InkSoft"));
         col.Children.Add(_form);
         col.Children.Add(_status);
         var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0) };
@@ -55,7 +55,7 @@ public sealed class CustomFieldsWindow : Window
         var vals = await _svc.ValuesAsync(_p.Id);
         if (vals.Count == 0)
         {
-            _form.Children.Add(Ui.Text("Henüz ek alan tanımlanmamış. “Alan tanımları” ile ekleyin; sektörünüze uygun öneriler de orada.", 13.5, color: "InkSoft"));
+            _form.Children.Add(Ui.Text("Henüz ek alan tanımlanmamış. “Alan tanımları” ile ekleyin; sektörünüze uygun öneriler de orada.", 13.5, brush: "InkSoft"));
             return;
         }
         foreach (var v in vals)
@@ -64,12 +64,12 @@ public sealed class CustomFieldsWindow : Window
             // Each control must round-trip with Read: dates as invariant "yyyy-MM-dd", yes/no as
             // "1"/"0", and "—" meaning no value. A stored option no longer in the field's list is
             // appended to the choices, so it stays selected and is saved back unchanged.
-            FrameworkElement ctl = f.Type switch
+            Control ctl = f.Type switch
             {
                 CustomFieldType.Date => new DatePicker { SelectedDateFormat = DatePickerFormat.Short, SelectedDate = DateTime.TryParseExact(v.Value, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d) ? d : null },
                 CustomFieldType.YesNo => new ComboBox { ItemsSource = new[] { "—", "Evet", "Hayır" }, SelectedIndex = v.Value == "1" ? 1 : v.Value == "0" ? 2 : 0 },
-                CustomFieldType.Option => new ComboBox { ItemsSource = new[] { "—" }.Concat(f.Options).Concat(v.Value != null && !f.Options.Contains(v.Value) ? [v.Value] : Array.Empty<string>()).ToList(), SelectedItem = v.Value ?? "—" },
-                CustomFieldType.Number => new TextBox { Text = v.Value == null ? "" : CustomFieldRules.Display(f.Type, v.Value) },
+                CustomFieldType.Choice => new ComboBox { ItemsSource = new[] { "—" }.Concat(f.Options).Concat(v.Value != null && !f.Options.Contains(v.Value) ? [v.Value] : Array.Empty<string>()).ToList(), SelectedItem = v.Value ?? "—" },
+                CustomFieldType.Number => new TextBox { Text = v.Value == null ? "" : CustomFieldRules.Display(f.Type, v.Value, null) },
                 _ => new TextBox { Text = v.Value ?? "", MaxLength = 200 }
             };
             AutomationProperties.SetName(ctl, f.Label);
@@ -120,7 +120,7 @@ public sealed class CustomFieldDefsWindow : Window
         AutomationProperties.SetName(_label, "Alan adı"); AutomationProperties.SetName(_type, "Alan türü"); AutomationProperties.SetName(_options, "Seçenekler"); AutomationProperties.SetName(_unit, "Birim");
         var col = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
         col.Children.Add(Ui.Text("Ek alan tanımları", 20, bold: true));
-        col.Children.Add(Ui.Text("Alanlar tüm ürünlerde isteğe bağlıdır. Pasif yapılan alanın girilmiş değerleri silinmez.", 13, color: "InkSoft"));
+        col.Children.Add(Ui.Text("Alanlar tüm ürünlerde isteğe bağlıdır. Pasif yapılan alanın girilmiş değerleri silinmez.", 13, brush: "InkSoft"));
         col.Children.Add(_rows);
         col.Children.Add(Ui.Text("Yeni alan", 15, bold: true));
         ((FrameworkElement)col.Children[^1]).Margin = new Thickness(0, 16, 0, 0);
@@ -171,13 +171,13 @@ public sealed class CustomFieldDefsWindow : Window
     {
         _rows.Children.Clear();
         var all = await _svc.ListAsync(includeInactive: true);
-        if (all.Count == 0) _rows.Children.Add(Pane.RowBorder(Ui.Text("Henüz alan tanımlı değil.", 13.5, color: "InkSoft")));
+        if (all.Count == 0) _rows.Children.Add(Pane.RowBorder(Ui.Text("Henüz alan tanımlı değil.", 13.5, brush: "InkSoft")));
         foreach (var f in all)
         {
             var grid = Pane.Cols(3, 1.8, 3, -1);
-            Pane.At(grid, 0, Pane.Cell(f.Label + (f.IsActive ? "" : " (pasif)"), 14, bold: true, color: f.IsActive ? null : "InkSoft"));
-            Pane.At(grid, 1, Pane.Cell(TypeName(f.Type) + (string.IsNullOrEmpty(f.Unit) ? "" : " · " + f.Unit), 13, color: "InkSoft"));
-            Pane.At(grid, 2, Pane.Cell(f.Options.Count == 0 ? "" : string.Join(", ", f.Options), 13, color: "InkSoft"));
+            Pane.At(grid, 0, Pane.Cell(f.Label + (f.IsActive ? "" : " (pasif)"), 14, bold: true, brush: f.IsActive ? null : "InkSoft"));
+            Pane.At(grid, 1, Pane.Cell(TypeName(f.Type) + (string.IsNullOrEmpty(f.Unit) ? "" : " · " + f.Unit), 13, brush: "InkSoft"));
+            Pane.At(grid, 2, Pane.Cell(f.Options.Count == 0 ? "" : string.Join(", ", f.Options), 13, brush: "InkSoft"));
             var act = Pane.Small(f.IsActive ? "Pasif yap" : "Etkinleştir", "GhostBtn");
             act.Width = 108;
             AutomationProperties.SetName(act, f.Label + " " + (f.IsActive ? "pasif yap" : "etkinleştir"));
@@ -203,7 +203,7 @@ public sealed class CustomFieldDefsWindow : Window
             var type = (CustomFieldType)(_type.SelectedIndex + 1);
             // Options may be separated by comma, semicolon or newline. Blank entries are dropped
             // and the rest trimmed. Non-option types send null.
-            var opts = type == CustomFieldType.Option ? _options.Text.Split(new[] { ',', ';', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) : null;
+            var opts = type == CustomFieldType.Choice ? _options.Text.Split(new[] { ',', ';', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) : null;
             var key = Slug(_label.Text);
             // Inactive fields are included because their keys still exist, so a new field must not
             // reuse them.

@@ -57,13 +57,13 @@ public sealed class DayCloseWindow : Window
             warn.Child = ws;
             sp.Children.Add(warn);
         }
-        var note = Form.Field(sp, "Kapanış notu (isteğe bağlı)", placeholder: "ör. gün sorunsuz kapandı");
+        var note = Form.Field(sp, "Kapanış notu (isteğe bağlı)", hint: "ör. gün sorunsuz kapandı");
         sp.Children.Add(Ui.Text(
             "Bir iş günü yalnızca bir kez kapatılır. Kapanış kaydı sonradan değiştirilemez; " +
             "bu güne sonradan düşen işlemler raporda ayrıca bildirilir.",
             12, brush: "InkSoft"));
         // The button closes with no checks here, even with warnings or a missing count.
-        Form.Buttons(sp, "Günü kapat").Save.Click += (_, _) =>
+        Form.Buttons(sp, "Günü kapat").Item2.Click += (_, _) =>
         {
             Note = string.IsNullOrWhiteSpace(note.Text) ? null : note.Text.Trim();
             DialogResult = true;

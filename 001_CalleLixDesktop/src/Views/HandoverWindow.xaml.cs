@@ -34,16 +34,16 @@ public sealed class HandoverWindow : Window
         // --- Sol: devreden, beklenen, sayım tutarı ---
         var left = new StackPanel();
         left.Children.Add(Ui.Text("Kasayı devret", 19, bold: true));
-        left.Children.Add(Ui.Text($"Devreden: {s.Cashier}", 13.5, role: "InkSoft"));
+        left.Children.Add(Ui.Text($"Devreden: {s.Cashier}", 13.5, brush: "InkSoft"));
         var expectedX = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };
         var expectedAmt = Ui.Text(Fmt.M(s.ExpectedCash), 22, bold: true);
         DockPanel.SetDock(expectedAmt, Dock.Right);
         expectedX.Children.Add(expectedAmt);
-        expectedX.Children.Add(Ui.Text("Kasada olması gereken nakit", 14, role: "InkSoft"));
+        expectedX.Children.Add(Ui.Text("Kasada olması gereken nakit", 14, brush: "InkSoft"));
         left.Children.Add(expectedX);
         var box = Pad.Amount(left, "Sayılan nakit (₺)");
         left.Children.Add(Pad.Numeric(box, allowDecimal: true));
-        var diff = Ui.Text("Kasadaki nakdi birlikte sayıp girin.", 14.5, bold: true, role: "InkSoft");
+        var diff = Ui.Text("Kasadaki nakdi birlikte sayıp girin.", 14.5, bold: true, brush: "InkSoft");
         diff.Margin = new Thickness(0, 10, 0, 0);
         left.Children.Add(diff);
         root.Children.Add(left);
@@ -52,12 +52,12 @@ public sealed class HandoverWindow : Window
         var right = new StackPanel { };
         Grid.SetColumn(right, 2);
         right.Children.Add(Ui.Text("Devralan personel", 15, bold: true));
-        right.Children.Add(Ui.Text("Devralan, sayımı kabul ettiğini kendi PIN'i veya şifresiyle onaylar. Yeni vardiyası sayılan nakitle açılır.", 12.5, role: "InkSoft"));
+        right.Children.Add(Ui.Text("Devralan, sayımı kabul ettiğini kendi PIN'i veya şifresiyle onaylar. Yeni vardiyası sayılan nakitle açılır.", 12.5, brush: "InkSoft"));
         var list = new ListBox { Margin = new Thickness(0, 10, 0, 0), Height = 190, BorderBrush = Ui.Res<Brush>("Line"), HorizontalContentAlignment = HorizontalAlignment.Stretch };
         foreach (var u in staff)
         {
             var item = new DockPanel { Margin = new Thickness(6, 8, 6, 8) };
-            var r = Ui.Text(RoleText.Of(u.Role), 12.5, role: "InkSoft"); r.VerticalAlignment = VerticalAlignment.Center;
+            var r = Ui.Text(RoleText.Of(u.Role), 12.5, brush: "InkSoft"); r.VerticalAlignment = VerticalAlignment.Center;
             DockPanel.SetDock(r, Dock.Right);
             item.Children.Add(r);
             item.Children.Add(Ui.Text(u.DisplayName, 15, bold: true));
@@ -72,7 +72,7 @@ public sealed class HandoverWindow : Window
         var secret = new PasswordBox { FontSize = 18, MinHeight = 48 };
         right.Children.Add(secret);
         var note = Form.Field(right, "Açıklama (fark varsa zorunlu)", "", "ör. 5 TL bozukluk eksik");
-        var err = Ui.Text("", 13, bold: true, role: "Danger"); err.Margin = new Thickness(0, 8, 0, 0);
+        var err = Ui.Text("", 13, bold: true, brush: "Danger"); err.Margin = new Thickness(0, 8, 0, 0);
         right.Children.Add(err);
         var (btns, ok) = Form.Buttons(right, "Devret");
         root.Children.Add(right);

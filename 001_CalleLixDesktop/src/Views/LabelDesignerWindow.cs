@@ -203,7 +203,7 @@ public sealed class LabelDesignerWindow : Window
 			var m = new MenuItem { Header = LabelData.Name(f) };
 			m.Click += (_, _) => Add(new LabelElement
 			{
-				Kind = LabelElementKind.BindText,
+				Kind = LabelElementKind.Field,
 				Field = f,
 				W = f is LabelField.ProductName or LabelField.Company ? Math.Min(_d.WidthMm - 2, 36) : 18,
 				H = f is LabelField.Price or LabelField.DiscountedPrice ? 7 : 4.5,
@@ -217,8 +217,8 @@ public sealed class LabelDesignerWindow : Window
 		fieldBtn.Click += (_, _) => { fm.PlacementTarget = fieldBtn; fm.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom; fm.IsOpen = true; };
 		// Barcode height is capped at 45% of the label height and at 14 mm.
 		Tool("+ Barkod", "Ürün barkodunu ekle (EAN-13 / EAN-8 / Code 128)", () => Add(new LabelElement { Kind = LabelElementKind.Barcode, Field = LabelField.Barcode, Symbology = BarcodeKind.Auto, W = Math.Min(_d.WidthMm - 2, 40), H = Math.Min(_d.HeightMm * 0.45, 14) }));
-		Tool("+ QR", "QR kod ekle (varsayılan: stok kodu; sabit metin/web adresi verilebilir)", () => Add(new LabelElement { Kind = LabelElementKind.QrCode, Field = LabelField.Sku, W = Math.Min(14, _d.HeightMm - 2), H = Math.Min(14, _d.HeightMm - 2) }));
-		Tool("+ Dikdörtgen", "Çerçeve / kutu", () => Add(new LabelElement { Kind = LabelElementKind.Rect, W = 20, H = 10 }));
+		Tool("+ QR", "QR kod ekle (varsayılan: stok kodu; sabit metin/web adresi verilebilir)", () => Add(new LabelElement { Kind = LabelElementKind.Qr, Field = LabelField.StockCode, W = Math.Min(14, _d.HeightMm - 2), H = Math.Min(14, _d.HeightMm - 2) }));
+		Tool("+ Dikdörtgen", "Çerçeve / kutu", () => Add(new LabelElement { Kind = LabelElementKind.Rectangle, W = 20, H = 10 }));
 		Tool("+ Çizgi", "Yatay çizgi (döndürerek dikey)", () => Add(new LabelElement { Kind = LabelElementKind.Line, W = 20, H = 1 }));
 		Tool("+ Elips", "Daire / elips", () => Add(new LabelElement { Kind = LabelElementKind.Ellipse, W = 8, H = 8 }));
 		Tool("+ Logo", "Firma logosu veya görsel (PNG/JPG, en fazla 2 MB)", AddImage);
@@ -959,7 +959,7 @@ public sealed class LabelDesignerWindow : Window
 		switch (el.Kind)
 		{
 			case LabelElementKind.Text:
-			case LabelElementKind.BindText:
+			case LabelElementKind.Field:
 				_props.Children.Add(Ui.Text("\nMetin", 12.5, true, "InkSoft"));
 				if (el.Kind == LabelElementKind.Text)
 					TextField("Metin", el.Text, v => el.Text = v);
@@ -983,18 +983,18 @@ public sealed class LabelDesignerWindow : Window
 				_props.Children.Add(Ui.Text("\nBarkod", 12.5, true, "InkSoft"));
 				Combo("Tür", new[] { (BarcodeKind.Auto, "Otomatik (önerilen)"), (BarcodeKind.Ean13, "EAN-13"), (BarcodeKind.Ean8, "EAN-8"), (BarcodeKind.Code128, "Code 128") }, el.Symbology, v => el.Symbology = v);
 				Combo("İçerik", new[] { (true, "Ürün alanından"), (false, "Sabit değer") }, el.UseField, v => el.UseField = v);
-				if (el.UseField) Combo("Alan", new[] { (LabelField.Barcode, "Barkod numarası"), (LabelField.Sku, "Stok kodu") }, el.Field, v => el.Field = v);
+				if (el.UseField) Combo("Alan", new[] { (LabelField.Barcode, "Barkod numarası"), (LabelField.StockCode, "Stok kodu") }, el.Field, v => el.Field = v);
 				else TextField("Değer", el.Text, v => el.Text = v);
 				Check("Altına numarayı yaz", el.ShowHumanText, v => el.ShowHumanText = v);
 				_props.Children.Add(Ui.Text("EAN-13'te kontrol hanesi doğrulanır; yanlışsa etiket basılmaz. Mağaza içi kodlar (2 ile başlayan) GS1 kayıtlı değildir; dış satış/pazar yeri için GS1 Türkiye'den alınmış barkod kullanın. Code 128 harf ve rakam kodlar (Türkçe karakter hariç). Çubuklar yazıcı noktasına tam oturtulur; genişlik artınca modül kalınlaşır.", 11.5, false, "InkSoft"));
 				break;
-			case LabelElementKind.QrCode:
+			case LabelElementKind.Qr:
 				_props.Children.Add(Ui.Text("\nQR kod", 12.5, true, "InkSoft"));
 				Combo("İçerik", new[] { (true, "Ürün alanından"), (false, "Sabit metin / web adresi") }, el.UseField, v => el.UseField = v);
 				if (el.UseField) Combo("Alan", Enum.GetValues<LabelField>().Select(f => (f, LabelData.Name(f))), el.Field, v => el.Field = v);
 				else TextField("Metin", el.Text, v => el.Text = v);
 				break;
-			case LabelElementKind.Rect:
+			case LabelElementKind.Rectangle:
 			case LabelElementKind.Ellipse:
 			case LabelElementKind.Line:
 				_props.Children.Add(Ui.Text("\nŞekil", 12.5, true, "InkSoft"));

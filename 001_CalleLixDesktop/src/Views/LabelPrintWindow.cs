@@ -158,7 +158,7 @@ public sealed class LabelPrintWindow : Window
         _prnBox.SelectionChanged += (_, _) => Refresh();
         Loaded += async (_, _) =>
         {
-            _templates = await _svc.TemplatesAsync(activeOnly: false);
+            _templates = await _svc.TemplatesAsync(includeArchived: true);
             foreach (var t in _templates)
                 _tplBox.Items.Add(new ComboBoxItem { Content = $"{t.Name}  ({t.WidthMm:0.#}×{t.HeightMm:0.#} mm)", Tag = t });
             // With no templates, Tpl stays null, so both printing and the preview stay off.

@@ -92,9 +92,9 @@ public sealed class LabelPrintersWindow : Window
 
         var name = new TextBox { Text = p.Name, MaxWidth = 420, HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 260 };
         Field("Ad", name);
-        var lang = Combo(new[] { (LabelLanguage.Windows, "Windows yazıcı sürücüsü (her marka)"), (LabelLanguage.Tspl, "TSPL / TSPL2 — TSC, Xprinter, Gprinter ve uyumlular"), (LabelLanguage.Zpl, "ZPL II — Zebra ve ZPL uyumlular") }, p.Language);
+        var lang = Combo(new[] { (LabelLanguage.WindowsDriver, "Windows yazıcı sürücüsü (her marka)"), (LabelLanguage.Tspl, "TSPL / TSPL2 — TSC, Xprinter, Gprinter ve uyumlular"), (LabelLanguage.Zpl, "ZPL II — Zebra ve ZPL uyumlular") }, p.Language);
         Field("Yazıcı dili", lang, "Emin değilseniz Windows sürücüsü seçin. TSPL/ZPL, yazıcının kendi komut diliyle daha hızlı ve keskin basar.");
-        var conn = Combo(new[] { (PrinterConnection.Usb, "USB / Windows'ta kurulu yazıcı"), (PrinterConnection.Ethernet, "Ethernet (IP adresi)"), (PrinterConnection.File, "Dosyaya yaz (deneme, yazıcısız)") }, p.Connection);
+        var conn = Combo(new[] { (PrinterConnection.WindowsQueue, "USB / Windows'ta kurulu yazıcı"), (PrinterConnection.Tcp, "Ethernet (IP adresi)"), (PrinterConnection.File, "Dosyaya yaz (deneme, yazıcısız)") }, p.Connection);
         Field("Bağlantı", conn);
         // Düzenlenebilir: Windows'ta kayıtlı yazıcı adı veya "Dosya" bağlantısında bir klasör yolu yazılabilir
         var prn = new ComboBox { IsEditable = true, MaxWidth = 420, HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 260 };
@@ -136,7 +136,7 @@ public sealed class LabelPrintersWindow : Window
             // Red is used only when the status is known and offline. For TSPL/ZPL over Ethernet a
             // note is added, because the query is an ESC/POS command that these printers may not
             // answer.
-            var st = await _transport.QueryStatusAsync(p.Target()); _status.Text = (st.Known ? st.Online ? "Hazır görünüyor: " : "Hazır değil: " : "Durum bilinmiyor: ") + st.Message + (p.Language != LabelLanguage.Windows && p.Connection == PrinterConnection.Ethernet ? " (Durum sorgusu ESC/POS komutudur; etiket yazıcıları yanıt vermeyebilir — bağlantı açıldıysa yazıcı ağdadır.)" : ""); _status.Foreground = Ui.Res<Brush>(st.Known && !st.Online ? "Danger" : "InkSoft");
+            var st = await _transport.QueryStatusAsync(p.Target(), default); _status.Text = (st.Known ? st.Online ? "Hazır görünüyor: " : "Hazır değil: " : "Durum bilinmiyor: ") + st.Message + (p.Language != LabelLanguage.WindowsDriver && p.Connection == PrinterConnection.Tcp ? " (Durum sorgusu ESC/POS komutudur; etiket yazıcıları yanıt vermeyebilir — bağlantı açıldıysa yazıcı ağdadır.)" : ""); _status.Foreground = Ui.Res<Brush>(st.Known && !st.Online ? "Danger" : "InkSoft");
         });
         Btn("Test etiketi yazdır", "GhostBtn", async () =>
         {
@@ -176,7 +176,7 @@ public sealed class LabelPrintersWindow : Window
             if (!Apply()) return;
             // The Windows-driver path sends no command; it only tells the user where calibration
             // is done.
-            if (p.Language == LabelLanguage.Windows) { _status.Text = "Windows sürücüsüyle kalibrasyon, sürücünün “Yazdırma tercihleri” ekranından veya yazıcının düğmesinden yapılır (çoğu modelde FEED tuşuna basılı tutarak)."; _status.Foreground = Ui.Res<Brush>("InkSoft"); return; }
+            if (p.Language == LabelLanguage.WindowsDriver) { _status.Text = "Windows sürücüsüyle kalibrasyon, sürücünün “Yazdırma tercihleri” ekranından veya yazıcının düğmesinden yapılır (çoğu modelde FEED tuşuna basılı tutarak)."; _status.Foreground = Ui.Res<Brush>("InkSoft"); return; }
             var cal = PromptSize();
             if (cal is null) return;
             try
@@ -184,7 +184,7 @@ public sealed class LabelPrintersWindow : Window
                 // TSPL calibration needs the roll size, while ZPL's does not, although the size is
                 // asked for both. Only IO, invalid-operation and Win32 errors are caught; any
                 // other exception leaves the handler.
-                await _transport.SendAsync(p.Target(), p.Language == LabelLanguage.Tspl ? Tspl.Calibrate(p, cal.Value.w, cal.Value.h) : Zpl.Calibrate());
+                await _transport.SendAsync(p.Target(), p.Language == LabelLanguage.Tspl ? Tspl.Calibrate(p, cal.Value.w, cal.Value.h) : Zpl.Calibrate(), default);
                 _status.Text = $"Kalibrasyon komutu gönderildi ({(p.Language == LabelLanguage.Tspl ? "TSPL GAPDETECT" : "ZPL ~JC")}). Yazıcı birkaç etiket ilerletebilir.";
                 _status.Foreground = Ui.Res<Brush>("InkSoft");
             }
@@ -212,10 +212,10 @@ public sealed class LabelPrintersWindow : Window
             // rejected.
             if (!double.TryParse(ox.Text.Replace('.', ','), NumberStyles.Float, Tr, out var offX) || !double.TryParse(oy.Text.Replace('.', ','), NumberStyles.Float, Tr, out var offY) || Math.Abs(offX) > 20 || Math.Abs(offY) > 20) { Say("Kaydırma -20 ile 20 mm arasında olmalı.", true); return false; }
             if (!double.TryParse(gap.Text.Replace('.', ','), NumberStyles.Float, Tr, out var gapMm) || gapMm < 0 || gapMm > 20) { Say("Boşluk 0–20 mm olmalı.", true); return false; }
-            var connection = Pick(conn, PrinterConnection.Usb);
-            if (connection == PrinterConnection.Ethernet && (!IPAddress.TryParse(host.Text.Trim(), out _) || !int.TryParse(port.Text, out var pt) || pt < 1 || pt > 65535)) { Say("Geçerli bir IP adresi ve port girin.", true); return false; }
+            var connection = Pick(conn, PrinterConnection.WindowsQueue);
+            if (connection == PrinterConnection.Tcp && (!IPAddress.TryParse(host.Text.Trim(), out _) || !int.TryParse(port.Text, out var pt) || pt < 1 || pt > 65535)) { Say("Geçerli bir IP adresi ve port girin.", true); return false; }
             p.Name = name.Text.Trim();
-            p.Language = Pick(lang, LabelLanguage.Windows);
+            p.Language = Pick(lang, LabelLanguage.WindowsDriver);
             p.Connection = connection;
             p.PrinterName = prn.Text.Trim();
             p.Host = host.Text.Trim();
@@ -236,7 +236,7 @@ public sealed class LabelPrintersWindow : Window
             // An Ethernet connection needs TSPL or ZPL. This check runs after the fields are
             // copied into p, so on failure the in-memory profile keeps the edits while Persist is
             // skipped and the caller stops.
-            if (p.Language == LabelLanguage.Windows && p.Connection == PrinterConnection.Ethernet) { Say("Windows sürücüsüyle basmak için yazıcıyı Windows'a ekleyin ve “USB / Windows'ta kurulu yazıcı” seçin; Ethernet bağlantısı TSPL veya ZPL dili gerektirir.", true); return false; }
+            if (p.Language == LabelLanguage.WindowsDriver && p.Connection == PrinterConnection.Tcp) { Say("Windows sürücüsüyle basmak için yazıcıyı Windows'a ekleyin ve “USB / Windows'ta kurulu yazıcı” seçin; Ethernet bağlantısı TSPL veya ZPL dili gerektirir.", true); return false; }
             Persist();
             return true;
         }

@@ -99,7 +99,7 @@ public sealed class LotReportWindow : Window
         _expired.Children.Clear();
         _near.Children.Clear();
         if (expired.Count == 0)
-            _expired.Children.Add(Pane.RowBorder(Ui.Text("Süresi geçmiş lot yok.", 13.5, color: "InkSoft"), false));
+            _expired.Children.Add(Pane.RowBorder(Ui.Text("Süresi geçmiş lot yok.", 13.5, brush: "InkSoft"), false));
         foreach (var l in expired)
         {
             // withFire is true here, so fire is never null.
@@ -122,7 +122,7 @@ public sealed class LotReportWindow : Window
         }
 
         if (near.Count == 0)
-            _near.Children.Add(Pane.RowBorder(Ui.Text("Bu aralıkta süresi dolacak lot yok.", 13.5, color: "InkSoft"), false));
+            _near.Children.Add(Pane.RowBorder(Ui.Text("Bu aralıkta süresi dolacak lot yok.", 13.5, brush: "InkSoft"), false));
         foreach (var l in near)
         {
             _near.Children.Add(Pane.RowBorder(Row(l, false, out _), false));

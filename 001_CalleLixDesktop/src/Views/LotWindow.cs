@@ -39,7 +39,7 @@ public sealed class LotWindow : Window
         p1.Children.Add(_title);
         p1.Children.Add(Ui.Text(
             "Satışta en erken bitecek lot önce düşer. Süresi geçmiş lot satılmaz; fire olarak düşülür.",
-            13, color: "InkSoft"));
+            13, brush: "InkSoft"));
 
         // These column widths must match the data rows in RefreshAsync, or the header and rows
         // will not line up.
@@ -110,7 +110,7 @@ public sealed class LotWindow : Window
             // The empty message depends on TrackLots. The first receipt is what turns tracking on.
             _rows.Children.Add(Pane.RowBorder(Ui.Text(
                 _p.TrackLots ? "Stokta lot kalmadı." : "Bu ürün için lot kaydı yok. İlk lot girişiyle ürün lot takipli olur.",
-                13.5, color: "InkSoft"), false));
+                13.5, brush: "InkSoft"), false));
         }
         foreach (var l in lots)
         {
@@ -162,7 +162,7 @@ public sealed class LotWindow : Window
         foreach (var m in await _lots.MovementsAsync(l.LotId))
             _moves.Children.Add(Ui.Text(
                 $"{m.At:dd.MM.yyyy HH:mm}  ·  {m.Kind}  ·  {(m.Quantity > 0 ? "+" : "")}{Pane.N(m.Quantity)}  ·  {m.Detail}",
-                13, color: "InkSoft"));
+                13, brush: "InkSoft"));
     }
 
     async Task AddAsync()

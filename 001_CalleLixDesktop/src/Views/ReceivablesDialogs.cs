@@ -20,7 +20,7 @@ public sealed class CollectWindow : Window
         Ui.Base(this, "Tahsilat", 460);
         var f = new StackPanel { Margin = new Thickness(24) };
         f.Children.Add(Ui.Text("Tahsilat", 19, true));
-        f.Children.Add(Ui.Text(a.Name + " · " + Form.BalanceText(a.Balance), 14, wf: "InkSoft"));
+        f.Children.Add(Ui.Text(a.Name + " · " + Form.BalanceText(a.Balance), 14, brush: "InkSoft"));
         f.Children.Add(new TextBlock { Text = "Tahsil edilen tutar (₺)", Style = Ui.Res<Style>("FieldLabel") });
         var amount = new TextBox { FontSize = 26, FontWeight = FontWeights.SemiBold, TextAlignment = TextAlignment.Right, MinHeight = 54, Tag = "0,00" };
         f.Children.Add(amount);
@@ -54,7 +54,7 @@ public sealed class CollectWindow : Window
         }
         f.Children.Add(new TextBlock { Text = "Ödeme şekli", Style = Ui.Res<Style>("FieldLabel") });
         Form.Toggle(f, "Nakit", "Kart (harici terminal)",
-            first => Method = first ? PaymentMethod.Cash : PaymentMethod.Card);
+            first => Method = first ? PaymentMethod.Cash : PaymentMethod.CardExternalManual);
         var desc = Form.Field(f, "Açıklama (isteğe bağlı)", "", "ör. Kasım ayı ödemesi");
         var preview = Ui.Text("", 14, true, "Brand");
         preview.Margin = new Thickness(0, 12, 0, 0);
@@ -94,7 +94,7 @@ public sealed class AdjustWindow : Window
         Ui.Base(this, "Bakiye düzeltme", 460);
         var f = new StackPanel { Margin = new Thickness(24) };
         f.Children.Add(Ui.Text("Bakiye düzeltme", 19, true));
-        f.Children.Add(Ui.Text(a.Name + " · " + Form.BalanceText(a.Balance), 14, wf: "InkSoft"));
+        f.Children.Add(Ui.Text(a.Name + " · " + Form.BalanceText(a.Balance), 14, brush: "InkSoft"));
         // Starts as a debit, matching the first toggle option, until the callback says otherwise.
         bool debit = true;
         f.Children.Add(new TextBlock { Text = "Düzeltme yönü", Style = Ui.Res<Style>("FieldLabel") });

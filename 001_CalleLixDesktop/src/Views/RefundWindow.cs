@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using CalleLix.Application;
+using CalleLix.Desktop.Controls;
 using CalleLix.Desktop.ViewModels;
 using CalleLix.Domain;
 
@@ -99,7 +100,7 @@ public sealed class RefundWindow : Window
 
         panel.Children.Add(new TextBlock { Text = "İade şekli", Style = Ui.Res<Style>("FieldLabel") });
         // When part of the sale was on account, the refund defaults to going back to the account.
-        PaymentMethod method = paidOnAccount > 0 ? PaymentMethod.Veresiye : PaymentMethod.Cash;
+        PaymentMethod method = paidOnAccount > 0 ? PaymentMethod.Account : PaymentMethod.Cash;
         var methods = new UniformGrid { Rows = 1 };
         var buttons = new List<(PaymentMethod M, Button B)>();
         void Select(PaymentMethod m)
@@ -107,10 +108,10 @@ public sealed class RefundWindow : Window
             method = m;
             foreach (var (mm, b) in buttons) b.Style = Ui.Res<Style>(mm == m ? "Btn" : "GhostBtn");
         }
-        foreach (var (m, label) in new[] { (PaymentMethod.Cash, "Nakit"), (PaymentMethod.Card, "Kart (harici)"), (PaymentMethod.Veresiye, "Cari hesaba") })
+        foreach (var (m, label) in new[] { (PaymentMethod.Cash, "Nakit"), (PaymentMethod.CardExternalManual, "Kart (harici)"), (PaymentMethod.Account, "Cari hesaba") })
         {
             // The account option appears only if some of the sale was paid on account.
-            if (m == PaymentMethod.Veresiye && paidOnAccount <= 0) continue;
+            if (m == PaymentMethod.Account && paidOnAccount <= 0) continue;
             var b = new Button { Content = label, Focusable = false, Margin = new Thickness(0, 0, 6, 0) };
             b.Click += (_, _) => Select(m);
             buttons.Add((m, b)); methods.Children.Add(b);
@@ -127,7 +128,7 @@ public sealed class RefundWindow : Window
         var err = Ui.Text("", 13, true, "Danger");
         panel.Children.Add(err);
         reason.TextChanged += (_, _) => err.Text = "";
-        Form.Buttons(panel, "İadeyi tamamla").b.Click += (_, _) =>
+        Form.Buttons(panel, "İadeyi tamamla").Item2.Click += (_, _) =>
         {
             var added = new List<RefundLineRequest>();
             foreach (var (l, q) in boxes)

@@ -22,8 +22,8 @@ public sealed class RestoreWindow : Window
         Visibility = Visibility.Collapsed, Margin = new Thickness(0, 8, 0, 0),
     };
     private readonly StackPanel _found = new();
-    private readonly TextBlock _summary = Ui.Text("", 13.5), _status = Ui.Text("", 13.5, danger: true),
-        _step = Ui.Text("", 13, color: "InkSoft");
+    private readonly TextBlock _summary = Ui.Text("", 13.5), _status = Ui.Text("", 13.5, brush: "Danger"),
+        _step = Ui.Text("", 13, brush: "InkSoft");
     private readonly ProgressBar _bar = new()
         { Height = 14, Maximum = 100, Margin = new Thickness(0, 10, 0, 0), Visibility = Visibility.Collapsed };
     private readonly Button _inspect, _restore;
@@ -47,7 +47,7 @@ public sealed class RestoreWindow : Window
         talk.Children.Add(Ui.Text(wizard
             ? "Yeni bilgisayarda eski işletmenizi yedek dosyanızdan kurtarın. Eski bilgisayarın çalışması gerekmez. Lisans etkinleştirmesi ayrı bir adımdır."
             : "Geri yükleme, mevcut verilerinizin yerine yedekteki verileri koyar. Önce mevcut verinizin güvenlik yedeği alınır; hata olursa eski verileriniz geri konur.",
-            13, color: "InkSoft"));
+            13, brush: "InkSoft"));
 
         talk.Children.Add(Ui.Text("1) Yedek dosyası", 15, true));
         ((FrameworkElement)talk.Children[talk.Children.Count - 1]).Margin = new Thickness(0, 12, 0, 4);
@@ -116,7 +116,7 @@ public sealed class RestoreWindow : Window
                 }
         }
         // The hint appears only when no valid backup was listed on any target.
-        if (!any) _found.Children.Add(Ui.Text("USB/harici sürücülerde yedek bulunamadı; “Dosya seç…” ile elle seçin.", 12.5, color: "InkSoft"));
+        if (!any) _found.Children.Add(Ui.Text("USB/harici sürücülerde yedek bulunamadı; “Dosya seç…” ile elle seçin.", 12.5, brush: "InkSoft"));
     }
 
     private void Browse()
@@ -155,7 +155,7 @@ public sealed class RestoreWindow : Window
         try
         {
             var p = await BackupUi.Center.InspectAsync(_file.Text, _key.Text,
-                string.IsNullOrEmpty(_pass.Password) ? null : _pass.Password, Prog());
+                string.IsNullOrEmpty(_pass.Password) ? null : _pass.Password, Prog(), default);
             _pv = p;
             _summary.Text = $"İşletme: {p.BusinessName}\nYedek tarihi: {BackupUi.Dt(p.CreatedUtc)}  ·  CalleLix {p.AppVersion}\n" +
                 $"Geri yüklenecek: {p.Products} ürün, {p.Sales} satış, {p.Accounts} cari, {p.Users} personel, {p.Lots} lot, {p.Bundles} set bileşeni, {p.Images} görsel"
@@ -211,7 +211,7 @@ public sealed class RestoreWindow : Window
         var r = BackupUi.RestoreOverride is { } over
             ? await over(_file.Text, _key.Text, pass, _other.IsChecked == true, Prog())
             : await BackupUi.Center.RestoreAsync(_file.Text, _key.Text, pass,
-                _wizard ? null : _user, _other.IsChecked == true, Prog());
+                _wizard ? null : _user, _other.IsChecked == true, Prog(), default);
         _busy = false; _inspect.IsEnabled = true;
         // After an override restore, this program keeps running and only the message reports the
         // central service restart.

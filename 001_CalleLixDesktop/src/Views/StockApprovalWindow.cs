@@ -37,12 +37,12 @@ public sealed class StockApprovalWindow : Window
         // Owners first, then admins, then everyone else, alphabetical within each group; the first
         // entry is preselected below.
         foreach (var s in staff.OrderBy(s => s.Role == CalleLix.Domain.Role.Owner ? 0
-                                            : s.Role == CalleLix.Domain.Role.Admin ? 1 : 2)
+                                            : s.Role == CalleLix.Domain.Role.Manager ? 1 : 2)
                                .ThenBy(s => s.DisplayName))
             list.Items.Add(new ListBoxItem
             {
                 Content = s.DisplayName + "  ·  " + (s.Role == CalleLix.Domain.Role.Owner ? "İşletme sahibi"
-                                                  : s.Role == CalleLix.Domain.Role.Admin ? "Yönetici" : "Kasiyer"),
+                                                  : s.Role == CalleLix.Domain.Role.Manager ? "Yönetici" : "Kasiyer"),
                 Tag = s, MinHeight = 48, FontSize = 15,
             });
         // With an empty staff list nothing is selected, so confirming only shows the "select

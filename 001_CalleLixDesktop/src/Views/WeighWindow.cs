@@ -1,3 +1,6 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using CalleLix.Application;
 using CalleLix.Domain;
 using CalleLix.Desktop.ViewModels;
@@ -37,7 +40,7 @@ public sealed class WeighWindow : Window
         // connection state — never mistaken for a zero weight
         var connRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
         _connDot = new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(5), VerticalAlignment = VerticalAlignment.Center, Background = Ui.Res<Brush>("InkSoft") };
-        _conn = Ui.Text("Terazi okunuyor…", 12.5, color: "InkSoft");
+        _conn = Ui.Text("Terazi okunuyor…", 12.5, brush: "InkSoft");
         _conn.Margin = new Thickness(8, 0, 0, 0);
         _conn.TextWrapping = TextWrapping.NoWrap;
         _conn.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -81,7 +84,7 @@ public sealed class WeighWindow : Window
         // Any unit other than Gram is labelled as kilograms.
         var unitWord = p.Unit == UnitType.Gram ? "g" : "kg";
         var priceCol = new StackPanel();
-        priceCol.Children.Add(Ui.Text(unitWord == "g" ? "Gram fiyatı" : "Kilogram fiyatı", 12, color: "InkSoft"));
+        priceCol.Children.Add(Ui.Text(unitWord == "g" ? "Gram fiyatı" : "Kilogram fiyatı", 12, brush: "InkSoft"));
         priceCol.Children.Add(Ui.Text(Fmt.M(p.SalePrice) + " / " + unitWord, 18, true));
         var totalCol = new StackPanel { HorizontalAlignment = HorizontalAlignment.Right };
         totalCol.Children.Add(new TextBlock { Text = "Tutar", FontSize = 12, Foreground = Ui.Res<Brush>("InkSoft"), HorizontalAlignment = HorizontalAlignment.Right });
