@@ -61,13 +61,14 @@ public sealed class BackOfficeTests : IDisposable
         var customer = await AccountAsync(owner, "Ali Çelik", AccountType.Customer, limit: 1000m);
         var p = await ProductAsync("8690000000301", 10m);
 
-        var doc = await DraftAsync(owner, TradeDocKind.Sale, customer, p.Id, 2m, 400m);
-        await _trade.ApproveAsync(doc.Id, deliverAll: true, null, owner);
+        // A credit (veresiye) sale at the till, as the sale screen sends it.
+        await new StandardCheckoutService(_f, new SettingsService(_f)).CompleteAsync(new CheckoutRequest(Guid.NewGuid(), owner.Id,
+            [new CheckoutLine(p.Id, p.Name, 2m, 400m, 20)], [new CheckoutPayment(PaymentMethod.Account, 800m)], AccountId: customer));
         var collection = await _accounts.CollectAsync(customer, 300m, PaymentMethod.Cash, null, Guid.NewGuid(), owner);
         await _accounts.ReverseAsync(collection, "Yanlış cari", owner);
 
         var s = await _accounts.StatementAsync(customer, null, null);
-        Assert.Equal([AccountTxType.SaleDocument, AccountTxType.Collection, AccountTxType.Reversal], s.Rows.Select(r => r.Type));
+        Assert.Equal([AccountTxType.Sale, AccountTxType.Collection, AccountTxType.Reversal], s.Rows.Select(r => r.Type));
         Assert.Equal((800m, 500m, 800m), (s.Rows[0].Balance, s.Rows[1].Balance, s.ClosingBalance));
         Assert.True(s.Rows[1].Reversed);
         Assert.Equal(800m, await _accounts.BalanceAsync(customer));
