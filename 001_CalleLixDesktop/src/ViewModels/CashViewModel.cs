@@ -532,6 +532,19 @@ public sealed partial class CashViewModel : ObservableObject
 
     // ── Rapor ─────────────────────────────────────────────────────────────────
 
+    /// <summary>Seçili vardiyanın raporunu fiş yazıcısına gönderir (yazdırma kuyruğu üzerinden).</summary>
+    [RelayCommand]
+    private async Task PrintAsync()
+    {
+        if (Session is null || Selected is not { } s) return;
+        try
+        {
+            await _shifts.PrintReportAsync(s.Summary.ShiftId, Session);
+            Say("Vardiya raporu yazıcıya gönderildi.");
+        }
+        catch (PosException ex) { Say(ex.Message, error: true); }
+    }
+
     [RelayCommand]
     private async Task ExportAsync(string ext)
     {

@@ -253,6 +253,15 @@ public sealed partial class DayEndViewModel(IDayEndService svc, IDialogs dialogs
         catch (Exception ex) { Say("Rapor kaydedilemedi: " + ex.Message, true); }
     }
 
+    /// <summary>Gün sonu raporunu fiş yazıcısına gönderir.</summary>
+    [RelayCommand]
+    private async Task PrintThermalAsync()
+    {
+        if (Session == null || Report == null) return;
+        try { await svc.PrintThermalAsync(Report, Session); Say("Gün sonu raporu fiş yazıcısına gönderildi."); }
+        catch (PosException ex) { Say(ex.Message, true); }
+    }
+
     [RelayCommand]
     private void PrintA4()
     {

@@ -20,6 +20,14 @@ public static class SerialImport
 
     public sealed record Result(List<string> Serials, int Duplicates, string? Column);
 
+    /// <summary>Dosyayı uzantısına göre okur (.xlsx Excel, diğerleri ayraçlı metin) ve seri sütununu seçer.</summary>
+    public static Result Read(string path)
+    {
+        try { return Pick(Path.GetExtension(path).Equals(".xlsx", StringComparison.OrdinalIgnoreCase) ? ReadXlsx(path) : ReadDelimited(path)); }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or System.Xml.XmlException)
+        { throw new PosException("Dosya okunamadı: " + ex.Message); }
+    }
+
     /// <summary>İlk satırlarda başlık sütununu arar; o sütundaki boş olmayan,
     /// tekrarsız değerleri döndürür.</summary>
     public static Result Pick(List<string[]> rows)
