@@ -138,6 +138,18 @@ public sealed class BackOfficeTests : IDisposable
     }
 
     [Fact]
+    public async Task Bank_fee_entered_on_the_bank_screen_lowers_the_balance()
+    {
+        var owner = await InfrastructureStartTests.OwnerAsync(_f);
+        var bank = await _finance.SaveBankAccountAsync(new BankAccount { Name = "Vadesiz", BankName = "Ziraat", OpeningBalance = 5000m }, owner);
+
+        await _finance.BankManualAsync(bank.Id, BankTxType.Fee, 25m, "Hesap işletim ücreti", owner);
+
+        Assert.Equal((BankTxType.Fee, 4975m), Assert.Single(await _finance.BankStatementAsync(bank.Id)) is var r ? (r.Type, r.Balance) : default);
+        await Assert.ThrowsAsync<PosException>(() => _finance.BankManualAsync(bank.Id, BankTxType.Collection, 10m, "x", owner));
+    }
+
+    [Fact]
     public async Task Allocation_above_a_documents_open_amount_is_refused()
     {
         var owner = await InfrastructureStartTests.OwnerAsync(_f);

@@ -244,7 +244,7 @@ public sealed class FinanceService : IFinanceService
         // Rounding happens before the zero check, so amounts that round to zero are rejected.
         amount = Money.Round(amount);
         if (amount == 0) throw new PosException("Tutar girin.");
-        if (type is not (BankTxType.TransferFromCash or BankTxType.TransferToCash or BankTxType.Payment or BankTxType.Other))
+        if (type is not (BankTxType.TransferFromCash or BankTxType.TransferToCash or BankTxType.Fee or BankTxType.Other))
             throw new PosException("Geçersiz banka hareketi.");
         if (string.IsNullOrWhiteSpace(description)) throw new PosException("Açıklama gerekli.");
         // Only Adjustment may be negative; for the other types, the type sets the direction.
@@ -258,7 +258,7 @@ public sealed class FinanceService : IFinanceService
                     ?? throw new PosException("Banka hesabı bulunamadı.");
             // Withdrawal and BankToCash reduce the balance. CashToBank and Adjustment keep the
             // entered sign.
-            var signed = type switch { BankTxType.Payment or BankTxType.TransferToCash => -amount, _ => amount };
+            var signed = type switch { BankTxType.Fee or BankTxType.TransferToCash => -amount, _ => amount };
             db.BankTransactions.Add(new BankTransaction
             {
                 BankAccountId = b.Id, Amount = signed, Type = type,
