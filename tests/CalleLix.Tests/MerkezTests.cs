@@ -48,6 +48,13 @@ public sealed class MerkezTests : IAsyncLifetime
 
     private static T Proxy<T>(RemoteClient client) where T : class => (T)RemoteProxy<T>.Create(client);
 
+    [Fact]
+    public void Every_service_a_till_may_call_is_registered_on_the_Merkez()
+    {
+        foreach (var t in RemoteServices.Types)
+            Assert.True(_app.Services.GetService(t) is not null, t.Name + " is not registered");
+    }
+
     /// <summary>Pairs a till with the code shown on the Merkez and returns its client.</summary>
     private async Task<(RemoteClient Client, PairResponse Pair)> PairAsync()
     {
