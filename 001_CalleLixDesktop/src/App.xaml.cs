@@ -347,9 +347,8 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>
-    /// The QA dispatcher (Shots.12.cs): it signs in the demo owner; a switch picks one scenario,
-    /// otherwise the full run follows.
+    /// QA runs go through the newer dispatcher (Shots.12.cs): it signs in the demo owner, a switch
+    /// picks one scenario, otherwise (QUADANO_QA_SHOTS or a bare --shots) the full run follows.
     /// </summary>
-    private static Task RunShotsAsync(ServiceProvider sp, MainWindow win, string dir) =>
-        Shots.RunAsync(sp, win, dir);
+    private static Task RunShotsAsync(ServiceProvider sp, MainWindow win, string dir) => Shots.RunAsync(sp, win, dir);
 }

@@ -102,21 +102,24 @@ public sealed class AppLifetime
             // Same pattern here: the first tick comes after 90 seconds, then one every 5 minutes.
             _centerTimer.Interval = TimeSpan.FromMinutes(5);
             if (_exiting) return;
-            if (!_reminded)
+            // A till has no backup centre: its backups run on the central computer.
+            var center = _sp.GetService<IBackupCenter>();
+            if (!_reminded && center is not null)
             {
                 // Set before the call, so the reminder is tried once per run even if it throws.
                 _reminded = true;
                 try
                 {
-                    var st = _sp.GetRequiredService<IBackupCenter>().Reminder();
+                    var st = center.Reminder();
                     if (st.Show) _tray?.ShowBalloonTip(10000, "CalleLix yedekleme", st.Text ?? "", System.Windows.Forms.ToolTipIcon.Info);
                 }
                 catch (Exception ex) { Serilog.Log.Debug(ex, "Yedek hatırlatması gösterilemedi"); }
             }
             CheckTrialNotice();
+            if (center is null) return;
             try
             {
-                var auto = await Task.Run(() => _sp.GetRequiredService<IBackupCenter>().RunAutoIfDueAsync("zamanlı", CancellationToken.None));
+                var auto = await Task.Run(() => center.RunAutoIfDueAsync("zamanlı", CancellationToken.None));
                 foreach (var e in auto)
                     Serilog.Log.Information("Yedekleme Merkezi otomatik yedek: {File} ({Target})", e.FileName, e.TargetLabel);
             }

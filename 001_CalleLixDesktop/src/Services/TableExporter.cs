@@ -25,9 +25,9 @@ public static class TableExporter
         var header = new List<string>();
         if (!string.IsNullOrWhiteSpace(business)) header.Add(business);
         header.Add("Oluşturma: " + DateTime.Now.ToString("dd.MM.yyyy HH:mm", Tr));
-        // The table's own title and footer are the document's, so they are not printed twice.
+        // The table's own title, subtitle and footer are the document's, so they are not printed twice.
         var doc = new ReportDocument(table.Title, table.SubTitle ?? "", header,
-            [table with { Title = "", Footer = null }], table.Footer ?? "");
+            [table with { Title = "", SubTitle = null, Footer = null }], table.Footer ?? "");
         switch (Ext(path))
         {
             case ".pdf": Pdf(doc, path); break;

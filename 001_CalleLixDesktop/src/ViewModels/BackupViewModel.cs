@@ -72,7 +72,7 @@ public sealed partial class BackupViewModel : ObservableObject
     [ObservableProperty] private bool isBusy;
 
     public bool HasSelection => Selected is not null;
-    public bool CanRestore => Selected is not null && Session?.Role == Role.Manager;
+    public bool CanRestore => Selected is not null && Session?.Role == Role.Owner;
 
     private void Say(string s, bool err = false) { Status = s; StatusError = err; }
 

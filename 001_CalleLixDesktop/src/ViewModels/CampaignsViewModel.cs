@@ -159,6 +159,26 @@ public sealed partial class CampaignsViewModel(ICampaignService service, ICatalo
 
     partial void OnForCategoryChanged(bool value) => OnPropertyChanged(nameof(ForProduct));
 
+    /// <summary>A picked campaign opens in the form; clearing the pick leaves the form to New.</summary>
+    partial void OnSelectedChanged(CampaignListItem? value)
+    {
+        OnPropertyChanged(nameof(HasSelection));
+        OnPropertyChanged(nameof(ToggleText));
+        if (value?.Row is not { } r) return;
+        EditingId = r.Id;
+        Name = r.Name;
+        Kind = r.Kind;
+        ForCategory = r.CategoryId is not null;
+        ProductId = r.ProductId;
+        CategoryId = r.CategoryId;
+        Value = r.Value.ToString("0.##", Fmt.Tr);
+        BuyQty = r.BuyQty.ToString();
+        PayQty = r.PayQty.ToString();
+        StartsOn = r.StartsOn;
+        EndsOn = r.EndsOn;
+        IsActive = r.IsActive;
+    }
+
     [RelayCommand]
     private async Task SaveAsync()
     {

@@ -102,7 +102,7 @@ public sealed partial class TradeViewModel : ObservableObject
     public async Task LoadAsync()
     {
         // The indexes follow KindFilters order. 0, or any unknown value, means all kinds.
-        TradeDocKind? kind = KindFilter switch { 1 => TradeDocKind.Purchase, 2 => TradeDocKind.Sale, 3 => TradeDocKind.SaleReturn, 4 => TradeDocKind.PurchaseReturn, _ => null };
+        TradeDocKind? kind = KindFilter switch { 1 => TradeDocKind.Purchase, 2 => TradeDocKind.Sale, 3 => TradeDocKind.PurchaseReturn, 4 => TradeDocKind.SaleReturn, _ => null };
         // At most 500 rows are fetched. ListInfo notes when the total is larger than that.
         var (rows, total) = await trade.ListAsync(new TradeDocFilter(kind, null, null, null, string.IsNullOrWhiteSpace(Search) ? null : Search, null, OnlyOpen, 0, 500));
         Docs.Clear();
@@ -138,8 +138,8 @@ public sealed partial class TradeViewModel : ObservableObject
         AccountId = null;
         DocDate = DateTime.Today; DueDate = null;
         ExternalNo = ""; Description = "";
-        // New sales and ReturnOut documents default to VAT-inclusive prices.
-        PricesIncludeVat = k is TradeDocKind.Sale or TradeDocKind.PurchaseReturn;
+        // New sales and sale returns default to VAT-inclusive prices.
+        PricesIncludeVat = k is TradeDocKind.Sale or TradeDocKind.SaleReturn;
         DocDiscountText = "0";
         Lines.Clear();
         PayAmountText = ""; DeliverAll = true; PaidText = "";
@@ -161,8 +161,8 @@ public sealed partial class TradeViewModel : ObservableObject
         var d = await trade.GetAsync(id);
         if (d is null || d.Kind is not (TradeDocKind.Purchase or TradeDocKind.Sale) || d.Status is TradeDocStatus.Draft or TradeDocStatus.Cancelled)
         { Say("İade için önce onaylı bir alış veya satış belgesi seçin.", true); return; }
-        // A purchase is returned with ReturnIn and a sale with ReturnOut.
-        var dir = d.Kind == TradeDocKind.Purchase ? TradeDocKind.SaleReturn : TradeDocKind.PurchaseReturn;
+        // A purchase is returned with a purchase return and a sale with a sale return.
+        var dir = d.Kind == TradeDocKind.Purchase ? TradeDocKind.PurchaseReturn : TradeDocKind.SaleReturn;
         // NewAsync clears _originalId, the account, the discount settings and the lines, so the
         // return's original-document fields must be set after it.
         await NewAsync(dir);
@@ -389,7 +389,7 @@ public sealed partial class TradeViewModel : ObservableObject
         decimal pay = D(PayAmountText);
         string what = Kind switch { TradeDocKind.Purchase => "Stok girişi ve tedarikçi borcu", TradeDocKind.Sale => "Stok çıkışı ve müşteri borcu", _ => "İade hareketleri" };
         if (!dialogs.Confirm("Belge onaylansın mı?", $"{what} oluşturulacak{(DeliverAll ? " (tamamı teslim)" : " (teslimat ayrıca girilecek)")}." +
-            (pay > 0 ? $" Peşin {(Kind is TradeDocKind.Sale or TradeDocKind.SaleReturn ? "tahsilat" : "ödeme")}: {Fmt.M(pay)} ({Channels[PayChannel].Label})." : "") +
+            (pay > 0 ? $" Peşin {(Kind is TradeDocKind.Sale or TradeDocKind.PurchaseReturn ? "tahsilat" : "ödeme")}: {Fmt.M(pay)} ({Channels[PayChannel].Label})." : "") +
             "\nOnaylanan belge düzenlenemez; düzeltme iptal veya iade belgesiyle yapılır.")) return;
         try
         {

@@ -102,7 +102,7 @@ public sealed class AccountPickerWindow : Window
         if (v != _version) return; // Daraltırken eski (daha geniş) sonuç yansımasın
         _list.Items.Clear();
         // Yalnızca müşteri carileri listelenir
-        foreach (var r in rows.Where(r => r.Type == AccountType.Customer).Take(200))
+        foreach (var r in rows.Where(r => r.Type is AccountType.Customer or AccountType.Both).Take(200))
         {
             var g = new Grid { Margin = new Thickness(6, 7, 6, 7) };
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });

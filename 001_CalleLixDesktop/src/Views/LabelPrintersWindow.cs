@@ -55,7 +55,7 @@ public sealed class LabelPrintersWindow : Window
         var delBtn = new Button { Content = "Kaldır", Style = Ui.Res<Style>("GhostBtn") };
         // After removal the first remaining profile is shown, or the empty-list message when none
         // are left.
-        delBtn.Click += (_, _) => { if (_cur is null) return; if (!new PromptWindow("Yazıcıyı kaldır", "“" + _cur.Name + "” bu kasadan kaldırılsın mı?", null, true) { Owner = this }.ShowDialog() != true) return; _list.Remove(_cur); Persist(); Fill(_list.FirstOrDefault()); };
+        delBtn.Click += (_, _) => { if (_cur is null) return; if (new PromptWindow("Yazıcıyı kaldır", "“" + _cur.Name + "” bu kasadan kaldırılsın mı?", null, true) { Owner = this }.ShowDialog() != true) return; _list.Remove(_cur); Persist(); Fill(_list.FirstOrDefault()); };
         leftBtns.Children.Add(addBtn); leftBtns.Children.Add(delBtn); left.Children.Add(leftBtns);
         // Fill selects the current profile's row itself, which raises SelectionChanged again; the
         // p != _cur check stops that from running Fill a second time. Clearing the items also

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using CalleLix.Desktop.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace CalleLix.Desktop.Views;
 
@@ -12,8 +13,18 @@ public partial class SetupView : UserControl
     /// The restore window is opened modally and owned by the window hosting this view, so it
     /// centers on that window and blocks it until closed.
     /// </summary>
-    private void OpenRestore(object s, RoutedEventArgs e) =>
+    private void OpenRestore(object s, RoutedEventArgs e)
+    {
+        // A till (registered RemoteClient) has no backup centre of its own: as in BackupView, the
+        // restore is done on the central computer.
+        if (App.Services.GetService(typeof(CalleLix.Remote.RemoteClient)) is not null)
+        {
+            App.Services.GetRequiredService<Services.IDialogs>().Info("Bu kasa merkez bilgisayara bağlı: yedekten geri " +
+                "yükleme merkez bilgisayarda, Başlat menüsü > CalleLix > \"Merkez Yönetimi (Yedekleme)\" ile yapılır.");
+            return;
+        }
         new RestoreWindow(null, true) { Owner = Window.GetWindow(this) }.ShowDialog();
+    }
 
     /// <summary>
     /// PasswordBox.Password cannot be data-bound, so both boxes are copied into the view model by
