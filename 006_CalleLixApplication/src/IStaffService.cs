@@ -9,7 +9,7 @@ public interface IStaffService
     Task UpdateAsync(Guid id, StaffInput input, SessionUser by);
 
     /// <summary>Yeni PIN atar.</summary>
-    Task SetPinAsync(Guid id, string pin, SessionUser by);
+    Task SetPinAsync(Guid id, string? pin, SessionUser by);
     /// <summary>Yeni şifre atar.</summary>
     Task ResetPasswordAsync(Guid id, string newPassword, SessionUser by);
 

@@ -837,8 +837,9 @@ public sealed partial class QuickSaleViewModel : ObservableObject
     {
         if (Items.Count == 0 || Session is not { } by) return null;
         cfg ??= await _settings.GetAsync();
-        // The request id belongs to this cart as it stands (Recalc renews it on every change), so
-        // paying the same cart again after an unclear failure cannot record it twice.
+        // The request id belongs to this cart as it stands (Recalc renews it on every change, the
+        // campaign reload of each Pay press included), so only a resend of this same request, as
+        // after a stock approval, is recorded once.
         var req = new CheckoutRequest(_requestId, by.Id,
             Items.Select(i => new CheckoutLine(i.ProductId, i.Name, i.Quantity, i.UnitPrice, i.VatRate, i.ManualDiscount, i.DiscountReason,
                 i.LabelTotal, i.TrackSerial ? i.Serials.Select(s => s.Id).ToList() : null, i.Weighing)).ToList(),
