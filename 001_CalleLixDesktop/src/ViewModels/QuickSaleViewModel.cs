@@ -871,8 +871,13 @@ public sealed partial class QuickSaleViewModel : ObservableObject
             // açılamadıysa uyarı ekranda kalır.
             if (pays.Any(p => p.Method == PaymentMethod.Cash))
             {
-                var d = await _drawer.OpenAsync($"Nakit satış #{r.ReceiptSeq:D6}", by, manual: false);
-                if (!d.Opened && cfg.OpenDrawerOnCash) Notify(done + " · Çekmece açılamadı: " + d.Message, true);
+                // The sale is saved by now: a drawer or drawer-log failure only warns.
+                try
+                {
+                    var d = await _drawer.OpenAsync($"Nakit satış #{r.ReceiptSeq:D6}", by, manual: false);
+                    if (!d.Opened && cfg.OpenDrawerOnCash) Notify(done + " · Çekmece açılamadı: " + d.Message, true);
+                }
+                catch (PosException ex) { Notify(done + " · Çekmece açılamadı: " + ex.Message, true); }
             }
             _ = Task.Run(ProcessPrintQueueAsync);
             return r;
