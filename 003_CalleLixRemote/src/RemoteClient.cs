@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Json;
 using System.Security.Authentication;
@@ -16,7 +17,10 @@ public sealed class RemoteClient : IDisposable
 {
     private readonly HttpClient _http;
     private readonly string? _pinned;
+    /// <summary>The last login's token: calls that name no staff member go under it.</summary>
     private volatile string? _session;
+    /// <summary>Each signed-in staff member's own token, so a login that only verifies someone takes no session away.</summary>
+    private readonly ConcurrentDictionary<Guid, string> _sessions = new();
 
     /// <param name="url">Merkez adresi, ör. https://192.168.1.10:7461</param>
     /// <param name="pinnedThumbprint">
@@ -68,21 +72,28 @@ public sealed class RemoteClient : IDisposable
     /// <summary>
     /// POSTs the request to /api/rpc and returns the result as <paramref name="resultType"/>
     /// (null when that is null). A refusal from the server is thrown as the exception type it
-    /// names; a session token in the reply is kept for later calls.
+    /// names. The call goes under the session of the staff member <paramref name="userId"/> names,
+    /// otherwise the last login's; a login's token is kept for the member it signs in.
     /// </summary>
-    public async Task<object?> CallAsync(RpcRequest request, Type? resultType)
+    public async Task<object?> CallAsync(RpcRequest request, Type? resultType, Guid? userId = null)
     {
         var msg = new HttpRequestMessage(HttpMethod.Post, "api/rpc")
         { Content = JsonContent.Create(request, options: RpcJson.Options) };
         if (TerminalKey is not null) msg.Headers.Add(RpcHeaders.TerminalKey, TerminalKey);
-        if (_session is { } s) msg.Headers.Add(RpcHeaders.Session, s);
+        string? token = userId is { } id && _sessions.TryGetValue(id, out string? own) ? own : _session;
+        if (token is not null) msg.Headers.Add(RpcHeaders.Session, token);
 
         RpcResponse resp = await SendAsync<RpcResponse>(msg).ConfigureAwait(false);
-        if (resp.Token is not null) _session = resp.Token;
         if (!resp.Ok) throw ToException(resp.ErrorType, resp.Error ?? "Merkez işlemi reddetti.");
-        // The server has dropped the token; the next login brings a new one.
-        if (request.Service + "." + request.Method == "IStaffService.LogoutAsync") _session = null;
-        return resultType is null || resp.Result is not { } el ? null : el.Deserialize(resultType, RpcJson.Options);
+        object? result = resultType is null || resp.Result is not { } el ? null : el.Deserialize(resultType, RpcJson.Options);
+        if (resp.Token is not null && result is SessionUser user) _session = _sessions[user.Id] = resp.Token;
+        // The server has dropped the token it was sent; only that member's session goes.
+        if (request.Service + "." + request.Method == "IStaffService.LogoutAsync" && token is not null)
+        {
+            foreach (var kv in _sessions.Where(kv => kv.Value == token)) _sessions.TryRemove(kv);
+            if (_session == token) _session = null;
+        }
+        return result;
     }
 
     private async Task<T> SendAsync<T>(HttpRequestMessage msg)

@@ -32,8 +32,18 @@ public class RemoteProxy<T> : DispatchProxy where T : class
             ps.Select((p, i) => JsonSerializer.SerializeToElement(
                 p.ParameterType == typeof(SessionUser) ? null : args![i], p.ParameterType, RpcJson.Options)).ToArray());
 
+        // The staff member the call names, as the dispatcher checks them: a SessionUser, a userId
+        // or a checkout's UserId. The call goes under their session.
+        Guid? userId = args!.Select((a, i) => a switch
+        {
+            SessionUser u => u.Id,
+            CheckoutRequest c => c.UserId,
+            Guid g when ps[i].Name == "userId" => g,
+            _ => (Guid?)null,
+        }).FirstOrDefault(g => g is not null);
+
         Type? resultType = RemoteClient.ResultType(method.ReturnType);
-        Task<object?> call = _client.CallAsync(request, resultType);
+        Task<object?> call = _client.CallAsync(request, resultType, userId);
         if (method.ReturnType == typeof(Task)) return call;
         if (typeof(Task).IsAssignableFrom(method.ReturnType))
             return TypedMethod.MakeGenericMethod(resultType!).Invoke(null, [call]);

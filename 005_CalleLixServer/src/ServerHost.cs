@@ -73,7 +73,8 @@ public static class ServerHost
         services.AddSingleton<IPrintService>(p => new PrintService(
             p.GetRequiredService<IDbContextFactory<PosDbContext>>(),
             p.GetRequiredService<ISettingsService>(),
-            new WindowsReceiptPrinter()));
+            // Each till takes its own jobs (TakeForTerminalAsync) and prints them on its printer.
+            new WindowsReceiptPrinter(), printHere: false));
         services.AddSingleton<ICampaignService, CampaignService>();
         services.AddSingleton<IDrawerLog, DrawerLog>();
         services.AddSingleton<IStockTransferService, StockTransferService>();

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using CalleLix.Application;
 using CalleLix.Domain;
+using CalleLix.Hardware.Printing;
 using CalleLix.Remote;
 using CalleLix.Server;
 using Microsoft.AspNetCore.Builder;
@@ -56,10 +57,10 @@ public sealed class MerkezTests : IAsyncLifetime
     }
 
     /// <summary>Pairs a till with the code shown on the Merkez and returns its client.</summary>
-    private async Task<(RemoteClient Client, PairResponse Pair)> PairAsync()
+    private async Task<(RemoteClient Client, PairResponse Pair)> PairAsync(string device = "cihaz-1")
     {
         using var first = new RemoteClient(Url);
-        var pair = await first.PairAsync(new PairRequest(ServerHost.PairingCode(_dir), "cihaz-1", "KASA-1"));
+        var pair = await first.PairAsync(new PairRequest(ServerHost.PairingCode(_dir), device, "KASA-1"));
         Assert.True(pair.Ok, pair.Error);
         return (new RemoteClient(Url, first.SeenThumbprint) { TerminalKey = pair.TerminalKey }, pair);
     }
@@ -84,6 +85,63 @@ public sealed class MerkezTests : IAsyncLifetime
         Assert.Equal(300m, sale!.Total);
         Assert.Equal(pair.TerminalId, sale.TerminalId);
         Assert.Equal(2m, Assert.Single(sale.Lines).Quantity);
+    }
+
+    [Fact]
+    public async Task A_cashier_hands_the_till_over_to_a_verified_cashier_who_then_sells_under_their_own_session()
+    {
+        var (client, _) = await PairAsync();
+        using var c = client;
+        var auth = Proxy<IAuthService>(client);
+        var staff = Proxy<IStaffService>(client);
+        var shifts = Proxy<IShiftManagement>(client);
+        await auth.CreateOwnerAsync("patron", "İşletme Sahibi", "gizli123");
+        var owner = (await auth.LoginAsync("patron", "gizli123"))!;
+        var tea = await Proxy<ICatalogService>(client).SaveProductAsync(
+            new Product { Name = "Çay 1 kg", SalePrice = 150m, VatRate = 10m, Stock = 5m }, owner.Id);
+        await staff.CreateAsync(new StaffInput("ayse", "Ayşe", Role.Cashier, true, null), "sifre123", "4821", owner);
+        await staff.CreateAsync(new StaffInput("mehmet", "Mehmet", Role.Cashier, true, null), "sifre456", "7395", owner);
+
+        var giver = (await staff.LoginWithPinAsync("ayse", "4821"))!;
+        var shift = await shifts.OpenAsync(giver.Id, 100m);
+        // HandoverWindow verifies the receiver's PIN as Dialogs.VerifyAsync does.
+        var receiver = (await staff.LoginWithPinAsync("mehmet", "7395"))!;
+        var handover = await shifts.HandoverAsync(shift, receiver.Id, 100m, "", giver);
+        var giversLog = await staff.HistoryAsync(giver.Id);
+        // ShellViewModel.TakeOverAsync: the giver's session ends, the receiver's starts.
+        await staff.LogoutAsync(giver);
+        await staff.LogSwitchAsync(giver, receiver);
+        var sold = await Proxy<IStandardCheckoutService>(client).CompleteAsync(new CheckoutRequest(
+            Guid.NewGuid(), receiver.Id, [new CheckoutLine(tea.Id, tea.Name, 1m, 150m, 10m)],
+            [new CheckoutPayment(PaymentMethod.Cash, 150m, 150m)]));
+
+        Assert.Equal(("Ayşe", "Mehmet"), (handover.From, handover.To));
+        Assert.Contains(giversLog, a => a.Action == "Kasa devir teslimi");
+        Assert.Equal(receiver.Id, (await Proxy<ISalesService>(client).GetAsync(sold.SaleId))!.UserId);
+    }
+
+    [Fact]
+    public async Task A_tills_test_page_prints_on_its_own_printer_and_other_tills_do_not_see_the_job()
+    {
+        var (till, _) = await PairAsync("cihaz-1");
+        var (other, _) = await PairAsync("cihaz-2");
+        using var t1 = till;
+        using var t2 = other;
+        var auth = Proxy<IAuthService>(till);
+        await auth.CreateOwnerAsync("patron", "İşletme Sahibi", "gizli123");
+        var owner = (await auth.LoginAsync("patron", "gizli123"))!;
+        await Proxy<IAuthService>(other).LoginAsync("patron", "gizli123");
+        var file = Path.Combine(_dir, "kasa-1.prn");
+        var settings = Proxy<ISettingsService>(till);
+        await settings.SaveAsync((await settings.GetAsync()) with { PrinterName = "FILE:" + file }, owner.Id);
+        // App.AddTill wraps the Merkez's print service so the till prints on its own printer.
+        var printing = new TerminalPrintService(Proxy<IPrintService>(till), settings, new WindowsReceiptPrinter());
+
+        await printing.EnqueueTestPageAsync();
+
+        Assert.Contains("YAZDIRMA TEST", System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(file)));
+        Assert.Equal(PrintJobStatus.Printed, Assert.Single(await printing.GetJobsAsync()).Status);
+        Assert.Empty(await Proxy<IPrintService>(other).GetJobsAsync());
     }
 
     [Fact]
