@@ -175,6 +175,44 @@ public sealed class SaleTests : IDisposable
     }
 
     [Fact]
+    public async Task A_second_partial_refund_of_a_serial_line_offers_only_the_units_still_sold()
+    {
+        var owner = await InfrastructureStartTests.OwnerAsync(_f);
+        var phone = await _catalog.SaveProductAsync(new Product { Name = "Telefon X", SalePrice = 9000m, VatRate = 20, TrackSerial = true }, null);
+        var serials = new SerialService(_f);
+        await serials.StockInAsync(phone.Id, ["IMEI-001", "IMEI-002"], "ilk parti", owner);
+        var picks = await serials.AvailableAsync(phone.Id);
+        var sale = await _checkout.CompleteAsync(new CheckoutRequest(Guid.NewGuid(), owner.Id,
+            [new CheckoutLine(phone.Id, phone.Name, 2, 9000m, 20, SerialIds: picks.Select(x => x.Id).ToList())],
+            [new CheckoutPayment(PaymentMethod.Cash, 18000m)]));
+        var refunds = new RefundService(_f);
+        var line = Assert.Single(await refunds.GetRefundableAsync(sale.SaleId));
+        var first = line.Serials!.Single(x => x.Serial == "IMEI-001");
+        await refunds.CreateAsync(new RefundRequest(Guid.NewGuid(), sale.SaleId,
+            [new RefundLineRequest(line.SaleLineId, 1, Restock: false, [first.Id])], PaymentMethod.Cash, "Arızalı"), owner);
+
+        var again = Assert.Single(await refunds.GetRefundableAsync(sale.SaleId));
+
+        Assert.Equal("IMEI-002", Assert.Single(again.Serials!).Serial);
+    }
+
+    [Fact]
+    public async Task A_lot_tracked_product_saved_from_its_card_still_sells_its_lots_first_expiry_first()
+    {
+        var owner = await InfrastructureStartTests.OwnerAsync(_f);
+        var p = await ProductAsync("Yoğurt 1 kg", 60m, 0);
+        var lots = new LotService(_f);
+        await lots.ReceiveAsync(new LotReceipt(p.Id, "L-LATE", DateTime.Today.AddDays(30), 5m), owner.Id);
+        await lots.ReceiveAsync(new LotReceipt(p.Id, "L-SOON", DateTime.Today.AddDays(5), 3m), owner.Id);
+        // The product card sends a fresh Product without the lot flag.
+        var saved = await _catalog.SaveProductAsync(new Product { Id = p.Id, Name = p.Name, SalePrice = 65m, VatRate = 20, IsActive = true }, owner.Id);
+
+        await _checkout.CompleteAsync(Sale(owner.Id, saved, 2, new CheckoutPayment(PaymentMethod.Cash, 130m)));
+
+        Assert.Equal([("L-SOON", 1m), ("L-LATE", 5m)], (await lots.LotsAsync(p.Id)).Select(l => (l.LotNo, l.Remaining)));
+    }
+
+    [Fact]
     public async Task Cart_is_held_and_resumed_once()
     {
         var owner = await InfrastructureStartTests.OwnerAsync(_f);

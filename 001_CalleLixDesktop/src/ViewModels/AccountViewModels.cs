@@ -1,5 +1,6 @@
 using CalleLix.Application;
 using CalleLix.Domain;
+using CalleLix.Infrastructure.Services;
 
 namespace CalleLix.Desktop.ViewModels;
 
@@ -49,15 +50,7 @@ public sealed class StatementItem
     public DateTime At => Row.At;
 
     /// <summary>The entry kind in Turkish.</summary>
-    public string Type => Row.Type switch
-    {
-        AccountTxType.Opening => "Açılış",
-        AccountTxType.Sale => "Satış",
-        AccountTxType.Collection => "Tahsilat",
-        AccountTxType.Refund => "İade",
-        AccountTxType.Adjustment => "Düzeltme",
-        _ => "Ters kayıt",
-    };
+    public string Type => AccountService.TypeText(Row.Type);
 
     /// <summary>The description, with a note when the entry is reversed.</summary>
     public string Description => Row.Description + (Row.Reversed ? "  (iptal edildi)" : "");

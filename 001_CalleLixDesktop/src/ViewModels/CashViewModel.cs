@@ -540,6 +540,7 @@ public sealed partial class CashViewModel : ObservableObject
         try
         {
             await _shifts.PrintReportAsync(s.Summary.ShiftId, Session);
+            await _print.ProcessPendingAsync();
             Say("Vardiya raporu yazıcıya gönderildi.");
         }
         catch (PosException ex) { Say(ex.Message, error: true); }

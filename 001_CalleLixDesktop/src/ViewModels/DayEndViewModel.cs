@@ -258,7 +258,7 @@ public sealed partial class DayEndViewModel(IDayEndService svc, IDialogs dialogs
     private async Task PrintThermalAsync()
     {
         if (Session == null || Report == null) return;
-        try { await svc.PrintThermalAsync(Report, Session); Say("Gün sonu raporu fiş yazıcısına gönderildi."); }
+        try { await svc.PrintThermalAsync(Report, Session); await print.ProcessPendingAsync(); Say("Gün sonu raporu fiş yazıcısına gönderildi."); }
         catch (PosException ex) { Say(ex.Message, true); }
     }
 

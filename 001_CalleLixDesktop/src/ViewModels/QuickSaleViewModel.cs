@@ -392,7 +392,7 @@ public sealed partial class QuickSaleViewModel : ObservableObject
         // Only the "N*" prefix matters; any text after '*' is ignored. A prefix that is present
         // but zero or unparsable still counts as typed: quantity falls back to 1 and no weighing
         // dialog opens.
-        if (qp.Success && Fmt.TryDec(qp.Groups[1].Value, out var tq) && tq > 0) qty = tq;
+        if (qp.Success && Fmt.TryDec(qp.Groups[1].Value.Replace('.', ','), out var tq) && tq > 0) qty = tq;
         _lastAddOk = false;
         await AddProductAsync(t.Product, qty, scan: !qp.Success);
         if (_lastAddOk) Sound(Application.SoundEvent.ItemAdded);

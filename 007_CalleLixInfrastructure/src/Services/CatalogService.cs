@@ -419,6 +419,8 @@ public sealed class CatalogService : ICatalogService
             p.VariantGroupId ??= def.VariantGroupId;
             // Once a product is a service it stays one: this save cannot clear the flag.
             p.IsService |= def.IsService;
+            // Lots and sets are set only by LotService and BundleService; the card keeps them.
+            p.TrackLots = def.TrackLots; p.IsBundle = def.IsBundle;
             p.Brand = KeepText(p.Brand, def.Brand); p.Model = KeepText(p.Model, def.Model); p.Variant = KeepText(p.Variant, def.Variant);
             p.Size = KeepText(p.Size, def.Size); p.Color = KeepText(p.Color, def.Color); p.Description = KeepText(p.Description, def.Description);
             // "Stoksuz satış" geçişi stok değiştirme yetkisi ister ve denetim kaydına yazılır.

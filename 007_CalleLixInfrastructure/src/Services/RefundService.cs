@@ -26,7 +26,7 @@ public sealed class RefundService : IRefundService
         var units = await db.SerialUnits.AsNoTracking().Where(u => u.SaleId == saleId).ToListAsync();
         // Refunded quantity and amount sum every earlier refund line of the sale line. Serials are
         // null for lines without serials, otherwise the sale's units for that line that are Sold
-        // or Returned.
+        // or InService, the ones SerialRules.RefundAsync accepts.
         return lines.Select(l => new RefundableLine(
             l.Id, l.ProductId, l.ProductName, l.Quantity,
             done.Where(d => d.SaleLineId == l.Id).Sum(d => d.Quantity),
@@ -34,8 +34,7 @@ public sealed class RefundService : IRefundService
             string.IsNullOrWhiteSpace(l.Serials) ? null
                 : units.Where(u =>
                     u.SaleLineId == l.Id &&
-                    (u.Status == SerialStatus.Sold || u.Status == SerialStatus.Returned) &&
-                    u.SaleLineId == l.Id)
+                    (u.Status == SerialStatus.Sold || u.Status == SerialStatus.InService))
                     .Select(u => new SerialPick(u.Id, u.Serial, Time.Local(u.CreatedAt))).ToList())).ToList();
     }
 
