@@ -38,7 +38,15 @@ public partial class App : System.Windows.Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        DispatcherUnhandledException += (_, x) => Log.Error(x.Exception, "Beklenmeyen hata");
+        DispatcherUnhandledException += (_, x) =>
+        {
+            // A screen command's error is shown and the app keeps running; a PosException's text is
+            // meant for the user as it is.
+            Log.Error(x.Exception, "Beklenmeyen hata");
+            MessageBox.Show(x.Exception is PosException ? x.Exception.Message : "Beklenmeyen hata: " + x.Exception.Message,
+                "CalleLix", MessageBoxButton.OK, x.Exception is PosException ? MessageBoxImage.Warning : MessageBoxImage.Error);
+            x.Handled = true;
+        };
         try
         {
             await StartAsync(e.Args);
@@ -348,7 +356,8 @@ public partial class App : System.Windows.Application
 
     /// <summary>
     /// QA runs go through the newer dispatcher (Shots.12.cs): it signs in the demo owner, a switch
-    /// picks one scenario, otherwise (QUADANO_QA_SHOTS or a bare --shots) the full run follows.
+    /// picks one scenario, else a QUADANO_QA_SHOTS value that names one runs it through the
+    /// dispatcher in Shots.cs; otherwise (any other value or a bare --shots) the full run follows.
     /// </summary>
     private static Task RunShotsAsync(ServiceProvider sp, MainWindow win, string dir) => Shots.RunAsync(sp, win, dir);
 }

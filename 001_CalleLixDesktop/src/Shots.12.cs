@@ -88,6 +88,13 @@ internal static partial class Shots
                 App.Lifetime?.ForceShutdownForQa();
                 return;
             }
+            // A scenario named by QUADANO_QA_SHOTS runs through the dispatcher in Shots.cs, which,
+            // as before, leaves the app open afterwards.
+            if (NamedScenarios.Contains(System.Environment.GetEnvironmentVariable("QUADANO_QA_SHOTS")))
+            {
+                await RunAsync((IServiceProvider)sp, win, dir);
+                return;
+            }
 
             // The first code is repeated so the same product is submitted twice.
             foreach (var code in new[] { "8690000000011", "8690000000011", "8690000000059", "3*8690000000165", "8690000000080" })

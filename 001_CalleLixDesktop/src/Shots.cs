@@ -15,6 +15,11 @@ internal static partial class Shots
     private static int _omOk, _omFail;
     private static int _saleProblems, _saleChecks;
 
+    /// <summary>QUADANO_QA_SHOTS values that the dispatcher below runs as a scenario.</summary>
+    private static readonly string[] NamedScenarios =
+        ["stok", "yonetim", "kabul061", "rapor", "cache", "front", "systray", "istemci", "personel", "yedek",
+         "sekme", "lisans", "restoran"];
+
     /// <summary>QA ekran görüntüsü senaryolarını ortam değişkenine göre çalıştırır.</summary>
     public static async Task RunAsync(IServiceProvider sp, MainWindow win, string dir)
     {

@@ -120,6 +120,22 @@ public sealed class ReportsAndBackupTests : IDisposable
     }
 
     [Fact]
+    public async Task Closing_a_day_takes_the_day_end_backup_unless_it_is_turned_off()
+    {
+        var owner = await OwnerAsync();
+        var center = Center();
+        var dayEnd = new DayEndService(_f, _settings, center);
+        var day = await dayEnd.TodayAsync();
+
+        await dayEnd.CloseDayAsync(day.AddDays(-3), null, false, owner);
+        Assert.Single(center.History(), h => h.Ok && h.Kind == "otomatik");
+
+        await center.SaveSettingsAsync(center.Settings with { OnDayEnd = false }, owner);
+        await dayEnd.CloseDayAsync(day.AddDays(-4), null, false, owner);
+        Assert.Single(center.History(), h => h.Kind == "otomatik");
+    }
+
+    [Fact]
     public async Task Daily_summary_of_a_finished_day_matches_the_day_end_report_and_is_kept_for_reuse()
     {
         var owner = await OwnerAsync();

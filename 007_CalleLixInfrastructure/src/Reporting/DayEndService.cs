@@ -12,11 +12,13 @@ public sealed class DayEndService : IDayEndService
 
     private readonly IDbContextFactory<PosDbContext> _dbf;
     private readonly ISettingsService _settings;
+    private readonly IBackupCenter? _backup;
 
-    public DayEndService(IDbContextFactory<PosDbContext> f, ISettingsService settings)
+    public DayEndService(IDbContextFactory<PosDbContext> f, ISettingsService settings, IBackupCenter? backup = null)
     {
         _dbf = f;
         _settings = settings;
+        _backup = backup;
     }
 
     /// <summary>
@@ -144,6 +146,8 @@ public sealed class DayEndService : IDayEndService
                 "Bir gün ikinci kez kapatılamaz.");
         }
         await tx.CommitAsync();
+        // The Backup Centre of the machine holding the data decides, by its OnDayEnd setting.
+        if (_backup != null) await _backup.RunAutoIfDueAsync("gün sonu", CancellationToken.None);
         return Info(dc, users);
     }
 
