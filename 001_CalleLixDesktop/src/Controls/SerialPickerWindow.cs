@@ -94,7 +94,7 @@ public sealed class SerialPickerWindow : Window
             if (count == 1) Confirm();  // tek serilik satış: Enter hem seçer hem onaylar
         };
         // Double-click confirms only when selling a single serial.
-        list.MouseDoubleClick += (_, _) => { if (count == 1 && list.SelectedItems.Count == 1) Confirm(); };
+        list.MouseDoubleClick += (_, e) => { if (count == 1 && ItemsControl.ContainerFromElement(list, e.OriginalSource as DependencyObject) is ListBoxItem hit) { list.SelectedItems.Clear(); hit.IsSelected = true; Confirm(); } };
         ok.Click += (_, _) => Confirm();
         void Confirm()
         {
