@@ -64,6 +64,7 @@ public sealed partial class AuditViewModel : ObservableObject
     private void Say(string s, bool err = false) { Status = s; StatusError = err; }
     private ReportTable? _table;
     private bool _loading;
+    private int _runVersion;
 
     /// <summary>Personel listesini kur ve raporu getir.</summary>
     public async Task LoadAsync()
@@ -103,6 +104,7 @@ public sealed partial class AuditViewModel : ObservableObject
     [RelayCommand]
     public async Task RunAsync()
     {
+        var version = ++_runVersion;
         if (Session is null)
         {
             return;
@@ -121,8 +123,13 @@ public sealed partial class AuditViewModel : ObservableObject
                 UserId == Guid.Empty ? null : UserId,
                 string.IsNullOrWhiteSpace(Text) ? null : Text, 2000);
             // Dışa aktarılacak tablo ve ekrandaki satırlar aynı sorguyla alınır.
-            _table = await _audit.ReportAsync(query, Session);
+            var table = await _audit.ReportAsync(query, Session);
             var rows = await _audit.QueryAsync(query, Session);
+            if (version != _runVersion)
+            {
+                return;
+            }
+            _table = table;
             Rows.Clear();
             foreach (var row in rows)
             {
@@ -138,7 +145,10 @@ public sealed partial class AuditViewModel : ObservableObject
         }
         catch (PosException ex)
         {
-            Say(ex.Message, err: true);
+            if (version == _runVersion)
+            {
+                Say(ex.Message, err: true);
+            }
         }
     }
 
