@@ -212,10 +212,14 @@ public sealed partial class BackupViewModel : ObservableObject
     {
         var user = Session;
         if (user is null) return;
-        var s = await settings.GetAsync();
-        await settings.SaveAsync(s with { BackupDir = "" }, user.Id);
-        await ReloadAsync();
-        Say("Yedekler varsayılan klasöre alınacak.");
+        try
+        {
+            var s = await settings.GetAsync();
+            await settings.SaveAsync(s with { BackupDir = "" }, user.Id);
+            await ReloadAsync();
+            Say("Yedekler varsayılan klasöre alınacak.");
+        }
+        catch (PosException ex) { Say(ex.Message, true); }
     }
 
     [RelayCommand]
