@@ -54,6 +54,7 @@ public sealed partial class FinanceViewModel(IFinanceService finance, IAccountSe
     /// </summary>
     private Guid _request = Guid.NewGuid();
     private int _loadVer;
+    private int _bankVer;
     public bool IsBank => Channel == 2;
 
     private void Say(string s, bool err = false) { Status = s; StatusError = err; }
@@ -246,11 +247,16 @@ public sealed partial class FinanceViewModel(IFinanceService finance, IAccountSe
 
     private async Task LoadBankAsync()
     {
+        var ver = ++_bankVer;
         // Cleared first so that a deselected bank leaves no rows behind.
         BankRows.Clear();
         if (SelectedBank is { } b)
-            foreach (var r in (await finance.BankStatementAsync(b.Id)).AsEnumerable().Reverse())
+        {
+            var rows = await finance.BankStatementAsync(b.Id);
+            if (ver != _bankVer) return;
+            foreach (var r in rows.AsEnumerable().Reverse())
                 BankRows.Add(r); // yeniden eskiye
+        }
     }
 
     [RelayCommand]
