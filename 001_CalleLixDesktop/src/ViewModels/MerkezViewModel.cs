@@ -174,6 +174,7 @@ public sealed partial class MerkezViewModel : ObservableObject
             else Say("Aktivasyon isteği aşağıda; kopyalayıp Quadano'e iletin (destek@satici.example · 0000 000 00 00).");
         }
         catch (PosException ex) { Say(ex.Message, true); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Say("Aktivasyon isteği kaydedilemedi: " + ex.Message, true); }
     }
 
     [RelayCommand]
