@@ -112,14 +112,15 @@ public sealed partial class QuickSaleViewModel : ObservableObject
         : "";
 
     private bool _repricing;
+    private bool _repriceAgain;
     /// <summary>Sepeti seçili müşterinin fiyatlarıyla yeniden fiyatlandırır:
     /// kural varsa onunla, yoksa liste fiyatına DÖNER. Müşteri değişince ve eklenen
     /// her satır için çağrılır; müşteri kaldırılınca liste fiyatlarına dönülür.</summary>
     public async Task RepriceAsync()
     {
         // Re-entry guard: while one pass is awaiting price lookups, further calls from line adds
-        // or customer changes return at once instead of running a second pass.
-        if (_repricing) return;
+        // or customer changes do not run concurrently; they request one more pass after it.
+        if (_repricing) { _repriceAgain = true; return; }
         _repricing = true;
         try
         {
@@ -155,6 +156,7 @@ public sealed partial class QuickSaleViewModel : ObservableObject
             if (changed > 0) Notify(acc is null ? "Liste fiyatlarına dönüldü" : $"Müşteri fiyatları uygulandı ({changed} kalem)");
         }
         finally { _repricing = false; }
+        if (_repriceAgain) { _repriceAgain = false; await RepriceAsync(); }
     }
     private Guid _requestId = Guid.NewGuid();
     public ObservableCollection<CartItemVM> Items { get; } = new();
