@@ -46,6 +46,7 @@ public sealed partial class TradeViewModel : ObservableObject
     [ObservableProperty] private TradeDocKind kind;
     private Guid? _docId;
     private Guid? _originalId;
+    private int _openVersion;
     /// <summary>
     /// Sent only while the document has no id. Repeated saves of the same new document reuse it,
     /// and NewAsync replaces it for each new document.
@@ -189,12 +190,14 @@ public sealed partial class TradeViewModel : ObservableObject
 
     private async Task OpenAsync(Guid id)
     {
+        var version = ++_openVersion;
         var d = await trade.GetAsync(id);
-        if (d is null) return;
+        if (d is null || version != _openVersion) return;
         Kind = d.Kind;
         _docId = d.Id;
         _originalId = d.OriginalDocumentId;
         await LoadAccountsAsync();
+        if (version != _openVersion) return;
         AccountId = d.AccountId;
         // Stored dates are converted to local time before the date part is taken.
         DocDate = d.DocDate.ToLocalTime().Date;
@@ -208,6 +211,7 @@ public sealed partial class TradeViewModel : ObservableObject
         // One catalog lookup is made per distinct product, not per line.
         foreach (var pid in d.Lines.Select(l => l.ProductId).Distinct())
             if ((await catalog.GetProductAsync(pid))?.TrackSerial == true) tracked.Add(pid);
+        if (version != _openVersion) return;
         Lines.Clear();
         foreach (var l in d.Lines)
         {
