@@ -72,7 +72,7 @@ public static class A4Printer
                 // Rows whose cells are all empty are dropped.
                 if (row.All(string.IsNullOrEmpty)) continue;
                 // Büyük harfli başlık satırları kalın basılır.
-                var strong = row[0].Length > 3 && row[0] == row[0].ToUpper(Fmt.Tr) && row[0].Any(char.IsLetter);
+                var strong = row[0] is { Length: > 3 } first && first == first.ToUpper(Fmt.Tr) && first.Any(char.IsLetter);
                 var tr = new TableRow();
                 for (var i = 0; i < s.Headers.Length; i++)
                     tr.Cells.Add(Cell(i < row.Length ? row[i] ?? "" : "", i, strong));
