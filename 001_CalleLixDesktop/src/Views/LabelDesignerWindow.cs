@@ -459,6 +459,7 @@ public sealed class LabelDesignerWindow : Window
 	private async Task DuplicateTemplateAsync()
 	{
 		if (_tpl is null || !await IsSavedAsync()) return;
+		if (_dirty && !Ask("Kaydedilmemiş değişiklikler", "Açık şablondaki değişiklikler kaydedilmedi. Kopya kayıtlı sürümden oluşturulup açılacak. Devam edilsin mi?")) return;
 		var name = PromptText("Şablonu çoğalt", "Yeni şablonun adı:", _tpl.Name + " (kopya)");
 		if (name is null) return;
 		await Guard(async () =>
@@ -472,6 +473,7 @@ public sealed class LabelDesignerWindow : Window
 	private async Task RenameTemplateAsync()
 	{
 		if (_tpl is null || !await IsSavedAsync()) return;
+		if (_dirty && !Ask("Kaydedilmemiş değişiklikler", "Açık şablondaki değişiklikler kaydedilmedi. Şablon kayıtlı hâliyle yeniden açılacak. Devam edilsin mi?")) return;
 		var name = PromptText("Şablonu yeniden adlandır", "Yeni ad:", _tpl.Name);
 		if (name is null) return;
 		await Guard(async () =>
@@ -486,6 +488,7 @@ public sealed class LabelDesignerWindow : Window
 	private async Task DefaultTemplateAsync()
 	{
 		if (_tpl is null || !await IsSavedAsync()) return;
+		if (_dirty && !Ask("Kaydedilmemiş değişiklikler", "Açık şablondaki değişiklikler kaydedilmedi. Şablon kayıtlı hâliyle yeniden açılacak. Devam edilsin mi?")) return;
 		await Guard(async () =>
 		{
 			await _svc.SetDefaultAsync(_tpl.Id, _user?.Id);
@@ -823,7 +826,7 @@ public sealed class LabelDesignerWindow : Window
 				_dragStart = ev.GetPosition(_overlay);
 				(_ox, _oy) = (e.X, e.Y);
 				_dragMoved = false;
-				((UIElement)s).CaptureMouse();
+				(_overlay.Children.OfType<Rectangle>().FirstOrDefault(r => ReferenceEquals(r.Tag, e)) ?? (UIElement)s).CaptureMouse();
 				// Marked handled so the overlay's own handler does not clear the selection.
 				ev.Handled = true;
 			};
@@ -1003,7 +1006,9 @@ public sealed class LabelDesignerWindow : Window
 				break;
 		}
 		_props.Children.Add(Ui.Text("\nDüzen", 12.5, true, "InkSoft"));
-		Check("Kilitli (taşınmaz)", el.Locked, v => el.Locked = v);
+		var lk = new CheckBox { Content = "Kilitli (taşınmaz)", IsChecked = el.Locked, Margin = new Thickness(0, 8, 0, 0) };
+		lk.Click += (_, _) => Change(() => el.Locked = lk.IsChecked == true);
+		_props.Children.Add(lk);
 		var del = Ui.Btn("Öğeyi sil", "DangerBtn");
 		del.Margin = new Thickness(0, 14, 0, 0);
 		del.HorizontalAlignment = HorizontalAlignment.Left;
