@@ -154,8 +154,8 @@ public sealed class LabelPrintWindow : Window
 
         Content = grid;
 
-        _tplBox.SelectionChanged += (_, _) => Refresh();
-        _prnBox.SelectionChanged += (_, _) => Refresh();
+        _tplBox.SelectionChanged += (_, _) => { BuildList(); Refresh(); };
+        _prnBox.SelectionChanged += (_, _) => { BuildList(); Refresh(); };
         Loaded += async (_, _) =>
         {
             _templates = await _svc.TemplatesAsync(includeArchived: true);
