@@ -46,7 +46,12 @@ public sealed class RecoveryKeyWindow : Window
             var pd = new PrintDialog();
             // The key is printed only if the print dialog is confirmed; cancelling does nothing.
             if (pd.ShowDialog() == true)
-                pd.PrintVisual(new TextBlock { Text = $"CalleLix kurtarma anahtarı\n\n{key}\n\nBu anahtarı güvenli bir yerde saklayın. Kaybolursa yedekler açılamaz.", FontSize = 16, Margin = new Thickness(60), TextWrapping = TextWrapping.Wrap, Width = 600 }, "CalleLix kurtarma anahtarı");
+            {
+                var page = new TextBlock { Text = $"CalleLix kurtarma anahtarı\n\n{key}\n\nBu anahtarı güvenli bir yerde saklayın. Kaybolursa yedekler açılamaz.", FontSize = 16, Margin = new Thickness(60), TextWrapping = TextWrapping.Wrap, Width = 600 };
+                page.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+                page.Arrange(new Rect(page.DesiredSize));
+                pd.PrintVisual(page, "CalleLix kurtarma anahtarı");
+            }
         };
         var save = Ui.Btn("Dosyaya kaydet", "GhostBtn"); save.MinWidth = 150;
         save.Click += (_, _) =>
