@@ -93,7 +93,7 @@ public sealed class RefundWindow : Window
             rows.Children.Add(grid);
             boxes.Add((l, qty));
         }
-        panel.Children.Add(new ScrollViewer { Content = rows, MaxHeight = 260, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, PanningMode = System.Windows.Controls.PanningMode.HorizontalFirst });
+        panel.Children.Add(new ScrollViewer { Content = rows, MaxHeight = 260, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, PanningMode = System.Windows.Controls.PanningMode.VerticalOnly });
 
         var restock = new CheckBox { Content = "Ürünleri stoka geri al (hasarlı/satılamaz ürünlerde işareti kaldırın)", IsChecked = true, Margin = new Thickness(0, 6, 0, 0) };
         panel.Children.Add(restock);
