@@ -28,6 +28,7 @@ public sealed class RestoreWindow : Window
         { Height = 14, Maximum = 100, Margin = new Thickness(0, 10, 0, 0), Visibility = Visibility.Collapsed };
     private readonly Button _inspect, _restore;
     private BackupPreview? _pv;
+    private string? _pvFile;
     private bool _busy;
 
     /// <summary>
@@ -53,6 +54,7 @@ public sealed class RestoreWindow : Window
         ((FrameworkElement)talk.Children[talk.Children.Count - 1]).Margin = new Thickness(0, 12, 0, 4);
         var row = Pane.Cols(5, -1);
         _file.MinHeight = 42;
+        _file.TextChanged += (_, _) => _restore.IsEnabled = false;
         Pane.At(row, 0, _file);
         var pick = Ui.Btn("Dosya seç…", "GhostBtn");
         pick.MinHeight = 42;
@@ -151,7 +153,7 @@ public sealed class RestoreWindow : Window
         _pv = null; _restore.IsEnabled = false; _summary.Text = ""; _other.Visibility = Visibility.Collapsed;
         _status.Text = "";
         if (!File.Exists(_file.Text)) { Say("Yedek dosyasını seçin.", true); return; }
-        _busy = true; _inspect.IsEnabled = false;
+        _busy = true; _inspect.IsEnabled = false; _pvFile = _file.Text;
         try
         {
             var p = await BackupUi.Center.InspectAsync(_file.Text, _key.Text,
@@ -195,6 +197,7 @@ public sealed class RestoreWindow : Window
     private async Task RestoreAsync()
     {
         if (_pv is null) return;
+        if (_file.Text != _pvFile) { _restore.IsEnabled = false; Say("Seçilen dosya doğrulanmadı; önce “Doğrula ve özeti göster”e basın.", true); return; }
         // Confirmation is asked whenever current data would be replaced, and always on the
         // override path, even if this computer holds no data.
         if (_pv.CurrentHasData || BackupUi.RestoreOverride is not null)
