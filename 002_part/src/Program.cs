@@ -59,6 +59,7 @@ internal class Program
             int pid = (int.TryParse(logContext.options.GetValueOrDefault("pid"), out var parsedPid) ? parsedPid : 0);
             Log("Başladı: " + Path.GetFileName(installer) + " → " + expected, ref logContext);
 
+            using FileStream installerLock = File.Open(installer, FileMode.Open, FileAccess.Read, FileShare.Read);
             FileStream fileStream = File.OpenRead(installer);
             try
             {
