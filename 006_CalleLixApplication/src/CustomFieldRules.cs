@@ -76,10 +76,15 @@ public static class CustomFieldRules
                 return (true, s, null);
             case CustomFieldType.Number:
             {
-                // Spaces are removed, then tr-TR is tried before invariant culture. For example,
-                // "1 234,5" parses under tr-TR as 1234.5.
-                if (!decimal.TryParse(s.Replace(" ", ""), System.Globalization.NumberStyles.Number, Tr, out var n) &&
-                    !decimal.TryParse(s.Replace(" ", ""), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out n))
+                // Spaces are removed, then tr-TR is tried first when a comma is present or the dots
+                // only group thousands, as Display writes them; otherwise invariant culture is tried
+                // first. For example, "1 234,5" and "1.234" parse under tr-TR as 1234.5 and 1234,
+                // while "1.5" parses as 1.5.
+                var t = s.Replace(" ", "");
+                var (c1, c2) = t.Contains(',') || System.Text.RegularExpressions.Regex.IsMatch(t, @"^[-+]?\d{1,3}(\.\d{3})+$")
+                    ? (Tr, System.Globalization.CultureInfo.InvariantCulture) : (System.Globalization.CultureInfo.InvariantCulture, Tr);
+                if (!decimal.TryParse(t, System.Globalization.NumberStyles.Number, c1, out var n) &&
+                    !decimal.TryParse(t, System.Globalization.NumberStyles.Number, c2, out n))
                     return (false, null, "Sayı geçersiz.");
                 // The limit is inclusive, so exactly ±1,000,000,000 passes.
                 if (System.Math.Abs(n) > 1_000_000_000m) return (false, null, "Sayı çok büyük.");

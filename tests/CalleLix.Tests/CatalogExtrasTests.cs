@@ -205,6 +205,13 @@ public sealed class CatalogExtrasTests : IDisposable
 
         await Assert.ThrowsAsync<PosException>(() => fields.SetValuesAsync(p.Id, new Dictionary<Guid, string?> { [ram.Id] = "on altı" }, owner.Id));
         Assert.Equal("16", Assert.Single(await fields.ValuesAsync(p.Id)).Value);
+
+        // A dot is a decimal point unless it groups thousands, as the shown value "1.250 GB" does.
+        foreach (var (typed, stored) in new[] { ("2.5", "2.5"), ("1.250", "1250") })
+        {
+            await fields.SetValuesAsync(p.Id, new Dictionary<Guid, string?> { [ram.Id] = typed }, owner.Id);
+            Assert.Equal(stored, Assert.Single(await fields.ValuesAsync(p.Id)).Value);
+        }
     }
 
     [Fact]
