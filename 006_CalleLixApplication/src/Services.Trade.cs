@@ -121,9 +121,10 @@ public static class TradeCsv
 		var cols = Split(header, sep).Select(h => h.Trim().ToLowerInvariant().Replace("ı", "i").Replace("ş", "s").Replace("ç", "c").Replace("ğ", "g").Replace("ü", "u").Replace("ö", "o")).ToList();
 		// The leftmost header that equals or starts with any listed name wins, whatever the order
 		// of the names.
-		int Col(params string[] names) => cols.FindIndex(c => names.Any(n => c == n || c.StartsWith(n)));
+		bool Is(string c, string[] names) => names.Any(n => c == n || c.StartsWith(n));
+		int Col(params string[] names) => cols.FindIndex(c => Is(c, names));
 		var iCode = Col("barkod", "barcode", "kod", "code", "stok kodu");
-		var iName = Col("ad", "urun", "name", "product");
+		var iName = cols.FindIndex(c => Is(c, new[] { "ad", "urun", "name", "product" }) && !Is(c, new[] { "miktar", "adet", "qty", "quantity" }));
 		var iQty = Col("miktar", "adet", "qty", "quantity");
 		var iPrice = Col("fiyat", "birim fiyat", "price", "unit price");
 		var iVat = Col("kdv", "vat");
