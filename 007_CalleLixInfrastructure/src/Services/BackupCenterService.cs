@@ -218,6 +218,8 @@ public sealed partial class BackupCenterService : IBackupCenter
             Directory.CreateDirectory(_dataDir);
             File.WriteAllBytes(KeyPath, ProtectedData.Protect(rk, KeyEntropy,
                 DataProtectionScope.LocalMachine));
+            _st.Settings = _st.Settings with { RecoveryKeyConfirmed = false };
+            Save();
             return rk;
         }
     }
