@@ -100,11 +100,14 @@ public sealed class RefundService : IRefundService
             // RefundableQty already excludes earlier refunds. For example, with 3 units sold for
             // 100.00, refunding 1 gives 33.33, and the final unit takes whatever amount is still
             // unrefunded.
-            if (l.Quantity > src.RefundableQty)
-                throw new PosException($"“{src.Name}” için en fazla {src.RefundableQty:0.###} iade edilebilir.");
+            var takenQty = refund.Lines.Where(x => x.SaleLineId == src.SaleLineId).Sum(x => x.Quantity);
+            var takenAmount = refund.Lines.Where(x => x.SaleLineId == src.SaleLineId).Sum(x => x.Amount);
+            var leftQty = src.RefundableQty - takenQty;
+            if (l.Quantity > leftQty)
+                throw new PosException($"“{src.Name}” için en fazla {leftQty:0.###} iade edilebilir.");
             // Son parça: kuruş yuvarlaması yüzünden satış toplamı aşılmaz.
-            var amount = l.Quantity == src.RefundableQty
-                ? src.LineTotal - src.RefundedAmount
+            var amount = l.Quantity == leftQty
+                ? src.LineTotal - src.RefundedAmount - takenAmount
                 : Money.Round(src.LineTotal * l.Quantity / src.SoldQty);
             var serial = await SerialRules.RefundAsync(db, sale, refund, src.SaleLineId, src.Name, l.Quantity, l.SerialIds, l.Restock, by.Id, r.Reason.Trim());
             refund.Lines.Add(new RefundLine
