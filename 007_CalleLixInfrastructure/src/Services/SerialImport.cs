@@ -59,10 +59,10 @@ public static class SerialImport
     {
         var bytes = File.ReadAllBytes(path);
         string s;
-        // Strict UTF-8 throws on invalid bytes, which falls back to Latin-1; that decoding never
-        // fails.
+        // Strict UTF-8 throws on invalid bytes, which falls back to the Turkish ANSI code page
+        // (Windows-1254); that decoding never fails.
         try { s = new UTF8Encoding(false, true).GetString(bytes).TrimStart('\uFEFF'); }
-        catch (DecoderFallbackException) { s = Encoding.Latin1.GetString(bytes); }
+        catch (DecoderFallbackException) { Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); s = Encoding.GetEncoding(1254).GetString(bytes); }
         var lines = s.Split(["\r\n", "\n", "\r"], StringSplitOptions.None);
         var first = lines.FirstOrDefault(l => l.Trim().Length > 0) ?? "";
         // The separator is whichever of ';', tab or ',' occurs most in the first non-blank line; a
