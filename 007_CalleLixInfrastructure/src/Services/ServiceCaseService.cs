@@ -140,9 +140,15 @@ public sealed class ServiceCaseService : IServiceCaseService
         {
             var uid = c.SerialUnitId;
             var u = uid is Guid x2 ? await db.SerialUnits.FirstOrDefaultAsync(x => x.Id == x2) : null;
+            // A unit still on an open shipment line stays with the supplier until ShipmentReturnAsync.
+            var onShipment = u != null && u.Status == SerialStatus.AtSupplier && await db.SupplierShipmentLines
+                .Where(l => l.ServiceCaseId == c.Id && l.ReturnedAt == null)
+                .Join(db.SupplierShipments.Where(s => s.Status != ShipmentStatus.Cancelled),
+                    l => l.ShipmentId, s => s.Id, (l, s) => l.ServiceCaseId)
+                .AnyAsync();
             // A unit already replaced by another serial is not set back to Sold. ReplaceAsync sets
             // ReplacedBySerialUnitId, and this check relies on it.
-            if (u != null && u.Status is SerialStatus.InService or SerialStatus.AtSupplier && u.ReplacedBySerialUnitId == null)
+            if (u != null && !onShipment && u.Status is SerialStatus.InService or SerialStatus.AtSupplier && u.ReplacedBySerialUnitId == null)
             {
                 u.Status = SerialStatus.Sold;
                 db.SerialEvents.Add(new SerialEvent { SerialUnitId = u.Id, Type = SerialEventType.ServiceOut,
@@ -355,10 +361,10 @@ public sealed class ServiceCaseService : IServiceCaseService
             if (old.Status is SerialStatus.Sold or SerialStatus.InService) old.Status = SerialStatus.Scrapped;
 
             db.SerialEvents.Add(new SerialEvent { SerialUnitId = old.Id, Type = SerialEventType.ExchangedIn, UserId = by.Id,
-                Detail = $"{c.No}: yerine {nu.Serial} verildi · {note!.Trim()}" });
+                Detail = $"{c.No}: yerine {nu.Serial} verildi · {note?.Trim()}" });
             db.SerialEvents.Add(new SerialEvent { SerialUnitId = nu.Id, Type = SerialEventType.ExchangedOut, UserId = by.Id,
                 WarrantyStart = nu.WarrantyStart, WarrantyEnd = nu.WarrantyEnd,
-                Detail = $"{c.No}: {old.Serial} yerine müşteriye verildi · {note!.Trim()}" });
+                Detail = $"{c.No}: {old.Serial} yerine müşteriye verildi · {note?.Trim()}" });
             product.Stock -= 1;
             db.StockMovements.Add(new StockMovement { ProductId = product.Id, Quantity = -1,
                 Type = StockMovementType.StockOut, UserId = by.Id,
@@ -370,7 +376,7 @@ public sealed class ServiceCaseService : IServiceCaseService
             // OpenAsync and ListAsync.
             c.Status = ServiceStatus.ReplacementApproved;
             db.ServiceCaseEvents.Add(new ServiceCaseEvent { CaseId = c.Id, Status = ServiceStatus.ReplacementApproved, UserId = by.Id,
-                Note = $"Değişim: {old.Serial} → {nu.Serial}. {note.Trim()}" });
+                Note = $"Değişim: {old.Serial} → {nu.Serial}. {note?.Trim()}" });
             db.AuditLogs.Add(new AuditLog { UserId = by.Id, Action = "Garanti değişimi",
                 Detail = $"{c.No}: {old.Serial} → {nu.Serial}" });
             await db.SaveChangesAsync();
