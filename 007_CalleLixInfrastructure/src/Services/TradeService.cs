@@ -257,6 +257,7 @@ public sealed class TradeService : ITradeService
             decimal left = ol.DeliveredQuantity - done.GetValueOrDefault(ol.Id);
             if (l.Quantity > left)
                 throw new PosException($"{l.LineNo}. satır: iade miktarı ({l.Quantity:0.###}) iade edilebilir miktarı ({left:0.###}) aşıyor.");
+            done[ol.Id] = done.GetValueOrDefault(ol.Id) + l.Quantity;
         }
     }
 
