@@ -31,7 +31,9 @@ public sealed class VariantService(IDbContextFactory<PosDbContext> dbFactory) : 
         await using var db = dbFactory.CreateDbContext();
 
         // Aynı ad, marka ve modelle ikinci bir varyant grubu oluşturulmasın
-        if (await db.Products.AnyAsync(p => p.VariantGroupId != null && p.Model == plan.Model && p.Brand == plan.Brand
+        var brand = Trim(plan.Brand);
+        var model = Trim(plan.Model);
+        if (await db.Products.AnyAsync(p => p.VariantGroupId != null && p.Model == model && p.Brand == brand
                                             && p.Name.StartsWith(name + " ")))
             throw new PosException("Bu adla bir varyant grubu zaten var. Var olan gruba renk/beden ekleyin.");
 
