@@ -101,4 +101,18 @@ public class HardwareTests
         Assert.True(res.IsDefinitelyNotCharged);
         Assert.Equal(0, provider.Simulator.ChargeCount);
     }
+
+    [Fact]
+    public async Task Retrying_a_sale_whose_receipt_is_still_open_on_the_simulated_device_does_not_charge_again()
+    {
+        var sim = new SimulatedFiscalAdapter { Scenario = SimScenario.FiscalError };
+        var req = new FiscalSaleRequest(Guid.NewGuid(), [new FiscalLine("Ekmek", 1, 10m, 1, 10m)],
+            [new FiscalPayment(PaymentMethod.CardIntegrated, 10m)], 10m);
+        await sim.SubmitSaleAsync(req, _ => Task.CompletedTask, CancellationToken.None);
+        sim.Scenario = SimScenario.Success;
+
+        var retry = await sim.SubmitSaleAsync(req, _ => Task.CompletedTask, CancellationToken.None);
+
+        Assert.Equal((DeviceResultKind.Unknown, 1), (retry.Kind, sim.ChargeCount));
+    }
 }

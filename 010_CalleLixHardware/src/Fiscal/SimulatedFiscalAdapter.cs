@@ -42,6 +42,8 @@ public sealed class SimulatedFiscalAdapter : IFiscalDevice
         // A transaction already recorded returns its stored result, so a retry never charges
         // twice, whatever Scenario is now.
         if (_processed.TryGetValue(r.TransactionId, out var done)) return done;
+        if (_pending.ContainsKey(r.TransactionId))
+            return new DeviceResult(DeviceResultKind.Unknown, "Belge cihazda açık", DeviceRef: Ref(r.TransactionId));
 
         // Returns before onDeviceRef, so the caller never gets a device reference and nothing is
         // recorded.
