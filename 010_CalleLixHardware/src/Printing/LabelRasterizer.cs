@@ -105,8 +105,8 @@ public static class LabelRasterizer
         bool swap = r is 90 or 270;
         // For 90 and 270 the callback receives the box with width and height swapped, in its own
         // rotated frame.
-        if (swap) draw(h, w); else draw(w, h);
-        g.Restore(state);
+        try { if (swap) draw(h, w); else draw(w, h); }
+        finally { g.Restore(state); }
     }
 
     private static void DrawElement(Graphics g, LabelElement e, LabelData data, int dpi, List<string> warnings, string? imagesDir)
