@@ -178,7 +178,7 @@ public sealed class AccountEditWindow : Window
                 active.IsChecked == true, notes.Text);
             DialogResult = true;
         };
-        var scroll = new ScrollViewer { PanningMode = PanningMode.HorizontalFirst,
+        var scroll = new ScrollViewer { PanningMode = PanningMode.VerticalOnly,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 720 };
         scroll.Content = root;
         Content = scroll;
