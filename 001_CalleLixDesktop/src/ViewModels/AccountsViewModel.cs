@@ -238,8 +238,10 @@ public sealed partial class AccountsViewModel : ObservableObject
         return (from, to);
     }
 
+    private int _statementVersion;
     private async Task LoadStatementAsync()
     {
+        var version = ++_statementVersion;
         // The account is captured before the await, so the check after the call can tell whether
         // the selection changed while the statement was loading.
         var s = Selected;
@@ -255,7 +257,7 @@ public sealed partial class AccountsViewModel : ObservableObject
         try
         {
             var st = await _svc.StatementAsync(s.Row.Id, from, to);
-            if (Selected?.Row.Id != s.Row.Id) return;      // arada başka cariyi seçtiyse bu ekstre artık eski
+            if (version != _statementVersion || Selected?.Row.Id != s.Row.Id) return;      // arada başka cariyi seçtiyse bu ekstre artık eski
             _statementAll = st.Rows.AsEnumerable().Reverse().Select(r => new StatementItem(r)).ToList();   // tarih sıralı gözüksün
             // The opening balance is shown only when a start date limits the range.
             _opening = from.HasValue ? $" · dönem başı devir {st.OpeningBalance.ToString("N2", Fmt.Tr)} ₺" : "";

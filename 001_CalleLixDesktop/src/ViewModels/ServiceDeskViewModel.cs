@@ -95,13 +95,18 @@ public sealed partial class ServiceDeskViewModel : ObservableObject
         await LoadCasesAsync();
     }
 
+    private int _casesVersion, _caseVersion;
     private async Task LoadCasesAsync()
     {
+        var version = ++_casesVersion;
+        var cases = await _cases.ListAsync(OnlyOpen, CaseSearch);
+        var shipments = await _cases.ShipmentsAsync();
+        if (version != _casesVersion) return;
         Cases.Clear();
-        foreach (var c in await _cases.ListAsync(OnlyOpen, CaseSearch))
+        foreach (var c in cases)
             Cases.Add(new CaseItem(c));
         Shipments.Clear();
-        foreach (var s in await _cases.ShipmentsAsync()) Shipments.Add(s);
+        foreach (var s in shipments) Shipments.Add(s);
     }
 
     [RelayCommand] private Task SearchCases() => LoadCasesAsync();
@@ -114,17 +119,22 @@ public sealed partial class ServiceDeskViewModel : ObservableObject
 
     private async Task LoadCaseAsync()
     {
+        var version = ++_caseVersion;
         CaseEvents.Clear();
         Replacements.Clear();
         Replacement = null;
         // With no selection, or a case the service no longer returns, the events and replacement
         // lists stay empty.
-        if (SelectedCase is null || await _cases.GetAsync(SelectedCase.Row.Id) is not { } c) return;
+        if (SelectedCase is null || await _cases.GetAsync(SelectedCase.Row.Id) is not { } c || version != _caseVersion) return;
         foreach (var e in c.Events.AsEnumerable().Reverse()) CaseEvents.Add(e);
         // Replacement candidates exist only when the case is tied to a product; a case opened on
         // an unregistered serial gets none.
         if (c.ProductId is { } pid)
-            foreach (var p in await _serials.AvailableAsync(pid)) Replacements.Add(p);
+        {
+            var units = await _serials.AvailableAsync(pid);
+            if (version != _caseVersion) return;
+            foreach (var p in units) Replacements.Add(p);
+        }
     }
 
     [RelayCommand]

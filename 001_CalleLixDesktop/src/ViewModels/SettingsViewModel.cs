@@ -580,10 +580,13 @@ public sealed partial class SettingsViewModel : ObservableObject
         await LoadFiscalAsync();
     }
 
+    private int _fiscalVersion;
     public async Task LoadFiscalAsync()
     {
+        var version = ++_fiscalVersion;
         // Passes true unless "show all" is ticked, and asks for at most 50 rows.
         var rows = await _fiscal.ListAsync(!ShowAllFiscal, 50);
+        if (version != _fiscalVersion) return;
         FiscalRows.Clear();
         foreach (var r in rows) FiscalRows.Add(r);
         // HasOpenFiscal is computed from the collection, so it is raised by hand after every

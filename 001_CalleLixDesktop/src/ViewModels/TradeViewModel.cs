@@ -47,6 +47,7 @@ public sealed partial class TradeViewModel : ObservableObject
     private Guid? _docId;
     private Guid? _originalId;
     private int _openVersion;
+    private int _listVersion;
     /// <summary>
     /// Sent only while the document has no id. Repeated saves of the same new document reuse it,
     /// and NewAsync replaces it for each new document.
@@ -105,7 +106,9 @@ public sealed partial class TradeViewModel : ObservableObject
         // The indexes follow KindFilters order. 0, or any unknown value, means all kinds.
         TradeDocKind? kind = KindFilter switch { 1 => TradeDocKind.Purchase, 2 => TradeDocKind.Sale, 3 => TradeDocKind.PurchaseReturn, 4 => TradeDocKind.SaleReturn, _ => null };
         // At most 500 rows are fetched. ListInfo notes when the total is larger than that.
+        var version = ++_listVersion;
         var (rows, total) = await trade.ListAsync(new TradeDocFilter(kind, null, null, null, string.IsNullOrWhiteSpace(Search) ? null : Search, null, OnlyOpen, 0, 500));
+        if (version != _listVersion) return;
         Docs.Clear();
         foreach (var r in rows) Docs.Add(r);
         // The open total adds up only the loaded rows, not every matching document.
@@ -113,8 +116,10 @@ public sealed partial class TradeViewModel : ObservableObject
             : $"{total} belge · açık toplam {Fmt.M(rows.Sum(r => r.Open))}" + (total > rows.Count ? $" (ilk {rows.Count} gösteriliyor)" : "");
         // Clearing Banks resets the bound selection, so the chosen bank is saved and restored
         // around the reload.
+        var banks = await finance.BankAccountsAsync();
+        if (version != _listVersion) return;
         var keepBank = PayBankId; Banks.Clear();
-        foreach (var b in await finance.BankAccountsAsync()) Banks.Add(b);
+        foreach (var b in banks) Banks.Add(b);
         PayBankId = keepBank;
     }
 
