@@ -355,7 +355,7 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>
-    /// QA runs go through the newer dispatcher (Shots.12.cs): it signs in the demo owner, a switch
+    /// QA runs go through the command-line dispatcher (Shots.CommandLine.cs): it signs in the demo owner, a switch
     /// picks one scenario, else a QUADANO_QA_SHOTS value that names one runs it through the
     /// dispatcher in Shots.cs; otherwise (any other value or a bare --shots) the full run follows.
     /// </summary>

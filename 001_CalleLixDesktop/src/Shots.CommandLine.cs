@@ -88,8 +88,8 @@ internal static partial class Shots
                 App.Lifetime?.ForceShutdownForQa();
                 return;
             }
-            // A scenario named by QUADANO_QA_SHOTS runs through the dispatcher in Shots.cs, which,
-            // as before, leaves the app open afterwards.
+            // A scenario named by QUADANO_QA_SHOTS runs through the dispatcher in Shots.cs, which
+            // leaves the app open afterwards.
             if (NamedScenarios.Contains(System.Environment.GetEnvironmentVariable("QUADANO_QA_SHOTS")))
             {
                 await RunAsync((IServiceProvider)sp, win, dir);
