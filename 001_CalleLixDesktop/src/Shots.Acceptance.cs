@@ -20,10 +20,10 @@ internal static partial class Shots
          "reports", "staff", "settings", "license", "manage"];
 
     /// <summary>
-    /// Kabul denetimi (061): oturumdaki kullanıcının menüsünde görünen her sayfa açılır, görünmeyen
+    /// Kabul denetimi: oturumdaki kullanıcının menüsünde görünen her sayfa açılır, görünmeyen
     /// açılmaz; yönetim alanının her bölümü açılır. Her adım GEÇTİ/KALDI olarak günlüğe yazılır.
     /// </summary>
-    private static async Task Kabul061ScenarioAsync(IServiceProvider sp, MainWindow win, string dir,
+    private static async Task KabulScenarioAsync(IServiceProvider sp, MainWindow win, string dir,
         ShellViewModel shell)
     {
         _kbOk = 0; _kbFail = 0;

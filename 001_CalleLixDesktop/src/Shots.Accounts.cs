@@ -97,8 +97,8 @@ internal static partial class Shots
             await Pump();
             // Read now, before later awaits can replace the message.
             var (msg, err) = (sale.Message, sale.MessageIsError);
-            var p16 = await cat.FindByBarcodeAsync("8690000000196");
-            Log.Information("QA cari: CARİ (veresiye) → “{Msg}” (hata={Err}); stok {Stock}", msg, err, p16!.Stock);
+            var oilAfterCreditSale = await cat.FindByBarcodeAsync("8690000000196");
+            Log.Information("QA cari: CARİ (veresiye) → “{Msg}” (hata={Err}); stok {Stock}", msg, err, oilAfterCreditSale!.Stock);
             Log.Information("QA cari: onay penceresi metni → {Text}",
                 dlg.Shown.LastOrDefault()?.Replace("\n", " | "));
 
@@ -127,8 +127,8 @@ internal static partial class Shots
                 [new RefundLineRequest(lines[0].SaleLineId, 1m, true, null)], PaymentMethod.Account, "QA: hasarlı ambalaj");
             await sales.RefundCommand.ExecuteAsync(null);
             await Pump();
-            var p18 = await cat.FindByBarcodeAsync("8690000000196");
-            Log.Information("QA cari: iade → “{Status}”; stok {Stock}", sales.Status, p18!.Stock);
+            var oilAfterRefund = await cat.FindByBarcodeAsync("8690000000196");
+            Log.Information("QA cari: iade → “{Status}”; stok {Stock}", sales.Status, oilAfterRefund!.Stock);
             Snap(win, Path.Combine(dir, "18-gecmis-iade.png"));                     // sağda Son işlemler bandı
 
             // Hareket sırası: ekstre dökümü.

@@ -66,7 +66,7 @@ internal static partial class Shots
             }
             if (System.Environment.GetCommandLineArgs().Contains("--kabul-061"))
             {
-                await Kabul061ScenarioAsync(sp, win, dir, shell);
+                await KabulScenarioAsync(sp, win, dir, shell);
                 App.Lifetime?.ForceShutdownForQa();
                 return;
             }

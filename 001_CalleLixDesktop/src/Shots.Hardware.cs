@@ -82,11 +82,10 @@ internal static partial class Shots
             vm.Port = port.ToString();
             vm.OpenDrawerOnCash = true;                                      // nakit satışta çekmece açılır
             await vm.SaveCommand.ExecuteAsync(null);
-            int mark = port;
-            string registryAfterSave = vm.Status;
+            string saveStatus = vm.Status;
             var settingsForQueue = await settingsSvc.GetAsync();
             Log.Information("QA donanım: sahte ağ yazıcısı 127.0.0.1:{Port} kaydedildi → “{Status}”; ayar {Printer}",
-                mark, registryAfterSave, settingsForQueue.PrinterName);
+                port, saveStatus, settingsForQueue.PrinterName);
 
             await vm.QueryStatusCommand.ExecuteAsync(null);
             Log.Information("QA donanım: durum sorgusu → “{Status}” (hazır={Good})", vm.PrinterStatus, vm.PrinterStatusGood);
@@ -157,10 +156,9 @@ internal static partial class Shots
                 sale.Message, sale.MessageIsError, sale.Items.Count == 0);
 
             // Temizlik: bu bilgisayarın yazıcısı geri, çekmece testi kapalı
-            var settingsSvc2 = settingsSvc;
             // with copies the record, so the edits don't change the instance the service returned.
-            var loc = await settingsSvc2.GetAsync() with { PrinterName = keptPrinter, OpenDrawerOnCash = false };
-            await settingsSvc2.SaveAsync(loc, shell.Session.Id);
+            var loc = await settingsSvc.GetAsync() with { PrinterName = keptPrinter, OpenDrawerOnCash = false };
+            await settingsSvc.SaveAsync(loc, shell.Session.Id);
             // Runs after the restore, so pending receipts use the restored printer name.
             await sp.GetRequiredService<CalleLix.Application.IPrintService>().ProcessPendingAsync();   // bekleyen fişler işlenir
         }

@@ -128,9 +128,9 @@ internal static partial class Shots
                 sale.SubtotalText, sale.TotalText, sale.Items.FirstOrDefault()?.DiscountText);
             Snap(win, Path.Combine(dir, "35c-satis-kampanya.png"));
             // The tendered amount equals the total, so no change is due.
-            var sale35 = await sale.CompleteSaleAsync(new[] { new CheckoutPayment(PaymentMethod.Cash, sale.Total, sale.Total) });
+            var campaignSale = await sale.CompleteSaleAsync(new[] { new CheckoutPayment(PaymentMethod.Cash, sale.Total, sale.Total) });
             await Pump();
-            Log.Information("QA kampanya: satış → #{Seq} tutar {Total}; “{Msg}”", sale35?.ReceiptSeq, sale35?.Total, sale.Message);
+            Log.Information("QA kampanya: satış → #{Seq} tutar {Total}; “{Msg}”", campaignSale?.ReceiptSeq, campaignSale?.Total, sale.Message);
             await shell.GoAsync("manage"); await Pump();
             await openSection("campaigns");
             camps.Selected = camps.Items.First(x => x.Name == "Kola 3 al 2 öde");

@@ -15,7 +15,7 @@ namespace CalleLix.Desktop;
 /// </summary>
 internal static partial class Shots
 {
-    // ── 043: KOLAY MODÜL QA (--shots-modules) ─────────────────────────────────
+    // ── KOLAY MODÜL QA (--moduller) ─────────────────────────────────
     // Set · SKT · ek alan · müşteri özel fiyatı ekranlarının 1920×1080 VE 1366×768 ölçülerinde
     // denetimi: (1) içerik pencere sağında taşmadan, dokunmatik-uygun boyutta; (2) ekran görüntüsü;
     // (3) gerçek iş kuralları (set maliyeti, düşecek lot önizlemesi, kategori alanları, müşteri fiyatı).
@@ -122,11 +122,11 @@ internal static partial class Shots
             // Set satışı → bileşen stokları düşer. Monitör stoğu 10 → 8.
             var monBefore = (await cat.GetProductAsync(mon.Id))!.Stock;
             var sco = sp.GetRequiredService<CalleLix.Application.IStandardCheckoutService>();
-            var tenderId = Guid.NewGuid();
+            var requestId = Guid.NewGuid();
             // Throws when there is no session. The outer catch then ends the whole scenario.
-            var setSaleId = uid!.Value;
+            var userId = uid!.Value;
             await sco.CompleteAsync(new CalleLix.Application.CheckoutRequest(
-                tenderId, setSaleId, new[]
+                requestId, userId, new[]
                 {
                     new CalleLix.Application.CheckoutLine(setProd.Id, setProd.Name, 2m, setProd.SalePrice, setProd.VatRate, 0),
                 },

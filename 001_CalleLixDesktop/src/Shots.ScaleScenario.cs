@@ -111,20 +111,20 @@ internal static partial class Shots
             // lines.
             sale.Items.Clear();
             var domates = sale.Tiles.First(t => t.Name == "Domates (kg)");
-            async Task bkt(string label, SimScaleScenario sc)
+            async Task SimulateReadingAsync(string label, SimScaleScenario sc)
             { scaleHost.Simulator.Apply(sc); scaleHost.Guard.Reset(); scaleHost.Simulator.Apply(sc);
               await Task.Delay(400); await Pump(); }
-            await bkt("1,250 kg kararlı", SimScaleScenario.Kg1250);
-            await bkt("aynı tartım tekrar", SimScaleScenario.Repeat);
-            await bkt("kefe boş (0 kg)", SimScaleScenario.Empty);
-            await bkt("0,250 kg kararlı", SimScaleScenario.Kg0250);
-            await bkt("kararsız", SimScaleScenario.Unstable);
-            await bkt("bağlantı kopması", SimScaleScenario.Disconnected);
-            await bkt("bozuk veri", SimScaleScenario.Corrupt);
-            await bkt("eksi ağırlık", SimScaleScenario.Negative);
-            await bkt("eksi ağırlık sonrası 5 kg (kefe boş görülmedi)", SimScaleScenario.Kg5);
-            await bkt("kefe boşaltıldı", SimScaleScenario.Empty);
-            await bkt("5 kg kararlı", SimScaleScenario.Kg5);
+            await SimulateReadingAsync("1,250 kg kararlı", SimScaleScenario.Kg1250);
+            await SimulateReadingAsync("aynı tartım tekrar", SimScaleScenario.Repeat);
+            await SimulateReadingAsync("kefe boş (0 kg)", SimScaleScenario.Empty);
+            await SimulateReadingAsync("0,250 kg kararlı", SimScaleScenario.Kg0250);
+            await SimulateReadingAsync("kararsız", SimScaleScenario.Unstable);
+            await SimulateReadingAsync("bağlantı kopması", SimScaleScenario.Disconnected);
+            await SimulateReadingAsync("bozuk veri", SimScaleScenario.Corrupt);
+            await SimulateReadingAsync("eksi ağırlık", SimScaleScenario.Negative);
+            await SimulateReadingAsync("eksi ağırlık sonrası 5 kg (kefe boş görülmedi)", SimScaleScenario.Kg5);
+            await SimulateReadingAsync("kefe boşaltıldı", SimScaleScenario.Empty);
+            await SimulateReadingAsync("5 kg kararlı", SimScaleScenario.Kg5);
 
             // Makes the weigh dialog decline once, with the plate reading empty when the tile is
             // added. It is restored to true right after, because the later steps expect
@@ -132,7 +132,7 @@ internal static partial class Shots
             dlg.WeighConfirm = false;
             scaleHost.Simulator.Apply(SimScaleScenario.Empty);
             await sale.AddTileCommand.ExecuteAsync(domates);
-            await bkt("kararlı ama kasiyer vazgeçti", SimScaleScenario.Kg0250);
+            await SimulateReadingAsync("kararlı ama kasiyer vazgeçti", SimScaleScenario.Kg0250);
             dlg.WeighConfirm = true;
 
             // A quantity prefix. The log checks that the scale was not consulted for this line.
@@ -172,7 +172,7 @@ internal static partial class Shots
             var catalog = sp.GetRequiredService<ICatalogService>();
             var kgUrun = (await catalog.GetProductsAsync(new ProductFilter("Domates", null,
                 false, false, false, 500))).First(x => x.Unit == UnitType.Kilogram);
-            // Same empty, reset, stable order as bkt, so the window opens on a stable reading.
+            // Same empty, reset, stable order as SimulateReadingAsync, so the window opens on a stable reading.
             scaleHost.Simulator.Apply(SimScaleScenario.Empty);
             scaleHost.Guard.Reset();
             scaleHost.Simulator.Apply(SimScaleScenario.Kg1250);

@@ -38,7 +38,7 @@ internal static partial class Shots
                 case "yonetim":
                     await ManageScenarioAsync(sp, win, dir, shell, login, sale); break;
                 case "kabul061":
-                    await Kabul061ScenarioAsync(sp, win, dir, shell); break;
+                    await KabulScenarioAsync(sp, win, dir, shell); break;
                 case "rapor":
                     await ReportsScenarioAsync(sp, win, dir, shell); break;
                 case "cache":

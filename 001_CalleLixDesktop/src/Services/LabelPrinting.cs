@@ -176,8 +176,8 @@ public static class LabelPrinting
 
         // Write is synchronous, so PrintAsync blocks here until the document has been handed to
         // the queue.
-        var stream = PrintQueue.CreateXpsDocumentWriter(queue);
-        stream.Write(doc, ticket);
+        var writer = PrintQueue.CreateXpsDocumentWriter(queue);
+        writer.Write(doc, ticket);
     }
 
     /// <summary>Tanılama etiketi (test başarılı miydi? kâğıt sağ üstte mi yoksa baş aşağı mı?).</summary>

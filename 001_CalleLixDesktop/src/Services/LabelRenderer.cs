@@ -29,12 +29,12 @@ public static class LabelRenderer
     /// <summary>Ekran önizlemesi için 1-bit raster → WPF resmi (siyah=basılan).</summary>
     public static BitmapSource ToBitmapSource(MonoBitmap m)
     {
-        var bgra = new byte[m.Data.Length];
+        var inverted = new byte[m.Data.Length];
         // Raster'da 1=basılan (siyah); WPF BlackWhite'ta 1=beyaz, bu yüzden bitler ters çevrilir.
-        for (int i = 0; i < bgra.Length; i++) bgra[i] = (byte)~m.Data[i];
+        for (int i = 0; i < inverted.Length; i++) inverted[i] = (byte)~m.Data[i];
         // The inverted buffer has the same length and stride as the raster, so the row layout is
         // unchanged.
-        var src = BitmapSource.Create(m.Width, m.Height, 96, 96, PixelFormats.BlackWhite, null, bgra, m.Stride);
+        var src = BitmapSource.Create(m.Width, m.Height, 96, 96, PixelFormats.BlackWhite, null, inverted, m.Stride);
         // Freezing makes the image read-only and usable from threads other than the one that
         // created it.
         src.Freeze();

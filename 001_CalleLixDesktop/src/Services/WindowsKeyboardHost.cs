@@ -99,19 +99,19 @@ public sealed class WindowsKeyboardHost : IKeyboardHost
     public bool TouchVisible()
     {
         // (a) Klasik TabTip kök penceresi.
-        var mgkKök = FindWindow("IPTip_Main_Window", null);
+        var tabTipRoot = FindWindow("IPTip_Main_Window", null);
         // The root window must exist, be shown and not cloaked, and not be disabled. Any one
         // failing sends the check on to the TextInputHost probe.
-        if (mgkKök != IntPtr.Zero && Shown(mgkKök) && (GetWindowLong(mgkKök, GWL_STYLE) & WS_DISABLED) == 0)
+        if (tabTipRoot != IntPtr.Zero && Shown(tabTipRoot) && (GetWindowLong(tabTipRoot, GWL_STYLE) & WS_DISABLED) == 0)
             return true;
 
         // (b) TextInputHost panosu: tam boyutlu, gösterilen CoreWindow.
         foreach (var p in Process.GetProcessesByName("TextInputHost"))
             using (p)
-                foreach (var hIh in WindowsOf((uint)p.Id))
-                    if (ClassOf(hIh) == "Windows.UI.Core.CoreWindow" &&
-                        Shown(hIh) && GetWindowRect(hIh, out var rIh) &&
-                        rIh.B - rIh.T > 50 && rIh.R - rIh.L > 200)
+                foreach (var hwnd in WindowsOf((uint)p.Id))
+                    if (ClassOf(hwnd) == "Windows.UI.Core.CoreWindow" &&
+                        Shown(hwnd) && GetWindowRect(hwnd, out var rect) &&
+                        rect.B - rect.T > 50 && rect.R - rect.L > 200)
                         return true;
         // Reached when no TextInputHost CoreWindow is shown that is taller than 50 px and wider
         // than 200 px. Smaller shown windows are ignored.
@@ -271,7 +271,7 @@ public sealed class WindowsKeyboardHost : IKeyboardHost
     {
         var h = OskWindow();
         if (h != IntPtr.Zero)
-            ShowWindow(h, 4 /*SW_SHOWNOACTIVATE — odağı çalmadan öne getir*/);
+            ShowWindow(h, SW_SHOWNOACTIVATE /*odağı çalmadan öne getir*/);
     }
 
     /// <summary>Yalnız bizim başlattığımız/sahiplendiğimiz osk sürecini kapatır.</summary>

@@ -241,9 +241,9 @@ public sealed partial class DayEndViewModel(IDayEndService svc, IDialogs dialogs
     {
         if (Document == null || Report == null) return;
         // Any extension other than "pdf" gets the Excel filter.
-        var dlgExt = ext == "pdf" ? "PDF|*.pdf" : "Excel çalışma kitabı|*.xlsx";
+        var fileFilter = ext == "pdf" ? "PDF|*.pdf" : "Excel çalışma kitabı|*.xlsx";
         // A single day gives gun-sonu-yyyyMMdd; a range appends -yyyyMMdd for the last day.
-        var path = dialogs.SaveFile($"gun-sonu-{Report.FromDay:yyyyMMdd}{(SingleDay ? "" : "-" + Report.ToDay.ToString("yyyyMMdd"))}.{ext}", dlgExt);
+        var path = dialogs.SaveFile($"gun-sonu-{Report.FromDay:yyyyMMdd}{(SingleDay ? "" : "-" + Report.ToDay.ToString("yyyyMMdd"))}.{ext}", fileFilter);
         if (path == null) return;
         try
         {

@@ -85,7 +85,7 @@ public sealed partial class SalesViewModel : ObservableObject
         _staff = staff; _terminals = terminals; _settings = settings;
         foreach (var (k, label) in new[] { ("today", "Bugün"), ("yesterday", "Dün"), ("week", "Bu hafta"), ("month", "Bu ay") })
         {
-            var key = k; var c = new PeriodChip(key, label, OnPeriod); Periods.Add(c);
+            var c = new PeriodChip(k, label, OnPeriod); Periods.Add(c);
         }
         // "today" matches the initial From and To, both DateTime.Today.
         Periods[0].IsSelected = true;
@@ -353,14 +353,14 @@ public sealed partial class SalesViewModel : ObservableObject
             if (row.Row.Terminal is { } kasa) DMeta.Add(new("Kasa", kasa));
             foreach (var l in s.Lines)
             {
-                var srv = new List<string>();
-                if (l.Discount > 0) srv.Add("indirim " + Fmt.M(l.Discount) +
+                var notes = new List<string>();
+                if (l.Discount > 0) notes.Add("indirim " + Fmt.M(l.Discount) +
                     (string.IsNullOrWhiteSpace(l.DiscountReason) ? "" : " (" + l.DiscountReason + ")"));
-                if (!string.IsNullOrWhiteSpace(l.Serials)) srv.Add("seri no: " + l.Serials);
-                if (l.WarrantyEnd is { } g) srv.Add($"garanti bitişi {g.ToLocalTime():dd.MM.yyyy}");
+                if (!string.IsNullOrWhiteSpace(l.Serials)) notes.Add("seri no: " + l.Serials);
+                if (l.WarrantyEnd is { } g) notes.Add($"garanti bitişi {g.ToLocalTime():dd.MM.yyyy}");
                 // Quantity shows at most three decimals with trailing zeros dropped, so 2 shows as
                 // "2".
-                DLines.Add(new(l.Quantity.ToString("0.###", Fmt.Tr) + " ×", l.ProductName, Fmt.M(l.Total), string.Join(" · ", srv)));
+                DLines.Add(new(l.Quantity.ToString("0.###", Fmt.Tr) + " ×", l.ProductName, Fmt.M(l.Total), string.Join(" · ", notes)));
             }
             if (s.CartDiscount > 0)
                 DTotals.Add(new("Sepet indirimi" + (string.IsNullOrWhiteSpace(s.DiscountReason) ? "" : " (" + s.DiscountReason + ")"), "−" + Fmt.M(s.CartDiscount)));

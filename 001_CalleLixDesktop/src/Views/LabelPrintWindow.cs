@@ -73,11 +73,11 @@ public sealed class LabelPrintWindow : Window
         var pick = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
         pick.Children.Add(Caption("Şablon")); pick.Children.Add(_tplBox);
         pick.Children.Add(Caption("   Yazıcı")); pick.Children.Add(_prnBox);
-        var aman = new Button { Content = "Yazıcı ayarları", Style = Ui.Res<Style>("LinkBtn"), Margin = new Thickness(8, 0, 0, 0) };
+        var printerSettings = new Button { Content = "Yazıcı ayarları", Style = Ui.Res<Style>("LinkBtn"), Margin = new Thickness(8, 0, 0, 0) };
         // The printer dialog can add or remove profiles, so the list is reloaded and the print
         // state recalculated afterwards.
-        aman.Click += (_, _) => { new LabelPrintersWindow(_transport, _gate) { Owner = this }.ShowDialog(); LoadPrinters(); Refresh(); };
-        pick.Children.Add(aman);
+        printerSettings.Click += (_, _) => { new LabelPrintersWindow(_transport, _gate) { Owner = this }.ShowDialog(); LoadPrinters(); Refresh(); };
+        pick.Children.Add(printerSettings);
         AutomationProperties.SetName(_tplBox, "Etiket şablonu");
         AutomationProperties.SetName(_prnBox, "Etiket yazıcısı");
         top.Children.Add(pick);

@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using Hs = System.Windows.HorizontalAlignment;
 using Orient = System.Windows.Controls.Orientation;
 using Wpf = System.Windows;
 using CalleLix.Application;
@@ -41,17 +40,17 @@ public sealed class RestoreWindow : Window
         AutomationProperties.SetName(_file, "Yedek dosyası");
         AutomationProperties.SetName(_key, "Kurtarma anahtarı");
         AutomationProperties.SetName(_pass, "Yedek parolası");
-        var talk = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
-        talk.Children.Add(Ui.Text(wizard
+        var body = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
+        body.Children.Add(Ui.Text(wizard
             ? "Mevcut CalleLix yedeğinden geri yükle"
             : "Yedeği geri yükle", 20, true));
-        talk.Children.Add(Ui.Text(wizard
+        body.Children.Add(Ui.Text(wizard
             ? "Yeni bilgisayarda eski işletmenizi yedek dosyanızdan kurtarın. Eski bilgisayarın çalışması gerekmez. Lisans etkinleştirmesi ayrı bir adımdır."
             : "Geri yükleme, mevcut verilerinizin yerine yedekteki verileri koyar. Önce mevcut verinizin güvenlik yedeği alınır; hata olursa eski verileriniz geri konur.",
             13, brush: "InkSoft"));
 
-        talk.Children.Add(Ui.Text("1) Yedek dosyası", 15, true));
-        ((FrameworkElement)talk.Children[talk.Children.Count - 1]).Margin = new Thickness(0, 12, 0, 4);
+        body.Children.Add(Ui.Text("1) Yedek dosyası", 15, true));
+        ((FrameworkElement)body.Children[body.Children.Count - 1]).Margin = new Thickness(0, 12, 0, 4);
         var row = Pane.Cols(5, -1);
         _file.MinHeight = 42;
         _file.TextChanged += (_, _) => _restore.IsEnabled = false;
@@ -60,25 +59,25 @@ public sealed class RestoreWindow : Window
         pick.MinHeight = 42;
         pick.Click += (_, _) => Browse();
         Pane.At(row, 1, pick);
-        talk.Children.Add(row);
-        talk.Children.Add(_found);
+        body.Children.Add(row);
+        body.Children.Add(_found);
 
-        talk.Children.Add(Pane.Field("2) Kurtarma anahtarı (yedek alırken size gösterilen anahtar)", _key, 42));
-        talk.Children.Add(Pane.Field("veya yedek parolası (parola belirlediyseniz)", _pass, 42));
+        body.Children.Add(Pane.Field("2) Kurtarma anahtarı (yedek alırken size gösterilen anahtar)", _key, 42));
+        body.Children.Add(Pane.Field("veya yedek parolası (parola belirlediyseniz)", _pass, 42));
         _inspect = Ui.Btn("Doğrula ve özeti göster", "Btn");
-        _inspect.HorizontalAlignment = Hs.Left; _inspect.Margin = new Thickness(0, 12, 0, 0); _inspect.MinHeight = 44;
+        _inspect.HorizontalAlignment = HorizontalAlignment.Left; _inspect.Margin = new Thickness(0, 12, 0, 0); _inspect.MinHeight = 44;
         _inspect.Click += async (_, _) => await InspectAsync();
-        talk.Children.Add(_inspect);
-        talk.Children.Add(_summary);
+        body.Children.Add(_inspect);
+        body.Children.Add(_summary);
         _summary.Margin = new Thickness(0, 10, 0, 0);
-        talk.Children.Add(_other);
-        talk.Children.Add(_bar);
-        talk.Children.Add(_step);
-        talk.Children.Add(_status);
+        body.Children.Add(_other);
+        body.Children.Add(_bar);
+        body.Children.Add(_step);
+        body.Children.Add(_status);
 
         var buttons = new StackPanel
         {
-            Orientation = Orient.Horizontal, HorizontalAlignment = Hs.Right, Margin = new Thickness(0, 14, 0, 0),
+            Orientation = Orient.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0),
         };
         var close = Ui.Btn("Kapat", "GhostBtn");
         // Closing is ignored while an inspect or restore is running.
@@ -88,9 +87,9 @@ public sealed class RestoreWindow : Window
         _restore.Click += async (_, _) => await RestoreAsync();
         buttons.Children.Add(close);
         buttons.Children.Add(_restore);
-        talk.Children.Add(buttons);
+        body.Children.Add(buttons);
 
-        var sv = new ScrollViewer { Content = talk, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 700 };
+        var sv = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 700 };
         Content = sv;
         Loaded += (_, _) => Detect();
     }
@@ -109,7 +108,7 @@ public sealed class RestoreWindow : Window
                 {
                     any = true;
                     var b = Ui.Btn($"{t.Label}: {e.FileName}  ·  {BackupUi.Dt(e.AtUtc)}  ·  {BackupUi.Size(e.Size)}", "GhostBtn");
-                    b.HorizontalContentAlignment = Hs.Left; b.MinHeight = 42; b.Margin = new Thickness(0, 6, 0, 0);
+                    b.HorizontalContentAlignment = HorizontalAlignment.Left; b.MinHeight = 42; b.Margin = new Thickness(0, 6, 0, 0);
                     b.Padding = new Thickness(14, 0, 14, 0);
                     // Each button captures its own entry, because a foreach variable is fresh on
                     // every iteration.
