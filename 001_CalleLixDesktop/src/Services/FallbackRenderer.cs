@@ -10,9 +10,8 @@ using Color = System.Windows.Media.Color;
 using Pen = System.Drawing.Pen;
 using Point = System.Windows.Point;
 using DColor = System.Drawing.Color;
-using DPoint = System.Drawing.PointF;
 using PointF = System.Drawing.PointF;
-using MonoFormat = System.Drawing.Imaging.ImageFormat;
+using ImageFormat = System.Drawing.Imaging.ImageFormat;
 using RectF = System.Drawing.RectangleF;
 
 namespace CalleLix.Desktop.Services;
@@ -38,7 +37,7 @@ internal static class FallbackRenderer
             using var font = new Font("Segoe UI", 9f);
             g.DrawString(note, font, Brushes.White, 6f, height + 3f);
         }
-        bmp.Save(path, MonoFormat.Png);
+        bmp.Save(path, ImageFormat.Png);
     }
 
     private static void DrawVisual(Graphics g, Visual v, Matrix parent, double opacity)
@@ -184,8 +183,8 @@ internal static class FallbackRenderer
         if (flat.FillRule == System.Windows.Media.FillRule.EvenOdd) path.FillMode = System.Drawing.Drawing2D.FillMode.Alternate;
         foreach (var fig in flat.Figures)
         {
-            var pts = new System.Collections.Generic.List<DPoint>();
-            void Add(Point p) { var w = world.Transform(p); pts.Add(new DPoint((float)w.X, (float)w.Y)); }
+            var pts = new System.Collections.Generic.List<PointF>();
+            void Add(Point p) { var w = world.Transform(p); pts.Add(new PointF((float)w.X, (float)w.Y)); }
             Add(fig.StartPoint);
             foreach (var s in fig.Segments)
             {

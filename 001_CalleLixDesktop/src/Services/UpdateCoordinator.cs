@@ -219,7 +219,7 @@ public sealed class UpdateCoordinator
         // This must be saved before the updater starts so AfterStartupAsync can classify the
         // result on the next launch.
         new PendingUpdate(CurrentVersion, m.Version, m.Channel, path, m.Sha256,
-            backup is null ? null : backup, DateTime.UtcNow, source).Save(AppPaths.DataDir);
+            backup, DateTime.UtcNow, source).Save(AppPaths.DataDir);
 
         // Güncelleyici uygulamanın kendi dosyalarının üzerine binemez: geçici klasöre kopyala.
         var tempHelper = Path.Combine(Path.GetTempPath(), "CalleLix-Updater-" + Guid.NewGuid().ToString("N")[..8]);

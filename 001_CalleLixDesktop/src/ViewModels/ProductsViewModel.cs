@@ -132,7 +132,7 @@ public sealed partial class ProductsViewModel : ObservableObject
 
     public bool IsExisting => !_isNew;
 
-    public Guid? CurrentId => !_isNew ? _id : (Guid?)null;
+    public Guid? CurrentId => !_isNew ? _id : null;
 
     public string StockLabel
     {
@@ -448,7 +448,7 @@ public sealed partial class ProductsViewModel : ObservableObject
         }
         // A blank or whitespace-only search is sent as no search text, and an empty category
         // filter as no category.
-        ProductPage page = await _catalog.SearchProductsAsync(new ProductQuery((Search.Trim().Length == 0) ? null : Search, CategoryFilter == Guid.Empty ? ((Guid?)null) : new Guid?(CategoryFilter), StockFilter, StateFilter, _sort, _desc, _skip, PageSize));
+        ProductPage page = await _catalog.SearchProductsAsync(new ProductQuery((Search.Trim().Length == 0) ? null : Search, CategoryFilter == Guid.Empty ? null : CategoryFilter, StockFilter, StateFilter, _sort, _desc, _skip, PageSize));
         if (v != _version)
         {
             return;
@@ -770,7 +770,7 @@ public sealed partial class ProductsViewModel : ObservableObject
                 Name = Name.Trim(),
                 Barcode = Barcode,
                 StockCode = (string.IsNullOrWhiteSpace(StockCode) ? null : StockCode.Trim()),
-                Plu = ((int.TryParse(Plu, out var plu) && plu > 0) ? new int?(plu) : null),
+                Plu = ((int.TryParse(Plu, out var plu) && plu > 0) ? plu : null),
                 CategoryId = CategoryId,
                 PurchasePrice = purchase,
                 SalePrice = sale,
@@ -879,9 +879,7 @@ public sealed partial class ProductsViewModel : ObservableObject
         }
         if (IsDirty)
         {
-            Guid? guid = oldValue?.Id;
-            Guid value = newValue.Id;
-            if (guid != value)
+            if (oldValue?.Id != newValue.Id)
             {
                 // The prompt is deferred to the dispatcher so it runs after the current selection
                 // change has finished. On refusal the old row is put back, and _reverting stops

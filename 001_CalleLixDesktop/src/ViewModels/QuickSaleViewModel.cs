@@ -426,7 +426,6 @@ public sealed partial class QuickSaleViewModel : ObservableObject
             Items.Add(new CartItemVM { ProductId = p.Id, Name = p.Name, UnitPrice = p.SalePrice, VatRate = p.VatRate, Unit = p.Unit, CategoryId = p.CategoryId, Quantity = wr.Quantity, FromScale = true, Weighing = wr.ToLine(), Changed = OnItemChanged });
             _lastAddOk = true;
             Notify($"{p.Name} eklendi · {wr.Quantity.ToString("0.###", Fmt.Tr)} {(p.Unit == UnitType.Gram ? "g" : "kg")} = {Fmt.M(wr.Total)} (teraziden{(wr.Simulator ? ", SİMÜLATÖR — gerçek ağırlık değil" : "")})");
-            await Task.CompletedTask;
             return;
         }
         if (p.TrackSerial)

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using Cs = CalleLix.Application;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -81,8 +80,8 @@ public sealed partial class ReportsViewModel : ObservableObject
     public bool IsDayEnd => Selected?.Def.Key == DayEndKey;
     public bool IsTable => !IsDayEnd;
 
-    private Cs.SessionUser? _session;
-    public Cs.SessionUser? Session
+    private SessionUser? _session;
+    public SessionUser? Session
     {
         get => _session;
         // Setting Session also hands it to DayEnd and raises no change notification.

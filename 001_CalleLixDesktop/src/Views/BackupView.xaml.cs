@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using CalleLix.Infrastructure.Persistence;
 using CalleLix.Infrastructure.Services;
 using CalleLix.Remote;
-using MG = CalleLix.Desktop.Views.MerkezYonetimi;
 
 namespace CalleLix.Desktop.Views;
 
@@ -19,9 +18,9 @@ public partial class BackupView : UserControl
         {
             // Kasa başında bilgisayar da kuruluyken yedek merkez makinede alınır/geri yüklenir: kasa
             // penceresinden bunu hissettirmek yerine ilgili bilgisayara yönlendir.
-            if (MG.IsMerkezComputer())
+            if (MerkezYonetimi.IsMerkezComputer())
             {
-                MG.Launch();    // bu makinede merkez bilgisayarı var: ayrı merkez penceresi (UAC onayıyla)
+                MerkezYonetimi.Launch();    // bu makinede merkez bilgisayarı var: ayrı merkez penceresi (UAC onayıyla)
                 return;
             }
             var info = new PromptWindow("Yedekleme ve Geri Yükleme Merkezi",

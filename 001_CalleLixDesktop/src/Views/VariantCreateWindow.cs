@@ -118,7 +118,7 @@ public sealed class VariantCreateWindow : Window
             _preview.Text = colors.Length == 1 && colors[0] == "" && sizes.Length == 1 && sizes[0] == ""
                 ? "Renk veya beden/numara girin."
                 : $"{n} ürün oluşturulacak. Örnek: {VariantRules.Name(_name.Text, colors[0], sizes[0])}" +
-                  (n > 200 ? $" — en fazla {200}!" : "");
+                  (n > 200 ? $" — en fazla {VariantRules.MaxCombinations}!" : "");
         }
         catch (PosException e) { _preview.Text = e.Message; }
     }
