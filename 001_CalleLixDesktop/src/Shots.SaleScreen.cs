@@ -20,7 +20,7 @@ namespace CalleLix.Desktop;
 internal static partial class Shots
 {
     /// <summary>
-    /// Hızlı satış ekranı QA'sı (§20.1.1): bütün çözünürlük/ölçek/menü/
+    /// Hızlı satış ekranı QA'sı: bütün çözünürlük/ölçek/menü/
     /// pencere-dışı kombinasyonlarında tüm öğeler görünür ve dokunulabilir mi;
     /// sepet 0→50 yalnız sepette kaydırır; kategori şeridi gezinmesi; bölücü
     /// oranı; ses ayarları. Gerçek QuickSaleView canlı ViewModel ile; ekrandan
@@ -341,7 +341,7 @@ internal static partial class Shots
         sale.Items.Clear(); await Pump();
         Snap(win, Path.Combine(dir, "satis-bos.png"));
 
-        // SES (§17): uygulamanın aynı SoundService'i; ayarlar kapalı/açık,
+        // SES: uygulamanın aynı SoundService'i; ayarlar kapalı/açık,
         // atlanan olay, çalma çağrıları ve okuma sesinin beklememesi.
         var snd = CalleLix.Desktop.Services.SoundService.Instance;
         snd.Apply(new CalleLix.Application.TerminalConfig { SoundEnabled = false });

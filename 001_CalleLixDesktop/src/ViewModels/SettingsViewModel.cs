@@ -86,7 +86,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     [ObservableProperty] private string? documentMethod;
 
     /// <summary>Belge türü açılır listesi: seçenekler + kayıtlı değer takılıysa o;
-    /// modelde olmayan bir metni sessizce komboboxın içindeki boş satır gibi göstermek yanıltıcı (Codex Ü33).</summary>
+    /// modelde olmayan bir metni sessizce komboboxın içindeki boş satır gibi göstermek yanıltıcı.</summary>
     public IReadOnlyList<string> DocumentMethodOptions =>
         DocumentMethod is { Length: > 0 } m && !DocumentMethods.Contains(m)
             ? [.. DocumentMethods, m]
@@ -110,7 +110,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     public bool FiscalDeferred => !FiscalPolicy.Available;
     /// <summary>Yazarkasa gerçekten kurulu olsa bile lisansta modül yoksa satış
-    /// engellenir (HardwareService.Ready; Codex T9) — ekranda da bu tutarlı olmalı,
+    /// engellenir (HardwareService.Ready) — ekranda da bu tutarlı olmalı,
     /// yoksa kurulu cihaz sanılır.</summary>
     public bool FiscalLicenseWarn => FiscalAvailable && FiscalNotLicensed;
     public bool ScaleLicensed => _gate.HasModule("cas-scale");
@@ -244,7 +244,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         // belgesine göre yazıldı (REST/HTTPS, JWT, basic auth, {code, data}) ve sahte
         // cihaza karşı uçtan uca bir sözleşme testinden geçiyor — gerçek cihazda
         // DENENMEDİ; bunu her zaman açık yazıyoruz.
-        // Pavo/inPOS adaptörü yok (Codex T12): o markayı seçip satış yapmak "Mali
+        // Pavo/inPOS adaptörü yok: o markayı seçip satış yapmak "Mali
         // fiş üretilmiş" gösterip mali satış yapmamaktır — UI de dürüst olmalı.
         "Hugin" => "Hugin PC Link (REST/HTTPS, varsayılan port 4443). Adaptör, Hugin'in " +
             "yayımladığı API belgesine göre yazıldı ve sahte cihazla sözleşme testinden geçti; " +
