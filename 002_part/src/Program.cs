@@ -149,8 +149,8 @@ internal class Program
 
     internal static Dictionary<string, string> Parse(string[] args)
     {
-        Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "app-args", "installer-args" };
+        Dictionary<string, string> options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        HashSet<string> takesNextArg = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "app-args", "installer-args" };
         for (int i = 0; i < args.Length; i++)
         {
             if (!args[i].StartsWith("--"))
@@ -163,17 +163,17 @@ internal class Program
             // switches can be passed through to the installer or the app. Other keys followed by
             // another "--" token, or by nothing, get "". A repeated key keeps its last value.
             // Example: ["--no-restart", "--data", "C:\\d"] gives no-restart="" and data="C:\\d".
-            if (i + 1 < args.Length && (hashSet.Contains(key) || !args[i + 1].StartsWith("--")))
+            if (i + 1 < args.Length && (takesNextArg.Contains(key) || !args[i + 1].StartsWith("--")))
             {
-                dictionary[key] = args[++i];
+                options[key] = args[++i];
             }
             else
             {
-                dictionary[key] = "";
+                options[key] = "";
             }
         }
 
-        return dictionary;
+        return options;
     }
 
     private static string Need(string k, ref LogContext refCtx)
@@ -207,7 +207,7 @@ internal class Program
     /// </summary>
     private static void Finish(bool ok, int code, string msg, string setupLog, ref LogContext refCtx)
     {
-        object value = new
+        var result = new
         {
             ok,
             code,
@@ -217,7 +217,7 @@ internal class Program
         };
         try
         {
-            File.WriteAllText(Path.Combine(refCtx.updates, "son-guncelleme-sonucu.json"), JsonSerializer.Serialize(value));
+            File.WriteAllText(Path.Combine(refCtx.updates, "son-guncelleme-sonucu.json"), JsonSerializer.Serialize(result));
         }
         catch
         {

@@ -35,13 +35,13 @@ public sealed class MerkezTerminalService( TerminalService inner,
         if (bilgi.IsActive)
             await inner.SetActiveAsync(id, false, by);
         // False when the terminal had no key; the audit detail notes that.
-        var anaktarKaldi = keys.Remove(id);
+        var anahtarSilindi = keys.Remove(id);
         await using var db = f.CreateDbContext();
         // Written only after deactivation and key removal succeed; if either throws, no audit
         // entry is made.
         db.AuditLogs.Add(new AuditLog {
             UserId = by.Id, Action = "Kasa bağlantısı kaldırıldı",
-            Detail = bilgi.Name + (anaktarKaldi ? "" : " (anahtarı yoktu)") });
+            Detail = bilgi.Name + (anahtarSilindi ? "" : " (anahtarı yoktu)") });
         await db.SaveChangesAsync();
     }
 }

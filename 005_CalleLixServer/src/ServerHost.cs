@@ -329,26 +329,26 @@ public static class ServerHost
     public static X509Certificate2 LoadOrCreateCertificate(string dataDir)
     {
         var pfx = Path.Combine(dataDir, "merkez.pfx");
-        var pin = Path.Combine(dataDir, "merkez.key");
+        var keyFile = Path.Combine(dataDir, "merkez.key");
         // Both files must exist. If either is missing, a new certificate and password are created
         // and both files are overwritten.
-        if (File.Exists(pfx) && File.Exists(pin))
+        if (File.Exists(pfx) && File.Exists(keyFile))
         {
             // LocalMachine scope lets any account on this machine unprotect the password. The key
             // file cannot be unprotected on a different machine, so copying the data directory
             // elsewhere makes this call throw.
             var pass = Encoding.UTF8.GetString(ProtectedData.Unprotect(
-                File.ReadAllBytes(pin), null, DataProtectionScope.LocalMachine));
+                File.ReadAllBytes(keyFile), null, DataProtectionScope.LocalMachine));
             return X509CertificateLoader.LoadPkcs12FromFile(pfx, pass,
                 X509KeyStorageFlags.Exportable);
         }
         var cert = CreateCertificate(Environment.MachineName);
         // 24 random bytes give a 48-character hex password.
-        var pass2 = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
-        File.WriteAllBytes(pfx, cert.Export(X509ContentType.Pfx, pass2));
-        File.WriteAllBytes(pin, ProtectedData.Protect(Encoding.UTF8.GetBytes(pass2),
+        var newPassword = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
+        File.WriteAllBytes(pfx, cert.Export(X509ContentType.Pfx, newPassword));
+        File.WriteAllBytes(keyFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(newPassword),
             null, DataProtectionScope.LocalMachine));
-        return X509CertificateLoader.LoadPkcs12FromFile(pfx, pass2,
+        return X509CertificateLoader.LoadPkcs12FromFile(pfx, newPassword,
             X509KeyStorageFlags.Exportable);
     }
 

@@ -29,10 +29,10 @@ public static class FieldPresets
     public static System.Collections.Generic.IReadOnlyList<CustomFieldInput> For(string profileCode)
     {
         // Looks up the overlay profile by exact code.
-        var byscript = BusinessProfiles.Overlay?.Profiles.FirstOrDefault(p => p.Code == profileCode);
+        var overlayProfile = BusinessProfiles.Overlay?.Profiles.FirstOrDefault(p => p.Code == profileCode);
         // Overlay order is kept, and keys with no built-in definition are dropped. An empty
         // DefaultFields list yields no fields instead of falling back.
-        if (byscript?.DefaultFields is { } keys) return keys.Where(ByKey.ContainsKey).Select(k => ByKey[k]).ToList();
+        if (overlayProfile?.DefaultFields is { } keys) return keys.Where(ByKey.ContainsKey).Select(k => ByKey[k]).ToList();
         // Used when there is no overlay or the profile has no DefaultFields.
         return Builtin(profileCode);
     }

@@ -74,15 +74,15 @@ public static class HqReports
         var list = new List<BranchSales>();
         foreach (var b in branches)
         {
-            var S = sales.Where(s => s.BranchId == b.Id).ToList();
-            var compS = S.Where(s => s.Status == SaleStatus.Completed).ToList();
-            var P = payments.Where(p => p.BranchId == b.Id).ToList();
-            var L = lines.Where(l => l.BranchId == b.Id).ToList();
-            var gross = compS.Sum(s => s.Total);
+            var branchSales = sales.Where(s => s.BranchId == b.Id).ToList();
+            var completedSales = branchSales.Where(s => s.Status == SaleStatus.Completed).ToList();
+            var branchPayments = payments.Where(p => p.BranchId == b.Id).ToList();
+            var branchLines = lines.Where(l => l.BranchId == b.Id).ToList();
+            var gross = completedSales.Sum(s => s.Total);
             var refTotal = refunds.Where(r => r.BranchId == b.Id).Sum(r => r.Total);
             // Lines with no UnitCost are skipped, so profit covers only costed lines. It is null
             // only when the branch has no lines. Example: Total 100, cost 30, quantity 2 gives 40.
-            decimal? gp = L.Count > 0 ? L.Where(l => l.UnitCost != null).Sum(l => l.Total - l.UnitCost!.Value * l.Quantity) : null;
+            decimal? gp = branchLines.Count > 0 ? branchLines.Where(l => l.UnitCost != null).Sum(l => l.Total - l.UnitCost!.Value * l.Quantity) : null;
             var fr = Freshness(b, staleAfter, rejectedByBranch.GetValueOrDefault(b.Id));
             // If the period runs past now, completeness needs a fresh sync. A closed period needs
             // a sync at or after its exclusive end.
@@ -95,12 +95,12 @@ public static class HqReports
                     ? (coversSyncCutoff && !fr.Stale ? fr.Status : $"EKSİK OLABİLİR: son senkron {Local(b.LastSyncAt.Value)}; sonrasındaki satışlar raporda yok")
                 : "Bu şubeden henüz veri gelmedi — rapora dahil edilemedi";
             if (!complete) rows.Add($"{b.Code} — {b.Name}: {basis}");
-            list.Add(new BranchSales(b.Id, b.Code, b.Name, compS.Count,
-                S.Count(s => s.Status == SaleStatus.Cancelled),
+            list.Add(new BranchSales(b.Id, b.Code, b.Name, completedSales.Count,
+                branchSales.Count(s => s.Status == SaleStatus.Cancelled),
                 gross, refTotal, gross - refTotal,
-                P.Where(p => p.Method == PaymentMethod.Cash).Sum(p => p.Amount),
-                P.Where(p => p.Method is PaymentMethod.CardExternalManual or PaymentMethod.CardIntegrated).Sum(p => p.Amount),
-                P.Where(p => p.Method == PaymentMethod.Account).Sum(p => p.Amount), gp,
+                branchPayments.Where(p => p.Method == PaymentMethod.Cash).Sum(p => p.Amount),
+                branchPayments.Where(p => p.Method is PaymentMethod.CardExternalManual or PaymentMethod.CardIntegrated).Sum(p => p.Amount),
+                branchPayments.Where(p => p.Method == PaymentMethod.Account).Sum(p => p.Amount), gp,
                 complete, basis, b.LastSyncAt));
         }
         // An empty branch list is never reported as complete.

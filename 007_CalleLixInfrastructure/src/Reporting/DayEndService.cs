@@ -375,8 +375,8 @@ public sealed class DayEndService : IDayEndService
         }).OrderByDescending(s => s.SalesTotal).ThenBy(s => s.Name).ToList();
 
         // Ödeme karışımı + uyarılar
-        var mixed = done.Where(s => s.Payments.Select(p => IsCard(p.Method) ? 2 : (int)p.Method).Distinct().Count() > 1).ToList();
-        var mixedPaysElams = mixed.SelectMany(s => s.Payments).ToList();
+        var mixed = done.Where(s => s.Payments.Select(p => IsCard(p.Method) ? PaymentMethod.CardExternalManual : p.Method).Distinct().Count() > 1).ToList();
+        var mixedPayments = mixed.SelectMany(s => s.Payments).ToList();
         var allTimes = loaded.Select(s => s.CreatedAt).Concat(refundList.Select(r => r.CreatedAt))
             .Concat(cashList.Select(c => c.CreatedAt))
             .Concat(collList.Select(t => t.CreatedAt)).ToList();
@@ -446,8 +446,8 @@ public sealed class DayEndService : IDayEndService
             CashSales = payments.Where(p => p.Method == PaymentMethod.Cash).Sum(p => p.Amount),
             CardSales = payments.Where(p => IsCard(p.Method)).Sum(p => p.Amount),
             AccountSales = payments.Where(p => p.Method == PaymentMethod.Account).Sum(p => p.Amount),
-            MixedCount = mixed.Count, MixedCash = mixedPaysElams.Where(p => p.Method == PaymentMethod.Cash).Sum(p => p.Amount),
-            MixedCard = mixedPaysElams.Where(p => IsCard(p.Method)).Sum(p => p.Amount), MixedAccount = mixedPaysElams.Where(p => p.Method == PaymentMethod.Account).Sum(p => p.Amount),
+            MixedCount = mixed.Count, MixedCash = mixedPayments.Where(p => p.Method == PaymentMethod.Cash).Sum(p => p.Amount),
+            MixedCard = mixedPayments.Where(p => IsCard(p.Method)).Sum(p => p.Amount), MixedAccount = mixedPayments.Where(p => p.Method == PaymentMethod.Account).Sum(p => p.Amount),
             CashCollections = cashList.Sum(c => c.Type == CashMovementType.AccountCollection ? c.Amount : 0), CardCollections = cardColl.Sum(t => t.Credit),
             CashRefunds = -cashList.Sum(c => c.Type == CashMovementType.Refund ? c.Amount : 0), CardRefunds = refundList.Where(r => IsCard(r.Method)).Sum(r => r.Total),
             AccountRefunds = refundList.Where(r => r.Method == PaymentMethod.Account).Sum(r => r.Total),

@@ -454,7 +454,7 @@ public sealed partial class BackupCenterService : IBackupCenter
                             .Take(MaxEntries)
                             .ToList()
                         : [];
-                    int n2 = 0;
+                    int imagesAdded = 0;
                     foreach (var img in imgs)
                     {
                         ct.ThrowIfCancellationRequested();
@@ -462,7 +462,7 @@ public sealed partial class BackupCenterService : IBackupCenter
                         AddFile(zip, "images/" + Path.GetFileName(img), img, CompressionLevel.NoCompression);
                         // Images fill the range from 15 to 75. Example: 10 images, after the 5th,
                         // gives 15 + 60*5/10 = 45.
-                        Report(progress, 15 + (60 * (++n2) / Math.Max(imgs.Count, 1)), "Görseller ekleniyor");
+                        Report(progress, 15 + (60 * (++imagesAdded) / Math.Max(imgs.Count, 1)), "Görseller ekleniyor");
                     }
                     // The manifest goes in last because the image hash map is filled only as
                     // images are added. Extraction finds it by name, not by position.
@@ -639,11 +639,11 @@ public sealed partial class BackupCenterService : IBackupCenter
                     long maxEntry = fn == "db.sqlite" ? MaxDb : fn == "manifest.json" ? 1_048_576 : MaxImage;
                     if (e.Length > maxEntry)
                         throw new PosException("Yedek içindeki bir dosya izin verilen boyutu aşıyor.");
-                    var dst2 = fn == "manifest.json" ? Path.Combine(dir, "manifest.json")
+                    var outPath = fn == "manifest.json" ? Path.Combine(dir, "manifest.json")
                              : fn == "db.sqlite" ? Path.Combine(dir, "db.sqlite")
                              : Path.Combine(dir, "img-" + Path.GetFileName(fn));
                     using (var src = e.Open())
-                    using (var dst2s = File.Create(dst2))
+                    using (var outFile = File.Create(outPath))
                     {
                         // Counts bytes per entry and across the whole archive, and stops as soon
                         // as either limit is passed.
@@ -653,10 +653,10 @@ public sealed partial class BackupCenterService : IBackupCenter
                             okunan += r; boyut += r;
                             if (okunan > maxEntry || boyut > MaxTotal)
                                 throw new PosException("Yedek içeriği beklenenden büyük (olası zararlı arşiv).");
-                            dst2s.Write(buf, 0, r);
+                            outFile.Write(buf, 0, r);
                         }
                     }
-                    if (fn == "db.sqlite") dbPath = dst2;
+                    if (fn == "db.sqlite") dbPath = outPath;
                 }
                 if (dbPath == null || !File.Exists(Path.Combine(dir, "manifest.json")))
                     throw new PosException("Yedek eksik (veritabanı veya manifest yok).");
@@ -674,8 +674,8 @@ public sealed partial class BackupCenterService : IBackupCenter
                 // listed images, so unlisted image entries are extracted but never used.
                 foreach (var (name, hash) in m.Files)
                 {
-                    string p2 = Path.Combine(dir, "img-" + Path.GetFileName(name));
-                    if (!File.Exists(p2) || !string.Equals(Sha(p2), hash, StringComparison.OrdinalIgnoreCase))
+                    string imagePath = Path.Combine(dir, "img-" + Path.GetFileName(name));
+                    if (!File.Exists(imagePath) || !string.Equals(Sha(imagePath), hash, StringComparison.OrdinalIgnoreCase))
                         throw new PosException("Yedek içeriği değiştirilmiş (görsel özeti uyuşmuyor).");
                 }
                 var (ok, err) = Integrity(dbPath);
@@ -928,9 +928,9 @@ public sealed partial class BackupCenterService : IBackupCenter
                         await Task.Run(() =>
                         {
                             SqliteConnection.ClearAllPools();
-                            using var s2 = new SqliteConnection("Data Source=" + safetyPath + ";Mode=ReadOnly;Pooling=False");
-                            using var d2 = new SqliteConnection("Data Source=" + _dbPath + ";Pooling=False");
-                            s2.Open(); d2.Open(); s2.BackupDatabase(d2);
+                            using var safetyConn = new SqliteConnection("Data Source=" + safetyPath + ";Mode=ReadOnly;Pooling=False");
+                            using var liveConn = new SqliteConnection("Data Source=" + _dbPath + ";Pooling=False");
+                            safetyConn.Open(); liveConn.Open(); safetyConn.BackupDatabase(liveConn);
                         });
                         SqliteConnection.ClearAllPools();
                         rolled = true;

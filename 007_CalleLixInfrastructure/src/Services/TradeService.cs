@@ -10,9 +10,9 @@ namespace CalleLix.Infrastructure.Services;
 public sealed class TradeService : ITradeService
 {
     private static readonly string NotEditable = "Yalnızca taslak belge düzenlenebilir.";
-    private readonly IDbContextFactory<PosDbContext> biz;
-    private readonly ISettingsService bja;
-    public TradeService(IDbContextFactory<PosDbContext> f, ISettingsService settings) { biz = f; bja = settings; }
+    private readonly IDbContextFactory<PosDbContext> _dbFactory;
+    private readonly ISettingsService _settings;
+    public TradeService(IDbContextFactory<PosDbContext> f, ISettingsService settings) { _dbFactory = f; _settings = settings; }
 
     // ===== YAZMA & AKIŞ =====
 
@@ -27,7 +27,7 @@ public sealed class TradeService : ITradeService
         await TradeLedger.Gate.WaitAsync();
         try
         {
-            await using var db = biz.CreateDbContext();
+            await using var db = _dbFactory.CreateDbContext();
             // A repeated create with the same ClientRequestId returns the document stored first,
             // unchanged and without re-validation. Updates by id never take this path.
             if (!id.HasValue && input.ClientRequestId is { } rq)
@@ -167,7 +167,7 @@ public sealed class TradeService : ITradeService
         await TradeLedger.Gate.WaitAsync();
         try
         {
-            await using var db = biz.CreateDbContext();
+            await using var db = _dbFactory.CreateDbContext();
             // Ledger entry, optional delivery and optional payment share one transaction and one
             // SaveChanges. A failure in delivery or payment leaves the document in draft with
             // nothing posted.
@@ -269,7 +269,7 @@ public sealed class TradeService : ITradeService
         await TradeLedger.Gate.WaitAsync();
         try
         {
-            await using var db = biz.CreateDbContext();
+            await using var db = _dbFactory.CreateDbContext();
             await using var tx = await db.Database.BeginTransactionAsync();
             var d = await db.TradeDocuments.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == id)
                     ?? throw new PosException("Belge bulunamadı.");
@@ -285,7 +285,7 @@ public sealed class TradeService : ITradeService
 
     private async Task DeliverCoreAsync(PosDbContext db, TradeDocument d, IReadOnlyList<DeliveryInput> deliveries, SessionUser by)
     {
-        var policy = StockPolicies.Normalize((await bja.GetAsync()).StockPolicy);
+        var policy = StockPolicies.Normalize((await _settings.GetAsync()).StockPolicy);
         foreach (var del in deliveries)
         {
             // The line is resolved before the quantity check, so an unknown line id throws even
@@ -426,7 +426,7 @@ public sealed class TradeService : ITradeService
         await TradeLedger.Gate.WaitAsync();
         try
         {
-            await using var db = biz.CreateDbContext();
+            await using var db = _dbFactory.CreateDbContext();
             await using var tx = await db.Database.BeginTransactionAsync();
             var d = await db.TradeDocuments.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == id)
                     ?? throw new PosException("Belge bulunamadı.");
@@ -520,7 +520,7 @@ public sealed class TradeService : ITradeService
     /// <summary>Detay ekranı için — kalemleriyle.</summary>
     public async Task<TradeDocument?> GetAsync(Guid id)
     {
-        await using var db = biz.CreateDbContext();
+        await using var db = _dbFactory.CreateDbContext();
         // Lines are returned in their stored order.
         return await db.TradeDocuments.AsNoTracking().Include(d => d.Lines.OrderBy(l => l.LineNo))
             .FirstOrDefaultAsync(d => d.Id == id);
@@ -528,7 +528,7 @@ public sealed class TradeService : ITradeService
 
     public async Task<(List<TradeDocRow> Items, int Total)> ListAsync(TradeDocFilter flt)
     {
-        await using var db = biz.CreateDbContext();
+        await using var db = _dbFactory.CreateDbContext();
         var q = db.TradeDocuments.AsNoTracking().AsQueryable();
         if (flt.Kind is { } kk) q = q.Where(d => d.Kind == kk);
         if (flt.AccountId is { } a) q = q.Where(d => d.AccountId == a);
