@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using CalleLix.Application;
 using CalleLix.Hq;
 using CalleLix.Infrastructure.Licensing;
+using CalleLix.Infrastructure.Sync;
 using CalleLix.Licensing;
 using Microsoft.Extensions.Hosting;
 
@@ -14,7 +15,7 @@ var data = Arg("--data") ?? Path.Combine(
     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
     "CalleLix", "GenelMerkez");
 // A missing or non-numeric --port falls back to 7470.
-var port = int.TryParse(Arg("--port"), out var p) ? p : 7470;
+var port = int.TryParse(Arg("--port"), out var p) ? p : HqClient.DefaultPort;
 var dbPath = Path.Combine(data, "genel-merkez.db");
 
 // --- Yönetici komutları ---
@@ -53,7 +54,7 @@ var license = new LicenseService(new LicenseVerifier(TrustedKeyStore.LoadEmbedde
     evidence: new WindowsDeviceEvidence(appTag: "CalleLix-Cihaz-v2"));
 if (args.Contains("--lisans-istek"))
 {
-    Console.WriteLine(license.CreateActivationRequest(null, appVersion: "1.0.0-rc.6"));
+    Console.WriteLine(license.CreateActivationRequest(null, appVersion: HqHost.Version));
     return 0;
 }
 var lic = Arg("--lisans-yukle");
@@ -90,7 +91,7 @@ var host = await HqHost.StartAsync(new HqOptions
         return HqAllowance.FromLicense(l);
     },
 });
-Console.WriteLine($"CalleLix Genel Merkez {"1.0.0-rc.6"} çalışıyor · https://localhost:{port}/ · veri {data}");
+Console.WriteLine($"CalleLix Genel Merkez {HqHost.Version} çalışıyor · https://localhost:{port}/ · veri {data}");
 await host.WaitForShutdownAsync();
 return 0;
 

@@ -205,13 +205,12 @@ public sealed class IntegratedFiscalCheckoutService : IIntegratedCheckoutService
 
         try
         {
-            var cr = await _std.PersistAsync(db, composed, r, sale =>
+            return await _std.PersistAsync(db, composed, r, sale =>
             {
                 t.SaleId = sale.Id;
                 if (t.State != FiscalState.Completed) t.State = FiscalStateMachine.Move(t.State, FiscalState.Completed);
                 t.UpdatedAt = DateTime.UtcNow;
             });
-            return cr;
         }
         catch (Exception ex)
         {

@@ -209,8 +209,7 @@ public sealed class RefundService : IRefundService
         // every change made above.
         await db.SaveChangesAsync();
         await tx.CommitAsync();
-        var result = new RefundResult(refund.Id, refund.RefundSeq, refund.Total, false);
-        return result;
+        return new RefundResult(refund.Id, refund.RefundSeq, refund.Total, false);
     }
 
     /// <summary>

@@ -211,21 +211,19 @@ public static class LabelRasterizer
 
     private static Font MakeFont(LabelElement e, float sizeDots)
     {
-        // 1 and 2 are the FontStyle values for Bold and Italic.
-        var style = (FontStyle)((e.Bold ? 1 : 0) | (e.Italic ? 2 : 0) | (int)(e.Strike ? FontStyle.Strikeout : 0));
+        var style = (e.Bold ? FontStyle.Bold : 0) | (e.Italic ? FontStyle.Italic : 0) | (e.Strike ? FontStyle.Strikeout : 0);
         try { return new Font(string.IsNullOrWhiteSpace(e.FontFamily) ? "Segoe UI" : e.FontFamily, Math.Max(1, sizeDots), style, GraphicsUnit.Pixel); }
         catch (ArgumentException) { return new Font("Segoe UI", Math.Max(1, sizeDots), style, GraphicsUnit.Pixel); }
     }
 
     private static StringFormat Format(TextAlign a, bool wrap)
     {
-        var f = new StringFormat(wrap ? 0 : StringFormatFlags.NoWrap)
+        return new StringFormat(wrap ? 0 : StringFormatFlags.NoWrap)
         {
             Alignment = a == TextAlign.Center ? StringAlignment.Center : a == TextAlign.Right ? StringAlignment.Far : StringAlignment.Near,
             LineAlignment = StringAlignment.Center,
             Trimming = StringTrimming.EllipsisCharacter,
         };
-        return f;
     }
 
     /// <summary>Metni kutuya sığdırır: ShrinkToFit açıksa yazı küçültülür; yine sığmazsa metin üç noktayla kısaltılır
