@@ -3,15 +3,17 @@ using System.Globalization;
 namespace CalleLix.Application;
 
 /// <summary>
-/// §3.19.11 retention за ОК auto-бэкапите (P-09): Daily × d / Weekly × w / Monthly × m. ⚠ExpiryAt —
-/// право за ▶Download/▶Validate, но auto-бэкап е прав, докато НЕ е изтрит: тази логика трие само File
-/// (файла е проста дупка; всичко останало в БД/json остава), никога записа на бекъпа.
-/// G#27: запазва се новият бекъп (най-новият) + най-новият од всяка Daily(дата)/Weekly(ISO седмица)/
-/// Monthly(месец) кофа — не всички × keep*; остарелите извън window се пропускат, ако има по-нови за кофа.
+/// Retention for successful (OK) automatic backups: Daily × d / Weekly × w / Monthly × m. ExpiryAt
+/// governs only Download/Validate; an automatic backup stays valid until it is deleted. This logic
+/// deletes only the File (which just leaves a gap; everything else in the database/JSON stays), never
+/// the backup record.
+/// Keeps the newest backup plus the newest one from each Daily (date), Weekly (ISO week) and Monthly
+/// (month) bucket, not every backup × keep*; old ones outside the window are skipped if the bucket has
+/// newer ones.
 /// </summary>
 public static class BackupRetention
 {
-    /// <summary>okBackups: (Id, At UTC, File) в хронологичен ред (DESC — като ListByStatus); at = полетата At.</summary>
+    /// <summary>okBackups: (Id, At UTC, File) in chronological order (DESC, like ListByStatus); at selects the At field.</summary>
     public static List<T> ToDelete<T>(IReadOnlyList<T> okBackups, Func<T, DateTime> at,
                                       int daily, int weekly, int monthly, DateTime nowLocal)
     {

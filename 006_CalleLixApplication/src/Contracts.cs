@@ -1,12 +1,12 @@
 namespace CalleLix.Application;
 
-/// <summary>Вариант смены для выбора.</summary>
+/// <summary>A shift option to choose from.</summary>
 public sealed record DayShiftOption(Guid ShiftId, string Label);
 
 /// <summary>
-/// Сводка подневного отчёта закрытия дня. Неизменяемый снимок фактов дня:
-/// дата, кто и когда закрыл, продажи/возвраты, ожидаемая и фактическая наличность, расхождение,
-/// незакрытые смены и примечание.
+/// Summary of the day-close report for one day. An immutable snapshot of the day's facts:
+/// the date, who closed it and when, sales/refunds, expected and actual cash, the difference,
+/// unclosed shifts and a note.
 /// </summary>
 public sealed record DayCloseInfo(
     DateTime BusinessDate,

@@ -3,7 +3,7 @@ using CalleLix.Domain;
 
 namespace CalleLix.Application;
 
-/// <summary>Harga khusus per pelanggan untuk satu barang, dengan masa berlaku opsional.</summary>
+/// <summary>Customer-specific price for one product, with an optional validity period.</summary>
 public sealed record CustomerPriceEntry(Guid AccountId, Guid ProductId, decimal? UnitPrice,
     decimal? DiscountPercent, DateTime? ValidFrom = null, DateTime? ValidTo = null, string? Note = null);
 

@@ -1,6 +1,6 @@
 namespace CalleLix.Application;
 
-/// <summary>SKT/lot tüketim kuralları (paketleme-operasyon.md §3, ilke 6), saf.
+/// <summary>SKT/lot tüketim kuralları, saf.
 /// Tüketim sırası FEFO: en yakın son kullanma tarihi; tarihsiz (null) partiler en sona,
 /// eşitlikte teslim alma tarihi eskiye.</summary>
 public static class LotRules

@@ -3,11 +3,11 @@ using CalleLix.Domain;
 
 namespace CalleLix.Application;
 
-/// <summary>Penerimaan barang (lot) beserta tanggal kedaluwarsa.</summary>
+/// <summary>Receipt of goods (a lot) together with its expiry date.</summary>
 public sealed record LotReceipt(Guid ProductId, string LotNo, DateTime? ExpiryDate, decimal Quantity,
     Guid? SupplierAccountId = null, string? Note = null);
 
-/// <summary>Satu kejadian pergerakan pada sebuah lot.</summary>
+/// <summary>A single movement event on a lot.</summary>
 public sealed record LotMovement(DateTime At, string Kind, decimal Quantity, string? Detail);
 
 /// <summary>

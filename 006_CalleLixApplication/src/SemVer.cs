@@ -36,7 +36,7 @@ public static class SemVer
         // A null version reads as 0, and a leading v is dropped.
         var s = (v ?? "0").Trim().TrimStart('v', 'V').Split('+')[0]; // yapı meta verisi sayılmaz
         var dash = s.IndexOf('-');
-        // Non-numeric parts count as 0, so 1.x.3 parses as 1.0.0.3... no: as 1.0.3.0.
+        // Non-numeric parts count as 0, so 1.x.3 parses as 1.0.3.0.
         var core = (dash < 0 ? s : s[..dash])
             .Split('.')
             .Select(x => int.TryParse(x, out var n) ? n : 0)

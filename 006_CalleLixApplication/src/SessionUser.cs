@@ -2,7 +2,7 @@ using CalleLix.Domain;
 
 namespace CalleLix.Application;
 
-/// <summary>User yang sedang login di sesi aktif.</summary>
+/// <summary>The user currently logged in to the active session.</summary>
 public sealed record SessionUser(
     Guid Id,
     string Username,
@@ -11,9 +11,9 @@ public sealed record SessionUser(
     IReadOnlySet<Permission>? Granted = null)
 {
     /// <summary>
-    /// Gerbang izin sesi. <see cref="Role.Owner"/> selalu mendapat <b>semua</b> izin
-    /// (tak terkurangkan); peran lain mengikuti <see cref="Granted"/>, atau
-    /// <see cref="Permissions.Defaults"/> bila null.
+    /// Session permission gate. <see cref="Role.Owner"/> always gets <b>all</b> permissions
+    /// (cannot be reduced); other roles follow <see cref="Granted"/>, or
+    /// <see cref="Permissions.Defaults"/> when it is null.
     /// </summary>
     public bool Can(Permission p) => Role is Role.Owner
         || (Granted ?? Permissions.Defaults(Role)).Contains(p);

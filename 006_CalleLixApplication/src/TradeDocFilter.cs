@@ -3,7 +3,7 @@ using CalleLix.Domain;
 
 namespace CalleLix.Application;
 
-/// <summary>Filter der Belegliste (alle optional).</summary>
+/// <summary>Filter for the document list (all optional).</summary>
 public sealed record TradeDocFilter(
     TradeDocKind? Kind = null,
     Guid? AccountId = null,

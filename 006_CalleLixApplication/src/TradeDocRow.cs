@@ -3,7 +3,7 @@ using CalleLix.Domain;
 
 namespace CalleLix.Application;
 
-/// <summary>Zeile der Belegliste: Faktura + Bestellung + WE vereinheitlicht.</summary>
+/// <summary>Row of the document list: invoices, orders and goods receipts in one shape.</summary>
 public sealed record TradeDocRow(
     Guid Id,
     TradeDocKind Kind,

@@ -4,7 +4,7 @@ using CalleLix.Domain;
 namespace CalleLix.Application;
 
 /// <summary>
-/// Varyant fabrikası kuralları (v1.0.3). Saf ve deterministik: boyut listesi
+/// Varyant fabrikası kuralları. Saf ve deterministik: boyut listesi
 /// temizliği ve varyant adı üretimi.
 /// </summary>
 public static class VariantRules
@@ -13,7 +13,7 @@ public static class VariantRules
     public const int MaxCombinations = 200;
 
     /// <summary>
-    /// Mağaza içi/sabit fiyatlı barkod ön eki (v1.0.3).
+    /// Mağaza içi/sabit fiyatlı barkod ön eki.
     /// </summary>
     public const string InStorePrefix = "20";
 
@@ -57,7 +57,7 @@ public static class VariantRules
     }
 
     /// <summary>
-    /// Üretilecek ürünün adı (v1.0.3): "Temel Ad [Renk] [Boyut]" — boş parçalar
+    /// Üretilecek ürünün adı: "Temel Ad [Renk] [Boyut]" — boş parçalar
     /// atlanır, parçalar tek boşlukla birleşir.
     /// </summary>
     public static string Name(string baseName, string color, string size) =>

@@ -433,7 +433,7 @@ public sealed class AccountService : IAccountService
         _ => "Ters kayıt",
     };
 
-    /// <summary>Bakiye raporu (P9): borçlu veya tüm cariler, bakiye büyükten küçüğe.</summary>
+    /// <summary>Bakiye raporu: borçlu veya tüm cariler, bakiye büyükten küçüğe.</summary>
     public async Task<ReportTable> BalanceReportAsync(bool onlyDebtors)
     {
         var rows = (await ListAsync(onlyDebtors: onlyDebtors)).ToList();
@@ -454,7 +454,7 @@ public sealed class AccountService : IAccountService
             $"{rows.Count} cari · toplam alacağımız {total.ToString("N2", Tr)} TL");
     }
 
-    /// <summary>Cari ekstresi raporu (P14): açılış satırı + hareketler + kapanış bakiyesi.</summary>
+    /// <summary>Cari ekstresi raporu: açılış satırı + hareketler + kapanış bakiyesi.</summary>
     public async Task<ReportTable> StatementReportAsync(Guid accountId, DateTime? fromUtc, DateTime? toUtc)
     {
         var s = await StatementAsync(accountId, fromUtc, toUtc);

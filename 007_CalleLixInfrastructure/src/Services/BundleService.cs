@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CalleLix.Infrastructure.Services;
 
-/// <summary>Birleştirilmiş ürüne (set) bileşen tanımlama + sanal stoğu (min uygun bileşen adedi). M42.</summary>
+/// <summary>Birleştirilmiş ürüne (set) bileşen tanımlama + sanal stoğu (min uygun bileşen adedi).</summary>
 public sealed class BundleService : IBundleService
 {
     private readonly IDbContextFactory<PosDbContext> _f;
@@ -14,7 +14,7 @@ public sealed class BundleService : IBundleService
     public async Task SetItemsAsync(Guid bundleProductId, IReadOnlyList<BundleLine> items, Guid? userId)
     {
         await using var db = _f.CreateDbContext();
-        await Authz.RequireAsync(db, userId, Permission.ChangePrice, "Set ürün tanımlama");   // M42 P4
+        await Authz.RequireAsync(db, userId, Permission.ChangePrice, "Set ürün tanımlama");
         var p = await db.Products.FindAsync(bundleProductId) ?? throw new PosException("Ürün bulunamadı.");
         // Checked before merging, so a negative line cannot cancel out a positive duplicate of the
         // same component.
@@ -28,7 +28,7 @@ public sealed class BundleService : IBundleService
         if (p.TrackSerial) throw new PosException("Seri takipli ürün set yapılamaz.");
         if (p.TrackLots) throw new PosException("Lot takipli ürün set yapılamaz (bileşenleri lot takipli olabilir).");
 
-        // Bileşenler: mevcut, set olmayan, seri-takipsiz olmalı (M42 v1)
+        // Bileşenler: mevcut, set olmayan, seri-takipsiz olmalı
         var ids = clean.Select(c => c.ComponentProductId).ToList();
         var comps = await db.Products.Where(x => ids.Contains(x.Id)).ToListAsync();
         if (comps.Count != ids.Count) throw new PosException("Bileşen ürünlerden biri bulunamadı.");

@@ -54,7 +54,7 @@ public sealed class SettingsService(IDbContextFactory<PosDbContext> factory,
         return states.Count(FiscalStateMachine.IsOpen);
     }
 
-    /// <summary>Değişiklik yapan kullanıcı <paramref name="userId"/> günlüğe işlenir (ürün 3.12).</summary>
+    /// <summary>Değişiklik yapan kullanıcı <paramref name="userId"/> günlüğe işlenir.</summary>
     public async Task SaveAsync(PosSettings s, Guid? userId)
     {
         await using var db = factory.CreateDbContext();
