@@ -147,7 +147,7 @@ internal static class FallbackRenderer
             double bo = lg.Opacity * opacity;
             var a = lg.GradientStops[0].Color; var b = lg.GradientStops[^1].Color;
             bool hz = Math.Abs(lg.EndPoint.X - lg.StartPoint.X) > Math.Abs(lg.EndPoint.Y - lg.StartPoint.Y);
-            using var gb = new LinearGradientBrush2(bounds, a, b, bo, hz);
+            using var gb = new OpacityGradientBrush(bounds, a, b, bo, hz);
             g.FillPath(gb.Brush, p);
             return;
         }
@@ -155,10 +155,10 @@ internal static class FallbackRenderer
         using var sb = new SolidBrush(color); g.FillPath(sb, p);
     }
 
-    private sealed class LinearGradientBrush2 : IDisposable
+    private sealed class OpacityGradientBrush : IDisposable
     {
         public System.Drawing.Drawing2D.LinearGradientBrush Brush { get; }
-        public LinearGradientBrush2(RectF b, Color first, Color last, double a, bool horizontal)
+        public OpacityGradientBrush(RectF b, Color first, Color last, double a, bool horizontal)
             => Brush = new System.Drawing.Drawing2D.LinearGradientBrush(b, D(first, a), D(last, a), horizontal ? System.Drawing.Drawing2D.LinearGradientMode.Horizontal : System.Drawing.Drawing2D.LinearGradientMode.Vertical);
         public void Dispose() => Brush.Dispose();
         private static DColor D(Color c, double a) => DColor.FromArgb((int)Math.Clamp(c.A * a, 0, 255), c.R, c.G, c.B);

@@ -3,7 +3,7 @@ using CalleLix.Application;
 
 namespace CalleLix.Desktop.ViewModels;
 
-/// <summary>One document line being allocated in the Loan Allocation page.
+/// <summary>One open document being allocated part of a collection or payment on the Finance page.
 /// AllocText is the UI-bound amount, kept as text.</summary>
 public sealed partial class AllocRow : ObservableObject
 {

@@ -797,11 +797,11 @@ public sealed partial class QuickSaleViewModel : ObservableObject
             var a = (await _accounts.ListAsync(null, true, false, false)).FirstOrDefault(x => x.Id == sc.Id);
             if (a is null) { Customer = null; Notify("Müşteri bulunamadı.", true); return; }
             Customer = a;
-            var sale = _dialogs.AskCreditSale(a, Total);
-            if (sale is null) { FocusSearchRequested?.Invoke(); return; }
+            var creditAnswer = _dialogs.AskCreditSale(a, Total);
+            if (creditAnswer is null) { FocusSearchRequested?.Invoke(); return; }
             // A zero total yields an empty payment list and skips tendering; null from a dialog
             // means cancelled.
-            pays = Total == 0 ? Array.Empty<CheckoutPayment>() : CreditPayments(Total, sale.DownPayment, sale.DownMethod);
+            pays = Total == 0 ? Array.Empty<CheckoutPayment>() : CreditPayments(Total, creditAnswer.DownPayment, creditAnswer.DownMethod);
         }
         else
         {
