@@ -105,8 +105,8 @@ public sealed partial class TradeViewModel : ObservableObject
     {
         // The indexes follow KindFilters order. 0, or any unknown value, means all kinds.
         TradeDocKind? kind = KindFilter switch { 1 => TradeDocKind.Purchase, 2 => TradeDocKind.Sale, 3 => TradeDocKind.PurchaseReturn, 4 => TradeDocKind.SaleReturn, _ => null };
-        // At most 500 rows are fetched. ListInfo notes when the total is larger than that.
         var version = ++_listVersion;
+        // At most 500 rows are fetched. ListInfo notes when the total is larger than that.
         var (rows, total) = await trade.ListAsync(new TradeDocFilter(kind, null, null, null, string.IsNullOrWhiteSpace(Search) ? null : Search, null, OnlyOpen, 0, 500));
         if (version != _listVersion) return;
         Docs.Clear();
