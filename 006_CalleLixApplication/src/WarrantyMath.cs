@@ -17,7 +17,7 @@ public static class WarrantyMath
         SerialStatus status, DateTime? start, DateTime? end, DateTime nowUtc)
     {
         // Status rules take precedence over dates, so returned serials never count as Active.
-        if (status == SerialStatus.Returned) return (start is null ? WarrantyState.NotSold : WarrantyState.Ended, 0);
+        if (status == SerialStatus.Returned) return (start is null ? WarrantyState.NotTracked : WarrantyState.Ended, 0);
         if (status is SerialStatus.Scrapped or SerialStatus.ReturnedToSupplier)
             return (start is null ? WarrantyState.NotTracked : WarrantyState.Ended, 0);
         if (start is null || end is null) return (WarrantyState.NotTracked, 0);

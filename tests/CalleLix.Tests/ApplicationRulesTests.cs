@@ -119,6 +119,7 @@ public class WarrantyAndLotTests
         Assert.Equal((WarrantyState.Expired, 0), WarrantyMath.State(SerialStatus.Sold, start, end, end));
         Assert.Equal(WarrantyState.Ended, WarrantyMath.State(SerialStatus.Returned, start, end, Now).State);
         Assert.Equal(WarrantyState.NotTracked, WarrantyMath.State(SerialStatus.Sold, null, null, Now).State);
+        Assert.Equal(WarrantyState.NotTracked, WarrantyMath.State(SerialStatus.Returned, null, null, Now).State);
         Assert.Null(WarrantyMath.Period(Now, 0));
     }
 

@@ -106,10 +106,20 @@ public sealed class ReportsAndBackupTests : IDisposable
         var owner = await OwnerAsync();
         var dayEnd = new DayEndService(_f, _settings);
         var day = (await dayEnd.TodayAsync()).AddDays(-1);
-        await SeedDayAsync(owner.Id, BusinessDay.Window(day, day, (await _settings.GetAsync()).DayStartHour).FromUtc);
+        var fromUtc = BusinessDay.Window(day, day, (await _settings.GetAsync()).DayStartHour).FromUtc;
+        await SeedDayAsync(owner.Id, fromUtc);
+        await using (var db = _f.CreateDbContext())
+        {
+            var customer = new Account { Code = "C1", Name = "Ege Gıda" };
+            db.Accounts.Add(customer);
+            db.AccountTransactions.Add(new AccountTransaction { AccountId = customer.Id, Type = AccountTxType.Collection,
+                Method = PaymentMethod.Bank, Credit = 70m, UserId = owner.Id, CreatedAt = fromUtc.AddHours(5) });
+            await db.SaveChangesAsync();
+        }
 
         var r = await dayEnd.BuildAsync(new DayQuery(day, day), owner);
         Assert.Equal((2, 1, 150m, 100m, 50m), (r.SaleCount, r.CancelledCount, r.NetSales, r.CashSales, r.CardSales));
+        Assert.Equal(70m, r.CardCollections);
         Assert.Equal((300m, 300m, 0m), (r.ExpectedCash, r.CountedCash, r.CashDifference));
         Assert.Equal((60m, 1), (r.CostTotal, r.MissingCostLines));
 

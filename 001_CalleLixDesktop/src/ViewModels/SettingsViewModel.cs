@@ -474,7 +474,8 @@ public sealed partial class SettingsViewModel : ObservableObject
 
         // Saves the screen's settings first, so the test page uses the printer and paper now
         // selected, even before Save is pressed.
-        await _settings.SaveAsync(Build(), Session?.Id);
+        try { await _settings.SaveAsync(Build(), Session?.Id); }
+        catch (PosException ex) { Say(ex.Message, true); return; }
         await _print.EnqueueTestPageAsync();
         await LoadJobsAsync();
         // The first listed job is taken as the test page just queued. With no job, the message

@@ -230,8 +230,8 @@ public sealed class DayEndService : IDayEndService
         var reversed = (await db.AccountTransactions.AsNoTracking()
             .Where(t => t.ReversalOfId != null && collIds.Contains(t.ReversalOfId!.Value))
             .Select(t => t.ReversalOfId!.Value).ToListAsync()).ToHashSet();
-        // Kartla yapılan, ters kaydı olmayan tahsilatlar.
-        var cardColl = collList.Where(t => t.Method == PaymentMethod.CardExternalManual && !reversed.Contains(t.Id)).ToList();
+        // Kartla veya bankayla yapılan, ters kaydı olmayan tahsilatlar.
+        var cardColl = collList.Where(t => t.Method is { } m && IsCard(m) && !reversed.Contains(t.Id)).ToList();
         var payments = done.SelectMany(s => s.Payments).ToList();
         var saleLines = done.SelectMany(s => s.Lines).ToList();
         var refundLines = refundList.SelectMany(r => r.Lines).ToList();
