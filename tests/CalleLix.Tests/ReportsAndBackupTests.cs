@@ -108,14 +108,12 @@ public sealed class ReportsAndBackupTests : IDisposable
         var day = (await dayEnd.TodayAsync()).AddDays(-1);
         var fromUtc = BusinessDay.Window(day, day, (await _settings.GetAsync()).DayStartHour).FromUtc;
         await SeedDayAsync(owner.Id, fromUtc);
-        await using (var db = _f.CreateDbContext())
-        {
-            var customer = new Account { Code = "C1", Name = "Ege Gıda" };
-            db.Accounts.Add(customer);
-            db.AccountTransactions.Add(new AccountTransaction { AccountId = customer.Id, Type = AccountTxType.Collection,
-                Method = PaymentMethod.Bank, Credit = 70m, UserId = owner.Id, CreatedAt = fromUtc.AddHours(5) });
-            await db.SaveChangesAsync();
-        }
+        var customer = await new AccountService(_f, null).CreateAsync(new AccountInput("", "Ege Gıda", AccountType.Customer,
+            null, null, null, null, null, false, 0m, 30, true, null), 0m, owner);
+        var finance = new FinanceService(_f);
+        var bank = await finance.SaveBankAccountAsync(new BankAccount { Name = "Vadesiz", BankName = "Ziraat" }, owner);
+        await finance.RecordAsync(new FinanceInput(FinanceKind.Collection, customer, FinanceChannel.Bank, 70m,
+            fromUtc.AddHours(5), null, [], bank.Id, Guid.NewGuid()), owner);
 
         var r = await dayEnd.BuildAsync(new DayQuery(day, day), owner);
         Assert.Equal((2, 1, 150m, 100m, 50m), (r.SaleCount, r.CancelledCount, r.NetSales, r.CashSales, r.CardSales));
